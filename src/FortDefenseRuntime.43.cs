@@ -1,0 +1,13 @@
+using Godot;
+using System.Text.Json;
+using MelreDex.Options;
+
+namespace MelreDex.Runtime;
+
+public partial class FortDefenseRuntime : Control
+{
+    public partial class PropertyName : Godot.Control.PropertyName
+    {
+
+    }
+}
