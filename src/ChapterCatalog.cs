@@ -1,16 +1,7 @@
 using System.Collections.Generic;
 using Godot;
-using MelreDex.Application;
 
 namespace MelreDex.Runtime;
-
-internal enum ChapterEnemyRole
-{
-    Tank,
-    Ranged,
-    Support,
-    Brute
-}
 
 internal sealed record ChapterEnemyDefinition(
     string EnemyId,
@@ -32,7 +23,7 @@ internal sealed record ChapterEnemyDefinition(
             }
 
             // Spell and status damage becomes an attack by role: Ranged fires projectiles, Support
-            // casts spells, and Tank and Brute hit in melee. The damage type itself is kept.
+            // casts spells, and the other roles hit in melee. The damage type itself is kept.
             var category = Role switch
             {
                 ChapterEnemyRole.Ranged => FortDamageCategory.Projectile,

@@ -17,8 +17,8 @@ internal sealed class FortRunCheckpoint
     public int SchemaVersion { get; init; }
     public string GameVersion { get; init; } = "unknown";
     public DateTimeOffset CapturedAtUtc { get; init; }
-    public string ClanId { get; init; } = FortClans.Damha;
-    public string SelectedVowId { get; init; } = FortBossVows.None;
+    public string ClanId { get; init; } = "clan.ri";
+    public string SelectedVowId { get; init; } = "none";
     public int CompletedWave { get; init; }
     /// <summary>
     /// When both fields are absent, the run resumes at wave 1 with CompletedWave left at 0.
@@ -159,7 +159,7 @@ internal sealed class FortRunCheckpoint
     public List<FortCheckpointWall> Walls { get; init; } = [];
     public List<string> OghamInscriptions { get; init; } = [];
     public Dictionary<string, int> OghamInventory { get; init; } = new(StringComparer.Ordinal);
-    public string SelectedOghamKind { get; init; } = FortOghamKinds.LifeTall;
+    public string SelectedOghamKind { get; init; } = "Ward";
     public List<FortCheckpointTroop> Troops { get; init; } = [];
     public List<FortCheckpointTurret> PermanentTurrets { get; init; } = [];
 }

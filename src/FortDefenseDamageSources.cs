@@ -5,6 +5,27 @@ using System.Linq;
 
 namespace MelreDex.Runtime;
 
+/// <summary>
+/// A named damage source: a snake_case id, the display name players see (and the runtime records
+/// damage under), and the damage profile it deals.
+/// </summary>
+internal sealed record FortDamageSourceDefinition(string Id, string DisplayName, FortDamageCategory Category, FortDamageType DamageType)
+{
+    /// <summary>
+    /// Without a category the type is read as a legacy type, so Melee, Projectile and Siege become
+    /// Physical damage of that category and Fire, Frost, Spirit and Bleed take their default category.
+    /// </summary>
+    public FortDamageSourceDefinition(string id, string displayName, FortDamageType damageType)
+        : this(id, displayName, FortDamageProfile.LegacyCategory(damageType), FortDamageProfile.NormalizeType(damageType))
+    {
+    }
+
+    /// <summary>
+    /// Stands for its display name wherever a source is passed as text.
+    /// </summary>
+    public static implicit operator string(FortDamageSourceDefinition source) => source.DisplayName;
+}
+
 internal static class FortDefenseDamageSources
 {
     /// <summary>

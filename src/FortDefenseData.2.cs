@@ -95,6 +95,7 @@ internal enum GamePhase
     MainMenu,
     ClanSelect,
     Options,
+    TalentTree,
     Playing,
     PreWaveScouting,
     Upgrade,

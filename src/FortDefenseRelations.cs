@@ -1,6 +1,5 @@
 using System;
 using Godot;
-using MelreDex.API;
 
 namespace MelreDex.Runtime;
 
