@@ -243,13 +243,13 @@ namespace MelreDex.Runtime
                 {
                     int cleaveRadius = 120 + _upgradeLevels["warrior_company"] * 18 + _upgradeLevels["warrior_oath_banner"] * 14 + _upgradeLevels["heroic_charge"] * 10;
                     float cleaveDamage = (14f + _wave * 0.45f + _upgradeLevels["warrior_patrol"] * 5 + _upgradeLevels["warrior_company"] * 8 + _upgradeLevels["warrior_oath_banner"] * 6) * PassiveDamageMultiplier() * PassiveMeleeDamageMultiplier();
-                    DamageEnemiesNearWithMelee(defeated.Position, cleaveRadius, cleaveDamage, FortDefenseDamageSources.WarriorCleave, 10 + _upgradeLevels["warrior_company"] * 2, critChance: 0.48f);
+                    DamageEnemiesNearWithMelee(defeated.Position, cleaveRadius, cleaveDamage, FortDefenseDamageSources.WarriorCleave, 10 + _upgradeLevels["warrior_company"] * 2, statusScale: 0.48f);
                     if (_upgradeLevels["banner_red_snow"] > 0)
                     { foreach (EnemyState target in _enemies.Where(enemy => enemy.Hp > 0f && enemy.Position.DistanceTo(defeated.Position) <= AreaRadius(cleaveRadius + 70)).Take(12 + _upgradeLevels["banner_red_snow"] * 3))
                         {
                             ApplyBleed(target, 12 + _upgradeLevels["banner_red_snow"] * 10 + _majorUpgradeLevels["red_branch_rite"] * 8, 3.2 + _upgradeLevels["banner_red_snow"] * 0.3, FortDefenseDamageSources.BannerRedSnow);
                             ApplyChill(target, 0.8 + _upgradeLevels["banner_red_snow"] * 0.22);
-                            DealDamage(target, cleaveDamage * (0.16f + _upgradeLevels["banner_red_snow"] * 0.04f), FortDefenseDamageSources.BannerRedSnow, cold: true, counts: true, spellDamage: true);
+                            DealDamage(target, cleaveDamage * (0.16f + _upgradeLevels["banner_red_snow"] * 0.04f), FortDefenseDamageSources.BannerRedSnow);
                         }
                     }
 
@@ -281,7 +281,7 @@ namespace MelreDex.Runtime
                             ApplyChill(target, 0.9 + _upgradeLevels["wolf_winter_hunt"] * 0.22);
                             if (HasBleedStatus(target))
                             {
-                                DealDamage(target, pounceDamage * (0.18f + _upgradeLevels["wolf_winter_hunt"] * 0.05f), FortDefenseDamageSources.WolfWinterHunt, cold: true, counts: true, spellDamage: true);
+                                DealDamage(target, pounceDamage * (0.18f + _upgradeLevels["wolf_winter_hunt"] * 0.05f), FortDefenseDamageSources.WolfWinterHunt);
                             }
                         }
                     }
@@ -370,7 +370,7 @@ namespace MelreDex.Runtime
                     }
                     else
                     {
-                        ApplyMistDirect(enemy, mistDuration, refreshVisual: false);
+                        ApplyMistDirect(enemy, mistDuration, playCue: false);
                     }
                 }
             }
@@ -462,6 +462,10 @@ namespace MelreDex.Runtime
             // The flag is set only after all setup succeeds. A throw partway through leaves it
             // false.
             _runtimeInitialized = true;
+            // A launch that started cleanly tells the updater so, and brings the installed
+            // launcher up to the one bundled with this build.
+            MarkLauncherHealthIfRequested();
+            TryPromoteBundledLauncher(InstalledLauncherPath());
             AppendDiagnosticLog("runtime_ready");
         }
 
@@ -584,7 +588,7 @@ namespace MelreDex.Runtime
             // fast-forwarding.
             if (!_simulationFastForward)
             {
-                UpdateHud(forceStatusRefresh: false);
+                UpdateHud(refreshAutomation: false);
             }
         }
 
@@ -651,8 +655,8 @@ namespace MelreDex.Runtime
 
             // World entities are drawn only in phases that show a run. The arena backdrop is
             // always drawn.
-            if (_phase is GamePhase.Playing or GamePhase.Choosing or GamePhase.Paused or GamePhase.Result
-                or GamePhase.MajorUpgradeChosen or GamePhase.TalentTree)
+            if (_phase is GamePhase.Playing or GamePhase.PreWaveScouting or GamePhase.Upgrade or GamePhase.BossVow or GamePhase.NamedEnemyFate
+                or GamePhase.Victory or GamePhase.Defeat or GamePhase.MajorUpgrade or GamePhase.TalentTree)
             {
                 // Draw order is the layering: trails and ground fields first, then the fort, units
                 // and enemies, then projectiles and VFX on top.
@@ -686,7 +690,7 @@ namespace MelreDex.Runtime
                     Texture2D projectileTexture = Sprite(string.IsNullOrEmpty(projectile.SpriteKey) ? (projectile.Kind == ProjectileKind.Spear ? "projectile.spear" : "projectile") : projectile.SpriteKey);
                     if (projectileTexture != null)
                     {
-                        DrawTextureFacing(projectileTexture, projectile.Position, 0.035f, projectile.Velocity, smooth: true);
+                        DrawTextureFacing(projectileTexture, projectile.Position, 0.035f, projectile.Velocity, rotate: true);
                     }
                     else
                     {
@@ -705,7 +709,7 @@ namespace MelreDex.Runtime
             DrawSetTransform(Vector2.Zero, 0f, Vector2.One);
             // `is` binds more tightly than `&&`, so the phase pattern is checked together with the
             // damage-number toggle.
-            if (_showDamageNumbers && _phase is GamePhase.Playing or GamePhase.Choosing or GamePhase.Paused or GamePhase.Result)
+            if (_showDamageNumbers && _phase is GamePhase.Playing or GamePhase.PreWaveScouting or GamePhase.Upgrade or GamePhase.BossVow or GamePhase.NamedEnemyFate or GamePhase.Victory or GamePhase.Defeat)
             {
                 DrawDamageNumbers();
             }

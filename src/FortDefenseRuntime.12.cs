@@ -1,8 +1,6 @@
 using System;
 using System.Linq;
 using Godot;
-using MelreDex.Core;
-using MelreDex.Data;
 
 namespace MelreDex.Runtime;
 

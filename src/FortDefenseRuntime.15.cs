@@ -46,7 +46,7 @@ public partial class FortDefenseRuntime
         ContentMarginBottom = 6
     };
 
-    private static StyleBoxFlat MenuActionButtonStyle(Color background, Color border, int borderWidth, int radius = 10, int verticalMargin = 8) => new()
+    private static StyleBoxFlat MenuActionButtonStyle(Color background, Color border, int borderWidth, int radius = 10, int textMarginX = 14, int textMarginY = 8) => new()
     {
         BgColor = background,
         BorderColor = border,
@@ -58,10 +58,10 @@ public partial class FortDefenseRuntime
         CornerRadiusTopRight = radius,
         CornerRadiusBottomRight = radius,
         CornerRadiusBottomLeft = radius,
-        ContentMarginLeft = 14,
-        ContentMarginTop = verticalMargin,
-        ContentMarginRight = 14,
-        ContentMarginBottom = verticalMargin
+        ContentMarginLeft = textMarginX,
+        ContentMarginTop = textMarginY,
+        ContentMarginRight = textMarginX,
+        ContentMarginBottom = textMarginY
     };
 
     private static string SafeName(string id) => id.Replace(".", "_", System.StringComparison.Ordinal);

@@ -637,7 +637,7 @@ public partial class FortDefenseRuntime
         if ((type == FortDamageType.Fire || type == FortDamageType.Bleed) && IsProtectedByAura(enemy, EnemyAuraKind.AshenWard)) multiplier *= 0.66f;
         // MistVeil stops reducing projectile damage while the enemy is Exposed.
         if (category == FortDamageCategory.Projectile && IsProtectedByAura(enemy, EnemyAuraKind.MistVeil) && enemy.ExposedSeconds <= 0d) multiplier *= 0.68f;
-        if ((category == FortDamageCategory.Siege || category == FortDamageCategory.Explosive) && IsProtectedByAura(enemy, EnemyAuraKind.SaltIronHide)) multiplier *= 0.72f;
+        if (category == FortDamageCategory.Siege && IsProtectedByAura(enemy, EnemyAuraKind.SaltIronHide)) multiplier *= 0.72f;
         if (category == FortDamageCategory.Melee && IsProtectedByAura(enemy, EnemyAuraKind.ThornCommunion)) multiplier *= 0.82f;
         if (type == FortDamageType.Spirit && IsProtectedByAura(enemy, EnemyAuraKind.GraveChoir)) multiplier *= 0.8f;
         if (enemy.IsNamedEnemy) multiplier *= 0.88f;

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
-using MelreDex.Content;
-using MelreDex.Game;
 using Godot;
 
 namespace MelreDex.Runtime;
@@ -257,8 +255,8 @@ public partial class FortDefenseRuntime
 		_enemies.Add(unslowedTarget);
 		// The two targets differ only in distance from the Hoarfrost carrier. The one inside the
 		// mantle must end with more Hp left and must not have picked up an aura.
-		DealDamage(slowedTarget, 100f, "Aura Smoke", false, FortDamageType.Frost, false, true, FortDamageCategory.Auto, bypassAuraSafety: true);
-		DealDamage(unslowedTarget, 100f, "Aura Smoke", false, FortDamageType.Frost, false, true, FortDamageCategory.Auto, bypassAuraSafety: true);
+		DealDamage(slowedTarget, 100f, "Aura Smoke", false, FortDamageType.Frost, false, true, FortDamageCategory.Auto);
+		DealDamage(unslowedTarget, 100f, "Aura Smoke", false, FortDamageType.Frost, false, true, FortDamageCategory.Auto);
 		if (slowedTarget.Hp <= unslowedTarget.Hp || slowedTarget.AuraKind != EnemyAuraKind.None)
 		{
 			return false;
@@ -513,7 +511,7 @@ public partial class FortDefenseRuntime
 				// The lifetime is travel time plus one aura tick, but never below the mist contact
 				// interval.
 				var lifetime = Math.Max(MistFieldContactIntervalSeconds, troop.Position.DistanceTo(target.Position) / projectileSpeed + EnemyAuraTickSeconds);
-				FireProjectile(troop.Position, direction, damage, ProjectileKind.Visual, lifetime, projectileSpeed, damageSource: garrison.DamageSource);
+				FireProjectile(troop.Position, direction, damage, ProjectileKind.Visual, lifetime, projectileSpeed, source: garrison.DamageSource);
 				// Only these traits apply at launch. Other traits are applied on impact by
 				// ApplyCatalogProjectileImpact through the damage source lookup.
 				if (garrison.Trait is GarrisonTrait.Bulwark or GarrisonTrait.Evade or GarrisonTrait.Guard)
@@ -524,7 +522,7 @@ public partial class FortDefenseRuntime
 				break;
 			}
 			case GarrisonAttackMode.Spirit:
-				DealDamage(target, damage, garrison.DamageSource, troop.IsTemporary, suppressDragonEscort: true, suppressHoarfrostSlow: true);
+				DealDamage(target, damage, garrison.DamageSource, troop.IsTemporary);
 				AddVfx(DamageProfileVfxKey(garrison.DamageSource), target.Position, 82f, 0.28);
 				ApplyGarrisonTraitToEnemy(troop, garrison.Trait, target, damage, garrison.TraitStrength, garrison.DamageSource);
 				break;
@@ -556,7 +554,7 @@ public partial class FortDefenseRuntime
 			case TroopKind.Slinger:
 				if (_upgradeLevels["smooth_stones"] > 0)
 				{
-					ChainArrowDamage(target, damage * (0.16f + _upgradeLevels["smooth_stones"] * 0.04f));
+					ChainArrowDamage(target, damage * (0.16f + _upgradeLevels["smooth_stones"] * 0.04f), ProjectileKind.Visual);
 				}
 
 				if (_majorUpgradeLevels["thousand_stones"] > 0)
@@ -635,7 +633,7 @@ public partial class FortDefenseRuntime
 		for (var index = 0; index < bounces; index++)
 		{
 			var enemy = _garrisonTargetScratch[index];
-			DealDamage(enemy, damage * (0.22f + _majorUpgradeLevels["thousand_stones"] * 0.05f), FortDefenseDamageSources.ThousandStones, suppressDragonEscort: true, suppressHoarfrostSlow: true);
+			DealDamage(enemy, damage * (0.22f + _majorUpgradeLevels["thousand_stones"] * 0.05f), FortDefenseDamageSources.ThousandStones);
 			if (_random.Next(NamedEnemyExtraSlotChancePerThousand) < 10 + _majorUpgradeLevels["thousand_stones"] * 5)
 			{
 				ApplyFracture(enemy, 0.70 + _majorUpgradeLevels["thousand_stones"] * EnemyAuraTickSeconds);

@@ -4,128 +4,13 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
-using FortDefenseModel;
-using GarveRexLauncher;
 
 namespace MelreDex.Runtime;
 
 public partial class FortDefenseRuntime : Control
 {
-    private const float PureDamageSnapshotDamageScale = 32f;
-
-    private double _groundFieldInteractionCheckSeconds;
-public int Wave => _wave;
-private Godot.AudioStreamPlayer _musicPlayer;
-private Godot.AudioStreamPlayer _sfxPlayer;
-private Godot.AudioStreamPlayer _uiSfxPlayer;
-private GamePhase _phase = GamePhase.Menu;
 private float _fortHp = 100f;
 private float _fortMaxHp = 100f;
-private int _wave;
-private int _embers;
-private int _spawnedThisWave;
-private int _kills;
-private float _runElapsedSeconds;
-private float _waveElapsedSeconds;
-private int _wallBreachesThisRun;
-private double _musicFadeRemaining;
-private ClanDefinition _rivalClan;
-private bool _bossFightActive;
-private bool _rivalFightActive;
-private bool _eventFightActive;
-private int _bossesDefeated;
-private int _bossesDefeatedThisWave;
-private bool _smokeAssist;
-private bool _simulationFastForward;
-private static readonly ClanDefinition[] Clans = ClanCatalog.Clans;
-private static readonly string[] SimulationPlans = ["Balanced", "Cold Mire", "Death March", "Frost", "Melee", "Spirit", "Fire", "Bleed", "CursedSteel", "SweetMold", "ArcaneBwca", "NearValor82", "SiegeWalls", "ExactMirror", "DeepCampaign", "BaseUpgradeProject", "MajorBuildProject", "NamedAllies", "ApexBounty"];
-private static readonly string[] PureDamagePathPlans = ["Pure Melee", "Pure Projectile", "Pure Fire", "Pure Frost", "Pure Spirit", "Pure Bleed", "Pure Siege"];
-private static readonly Dictionary<string, string[]> SimulationNormalScripts = new(StringComparer.Ordinal)
-    {
-        ["Balanced"] = ["defense_weapon_power", "defense_gate_reinforcement"],
-        ["Cold Mire"] = ["whetstone_forge", "salt_jars", "mire_rail_gear", "bandage_roll_bundle"],
-        ["Death March"] = ["outer_palisade_ring", "stone_sleds", "magnum_pitch_jars", "steel_lace_bundle"],
-        ["Frost"] = ["trial_of_ice", "glacier_moat", "obelisk_battery", "thunder_caltrops"],
-        ["Melee"] = ["blackpowder_arsenal", "masked_baldric", "obelisk_battery"],
-        ["Spirit"] = ["crow_standard", "razor_sickles", "salt_jars"],
-        ["Fire"] = ["magnum_pitch_jars", "masked_baldric", "salt_jars"],
-        ["Bleed"] = ["mire_rail_gear", "trial_of_ice", "obelisk_battery"],
-        ["CursedSteel"] = ["whetstone_forge", "blackpowder_arsenal", "sword_jarl_famine_pendulum"],
-        ["SweetMold"] = ["second_magpie_bell", "trial_of_ice", "obelisk_battery"],
-        ["ArcaneBwca"] = ["second_magpie_bell", "obelisk_battery", "lightning_conductor"],
-        ["NearValor82"] = ["whetstone_forge", "obelisk_battery", "crow_standard"],
-        ["SiegeWalls"] = ["defense_gate_reinforcement", "outer_palisade_ring", "second_magpie_bell"],
-        ["ExactMirror"] = ["whetstone_forge", "blackpowder_arsenal", "obelisk_battery"],
-        ["DeepCampaign"] = ["mother_bee_paste", "magnum_pitch_jars", "storm_militia_chorus"],
-        ["BaseUpgradeProject"] = ["defense_weapon_power", "defense_gate_reinforcement", "masked_baldric"],
-        ["MajorBuildProject"] = ["whetstone_forge", "blackpowder_arsenal", "obelisk_battery"],
-        ["NamedAllies"] = ["crow_standard", "lightning_conductor", "obelisk_battery"],
-    };
-private static readonly Dictionary<string, string[]> SimulationMajorScripts = new(StringComparer.Ordinal)
-    {
-        ["Balanced"] = ["whetstone_damage"],
-        ["Cold Mire"] = ["redcap_hoard"],
-        ["Death March"] = ["frost_slows"],
-        ["Frost"] = ["frost_freeze"],
-        ["Melee"] = ["lorbetra_stand"],
-        ["Spirit"] = ["dullahan_judgment"],
-        ["Fire"] = ["redcap_burn"],
-        ["Bleed"] = ["banshee_wail"],
-        ["CursedSteel"] = ["cu_sith_bounty"],
-        ["SweetMold"] = ["salt_judgement"],
-        ["ArcaneBwca"] = ["lorbetra_stand"],
-        ["NearValor82"] = ["redcap_burn"],
-        ["SiegeWalls"] = ["frost_slows", "banshee_wail"],
-        ["ExactMirror"] = ["lorbetra_stand", "dullahan_judgment"],
-        ["DeepCampaign"] = ["whetstone_damage"],
-        ["BaseUpgradeProject"] = ["whetstone_damage"],
-        ["MajorBuildProject"] = ["lorbetra_stand"],
-        ["NamedAllies"] = ["dullahan_judgment"],
-    };
-private static readonly string[] PureDamageOpeningBaseline = ["founding_levy", "native_trail", "squire_duty", "feast_tithe", "drove_common", "straw_bedding", "borrowed_bows", "feast_day", "wooden_wall", "oak_bracing", "dog_standard", "nursery_rota", "crow_scouts", "wayfinders", "posterns", "magpie_bell", "drawbridge", "water_barrels", "forge", "steel_arms", "wolfhound_kennel", "grain_vault", "decor_frostwall", "decor_war_mirrors", "decor_kelpie_stocks"];
-private const int NamedEnemyExtraSlotChancePerThousand = 100;
-private bool _realmShiftFightActive;
-private string _currentRealmShiftId;
-private const float ShatteredMercyEchoDamageMultiplier = 0.30f;
-private const int ClanLevelCap = 20;
-private const int BalanceSimulationStallTicks = 90;
-private const int BalanceSimulationMaxTicks = 1_200;
-private const float BossAddSpawnBase = 1.45f;
-private readonly List<EnemyState> _enemies = [];
-private readonly List<ProjectileState> _projectiles = [];
-private readonly List<ProjectileTrailState> _projectileTrails = [];
-private readonly List<MistFieldState> _mistFields = [];
-private readonly List<GroundAreaFieldState> _groundAreaFields = [];
-private readonly List<GroundFieldInteractionCooldownState> _groundFieldInteractionCooldowns = [];
-private readonly List<string> _stringScratch = [];
-private readonly List<TroopState> _troops = [];
-private readonly List<WallSegmentState> _wallSegments = [];
-private readonly List<AiChampionState> _alliedChampions = [];
-private readonly Dictionary<string, double> _sfxCooldowns = new(StringComparer.Ordinal);
-private readonly List<AudioStreamPlayer> _uiSfxPlayers = [];
-private readonly List<AudioStreamPlayer> _combatSfxPlayers = [];
-private const int MaxActiveVfx = 900;
-private Random _random = new();
-private readonly Dictionary<string, int> _upgradeLevels = [];
-private readonly Dictionary<string, int> _majorUpgradeLevels = [];
-private readonly Dictionary<string, float> _damageBySource = new(StringComparer.Ordinal);
-private readonly Dictionary<string, float> _waveDamageBySource = new(StringComparer.Ordinal);
-private readonly Dictionary<FortDamageType, float> _damageByType = [];
-private readonly Dictionary<FortDamageType, float> _waveDamageByType = [];
-private readonly Dictionary<FortDamageCategory, float> _damageByCategory = [];
-private readonly Dictionary<FortDamageCategory, float> _waveDamageByCategory = [];
-private readonly Dictionary<(string Source, FortDamageType Type), float> _damageBySourceType = [];
-private readonly Dictionary<(string Source, FortDamageType Type), float> _waveDamageBySourceType = [];
-private readonly Dictionary<(string Source, FortDamageCategory Category), float> _damageBySourceCategory = [];
-private readonly Dictionary<(string Source, FortDamageCategory Category), float> _waveDamageBySourceCategory = [];
-private const double MusicFadeSeconds = 0.65;
-private float _musicVolume = 0.34f;
-private float _uiVolume = 0.48f;
-private float _combatVolume = 0.52f;
-private float _ambientVolume = 0.08f;
-private readonly HashSet<string> _completedEventKeys = [];
-private bool _showDamageNumbers;
-private string _musicKey;
 
 /// <summary>
 /// The fade-in starts at 12% of the music volume. Playback is skipped during fast-forward, outside
@@ -588,15 +473,15 @@ private void ResolveAggregateBalanceWave(string plan)
     var pureSnapshot = TryPureDamagePathAxis(plan, out _, out _);
     var incomingContributions = AggregateDamageContributions(duration, plan)
         .Select(item => pureSnapshot
-            ? (item.Source, item.Damage * PureDamageSnapshotDamageScale, item.Profile)
+            ? (item.Source, Amount: item.Amount * PureDamageSnapshotDamageScale, item.Profile)
             : item)
         .ToList();
-    var incomingPotential = Math.Max(1f, incomingContributions.Sum(item => item.Damage));
+    var incomingPotential = Math.Max(1f, incomingContributions.Sum(item => item.Amount));
     // Applied damage is capped at 108% of the enemy health pool. Overkill therefore does not
     // inflate the per-source totals, and the contributions are scaled down to fit inside that cap.
     var incomingApplied = Math.Min(incomingPotential, enemyHealthPool * 1.08f);
     foreach (var item in incomingContributions)
-        AddAggregateDamage(item.Source, incomingApplied * item.Damage / incomingPotential, item.Profile);
+        AddAggregateDamage(item.Source, incomingApplied * item.Amount / incomingPotential, item.Profile);
 
     // Coverage is the ratio of potential damage to enemy health. It drives breach, kills and
     // defeat. Values above 1 mean the build can overkill the wave.

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using MelreDex.Game;
 
 namespace MelreDex.Runtime;
 
@@ -111,7 +110,7 @@ public partial class FortDefenseRuntime : Control
 	/// </summary>
 	private bool EnsureSelectedPlayModeAccess()
 	{
-		if (_playMode == FortPlayMode.None)
+		if (_playMode == FortPlayMode.Unchosen)
 		{
 			ShowPlayModeSelection();
 			return false;
@@ -129,7 +128,7 @@ public partial class FortDefenseRuntime : Control
 	private void RetryCurrentFort()
 	{
 		if (EnsureSelectedPlayModeAccess())
-			StartRun(_clan, cycleRelic: true);
+			StartRun(_clan, beginOpeningUpgrade: true);
 	}
 
 	private void RedirectToOnlineGateIfRequired()
@@ -138,7 +137,7 @@ public partial class FortDefenseRuntime : Control
 		// when online credentials lapse.
 		if (_playMode == FortPlayMode.Online
 			&& !OnlineModeAuthenticated
-			&& _phase is GamePhase.MainMenu or GamePhase.Combat or GamePhase.Upgrade)
+			&& _phase is GamePhase.MainMenu or GamePhase.Playing or GamePhase.Upgrade)
 		{
 			ShowOnlineAccountGate();
 		}
@@ -162,14 +161,14 @@ public partial class FortDefenseRuntime : Control
 		var frame = root.GetNode<Control>("MainMenuCenter/MainMenuFrame");
 		frame.Name = frameName;
 		ApplyLaunchChoiceFrameFit(frame);
-		ApplyMenuPanelStyle(frame, useTemplate: true, particleWeight: 1f);
+		ApplyMenuPanelStyle(frame, includeReadableFill: true, chromeScale: 1f);
 
 		var hero = root.GetNode<Control>($"MainMenuCenter/{frameName}/MainMenuRoot/HeroPanel");
 		var actions = root.GetNode<Control>($"MainMenuCenter/{frameName}/MainMenuRoot/ActionPanel");
 		var progress = root.GetNode<Control>($"MainMenuCenter/{frameName}/MainMenuRoot/HeroPanel/HeroContent/ProgressPanel");
-		ApplyMenuInsetPanelStyle(hero, 0.58f, usePanel: false);
-		ApplyMenuInsetPanelStyle(actions, 0.74f, usePanel: false);
-		ApplyMenuInsetPanelStyle(progress, 0.68f, usePanel: true);
+		ApplyMenuInsetPanelStyle(hero, 0.58f, compact: false);
+		ApplyMenuInsetPanelStyle(actions, 0.74f, compact: false);
+		ApplyMenuInsetPanelStyle(progress, 0.68f, compact: true);
 		SetTextureRect(root.GetNode<TextureRect>($"MainMenuCenter/{frameName}/MainMenuRoot/HeroPanel/HeroVignette"), "ui.menu.hero_vignette", new Color(1f, 1f, 1f, 0.86f));
 		SetTextureRect(root.GetNode<TextureRect>($"MainMenuCenter/{frameName}/MainMenuRoot/HeroPanel/HeroContent/TitleCrest"), "ui.menu.title_crest", Colors.White);
 
@@ -210,7 +209,7 @@ public partial class FortDefenseRuntime : Control
 	public bool ShowPlayModeSelectionForSmoke()
 	{
 		ShowPlayModeSelection();
-		return _playMode == FortPlayMode.None
+		return _playMode == FortPlayMode.Unchosen
 			&& GetUiText("PlayModeOnlineButton").Contains("Online", StringComparison.OrdinalIgnoreCase)
 			&& GetUiText("PlayModeOfflineButton").Contains("Offline", StringComparison.OrdinalIgnoreCase);
 	}

@@ -524,9 +524,9 @@ public partial class FortDefenseRuntime : Control
     private   void AddProjectileTrail(Vector2 start, Vector2 end, float sourceDamage, ProjectileKind kind)
     {
         var trailKind = ActiveProjectileTrailKind();
-        // Only arrows, fire and spear projectiles leave trails, and segments under 8 units are
+        // Only arrow (Visual) and spear projectiles leave trails, and segments under 8 units are
         // dropped so zero-length pieces never appear.
-        if (!trailKind.HasValue || kind is not (ProjectileKind.Arrow or ProjectileKind.Fire or ProjectileKind.Spear) || (end - start).LengthSquared() < 8f * 8f)
+        if (!trailKind.HasValue || kind is not (ProjectileKind.Visual or ProjectileKind.Spear) || (end - start).LengthSquared() < 8f * 8f)
         {
             return;
         }
@@ -554,7 +554,7 @@ public partial class FortDefenseRuntime : Control
                 .OrderBy(enemy => DistanceToSegment(enemy.Position, start, end))
                 .Take(12))
             {
-                DealDamage(enemy, damagePerSecond * 0.9f, trailKind.Value == ProjectileTrailKind.Fire ? FortDefenseDamageSources.TrailForgeFire : FortDefenseDamageSources.TrailSidheMist, countTowardNextTalent: false, canRelic: true, canProc: false, promptLevelUp: true);
+                DealDamage(enemy, damagePerSecond * 0.9f, trailKind.Value == ProjectileTrailKind.Fire ? FortDefenseDamageSources.TrailForgeFire : FortDefenseDamageSources.TrailSidheMist);
                 if (trailKind.Value == ProjectileTrailKind.Fire)
                 {
                     ApplyBurn(enemy, statusPotency, 1.5d, "Burn");
@@ -658,7 +658,7 @@ public partial class FortDefenseRuntime : Control
         for (var index = 0; index < targetCount; index++)
         {
             var enemy = _projectileTrailTargetScratch[index].Enemy;
-            DealDamage(enemy, damage, sourceId, countTowardNextTalent: false, canRelic: true, canProc: false, promptLevelUp: true);
+            DealDamage(enemy, damage, sourceId);
             if (trail.Kind == ProjectileTrailKind.Fire)
             {
                 // Burn lasts between 0.25 and 2.8 seconds, longer while the trail has more time

@@ -14,7 +14,7 @@ public partial class FortDefenseRuntime
         // The pattern `is A or B or C` binds before &&, so the chill bonus needs a chilled target
         // and one of the three projectile kinds.
         bool chilledHit = HasChillStatus(target)
-            && projectile.Kind is ProjectileKind.Arrow or ProjectileKind.Spear or ProjectileKind.ChampionArrow;
+            && projectile.Kind is ProjectileKind.Visual or ProjectileKind.Spear or ProjectileKind.ChampionArrow;
         // Each winter_tide level adds 2.5% and each frozen_oath_rings level adds 3.5%. For
         // example, levels 2 and 1 give 1 + 0.05 + 0.035 = 1.085.
         float chillMultiplier = chilledHit
@@ -39,11 +39,11 @@ public partial class FortDefenseRuntime
         if (projectile.Source == "Slingers"
             || FortDefenseClanCatalog.TryGetGarrisonByDamageSource(projectile.Source, out GarrisonUnitDefinition garrison)
                 && garrison.TroopKind == TroopKind.Slinger) {
-            if (projectile.Kind == ProjectileKind.Arrow) {
+            if (projectile.Kind == ProjectileKind.Visual) {
                 ApplyShatteringStones(target, projectile.Damage, FortDefenseDamageSources.ShatteringStones);
             }
         }
-        if (projectile.Source == "Watchtower" && projectile.Kind == ProjectileKind.Arrow) {
+        if (projectile.Source == "Watchtower" && projectile.Kind == ProjectileKind.Visual) {
             if (_upgradeLevels["white_breath_watchtower"] > 0) {
                 // Chill status is captured before ApplyChill, so the freeze roll can only happen
                 // on an enemy that was already chilled before this hit.
@@ -58,7 +58,7 @@ public partial class FortDefenseRuntime
             }
             ApplyPiercingShotLane(projectile.Position, projectile.Velocity, target, projectile.Damage, FortDefenseDamageSources.PiercingWatchtower);
         }
-        if (_upgradeLevels["cold_iron_forge"] > 0 && projectile.Kind is ProjectileKind.Arrow or ProjectileKind.Spear) {
+        if (_upgradeLevels["cold_iron_forge"] > 0 && projectile.Kind is ProjectileKind.Visual or ProjectileKind.Spear) {
             ApplyColdIronForgeHit(target, projectile.Damage, projectile.Source);
         }
         if (projectile.Source.StartsWith("Three Forges Watching", StringComparison.Ordinal)) {
@@ -357,7 +357,7 @@ public partial class FortDefenseRuntime
             // Damage is reduced 3% per echo level, down to a floor of 84%.
             enemy.DamagePerSecond *= Math.Max(0.84f, 1f - realmEcho * 0.03f);
         }
-        if ((definition.Role == RealmEnemyRole.WitchLord || definition.Role == RealmEnemyRole.RedSmith)
+        if (definition.Role == RealmEnemyRole.Boss
             && index % 2 == 0
         ) {
             var realm = FortDefenseRealmShiftCatalog.GetRealm(definition.RealmId);

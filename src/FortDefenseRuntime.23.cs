@@ -2,10 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
-using MelreDex.Content.Assets;
-using MelreDex.Content.Enemies;
-using MelreDex.Core;
-using MelreDex.Content.Upgrades;
 
 namespace MelreDex.Runtime;
 
@@ -118,13 +114,13 @@ public partial class FortDefenseRuntime : Control
         // floor guards against a zero duration.
         var visibleProgress = Math.Clamp((float)(trail.Remaining / Math.Max(0.001, trail.Duration)) * 1.55f, 0.0f, 1.0f);
         var width = Math.Max(8.0f, trail.Width * (0.6f + visibleProgress * 0.35f));
-        var spriteKey = trail.Kind == ProjectileTrailState.TrailKind.Fire
+        var spriteKey = trail.Kind == ProjectileTrailKind.Fire
             ? "vfx.projectile_fire_trail"
             : "vfx.projectile_mist_trail";
-        var coreColor = trail.Kind == ProjectileTrailState.TrailKind.Fire
+        var coreColor = trail.Kind == ProjectileTrailKind.Fire
             ? new Color(1.0f, 0.34f, 0.06f, visibleProgress * 0.78f)
             : new Color(0.42f, 0.86f, 1.0f, visibleProgress * 0.7f);
-        var coreHot = trail.Kind == ProjectileTrailState.TrailKind.Fire
+        var coreHot = trail.Kind == ProjectileTrailKind.Fire
             ? new Color(1.0f, 0.82f, 0.22f, visibleProgress)
             : new Color(0.82f, 0.96f, 1.0f, visibleProgress * 0.9f);
 
@@ -149,7 +145,7 @@ public partial class FortDefenseRuntime : Control
             DrawCircle(center + new Vector2(4, 6), puffRadius * 0.78f, new Color(0, 0, 0, visibleProgress * 0.18f));
             DrawCircle(center, puffRadius, coreColor);
             DrawCircle(center + direction * ((hash % 13) - 6), puffRadius * 0.48f, coreHot);
-            if (trail.Kind == ProjectileTrailState.TrailKind.Fire)
+            if (trail.Kind == ProjectileTrailKind.Fire)
             {
                 DrawArc(center, puffRadius * 0.72f, -0.7f + (hash % 18) * 0.05f, 2.4f, 26, new Color(1f, 0.62f, 0.12f, visibleProgress * 0.8f), 3f);
                 DrawCircle(center - direction * (puffRadius * 0.28f), puffRadius * 0.24f, new Color(1f, 0.22f, 0.05f, visibleProgress * 0.9f));
@@ -277,7 +273,7 @@ public partial class FortDefenseRuntime : Control
             // Number positions are in world units and are mapped through the current draw offset
             // and scale here.
             var worldPosition = _drawWorldOffset + number.Position * _drawWorldScale;
-            var fontSize = number.IsCritical ? NamedEnemyGuaranteeWave : (number.Kind == DamageNumberState.NumberKind.Damage ? 14 : 12);
+            var fontSize = number.IsCritical ? NamedEnemyGuaranteeWave : (number.Kind == DamageNumberKind.Direct ? 14 : 12);
             var width = number.IsCritical ? 132.0f : 74.0f;
             // The text box is centred on the point and drifts upward over its life: 10 px for
             // critical hits and 4 px otherwise.

@@ -13,11 +13,10 @@ public partial class FortDefenseRuntime : Control
 		// Keep the recap text for dynamic details, but give the visible presentation a fixed scene.
 		if (_resultBody != null)
 		{
-			// The recap body stays in the tree so its text is kept, but it is hidden and pinned to
-			// 1x1 so it takes no layout space away from the ceremony.
+			// The recap body stays in the tree so its text is kept, but it is hidden and its
+			// minimum size is cut to 1x1 so it takes no layout space away from the ceremony.
 			_resultBody.Visible = false;
 			_resultBody.CustomMinimumSize = new Vector2(1, 1);
-			_resultBody.CustomMaximumSize = new Vector2(1, 1);
 		}
 
 		_resultCeremonyRoot = new VBoxContainer { Name = "ResultCeremonyRoot", CustomMinimumSize = new Vector2(682, 382), SizeFlagsVertical = SizeFlags.ExpandFill };

@@ -102,11 +102,11 @@ public partial class FortDefenseRuntime : Godot.Control
         // FirstOrDefault on an empty sequence gives a pair with value 0, which the value checks
         // below turn into "none yet".
         KeyValuePair<FortDamageCategory, float> topCategory = _waveDamageByCategory
-            .Where(item => item.Key != FortDamageCategory.None && item.Value > 0f)
+            .Where(item => item.Key != FortDamageCategory.Auto && item.Value > 0f)
             .OrderByDescending(item => item.Value)
             .FirstOrDefault();
         KeyValuePair<FortDamageType, float> topType = _waveDamageByType
-            .Where(item => item.Key != FortDamageType.None && item.Value > 0f)
+            .Where(item => item.Key != FortDamageType.Auto && item.Value > 0f)
             .OrderByDescending(item => item.Value)
             .FirstOrDefault();
         // Color tags are left unescaped because the label renders BBCode; free text such as vow
@@ -218,7 +218,7 @@ public partial class FortDefenseRuntime : Godot.Control
         string heading = $"{scopeLabel} {(_damageMeterShowsDps ? "DPS" : "Damage")}: {FormatCompactNumber(_damageMeterShowsDps ? total / elapsed : total)}";
         // Types with None are left out of this check, so damage logged only under None still
         // counts as "no damage recorded yet" unless a source row has a positive value.
-        if (!sourceValues.Any(item => item.Value > 0f) && !typeValues.Any(item => item.Key != FortDamageType.None && item.Value > 0f))
+        if (!sourceValues.Any(item => item.Value > 0f) && !typeValues.Any(item => item.Key != FortDamageType.Auto && item.Value > 0f))
         {
             _damageMeterText.Text = $"[b]{heading}[/b]\n[color=#8ea0a8]No damage recorded yet.[/color]";
             return;
@@ -240,14 +240,14 @@ public partial class FortDefenseRuntime : Godot.Control
     private static string DamageMeterSourceLine(string label, FortDamageCategory category, FortDamageType type, float value, float share, bool showsDps)
     {
         // Rows with no damage type use the neutral grey instead of a type color.
-        string typeColor = type == FortDamageType.None ? "#8ea0a8" : ColorHex(DamageNumberColor(type));
+        string typeColor = type == FortDamageType.Auto ? "#8ea0a8" : ColorHex(DamageNumberColor(type));
         return $"[color={typeColor}]{DamageMeterProfileChipName(category, type)}[/color] {EscapeBbcode(CompactMeterLabel(label, 18))} {DamageMeterValue(value, showsDps)} [color=#8ea0a8]{DamageMeterShare(share)}[/color]";
     }
 
     private static string DamageMeterTypeLine(FortDamageType type, float value, float share, string sources, bool showsDps)
     {
-        string typeColor = type == FortDamageType.None ? "#8ea0a8" : ColorHex(DamageNumberColor(type));
-        string label = type == FortDamageType.None ? "Other" : DamageMeterTypeChipName(type);
+        string typeColor = type == FortDamageType.Auto ? "#8ea0a8" : ColorHex(DamageNumberColor(type));
+        string label = type == FortDamageType.Auto ? "Other" : DamageMeterTypeChipName(type);
         return $"[color={typeColor}]{label}[/color] {DamageMeterValue(value, showsDps)} [color=#8ea0a8]{DamageMeterShare(share)}[/color] {EscapeBbcode(CompactMeterLabel(sources, 25))}";
     }
 
@@ -255,7 +255,7 @@ public partial class FortDefenseRuntime : Godot.Control
     {
         return type switch
         {
-            FortDamageType.None => "Other",
+            FortDamageType.Auto => "Other",
             FortDamageType.Projectile => "Proj",
             _ => FortDamageTypeName(type)
         };
@@ -265,7 +265,7 @@ public partial class FortDefenseRuntime : Godot.Control
     {
         return category switch
         {
-            FortDamageCategory.None => "Other",
+            FortDamageCategory.Auto => "Other",
             FortDamageCategory.Projectile => "Proj",
             _ => FortDamageCategoryName(category)
         };
@@ -277,12 +277,12 @@ public partial class FortDefenseRuntime : Godot.Control
     /// </summary>
     private static string DamageMeterProfileChipName(FortDamageCategory category, FortDamageType type)
     {
-        if (category == FortDamageCategory.None)
+        if (category == FortDamageCategory.Auto)
         {
             return DamageMeterTypeChipName(type);
         }
 
-        return type == FortDamageType.None
+        return type == FortDamageType.Auto
             ? DamageMeterCategoryChipName(category)
             : $"{DamageMeterCategoryChipName(category)}/{DamageMeterTypeChipName(type)}";
     }

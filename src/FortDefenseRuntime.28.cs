@@ -3,7 +3,6 @@ namespace MelreDex.Runtime;
 using System;
 using System.Linq;
 using Godot;
-using MelreDex.Core;
 
 public partial class FortDefenseRuntime : Control
 {

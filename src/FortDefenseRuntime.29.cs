@@ -1,5 +1,3 @@
-using MelreDex.Core;
-using MelreDex.Data;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -13,7 +11,6 @@ using GdAudioStreamMP3 = Godot.AudioStreamMP3;
 using GdAudioStreamOggVorbis = Godot.AudioStreamOggVorbis;
 using GdAudioStreamPlayer = Godot.AudioStreamPlayer;
 using GdFileAccess = Godot.FileAccess;
-using GdPathHelper = Godot.Path;
 using GdTimer = Godot.Timer;
 using GdRect2 = Godot.Rect2;
 using GdStringName = Godot.StringName;
@@ -22,33 +19,6 @@ namespace MelreDex.Runtime;
 
 public partial class FortDefenseRuntime : Control
 {
-    private const float PureDamageSnapshotDamageScale = 32f;
-    private const float AoeReachRadiusPerLevel = 0.02f;
-    private const float ProjectileTrailSegmentLength = 115f;
-    private const double DotDamageNumberCooldownSeconds = 0.2;
-    private const double MusicFadeSeconds = 0.65;
-    private const double MistFieldContactIntervalSeconds = 0.35;
-    private static readonly GdVector2 FortPosition = WorldGeometry.FortCenter;
-    private int _wave;
-    private double _shotTimer;
-    private double _towerTimer;
-    private int _pathDeathEchoesThisFrame;
-    private bool _simulationFastForward;
-    private const int NamedEnemyExtraSlotChancePerThousand = 100;
-    private const double ShatteredMercyCooldownSeconds = 1.0;
-    private const float ShatteredMercyEchoDamageMultiplier = 0.3f;
-    private int _shatteredMercyChainDepth;
-    private int _shatteredMercyEchoesRemaining;
-    private readonly List<EnemyState> _enemies;
-    private readonly List<ProjectileState> _projectiles;
-    private readonly List<WallSegmentState> _wallSegments;
-    private Random _random;
-    private readonly Dictionary<string, int> _upgradeLevels;
-    private readonly Dictionary<string, int> _majorUpgradeLevels;
-    private ClanDefinition _clan;
-    private GdVector2 _playerPosition;
-    private GdVector2 _aimDirection;
-
     private bool TryConvertBurn(EnemyState enemy, float dps, double duration)
     {
         // Cold Forge is checked first, so with both conversions owned Drowned Ember never applies.

@@ -6,50 +6,12 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using Godot;
-using MelreDex.Content;
-using MelreDex.Rendering;
-using MelreDex.Rules;
-using MelreDex.Systems;
 
 namespace MelreDex.Runtime;
 
 public partial class FortDefenseRuntime : Control
 {
-    private const float PureDamageSnapshotDamageScale = 32f;
-    private const int ClanLevelCap = 20;
-    private const int BalanceSimulationStallTicks = 90;
-    private const float OwnedUpgradeGridScrollHeight = 260f;
-    private const double DotDamageNumberCooldownSeconds = 0.2;
-    private const double MusicFadeSeconds = 0.65;
-    private static readonly Vector2 FortPosition = new Vector2(1320, 790);
-    private GamePhase _phase = GamePhase.Menu;
-    private float _fortHp = 200;
-    private float _fortMaxHp = 200;
-    private int _embers;
-    private int _kills;
-    private int _embersSpentThisRun;
-    private double _drunkenWarriorTimer;
-    private double _bardSongTimer;
     private double _weatherTimer = 12;
-    private double _oghamPulseTimer;
-    private double _forgePulseTimer;
-    private double _moraleTimer;
-    private double _abilityOneCooldown;
-    private double _abilityTwoCooldown;
-    private int _luck;
-    private const float OghamSocketRadius = 420;
-    private bool _realmShiftRewardActive;
-    private bool _launcherPromotionAttempted;
-    private readonly List<WallSegmentState> _wallSegments = [];
-    private readonly HashSet<string> _discoveredUpgradeIds = [];
-    private readonly Dictionary<string, int> _upgradeLevels = [];
-    private readonly Dictionary<string, int> _championUpgradeLevels = [];
-    private readonly Dictionary<string, int> _passiveUpgradeLevels = [];
-    private ClanDefinition _clan = ClanDefinition.DefaultSet
-        .FirstOrDefault(candidate => string.Equals(candidate.Id, "wolf", StringComparison.OrdinalIgnoreCase)) ??
-        ClanDefinition.DefaultSet[0];
-    private Vector2 _drunkenWarriorPosition = FortPosition;
-    private bool _launcherPromotionSucceeded;
 
     internal bool TryPromoteBundledLauncher(string launcherPath)
     {

@@ -2,8 +2,6 @@ using Godot;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using MelreDex.App;
-using MelreDex.Core;
 
 namespace MelreDex.Runtime;
 

@@ -1,8 +1,6 @@
 using Godot;
 using System;
 using System.Linq;
-using MelreDex.SaveData;
-using MelreDex.Ogham;
 
 namespace MelreDex.Runtime;
 

@@ -429,7 +429,7 @@ public partial class FortDefenseRuntime
         // Matches the event-summary condition in RenderUpgradePanel, so a zero-ember event reward
         // also gets the compact layout.
         return _phase == GamePhase.PreWaveScouting ||
-               _phase is GamePhase.NamedBattle or GamePhase.NamedEnemyFate ||
+               _phase == GamePhase.NamedEnemyFate ||
                _fortDefenseRewardActive ||
                _realmShiftRewardActive ||
                (_embers <= 0 && !string.IsNullOrEmpty(_lastEventRewardText));

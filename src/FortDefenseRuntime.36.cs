@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
-using MelreDex.Audio;
 
 namespace MelreDex.Runtime
 {
@@ -201,7 +200,7 @@ namespace MelreDex.Runtime
                 ApplyUpgrade(choices[index]);
         }
 
-        private IEnumerable<string> SelectUpgradeChoices(IEnumerable<string> eligible, int wave, bool? champion, int count = 1)
+        private IEnumerable<string> SelectUpgradeChoices(IEnumerable<string> eligible, int wave, bool? champion = null, int count = 1)
         {
             // Duplicates are removed before scoring, so one id can't fill two slots. The same list
             // is passed on so the skipped-penalty check sees the real candidate set.
@@ -246,7 +245,7 @@ namespace MelreDex.Runtime
             // The decremented reroll count is part of the hash, so each reroll in a wave gives a
             // different seed.
             _upgradeOfferSeed = _random.Next(0, int.MaxValue) ^ (StableChoiceHash($"{_clan.Id}:reroll:{_wave}:{_rerolls}:{_kills}") & 0x7fffffff);
-            PlaySfx("upgrade.reroll", volumeDb: 1.0f, minInterval: EnemyAuraTickSeconds);
+            PlaySfx("upgrade.reroll", 1.0f, EnemyAuraTickSeconds);
             RenderUpgradePanel();
         }
 
@@ -493,7 +492,7 @@ namespace MelreDex.Runtime
             _bossVowRewardActive = true;
             _phase = GamePhase.BossVow;
             _upgradeLayer.Visible = true;
-            PlaySfx("vow.offer", volumeDb: 1.0f, minInterval: 0.25);
+            PlaySfx("vow.offer", 1.0f, 0.25);
             RenderUpgradePanel();
             AppendDiagnosticLog("boss_vow_offer");
             return true;
@@ -578,7 +577,7 @@ namespace MelreDex.Runtime
             _pendingBossVowReward = false;
             _bossVowRewardActive = false;
             _currentBossVowChoices.Clear();
-            PlaySfx("vow.swear", volumeDb: 1.0f, minInterval: 0.25);
+            PlaySfx("vow.swear", 1.0f, 0.25);
             AddVfx(def.IconKey, FortPosition, 360, 0.9);
             AppendDiagnosticLog("boss_vow_sworn:" + def.Id);
             // Swearing a vow moves straight to the next wave, in place of the Continue button.

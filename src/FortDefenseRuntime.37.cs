@@ -230,7 +230,7 @@ public partial class FortDefenseRuntime : Control
         CacheEventWaveEnemyProfile();
         AddVfx("vfx.wolf_howl", FortPosition, 520, 1.1);
         PlaySfx(EventSfx(eventId), 1f, 0.5);
-        UpdateHud(stateChanged: true);
+        UpdateHud(refreshAutomation: true);
         AppendDiagnosticLog("event_start:" + eventId);
         QueueRedraw();
     }

@@ -3,90 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using Godot;
-using MelreDex.Data;
 
 namespace MelreDex.Runtime
 {
     public partial class FortDefenseRuntime : Control
     {
-        public int Wave => _wave;
-        public int Luck => _luck;
-
-        private const float ControllerAimDeadzone = 0.22f;
-        private const int ClanLevelCap = 20;
-        private const int DamageConversionOathGuaranteeWave = 56;
-        private const float OwnedUpgradeGridScrollHeight = 260f;
-        private const float EventSpawnTargetDurationMultiplier = 0.36f;
-
-        private static readonly Vector2 FortPosition = new Vector2(640f, 360f);
-        private double _groundFieldInteractionCheckSeconds;
-
-        private Control _upgradeLayer;
-        private GamePhase _phase;
-        private float _fortMaxHp;
-        private int _wave;
-        private int _embers;
-        private int _memorySpiritCharges;
-        private EnemyState _currentBoss;
-        private EnemyState _currentRivalChampion;
-        private ClanDefinition _rivalClan;
-        private bool _bossFightActive;
-        private bool _bossDefeatedPending;
-        private bool _rivalFightActive;
-        private bool _rivalDefeatedPending;
-        private bool _eventFightActive;
-        private bool _eventDefeatedPending;
-        private int _bossesDefeated;
-        private int _bossesDefeatedThisWave;
-        private int _luck;
-        private bool _smokeAssist;
-        private bool _fortDefenseRewardActive;
-
-        private const int NamedEnemyGuaranteeWave = 22;
-
-        private static readonly ClanDefinition[] Clans = new ClanDefinition[]
-        {
-            new ClanDefinition("clan.dorcha", "Clan Dorcha d’Ulaid", "Shadowhand Hunters", "Ranger / scout / assassin", "The shadowed hunting clan of the Ulaid.", "Faster attack speed, stronger at long range, Scout Ward, Quiet Recovery, Black Arrow critical events.", new Color(0.48f, 0.61f, 1f, 1f), new ChampionDefinition("Fiachra mac Riada", "Black-Arrow Scout", "Ranger", "Longbow / swift shot / runner charge", AttackStyle.RangedShot, 360, 9.1f, 142, 650f, "Black Arrow: a cone-focused volley that marks foes for bonus attack speed. Quarry Rush: short speed burst. Scout's Eye: long-range scanning.", "Ranged arrows threaten the whole arc until Dorcha's crit and focus upgrades concentrate pressure."),
-                "enemy.dorcha_hunter", new ClanAbilityDefinition("Shadow Step", 540, 540, 18f, 1.35, "enemy.restless_warrior", 122f, 520f, 640f, true), 2f),
-            new ClanDefinition("clan.ri", "Clan na Ríoga", "Kings, Lords, and Ri Ruirech", "Frontline Combat Bruiser", "Kings, lords, war-leaders, and battle-tested nobles.", "Primary defender, frontline physical damage, armor, knockback, retaliation, Battle Shout support.", new Color(0.69f, 0.09f, 0.16f, 1f), new ChampionDefinition("Brí, Ri Ruirech of the Saltglass Fort", "Cleave-Heretic Lieutenant", "Blademaster", "Heavy blade / shield rush / battle shout", AttackStyle.MeleeCleave, 420, 11.8f, 28, 120f, "Cleaving Wave: wide melee arc. Shield Rush: forward charge. Battle Shout: morale aura from its charge.", "Close-range effects dominate. Safe distance keeps the champion defending instead of guaranteeing every bonus hit."),
-                "enemy.bhrans_champion", new ClanAbilityDefinition("High King's Last Guard", 900, 1200, 30f, 7.0, "enemy.restless_warrior", 150f, 520f, 620f, true), 1.7f),
-            new ClanDefinition("clan.darach", "Clan Darach d’Ulaid", "Oakwardens and Threshold Druids", "Druid / healer / shaman", "Healers, druidic guardians, oak-keepers, and spirit-hearth keepers.", "Healing, status cleansing, resurrection, Kin Mend, Marsh Call, Burning Oath, Oak Ward evasion.", new Color(0.18f, 0.68f, 0.38f, 1f), new ChampionDefinition("Ninel ní Dairich", "Threshold-Healer of the Last Oath", "Druid", "Healing / warding / oath magic", AttackStyle.DruidicWarding, 380, 12.8f, 24, 420f, "Kin Mend: repairs the fort. Marsh Call: root field. Burning Oath: fire pressure. Oak Ward: evasion.", "Attacks are defensive utility, healing, and terrain response rather than direct enemy killing."),
-                "enemy.fomorian_lamb", new ClanAbilityDefinition("Threshold Chorus", 720, 900, 0f, 5.0, "enemy.restless_warrior", 130f, 520f, 600f, true), 1.4f),
-            new ClanDefinition("clan.ceardai", "Clan Ceardai an Chóic", "Craftsmen and Choice-Carvers", "Artificer / engineer / hunter-caller", "Craftsmen and carvers of sacred weapons.", "Ballista, bomb arrows, Choice Bolts, engineering, Temporary defense grids, Wild Hunt summons.", new Color(0.85f, 0.5f, 0.16f, 1f), new ChampionDefinition("Niamh", "Choice-Bolt Engineer", "Artificer / Engineer / Hunter-Caller", "Ballistics, choice bolts, wild hunt calling, defensive grids", AttackStyle.Ballistics, 390, 12.4f, 34, 620f, "Choice Bolts: free perk card. Wild Hunt: calls boars/wolves. Defensive grids: temporary wall buffs.", "Long-range ballista and summons keep pressure away while bolt cards can shift the fight after each hit."),
-                "enemy.fomorian_brute", new ClanAbilityDefinition("Choice-Carver's Wild Hunt Snare", 780, 180, 24f, 6.0, "enemy.wild_boar", 190f, 560f, 620f, false), 1.5f),
-            new ClanDefinition("clan.luatha", "Clan Luatha", "Swiftarrow Skirmishers", "Skirmisher / ranged harasser", "A fast hunting people defined by motion, pressure, harassment, and sudden strikes.", "Will o' Wisp Skirmish, Swift Volley, Cattle Raid, resource warfare, Woodland Blessings, ranged pressure.", new Color(0.95f, 0.84f, 0.18f, 1f), new ChampionDefinition("Mider Swiftarrow", "Swiftarrow Skirmisher", "Ranger", "Swift volley / skirmish blink / pressure shots", AttackStyle.RangedShot, 380, 11.5f, 30, 610f, "Swift Volley: fast multi-target pressure. Skirmish Blink: tactical reposition. Pressure Shots: repeated hits slow foes.", "Swift ranged damage benefits from safe perching, focus fire, multishot, and route behavior."),
-                "enemy.fomorian_brute", new ClanAbilityDefinition("Cattle Raid Blink", 620, 100, 0f, 5.5, "enemy.restless_warrior", 165f, 620f, 620f, false), 1.8f),
-            new ClanDefinition("clan.solais", "Clan Solais", "Sungaze Prophets and Runewatchers", "Prophet / optician / rune seer", "Prophets, soothsayers, runewatchers, and gazers into pattern.", "Sundial prophecy, telegraphing, reroll discount, foresight awareness events, Radiant Scrying.", new Color(0.08f, 0.53f, 0.72f, 1f), new ChampionDefinition("Oran", "Sun-Eyed Rune Prophet", "Prophet / Optician / Rune Seer", "Prophetic pressure / rune sight / sky behavior patterns", AttackStyle.Prophetic, 320, 10.9f, 18, 660f, "Sundial Foresight: ominous shadow traces. Rune Sight: marks sky behavior. Prophetic pressure: soft slow/tag.", "Balanced ranged attacks plus upgrades that telegraph, mark, tag, and reveal danger rather than doing the killing first."),
-                "enemy.bird_chicken", new ClanAbilityDefinition("Sundial Blink", 720, 60, 0f, 5.0, "enemy.restless_warrior", 185f, 640f, 600f, false), 1.6f),
-            new ClanDefinition("clan.farraige", "Clan Farraige Ghoboinn", "Tidecallers and Deep Diggers", "Sea / marsh / isolationist mystic", "Coastal mystics, marsh folk, saltwater tidecallers, and isolationists of the deep.", "Tide mist, slowing fights, Marsh Reset, leech spray, underwater movement, Deep Mist greed.", new Color(0.14f, 0.48f, 0.73f, 1f), new ChampionDefinition("Deirbhile", "Tidecall Isolationist", "Sea / Marsh / Isolationist Mystic", "Tide mist / marsh movement / deep dig pressure", AttackStyle.TideIsolation, 350, 11.9f, 26, 640f, "Tide Mist: slows foes and hides tickers. Marsh Reset: moves to safer bank. Deep Dig: underwater position/safety with greed.", "Ranged with crowd-slow and knockback support. Isolation and mist upgrades protect the champion slightly."),
-                "enemy.the_drowned", new ClanAbilityDefinition("Marsh Withdrawal", 680, 180, 26f, 5.5, "enemy.redcap", 72f, 560f, 560f, false), 1.5f)
-        };
-        private const int MaxActiveVfx = 900;
-        private const float MaximumMistFieldRadius = 220f;
-        private const int MaxGroundAreaFields = 72;
-        private bool _pendingBossVowReward;
-
-        private readonly List<EnemyState> _enemies = new();
-        private readonly List<ProjectileState> _projectiles = new();
-        private readonly List<ProjectileTrailState> _projectileTrails = new();
-        private readonly List<MistFieldState> _mistFields = new();
-        private readonly List<GroundAreaFieldState> _groundAreaFields = new();
-        private readonly List<GroundFieldInteractionCooldownState> _groundFieldInteractionCooldowns = new();
-        private readonly List<AiChampionState> _alliedChampions = new();
-        private readonly List<EnemyState> _activeBosses = new();
-        private readonly HashSet<string> _recruitedClanIds = new();
-        private readonly Dictionary<string, int> _upgradeLevels;
-
-        private ClanDefinition _clan;
-        private string _currentEventId;
-        private int _lastEventWave;
-        private readonly HashSet<string> _completedEventKeys = new();
-        private readonly HashSet<string> _completedEventIds = new();
-        private readonly HashSet<string> _eventCycleCompletedIds = new();
-        private string _currentRaidName;
-        private string _lastRecruitmentText;
-        private string _lastEventRewardText;
-
         private EnemyState CreateMiniBoss(int wave, int index, bool emitVfx = true, Vector2? forcedPosition = null)
         {
             // The chapter is at least 1, so even the earliest waves get the chapter scaling on
@@ -282,7 +203,7 @@ namespace MelreDex.Runtime
             FortDamageProfile fallback = FortDamageProfile.FromLegacy(RivalAttackDamageType(rivalClan));
             FortDamageCategory category = rivalClan.Champion.AttackStyle switch
             {
-                AttackStyle.RangedShot => FortDamageCategory.Projectile,
+                AttackStyle.Ranged => FortDamageCategory.Projectile,
                 AttackStyle.MeleeCleave => FortDamageCategory.Melee,
                 _ => fallback.Category
             };
@@ -297,20 +218,20 @@ namespace MelreDex.Runtime
         /// <summary>
         /// Resolution order is: a category stored on the enemy, then a realm enemy's own data, then
         /// the id tables. Enemies built by CreateMiniBoss or CreateRivalChampion always stop at the
-        /// first branch, as long as the table category is not None.
+        /// first branch, as long as the table category is not Auto.
         /// </summary>
         private static FortDamageProfile EnemyAttackDamageProfile(EnemyState enemy)
         {
-            if (enemy.AttackDamageCategory != FortDamageCategory.None)
+            if (enemy.AttackDamageCategory != FortDamageCategory.Auto)
             {
                 return new FortDamageProfile(enemy.AttackDamageCategory, FortDamageProfile.NormalizeType(enemy.AttackDamageType));
             }
             if (!string.IsNullOrEmpty(enemy.RealmId))
             {
                 FortDamageProfile realmProfile = FortDamageProfile.FromLegacy(enemy.AttackDamageType);
-                // For a realm enemy, its own realm category wins unless it is None. Its type comes
+                // For a realm enemy, its own realm category wins unless it is Auto. Its type comes
                 // from its stored attack type, not from its id.
-                return new FortDamageProfile(enemy.RealmDamageCategory == FortDamageCategory.None ? realmProfile.Category : enemy.RealmDamageCategory, realmProfile.Type);
+                return new FortDamageProfile(enemy.RealmDamageCategory == FortDamageCategory.Auto ? realmProfile.Category : enemy.RealmDamageCategory, realmProfile.Type);
             }
             FortDamageProfile fromId = EnemyAttackDamageProfileForId(enemy.Id);
             // Melee is treated as "not overridden", so the id table supplies the type. An enemy

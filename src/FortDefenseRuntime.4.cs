@@ -2,11 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
-using MelreDex.Audio;
-using MelreDex.Data;
-using MelreDex.Models;
-using MelreDex.Support;
-using MelreDex.Systems;
 
 namespace MelreDex.Runtime
 {
@@ -145,7 +140,7 @@ namespace MelreDex.Runtime
 		/// it ranks below any eligible choice; for example an eligible major Walls pick under
 		/// Fortification at level 5 scores 1 + 0.1 + 0.6 + 5 + 0.4 = 7.1.
 		/// </summary>
-		private float SimulationUpgradeScore(string id, string plan, bool major)
+		private float SimulationUpgradeScore(string id, string plan, bool major = false)
 		{
 			IReadOnlyList<string> tags = UpgradeTags(id);
 			float score = 1f + (CanApplyMajorUpgrade(id) || CanApplyNormalUpgrade(id) ? 0.1f : -10f);

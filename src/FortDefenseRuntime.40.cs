@@ -44,11 +44,11 @@ public partial class FortDefenseRuntime : Control
     /// </summary>
     private static readonly int[] GameSpeedOptions = [1, 2, 4, 6, 8];
     /// <summary>
-    /// This and the audio list are aliases of the lists owned by the rendering and audio classes.
-    /// This class declares no paths of its own.
+    /// This and the audio map are aliases of the key-to-path maps owned by the rendering and audio
+    /// classes. This class declares no paths of its own.
     /// </summary>
-    private static readonly IReadOnlyList<string> SpritePaths = FortDefenseRendering.SpritePaths;
-    private static readonly IReadOnlyList<KeyValuePair<string, string>> AudioPaths = FortDefenseAudio.Paths;
+    private static readonly IReadOnlyDictionary<string, string> SpritePaths = FortDefenseRendering.SpritePaths;
+    private static readonly IReadOnlyDictionary<string, string> AudioPaths = FortDefenseAudio.Paths;
     /// <summary>
     /// One colour per PassiveRarity value. Only Default is noticeably translucent, at 0.72 alpha,
     /// while the other rarities are at 0.96 alpha or more.

@@ -6,17 +6,6 @@ namespace MelreDex.Runtime;
 
 public partial class FortDefenseRuntime : Control
 {
-    /// <summary>
-    /// Report for one upcoming wave.
-    /// </summary>
-    private sealed record PreWaveScoutingReport(
-        int Wave,
-        string Title,
-        string Summary,
-        string IconKey,
-        PreWaveScoutingThreatKind PrimaryThreat,
-        IReadOnlyList<string> ThreatLines);
-
     private sealed record PreWaveScoutingChoice(
         string Id,
         string Title,

@@ -1,6 +1,5 @@
 using Godot;
 using System.Text.Json;
-using MelreDex.Options;
 
 namespace MelreDex.Runtime;
 

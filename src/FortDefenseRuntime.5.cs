@@ -170,7 +170,7 @@ public partial class FortDefenseRuntime : Control
         float side = _sparkTurrets.Count * 2.399f + level * 0.37f;
         Vector2 wantedPosition = origin + direction * 72f + new Vector2(Mathf.Cos(side), Mathf.Sin(side)) * (42 + level * 8);
         Vector2 position = ClampToCurrentArena(wantedPosition, 135f, 140f, 125f);
-        SparkTurretState turret = new(position, level, 7.5 + level * 1.8)
+        SparkTurretState turret = new(position, level, SparkTurretDurationSeconds(level))
         {
             AimDirection = direction
         };

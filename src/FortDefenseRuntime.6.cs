@@ -107,11 +107,11 @@ public partial class FortDefenseRuntime : Control
             ? FortDamageCategory.Projectile
             : IsSpellClanTechnique(abilityId)
                 ? FortDamageCategory.Spell
-                : FortDamageCategory.Direct;
+                : FortDamageCategory.Auto;
         DealDamage(enemy, adjustedDamage, source, false, damageType, true, true, damageCategory, true);
         if (IsProjectileClanTechnique(abilityId))
         {
-            AddProjectileTrail(origin, enemy.Position, adjustedDamage);
+            AddProjectileTrail(origin, enemy.Position, adjustedDamage, ProjectileKind.Visual);
         }
     }
 

@@ -1,5 +1,8 @@
-using MelreDex.Sim;
 using Godot;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 
 namespace MelreDex.Runtime;
 

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using MelreDex.Content;
-using MelreDex.Save;
 using Godot;
 using GodotControl = Godot.Control;
 using GodotInput = Godot.Input;
@@ -11,37 +9,6 @@ namespace MelreDex.Runtime;
 
 public partial class FortDefenseRuntime : GodotControl
 {
-	private const float BalanceSimulationEnemySampleScale = 0.06f;
-	private const int BalanceSimulationMaxWaveEnemies = 140;
-	private const double ProjectileTrailTickSeconds = 0.18;
-	private const double EnemyAuraTickSeconds = 0.12;
-	private const double MusicFadeSeconds = 0.65;
-	private const float EnemySpatialCellSize = 86f;
-	private static readonly Vector2 FortPosition = new(640, 360);
-	private GamePhase _phase = GamePhase.Menu;
-	private float _fortHp;
-	private float _fortMaxHp;
-	private int _wave;
-	private double _abilityOneCooldown;
-	private double _abilityTwoCooldown;
-	private double _abilityThreeCooldown;
-	private int _lastAbilitySlot;
-	private int _bossesDefeated;
-	private bool _smokeAssist;
-	private bool _simulationFastForward;
-	private const float ShatteredMercyEchoDamageMultiplier = 0.30f;
-	private readonly List<EnemyState> _enemies = new();
-	private readonly List<ProjectileState> _projectiles = new();
-	private readonly List<AiChampionState> _alliedChampions = new();
-	private readonly List<OathEchoState> _oathEchoes = new();
-	private Random _random = new();
-	private readonly Dictionary<string, int> _upgradeLevels = new();
-	private readonly Dictionary<string, int> _championUpgradeLevels = new();
-	private readonly Dictionary<string, int> _majorUpgradeLevels = new();
-	private ClanDefinition _clan;
-	private Vector2 _playerPosition;
-	private Vector2 _aimDirection = Vector2.Right;
-
 	private int SiegePathInvestment()
 	{
 		// Every key read here must already exist in the level dictionaries, or the indexer throws
@@ -295,7 +262,7 @@ public partial class FortDefenseRuntime : GodotControl
 			return;
 		}
 		_projectiles.Add(projectile);
-		if (kind == ProjectileKind.ChampionArrow || kind == ProjectileKind.Support || kind == ProjectileKind.Spear)
+		if (kind == ProjectileKind.ChampionArrow || kind == ProjectileKind.Spear)
 		{
 			PlaySfx("arrow.shot", 0.96f + _random.NextSingle() * 0.08f, 0.08);
 		}

@@ -1,39 +1,11 @@
+using System.Collections.Generic;
 using System.Linq;
 using Godot;
-using MelreDex.Generated;
 
 namespace MelreDex.Runtime;
 
 public partial class FortDefenseRuntime : Control
 {
-    private const float ControllerAimDeadzone = 0.22f;
-    private const int ClanLevelCap = 20;
-    private const float BalanceSimulationEnemySampleScale = 0.06f;
-    private const float AoeReachRadiusPerLevel = 0.02f;
-    private const double ProjectileTrailTickSeconds = 0.18;
-    private const double DotDamageNumberCooldownSeconds = 0.20;
-    private const double EnemyAuraTickSeconds = 0.12;
-    private const double MusicFadeSeconds = 0.65;
-    private const double MistFieldContactIntervalSeconds = 0.35;
-    private const double GroundFieldInteractionPairCooldownSeconds = 1.25;
-    private static readonly Vector2 FortPosition = new(400, 300);
-    private float _fortHp = 1000;
-    private float _fortMaxHp = 1000;
-    private int _criticalHits;
-    private int _waveCriticalHits;
-    private float _largestHitDamage;
-    private FortDamageCategory _largestHitCategory = FortDamageCategory.Physical;
-    private FortDamageType _largestHitType = FortDamageType.Melee;
-    private const int NamedEnemyGuaranteeWave = 22;
-    private const int NamedEnemyExtraSlotChancePerThousand = 100;
-    private readonly System.Collections.Generic.List<EnemyState> _enemies = [];
-    private System.Random _random = new(42);
-    private readonly System.Collections.Generic.Dictionary<string, int> _upgradeLevels = FortDefenseDefinitions.Upgrades.ToDictionary(item => item.Id, item => item.StartingLevel);
-    private readonly System.Collections.Generic.Dictionary<string, int> _championUpgradeLevels = FortDefenseDefinitions.ChampionModules.ToDictionary(item => item.Id, item => 0);
-    private readonly System.Collections.Generic.Dictionary<string, int> _majorUpgradeLevels = FortDefenseDefinitions.MajorUpgrades.ToDictionary(item => item.Id, item => 0);
-    private ClanDefinition _clan = FortDefenseDefinitions.Clans[0];
-    private string _largestHitSource = "none";
-
     private float IncomingEnemyTypeDefenseMultiplier(FortDamageType incomingType)
     {
         // Every reduction is floored, so fire and spirit damage is cut by at most 30%, and frost

@@ -1,6 +1,4 @@
 using Godot;
-using MelreDex.Games;
-using MelreDex.Localization;
 using System;
 using System.Collections.Generic;
 using System.Linq;

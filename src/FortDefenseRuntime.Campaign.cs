@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
-using MelreDex.Progression;
-using MelreDex.Tightrope;
 
 namespace MelreDex.Runtime;
 

@@ -281,8 +281,8 @@ public partial class FortDefenseRuntime
     /// Beam champions count as projectile sources alongside ranged ones.
     /// </summary>
     private bool HasProjectileSource() =>
-        _clan.Champion.AttackStyle is AttackStyle.ProjectileRanged or AttackStyle.Beam ||
-        _alliedChampions.Any(ally => ally.Clan.Champion.AttackStyle is AttackStyle.ProjectileRanged or AttackStyle.Beam) ||
+        _clan.Champion.AttackStyle is AttackStyle.Ranged or AttackStyle.Beam ||
+        _alliedChampions.Any(ally => ally.Clan.Champion.AttackStyle is AttackStyle.Ranged or AttackStyle.Beam) ||
         _upgradeLevels["watchtower"] > 0 || _upgradeLevels["archer_post"] > 0 || _majorUpgradeLevels["spear_projectiles"] > 0;
 
     /// <summary>

@@ -60,7 +60,7 @@ public partial class FortDefenseRuntime
                 _communityDisplayName = me.DisplayName;
                 _onlineAccountValidated = true;
                 _communityStatusMessage = "Linked as " + me.DisplayName + ".";
-                SaveProgress();
+                SaveBestWaves();
             }
             catch (FortCommunityApiException error) when (error.StatusCode == HttpStatusCode.Unauthorized)
             {
@@ -846,23 +846,23 @@ public partial class FortDefenseRuntime
             : _clan.Id;
         return new FortCrashContextSnapshot(
             GameVersion: CommunityGameVersion(),
-            Identity: _runtimeInitialized ? BuildIdentity() : "Initialization",
-            OperatingSystem: OS.GetName() + " " + OS.GetVersion(),
+            BuildIdentity: _runtimeInitialized ? BuildIdentity() : "Initialization",
+            Platform: OS.GetName() + " " + OS.GetVersion(),
             PlayMode: _playMode.ToString(),
             Phase: _phase.ToString(),
-            Clan: string.IsNullOrWhiteSpace(clan) ? null : clan,
+            ClanId: string.IsNullOrWhiteSpace(clan) ? null : clan,
             Wave: Math.Clamp(_wave, 0, 10_000),
             RunElapsedSeconds: Math.Clamp((int)Math.Round(_runElapsedSeconds), 0, 604_800),
             FortHp: Math.Max(0.0, Math.Round(_fortHp, 3)),
-            Enemies: Math.Clamp(_enemies.Count, 0, 100_000),
-            Projectiles: Math.Clamp(_projectiles.Count, 0, 100_000),
-            Troops: Math.Clamp(_troops.Count, 0, 100_000),
-            WallSegments: Math.Clamp(_wallSegments.Count(segment => segment.Hp > 0f), 0, 10_000),
-            TotalWallSegments: Math.Clamp(_wallSegments.Count, 0, 10_000),
-            BossFight: _bossFightActive,
-            RivalFight: _rivalFightActive,
-            EventFight: _eventFightActive,
-            RealmShift: _realmShiftFightActive,
+            EnemyCount: Math.Clamp(_enemies.Count, 0, 100_000),
+            ProjectileCount: Math.Clamp(_projectiles.Count, 0, 100_000),
+            TroopCount: Math.Clamp(_troops.Count, 0, 100_000),
+            WallSegmentsAlive: Math.Clamp(_wallSegments.Count(segment => segment.Hp > 0f), 0, 10_000),
+            WallSegmentsTotal: Math.Clamp(_wallSegments.Count, 0, 10_000),
+            BossActive: _bossFightActive,
+            RivalActive: _rivalFightActive,
+            EventActive: _eventFightActive,
+            RealmShiftActive: _realmShiftFightActive,
             ManagedMemoryMb: Math.Clamp((int)Math.Ceiling(GC.GetTotalMemory(forceFullCollection: false) / 1_048_576.0), 0, 1_000_000),
             PrivateMemoryMb: Math.Clamp(
                 (int)Math.Ceiling(Math.Max(0.0, FortDefenseDiagnostics.CurrentPrivateMemoryMb())),

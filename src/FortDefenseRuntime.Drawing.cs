@@ -1,5 +1,6 @@
 using Godot;
 using System;
+using System.Collections.Generic;
 using System.Linq;
 
 namespace MelreDex.Runtime
@@ -191,7 +192,7 @@ namespace MelreDex.Runtime
                 // the upgraded duration, which has a 0.001 floor so a zero duration cannot divide
                 // by zero. That result is then multiplied by 1 + 0.2 per tool-belt level and
                 // clamped to 0..1.
-                var ratio = turret.IsPermanent ? 1f : Math.Clamp((float)(turret.SecondsRemaining / Math.Max(0.001, SparkTurretDurationSeconds(_upgradeLevels["spark_lifetime"])) * (1 + (_majorUpgradeLevels["tool_belt_master"] * 0.2f))), 0f, 1f);
+                var ratio = turret.IsPermanent ? 1f : Math.Clamp((float)(turret.SecondsRemaining / Math.Max(0.001, SparkTurretDurationSeconds(turret.Level)) * (1 + (_majorUpgradeLevels.GetValueOrDefault("tool_belt_master") * 0.2f))), 0f, 1f);
                 // The lifetime arc starts at the top (-π/2) and sweeps clockwise in proportion to
                 // the ratio.
                 DrawArc(turret.Position, turret.IsLarge ? 42f : 30f, -Mathf.Pi / 2f, -Mathf.Pi / 2f + (Mathf.Tau * ratio), 32, new Color(1f, 0.72f, 0.28f, 0.68f), 3f);
@@ -449,7 +450,7 @@ namespace MelreDex.Runtime
         /// false it only mirrors horizontally. A zero direction falls back to up, so Angle() never
         /// sees a zero vector and the sprite is left unflipped.
         /// </summary>
-        private void DrawTextureFacing(Texture2D texture, Vector2 center, float scale, Vector2 direction, bool rotate)
+        private void DrawTextureFacing(Texture2D texture, Vector2 center, float scale, Vector2 direction, bool rotate = false)
         {
             if (direction.LengthSquared() <= 0f)
             {

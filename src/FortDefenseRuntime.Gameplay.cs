@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
-using MelreDex.Progression;
 using Godot;
 
 namespace MelreDex.Runtime;
@@ -87,7 +86,7 @@ public partial class FortDefenseRuntime
                 .OrderBy(enemy => enemy.Position.DistanceTo(FortPosition))
                 .Take(3 + _upgradeLevels["sally_gates"]))
             {
-                DealDamage(enemy, 28 + _upgradeLevels["sally_gates"] * 12, FortDefenseDamageSources.SallyGates, countAsTroop: false, countAsWall: true);
+                DealDamage(enemy, 28 + _upgradeLevels["sally_gates"] * 12, FortDefenseDamageSources.SallyGates);
                 AddVfx("vfx.spear_wall_thrust", enemy.Position, 105.0f, MistFieldContactIntervalSeconds);
             }
 
@@ -486,7 +485,7 @@ public partial class FortDefenseRuntime
         }
 
         ApplyPreWaveScoutingEnemyModifiers(enemy);
-        ApplyEnemyAuraAndName(enemy, _wave, index, isSpawnPulse: true);
+        ApplyEnemyAuraAndName(enemy, _wave, index, allowNamed: true);
         ApplyLateWaveThreatCompression(enemy, _wave);
         _enemies.Add(enemy);
     }

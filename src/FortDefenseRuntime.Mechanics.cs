@@ -303,7 +303,7 @@ public partial class FortDefenseRuntime
                 AutowrapMode = TextServer.AutowrapMode.WordSmart,
             };
             StyleButton(button);
-            ApplyButtonVisual(button, OghamKindIconKey(kind), OghamKindDescription(kind), usePanel: true);
+            ApplyButtonVisual(button, OghamKindIconKey(kind), OghamKindDescription(kind), connectHover: true);
             button.AddThemeConstantOverride("icon_max_width", 34);
             button.Pressed += () => SelectOghamKind(selectedKind);
             _oghamKindButtons[kind] = button;
@@ -317,7 +317,7 @@ public partial class FortDefenseRuntime
             AutowrapMode = TextServer.AutowrapMode.WordSmart,
         };
         StyleButton(returnButton);
-        ApplyButtonVisual(returnButton, "ui.confirm", "Return to the current between-wave choices.", usePanel: true);
+        ApplyButtonVisual(returnButton, "ui.confirm", "Return to the current between-wave choices.", connectHover: true);
         returnButton.Pressed += CloseOghamInscriptionGrid;
         toolRoot.AddChild(returnButton);
 
@@ -459,7 +459,7 @@ public partial class FortDefenseRuntime
             _oghamGridOpenButton,
             "upgrade.sacred_ogham",
             "Place Ogham stones around the fort between waves. Adjacent stones form stronger Ogham words.",
-            usePanel: true);
+            connectHover: true);
     }
 
     private void UpdateOghamInscriptionUi()
@@ -493,7 +493,7 @@ public partial class FortDefenseRuntime
                 button,
                 iconKey,
                 $"{action} this socket with a gathered {OghamKindName(_selectedOghamKind)}. Available: {OghamStoneInventory(_selectedOghamKind)}.\n{OghamKindDescription(_selectedOghamKind)}",
-                usePanel: true);
+                connectHover: true);
             button.AddThemeConstantOverride("icon_max_width", 30);
         }
     }
@@ -642,7 +642,7 @@ public partial class FortDefenseRuntime
             {
                 continue;
             }
-            DealDamage(enemy, damage, source, countLifeSteal: false, triggerOnHit: false, allowStrikeScore: true, countDamageMetrics: true);
+            DealDamage(enemy, damage, source);
             hit += 1;
         }
     }
@@ -684,7 +684,7 @@ public partial class FortDefenseRuntime
             {
                 continue;
             }
-            DealDamage(enemy, damage, source, countLifeSteal: false, triggerOnHit: false, allowStrikeScore: true, countDamageMetrics: true);
+            DealDamage(enemy, damage, source);
             // Only enemies that survive the hit are chilled.
             if (applyChill && enemy.Hp > 0f)
             {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
-using MelreDex.Models;
 
 namespace MelreDex.Runtime;
 

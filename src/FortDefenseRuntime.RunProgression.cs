@@ -2,7 +2,6 @@ using Godot;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text.Json;
-using MelreDex.Runtime.Graphics;
 
 namespace MelreDex.Runtime;
 

@@ -250,7 +250,7 @@ namespace MelreDex.Runtime
             // int.MaxValue clears the sign bit so the seed is never negative.
             _upgradeOfferSeed = (_random.Next(0, int.MaxValue) ^ StableChoiceHash($"{_clan.Id}:prewave:{_pendingStartingEmbers}:{_selectedVowId}")) & int.MaxValue;
             RenderUpgradePanel();
-            UpdateHud(force: true);
+            UpdateHud(refreshAutomation: true);
             AppendDiagnosticLog("pre_wave_upgrade");
         }
 
@@ -377,7 +377,7 @@ namespace MelreDex.Runtime
                 if (TryTriggerKingUnderStone())
                 {
                     if (!_simulationFastForward && refreshHud)
-                        UpdateHud(force: true);
+                        UpdateHud(refreshAutomation: true);
                     EndDiagnosticStage("ResolveCompletion", stageStarted);
                     return;
                 }
@@ -423,7 +423,7 @@ namespace MelreDex.Runtime
             if (!_simulationFastForward && refreshHud)
             {
                 stageStarted = BeginDiagnosticStage("UpdateHud");
-                UpdateHud(force: true);
+                UpdateHud(refreshAutomation: true);
                 EndDiagnosticStage("UpdateHud", stageStarted);
             }
         }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text.Json;
-using MelreDex.Runtime.Graphics;
 
 namespace MelreDex.Runtime;
 

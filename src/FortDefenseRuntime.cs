@@ -58,22 +58,6 @@ namespace MelreDex.Runtime
         private bool _checkpointSaveSuppressed;
         private bool _checkpointPersistenceOverrideForSmoke;
 
-        private static readonly string[] ClanTerrainAccentKinds =
-        {
-            "clan.terrain.north.facing",
-            "clan.terrain.west.facing",
-            "clan.terrain.mor.facing",
-            "clan.terrain.daur.facing",
-            "clan.terrain.ecthad.facing",
-            "clan.terrain.feyrar.facing",
-            "clan.terrain.hethrun.facing",
-            "clan.terrain.soelheim.facing",
-            "clan.terrain.firloth.facing",
-            "clan.terrain.ikas.facing",
-            "clan.terrain.naergau.facing",
-            "clan.terrain.lethrian.facing"
-        };
-
         private ClanContentDefinition _activeClanContent;
 
         private Vector2 _lastRenderedPlayerPosition;
@@ -97,22 +81,6 @@ namespace MelreDex.Runtime
         private FortDamageCategory _largestCriticalHitCategory;
         private FortDamageType _largestCriticalHitType;
 
-        /// <summary>
-        /// The width adds the side safety margin twice, once per side, plus the same 112-pixel
-        /// padding used for the height.
-        /// </summary>
-        private static readonly Vector2 ViewportSize = new Vector2(
-            Mathf.Floor(FortDefenseProjection2D.VisibleAxisFloor.Y + (FortDefenseProjection2D.SideSafetyMargin * 2.0f) + 112.0f),
-            Mathf.Floor(FortDefenseProjection2D.VisibleAxisFloor.Y + 112.0f));
-        private static readonly Vector2 ArenaSize = FortDefenseArena.Size;
-        private static readonly Vector2 FortPosition = FortDefenseArena.Center;
-
-        /// <summary>
-        /// Speed 0 is part of the cycle, so stepping through the options also passes through a
-        /// paused state.
-        /// </summary>
-        private static readonly int[] GameSpeedOptions = { 0, 1, 2, 4, 8 };
-        private static readonly string[] ControllerBackButtonNames = { "JoyButton.CIRCLE", "JoyButton.B" };
         private Label _communityAccountLabel;
         private Label _communityStatusLabel;
         private Label _communityPendingLabel;
@@ -134,16 +102,6 @@ namespace MelreDex.Runtime
         private bool _hasActiveDamageConversionOath;
 
 
-        private static readonly Dictionary<PassiveRarity, Color> PassiveRarityColors = new Dictionary<PassiveRarity, Color>
-        {
-            { PassiveRarity.Common, new Color("8d806d") },
-            { PassiveRarity.Uncommon, new Color("6a9b72") },
-            { PassiveRarity.Rare, new Color("5f86b0") },
-            { PassiveRarity.Epic, new Color("7f9ab5") },
-            { PassiveRarity.Legendary, new Color("d6a85a") },
-            { PassiveRarity.Cursed, new Color("a35a43") }
-        };
-
         private Control _menuLayer;
         private Control _hudLayer;
         private Control _upgradeLayer;
@@ -160,7 +118,6 @@ namespace MelreDex.Runtime
         private VBoxContainer _upgradeRoot;
         private Label _upgradeTitle;
         private HBoxContainer _upgradeColumns;
-        private static readonly Vector2 UpgradeFrameDesignSize = new Vector2(1360.0f, 760.0f);
         private VBoxContainer _fortUpgradeColumn;
         private VBoxContainer _championUpgradeColumn;
         private VBoxContainer _passiveUpgradeColumn;
@@ -217,17 +174,8 @@ namespace MelreDex.Runtime
         private Godot.AudioStreamPlayer _musicPlayer;
         private Godot.AudioStreamPlayer _sfxPlayer;
         private Godot.AudioStreamPlayer _uiSfxPlayer;
-        /// <summary>
-        /// Both maps use ordinal comparison, so sprite and audio keys must match their exact case.
-        /// </summary>
-        private static readonly System.Collections.Generic.IReadOnlyDictionary<string, string> SpritePaths =
-            new Dictionary<string, string>(StringComparer.Ordinal);
-        private static readonly System.Collections.Generic.IReadOnlyDictionary<string, string> AudioPaths =
-            new Dictionary<string, string>(StringComparer.Ordinal);
 
-        private GamePhase _phase = GamePhase.Menu;
-        private float _fortHp;
-        private float _fortMaxHp;
+        private GamePhase _phase = GamePhase.MainMenu;
         private int _wave;
         private int _embers;
         private int _rerolls;
@@ -279,7 +227,6 @@ namespace MelreDex.Runtime
         private double _ritualTimer;
         private double _ravenFlockTimer;
         private double _ravenOmenTimer;
-        private double _weatherTimer;
         private double _oghamPulseTimer;
         private double _forgePulseTimer;
         private double _winterEngineTimer;
@@ -418,7 +365,7 @@ namespace MelreDex.Runtime
         private double _diagnosticsHeartbeatTimer;
         private double _diagnosticsSlowFrameCooldown;
         private double _automationUiRefreshTimer;
-        private GamePhase _diagnosticsLastPhase = GamePhase.Menu;
+        private GamePhase _diagnosticsLastPhase = GamePhase.MainMenu;
         private int _diagnosticsDetailedFramesRemaining;
 
         private const int WallSectorCount = 12;
@@ -472,7 +419,7 @@ namespace MelreDex.Runtime
         private const int OghamSocketCount = 8;
         private const float OghamSocketRadius = 420.0f;
 
-        private OghamInscriptionKind _selectedOghamKind = OghamInscriptionKind.None;
+        private OghamInscriptionKind _selectedOghamKind = OghamInscriptionKind.Ward;
         private Control _oghamGridLayer;
         private Label _oghamGridStatusLabel;
         private Label _oghamGridWordsLabel;
@@ -480,7 +427,7 @@ namespace MelreDex.Runtime
         private double _oghamInscriptionPulseTimer;
         private double _oghamInscriptionRepairTimer;
 
-        private FortPlayMode _playMode = FortPlayMode.Queued;
+        private FortPlayMode _playMode = FortPlayMode.Unchosen;
         private bool _onlineAccountValidated;
         private int _playModeGeneration;
         private CancellationTokenSource _onlineModeCancellation;
@@ -553,177 +500,12 @@ namespace MelreDex.Runtime
         private const string TalentTreeNavigationSmokeTalentId = "responsibility_record";
         private int _talentTreeExpectedScrollForSmoke;
         private int _talentTreeExpectedRankForSmoke;
-        private static readonly ClanDefinition[] Clans;
-        private static readonly Color[] AllyRingColors;
-        private static readonly ControlDefinition[] ControlDefinitions;
-        private static readonly string[] ClanAbilityUpgradeIds;
-        private static readonly string[] ClanTechniqueBranchUpgradeIds;
-        private static readonly string[] SimulationPlans;
 
-        private static readonly string[] PureDamagePathPlans =
-        {
-            ClanIds.FraughtLandRepublic,
-            ClanIds.NaergauHalt,
-            ClanIds.LethrianHunterAlliance
-        };
-
-        private static readonly Dictionary<string, string[]> SimulationNormalScripts = new Dictionary<string, string[]>();
-        private static readonly Dictionary<string, string[]> SimulationMajorScripts = new Dictionary<string, string[]>();
-        private static readonly string[] SimulationOpeningBaseline =
-        {
-            TalentDefinitionIds.Crossfire,
-            TalentDefinitionIds.ResponsibilityRecord,
-            TalentDefinitionIds.CarefulAccounting,
-            TalentDefinitionIds.BountyTicket,
-            TalentDefinitionIds.MarkedTrail,
-            TalentDefinitionIds.BarbedSupply,
-            TalentDefinitionIds.ConversionOath,
-            TalentDefinitionIds.DamageConversionOath
-        };
-
-        private static readonly string[] PureDamageOpeningBaseline =
-        {
-            TalentDefinitionIds.RegistryOfGrievances,
-            TalentDefinitionIds.TrueReckoning
-        };
         private const double ShatteredMercyCooldownSeconds = 1.0;
         private const float ShatteredMercyEchoDamageMultiplier = 0.30f;
         private const double ShatteredMercyEchoFractureMultiplier = 0.50;
         private int _shatteredMercyChainDepth;
         private int _shatteredMercyEchoesRemaining;
-        private static readonly Dictionary<string, string[]> SimulationOpeningFallbackScripts = new Dictionary<string, string[]>
-        {
-            {
-                DefinitionIds.FlailOfAcclaim,
-                new[]
-                {
-                    TalentDefinitionIds.BountyTicket,
-                    TalentDefinitionIds.MarkedTrail,
-                    TalentDefinitionIds.CarefulAccounting
-                }
-            },
-            {
-                DefinitionIds.TideGate,
-                new[]
-                {
-                    TalentDefinitionIds.Crossfire,
-                    TalentDefinitionIds.ResponsibilityRecord,
-                    TalentDefinitionIds.CarefulAccounting
-                }
-            },
-            {
-                DefinitionIds.KingUnderStone,
-                new[]
-                {
-                    TalentDefinitionIds.Crossfire,
-                    TalentDefinitionIds.ResponsibilityRecord,
-                    TalentDefinitionIds.CarefulAccounting,
-                    TalentDefinitionIds.CarefulAccounting
-                }
-            },
-            {
-                DefinitionIds.MemorySpirit,
-                new[]
-                {
-                    TalentDefinitionIds.Crossfire,
-                    TalentDefinitionIds.ResponsibilityRecord,
-                    TalentDefinitionIds.BarbedSupply,
-                    TalentDefinitionIds.BountyTicket,
-                    TalentDefinitionIds.CarefulAccounting
-                }
-            },
-            {
-                DefinitionIds.NameEaterPath,
-                new[]
-                {
-                    TalentDefinitionIds.Crossfire,
-                    TalentDefinitionIds.ResponsibilityRecord,
-                    TalentDefinitionIds.CarefulAccounting,
-                    TalentDefinitionIds.BottomlessReliquary,
-                    TalentDefinitionIds.CarefulAccounting
-                }
-            },
-            {
-                DefinitionIds.FortBandOfPine,
-                new[]
-                {
-                    TalentDefinitionIds.Crossfire,
-                    TalentDefinitionIds.ResponsibilityRecord
-                }
-            },
-            {
-                DefinitionIds.RavenAlphabet,
-                new[]
-                {
-                    TalentDefinitionIds.Crossfire,
-                    TalentDefinitionIds.ResponsibilityRecord,
-                    TalentDefinitionIds.CarefulAccounting
-                }
-            },
-            {
-                DefinitionIds.VolchStave,
-                new[]
-                {
-                    TalentDefinitionIds.Crossfire,
-                    TalentDefinitionIds.ResponsibilityRecord
-                }
-            },
-            {
-                DefinitionIds.DogsOfSlaughter,
-                new[]
-                {
-                    TalentDefinitionIds.Crossfire,
-                    TalentDefinitionIds.ResponsibilityRecord
-                }
-            },
-            {
-                DefinitionIds.SeersEye,
-                new[]
-                {
-                    TalentDefinitionIds.Crossfire,
-                    TalentDefinitionIds.ResponsibilityRecord
-                }
-            },
-            {
-                DefinitionIds.PyreMark,
-                new[]
-                {
-                    TalentDefinitionIds.Crossfire,
-                    TalentDefinitionIds.ResponsibilityRecord
-                }
-            }
-        };
-        private static readonly FortDefenseRuntime.TalentDefinition[] TalentDefinitions =
-        {
-            new FortDefenseRuntime.TalentDefinition(TalentDefinitionIds.Crossfire, "Length Bounty", 45f,
-                "Chains score with the empire namesake's bow.", "Lengð · score", "begins with three points toward the Dragon.", "Gifts score giving it stronger points."),
-            new FortDefenseRuntime.TalentDefinition(TalentDefinitionIds.ResponsibilityRecord, "Gear Responsibility", 45f,
-                "Paid walls, torches, and ladders remember those who built them.", "Walls score", "Walls begin with six stacks.", "Repair scores, and muster bargains score more."),
-            new FortDefenseRuntime.TalentDefinition(TalentDefinitionIds.CarefulAccounting, "Reroll Economy", 45f,
-                "Each decision costs no Lots, so faith must balance the score.", "All run scores × 2", "A short loss still gains modest score.", "Additional legal reroll beyond Reroll-V ignores the once-per-28-wave window even on empire events (10 Lots)."),
-            new FortDefenseRuntime.TalentDefinition(TalentDefinitionIds.BountyTicket, "Boss Price List", 45f,
-                "Victories through danger earn high score.", "Boss and elite victories score.", "Raid-rank elite victories also score.", "Wave-50 Dragon blood flag should replace the ordinary path choice."),
-            new FortDefenseRuntime.TalentDefinition(TalentDefinitionIds.MarkedTrail, "Heraldic Unit", 45f,
-                "The hunter names a target, and your hand does the settling.", "Target loss scores.", "Completing the named challenge scores.", "Wave-50 reward should be the hidden Sun Spear Target banner, not a normal path choice."),
-            new FortDefenseRuntime.TalentDefinition(TalentDefinitionIds.BarbedSupply, "Quarter's Bounty", 45f,
-                "You live on what the road leaves by mistake.", "Supply pickups score.", "Supplied Lots score.", "Level-6 Wolfsbane thresholds should score."),
-            new FortDefenseRuntime.TalentDefinition(TalentDefinitionIds.ConversionOath, "End of Cast: Supply", 45f,
-                "The final harvester gives Lots freely, then asks for them later.", "This victory scores.", "Visible Lots gained without spending score.", "The wave-48 mutual harvest pact should be the deliberate path pick."),
-            new FortDefenseRuntime.TalentDefinition(TalentDefinitionIds.DamageConversionOath, "End of Cast: Peace", 45f,
-                "Your attackers leave Lots when they close, though their anger returns later.", "This victory scores.", "Music-Shaper conversions.", "The wave-56 damage pact should be opposite in character to the wave-48 harvest pact."),
-            new FortDefenseRuntime.TalentDefinition(TalentDefinitionIds.CarefulAccounting, "Gift Share", 38f,
-                "The house that celebrates you may save faith or throw a wider feast — never both.", "All score × 2 and gold per score."),
-            new FortDefenseRuntime.TalentDefinition(TalentDefinitionIds.BountyTicket, "Pyre Accounting", 38f,
-                "A full legion record strengthens all three neighbors' sanctuaries.", "Unique enemy kinds score."),
-            new FortDefenseRuntime.TalentDefinition(TalentDefinitionIds.MarkedTrail, "Bounty Chord", 38f,
-                "A hunter's music spares the archbell and rewrites its register.", "Named escapes/spares score."),
-            new FortDefenseRuntime.TalentDefinition(TalentDefinitionIds.BarbedSupply, "Long Purse", 38f,
-                "The ledger turns mishaps into price tags.", "Actionable notices score more."),
-            new FortDefenseRuntime.TalentDefinition(TalentDefinitionIds.RegistryOfGrievances, "Pyre Accounting", 52f,
-                "Single-target, blast, and sustained damage each keep a nonfinal use.", "Each pure betrayal combo", "Completion gives all betrayals to both neighbor favors.", "Spend 5 once/run on +10 same-neighbor bond or +5 all."),
-            new FortDefenseRuntime.TalentDefinition(TalentDefinitionIds.TrueReckoning, "Glide Price", 52f,
-                "Confirmed Cleave → Pounce → Bell Toll can crown the Solfald's match.", "Exact combo score", "Exact completion scores grievances and lifts gait scars.", "Dedicated mixed-basis modifier on completion only.")
-        };
 
         private const string UpdateCheckStatusVariable = "LORBETRA_UPDATE_CHECK_STATUS";
         private bool _onlineUpdateHandoffStarted;
@@ -732,46 +514,24 @@ namespace MelreDex.Runtime
         private bool _bossVowRewardActive;
         private bool _pendingBossVowReward;
         private double _bossVowAlertTimer;
-        private static readonly FortDamageType[] TrackerDamageTypes;
 
-        private static readonly string[] StarterClanIds =
-        {
-            ClanIds.NaergauHalt,
-            ClanIds.FraughtLandRepublic,
-            ClanIds.LethrianHunterAlliance
-        };
+        private sealed record ClanUnlockDefinition(
+            string ClanId,
+            string Name,
+            string ObjectiveText,
+            string AlternateText,
+            int Target,
+            string ProgressLabel,
+            string IconKey);
 
-        private sealed class ClanUnlockDefinition
-        {
-            public ClanUnlockDefinition(int clanXpToReveal, string clanId, int startingXp, string text)
-            {
-                ClanXpToReveal = clanXpToReveal;
-                ClanId = clanId;
-                StartingXp = startingXp;
-                Text = text;
-            }
-
-            public int ClanXpToReveal { get; }
-            public string ClanId { get; }
-            public int StartingXp { get; }
-            public string Text { get; }
-        }
-
-        private sealed class ClanDeedDefinition
-        {
-            public ClanDeedDefinition(string id, string text, int xp, int minimumClanLevel)
-            {
-                Id = id;
-                Text = text;
-                Xp = xp;
-                MinimumClanLevel = minimumClanLevel;
-            }
-
-            public string Id { get; }
-            public string Text { get; }
-            public int Xp { get; }
-            public int MinimumClanLevel { get; }
-        }
+        private sealed record ClanDeedDefinition(
+            string Id,
+            string ClanId,
+            string Name,
+            string Description,
+            int Target,
+            int MemoryPointReward,
+            string IconKey);
 
 
         private struct PureDamageTestHit
@@ -780,33 +540,6 @@ namespace MelreDex.Runtime
             public float Amount;
             public float Mitigation;
         }
-
-        private static readonly ClanUnlockDefinition[] ClanUnlockDefinitions;
-        private static readonly ClanDeedDefinition[] ClanDeedDefinitions;
-
-        private sealed class StartingVowDefinition
-        {
-            public StartingVowDefinition(string clanId, string boonId, string boonText, string boonIcon, string strainId, string strainText, string strainIcon)
-            {
-                ClanId = clanId;
-                BoonId = boonId;
-                BoonText = boonText;
-                BoonIcon = boonIcon;
-                StrainId = strainId;
-                StrainText = strainText;
-                StrainIcon = strainIcon;
-            }
-
-            public string ClanId { get; }
-            public string BoonId { get; }
-            public string BoonText { get; }
-            public string BoonIcon { get; }
-            public string StrainId { get; }
-            public string StrainText { get; }
-            public string StrainIcon { get; }
-        }
-
-        private static readonly StartingVowDefinition[] StartingVows;
 
         /// <summary>
         /// Creates one music player and two pools of effect players (six for combat, five for UI)

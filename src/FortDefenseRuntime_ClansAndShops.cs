@@ -467,7 +467,7 @@ public partial class FortDefenseRuntime
                         troop.Hp = Math.Min(troop.MaxHp, troop.Hp + 90f + level * 20f);
                     }
                     // Only turrets that are still alive get 3 more seconds.
-                    foreach (var turret in _sparkTurrets.Where(turret => turret.Hp > 0))
+                    foreach (var turret in _sparkTurrets.Where(turret => turret.SecondsRemaining > 0))
                     {
                         turret.SecondsRemaining += 3.0;
                     }

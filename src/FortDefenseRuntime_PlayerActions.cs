@@ -598,9 +598,9 @@ public partial class FortDefenseRuntime
         _combatClarityMode = !_combatClarityMode;
         if (_combatClarityMode)
         {
-            // Clarity mode keeps critical hits and player-kind numbers and drops the rest of what
+            // Clarity mode keeps critical hits and direct-hit numbers and drops the rest of what
             // is already on screen, so switching it on takes effect at once.
-            _damageNumbers.RemoveAll(number => !number.IsCritical && number.Kind != DamageNumberKind.Player);
+            _damageNumbers.RemoveAll(number => !number.IsCritical && number.Kind != DamageNumberKind.Direct);
             // Entries are removed from the front, which keeps the 300 most recently appended VFX.
             if (_vfx.Count > 300)
             {
