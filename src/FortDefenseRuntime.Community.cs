@@ -154,6 +154,9 @@ public partial class FortDefenseRuntime
             _communityStatusMessage = "The linked account session expired. Link the Fort again or choose Offline Play.";
         }
 
+        // The caller's own refresh is skipped once its operation is outdated, so an open records
+        // screen is brought up to date here.
+        RefreshCommunityControls();
         RedirectToOnlineGateIfRequired();
     }
 

@@ -113,11 +113,9 @@ public partial class FortDefenseRuntime : Control
         return false;
     }
 
-    private bool _defeatedEnemyCullQueued;
-
     private void QueueDefeatedEnemyCull()
     {
-        _defeatedEnemyCullQueued = true;
+        _defeatedEnemiesPending = true;
     }
 
     /// <summary>
@@ -130,9 +128,9 @@ public partial class FortDefenseRuntime : Control
         int passes = 0;
         int killedThisCall = 0;
         var defeated = new List<EnemyState>();
-        while (_defeatedEnemyCullQueued && passes++ < 8)
+        while (_defeatedEnemiesPending && passes++ < 8)
         {
-            _defeatedEnemyCullQueued = false;
+            _defeatedEnemiesPending = false;
             defeated.Clear();
             _enemies.RemoveAll(enemy =>
             {
