@@ -19,8 +19,8 @@ public partial class FortDefenseRuntime : Control
     /// </summary>
     private static WaveEnemyStats WaveEnemyStatsFor(string id) => id switch
     {
-        "enemy.dead_eye" => new(0.75f, 44f, 0.9f, 150f, 17f, new Color(0.78f, 0.74f, 0.62f)),
-        "enemy.dead_eye_oathbow" => new(0.9f, 40f, 1.0f, 170f, 18f, new Color(0.70f, 0.66f, 0.52f)),
+        "enemy.dead_eye" => new(0.75f, 44f, 0.9f, 76f, 17f, new Color(0.78f, 0.74f, 0.62f)),
+        "enemy.dead_eye_oathbow" => new(0.9f, 40f, 1.0f, 98f, 18f, new Color(0.70f, 0.66f, 0.52f)),
         "enemy.cu_sidhe_hound" => new(0.7f, 82f, 0.85f, 40f, 18f, new Color(0.55f, 0.85f, 0.62f)),
         "enemy.battle_dullahan" => new(1.6f, 46f, 1.35f, 52f, 24f, new Color(0.45f, 0.20f, 0.20f)),
         "enemy.event_wolf" => new(0.6f, 96f, 0.8f, 38f, 17f, new Color(0.62f, 0.62f, 0.66f)),
@@ -28,13 +28,13 @@ public partial class FortDefenseRuntime : Control
         "enemy.wild_boar" => new(1.2f, 74f, 1.1f, 40f, 22f, new Color(0.50f, 0.36f, 0.24f)),
         "enemy.raven_swarm" => new(0.5f, 92f, 0.7f, 60f, 16f, new Color(0.12f, 0.12f, 0.16f)),
         "enemy.redcap" => new(0.9f, 70f, 1.2f, 40f, 18f, new Color(0.75f, 0.15f, 0.12f)),
-        "enemy.will_o_wisp" => new(0.55f, 80f, 0.75f, 90f, 15f, new Color(0.62f, 0.92f, 1.0f)),
+        "enemy.will_o_wisp" => new(0.55f, 80f, 0.75f, 76f, 15f, new Color(0.62f, 0.92f, 1.0f)),
         "enemy.sluagh_spirit" => new(0.8f, 64f, 0.95f, 50f, 19f, new Color(0.55f, 0.60f, 0.78f)),
         "enemy.oathbreaker_wraith" => new(1.4f, 52f, 1.2f, 56f, 23f, new Color(0.42f, 0.38f, 0.62f)),
         "enemy.fomorian_brute" => new(3.2f, 36f, 2.0f, 60f, 34f, new Color(0.52f, 0.38f, 0.30f), true),
         "enemy.restless_warrior" => new(1.15f, 50f, 1.1f, 46f, 21f, new Color(0.60f, 0.60f, 0.55f)),
-        "enemy.hostile_druid" => new(0.95f, 44f, 1.0f, 130f, 20f, new Color(0.35f, 0.60f, 0.30f)),
-        "enemy.banshee" => new(0.9f, 58f, 1.15f, 110f, 20f, new Color(0.80f, 0.88f, 1.0f)),
+        "enemy.hostile_druid" => new(0.95f, 44f, 1.0f, 86f, 20f, new Color(0.35f, 0.60f, 0.30f)),
+        "enemy.banshee" => new(0.9f, 58f, 1.15f, 82f, 20f, new Color(0.80f, 0.88f, 1.0f)),
         "enemy.barrow_spirit" => new(1.0f, 50f, 1.0f, 60f, 21f, new Color(0.50f, 0.55f, 0.65f)),
         "enemy.puca" => new(0.85f, 86f, 0.9f, 44f, 19f, new Color(0.20f, 0.20f, 0.25f)),
         "enemy.cursed_tree" => new(2.6f, 30f, 1.6f, 64f, 32f, new Color(0.30f, 0.42f, 0.20f), true),
