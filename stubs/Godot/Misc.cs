@@ -32,11 +32,12 @@ public static class OS
     }
 }
 
+/// <summary>The engine's clock: the game time of the frames the scene tree has run since it was created.</summary>
 public static class Time
 {
-    private static readonly Stopwatch Clock = Stopwatch.StartNew();
+    internal static double ElapsedSeconds;
 
-    public static ulong GetTicksMsec() => (ulong)Clock.ElapsedMilliseconds;
+    public static ulong GetTicksMsec() => (ulong)(ElapsedSeconds * 1000.0);
 }
 
 /// <summary>Runs its property tweeners one after another, linearly, as frames pass; it ends when its node is freed.</summary>

@@ -61,6 +61,7 @@ public class SceneTree : GodotObject
 
     public SceneTree(Vector2 viewportSize)
     {
+        Time.ElapsedSeconds = 0;
         Root = new Viewport(viewportSize) { Name = "root" };
         Root.EnterTree(this);
         Root.PropagateReady();
@@ -95,6 +96,7 @@ public class SceneTree : GodotObject
     /// </summary>
     public void Step(double delta)
     {
+        Time.ElapsedSeconds += delta;
         _synchronizationContext.RunPending();
         while (Input.TakeQueuedEvent() is { } inputEvent)
         {
