@@ -108,29 +108,7 @@ public partial class FortDefenseRuntime
     private void ShowOptionsMenu(string message = null)
     {
         _phase = GamePhase.Options;
-        _hudLayer.Visible = false;
-        _upgradeLayer.Visible = false;
-        if (_automationToggleRow is not null)
-        {
-            _automationToggleRow.Visible = false;
-        }
-
-        HideRunMenu();
-        if (_resultLayer is not null)
-        {
-            _resultLayer.Visible = false;
-        }
-
-        HideHoverInfo();
-        ClearMenuLayer();
-
-        var center = new CenterContainer { Name = "OptionsCenter" };
-        center.SetAnchorsPreset(LayoutPreset.FullRect);
-        _menuLayer.AddChild(center);
-        var frameSize = new Vector2(1120f, 660f);
-        var frame = CreateMenuAssetFrame("OptionsFrame", frameSize, false);
-        AddFitMenuFrame(center, frame, frameSize, 0.72f);
-        var root = AddMenuFrameRoot(frame, "OptionsRoot", new Rect2(66, 52, 66, 46));
+        var root = OpenMenuScreen("Options", new Rect2(66, 52, 66, 46), out var frame);
 
         AddMenuArtHeader(root, "ui.icon.controls");
         var title = new Label { Name = "OptionsTitleLabel", Text = "Options & Controls", HorizontalAlignment = HorizontalAlignment.Center };
@@ -239,5 +217,36 @@ public partial class FortDefenseRuntime
         volume = Math.Clamp(value, 0f, 1f);
         ApplyAudioVolumes();
         SaveBestWaves();
+    }
+
+    /// <summary>
+    /// Hides the run's layers and the hover card, clears the menu layer and builds a centered,
+    /// fitted menu frame named after the screen, returning the frame and its content root.
+    /// </summary>
+    private VBoxContainer OpenMenuScreen(string screenName, Rect2 contentInsets, out Control frame)
+    {
+        _hudLayer.Visible = false;
+        _upgradeLayer.Visible = false;
+        if (_automationToggleRow is not null)
+        {
+            _automationToggleRow.Visible = false;
+        }
+
+        HideRunMenu();
+        if (_resultLayer is not null)
+        {
+            _resultLayer.Visible = false;
+        }
+
+        HideHoverInfo();
+        ClearMenuLayer();
+
+        var center = new CenterContainer { Name = screenName + "Center" };
+        center.SetAnchorsPreset(LayoutPreset.FullRect);
+        _menuLayer.AddChild(center);
+        var frameSize = new Vector2(1120f, 660f);
+        frame = CreateMenuAssetFrame(screenName + "Frame", frameSize, false);
+        AddFitMenuFrame(center, frame, frameSize, 0.72f);
+        return AddMenuFrameRoot(frame, screenName + "Root", contentInsets);
     }
 }

@@ -19,29 +19,7 @@ public partial class FortDefenseRuntime
 
         _phase = GamePhase.TalentTree;
         _pendingRebind = null;
-        _hudLayer.Visible = false;
-        _upgradeLayer.Visible = false;
-        if (_automationToggleRow is not null)
-        {
-            _automationToggleRow.Visible = false;
-        }
-
-        HideRunMenu();
-        if (_resultLayer is not null)
-        {
-            _resultLayer.Visible = false;
-        }
-
-        HideHoverInfo();
-        ClearMenuLayer();
-
-        var center = new CenterContainer { Name = "TalentTreeCenter" };
-        center.SetAnchorsPreset(LayoutPreset.FullRect);
-        _menuLayer.AddChild(center);
-        var frameSize = new Vector2(1120f, 660f);
-        var frame = CreateMenuAssetFrame("TalentTreeFrame", frameSize, false);
-        AddFitMenuFrame(center, frame, frameSize, 0.72f);
-        var root = AddMenuFrameRoot(frame, "TalentTreeRoot", new Rect2(56, 46, 56, 40));
+        var root = OpenMenuScreen("TalentTree", new Rect2(56, 46, 56, 40), out var frame);
         root.AddThemeConstantOverride("separation", 6);
 
         var title = new Label { Name = "TalentTreeTitleLabel", Text = $"Talent Tree - {TalentTreeName(treeId)}", HorizontalAlignment = HorizontalAlignment.Center };

@@ -84,9 +84,13 @@ internal sealed class Game : IDisposable
         return condition();
     }
 
-    /// <summary>From the play-mode screen through Offline Play, Start Defense and a clan's start button.</summary>
+    /// <summary>
+    /// From the play-mode screen through Offline Play, Start Defense and a clan's start button. The run is seeded
+    /// through the game's smoke assist, so what it offers and spawns is the same on every test run.
+    /// </summary>
     public void StartOfflineRun(string clanId = "clan.ri")
     {
+        Runtime.EnableScreenshotAssistForSmoke();
         Press("PlayModeOfflineButton");
         Press("MainMenuStartButton");
         string button = "ClanButton_" + clanId.Replace('.', '_');
