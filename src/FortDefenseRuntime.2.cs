@@ -163,7 +163,7 @@ public string RunBalanceSimulationReportForSmoke(string outputPath)
             "weighted general plans plus scripted build plans for core systems",
             false);
         // An output path with no directory part falls back to the current directory.
-        Directory.CreateDirectory(Path.GetDirectoryName(outputPath) ?? ".");
+        Directory.CreateDirectory(Path.GetDirectoryName(outputPath) is { Length: > 0 } directory ? directory : ".");
         File.WriteAllText(outputPath, report, Encoding.UTF8);
         return outputPath;
     }
@@ -200,7 +200,7 @@ public string RunPureDamagePathSimulationReportForSmoke(string outputPath)
             NamedEnemyExtraSlotChancePerThousand,
             "mature wave-100 Melee, Projectile, Fire, Frost, Spirit, Bleed, and Siege snapshots with one shared defensive baseline",
             true);
-        Directory.CreateDirectory(Path.GetDirectoryName(outputPath) ?? ".");
+        Directory.CreateDirectory(Path.GetDirectoryName(outputPath) is { Length: > 0 } directory ? directory : ".");
         File.WriteAllText(outputPath, report, Encoding.UTF8);
         return outputPath;
     }

@@ -167,7 +167,7 @@ public partial class FortDefenseRuntime : Control
         }
         var progress = ClanUnlockProgress(clanId);
         var status = IsClanUnlocked(clanId) ? "Unlocked" : progress >= unlock.Target ? "Objective Ready" : "Locked";
-        return $"{status}: {unlock.Name} - {ProgressBarText(progress, unlock.Target)} {unlock.ProgressLabel}. {unlock.ObjectiveText} Alternate: {unlock.AlternateText}";
+        return $"{status}: {unlock.Name} - {ProgressBarText(progress, unlock.Target)} {unlock.ProgressLabel}. {unlock.ObjectiveText} {unlock.AlternateText}";
     }
 
     private   static string ProgressBarText(int value, int target)

@@ -686,6 +686,8 @@ public partial class FortDefenseRuntime
             _pauseBackdrop.Visible = false;
         }
 
+        // A closed run menu disarms End Run, so a reopened menu asks for both presses again.
+        _endRunConfirmPending = false;
         if (_phase == GamePhase.Playing)
         {
             ApplyResponsiveCombatHud();
@@ -707,6 +709,11 @@ public partial class FortDefenseRuntime
             // The backdrop visibility always follows the menu, so the pause dimming never outlives
             // the menu.
             _pauseBackdrop.Visible = _pauseMenuLayer.Visible;
+        }
+
+        if (!_pauseMenuLayer.Visible)
+        {
+            _endRunConfirmPending = false;
         }
 
         HideHoverInfo();

@@ -140,6 +140,11 @@ public class RunJobsTests
         game.Press("RunMenuButton");
         game.Press("EndRunButton");
         Assert.Equal("Confirm End Run", game.Text("EndRunButton"));
+        // Closing the menu disarms it: a reopened menu asks for both presses again.
+        game.Press("CloseRunMenuButton");
+        game.Press("RunMenuButton");
+        Assert.Equal("End Run", game.Text("EndRunButton"));
+        game.Press("EndRunButton");
         Assert.Equal("Playing", game.Runtime.PhaseName);
         game.Press("EndRunButton");
         Assert.Equal("Defeat", game.Runtime.PhaseName);
