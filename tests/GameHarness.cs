@@ -71,6 +71,37 @@ internal sealed class Game : IDisposable
         Tree.Step(SceneTree.FrameDelta);
     }
 
+    /// <summary>Moves the pointer onto the visible control of that name (it gets mouse_entered) and runs one frame.</summary>
+    public void Hover(string name)
+    {
+        Find<Control>(name).EmitSignal("mouse_entered");
+        Tree.Step(SceneTree.FrameDelta);
+    }
+
+    /// <summary>One press and release of a mouse button (the wheel) and one frame.</summary>
+    public void Mouse(MouseButton button)
+    {
+        Input.ParseInputEvent(new InputEventMouseButton { ButtonIndex = button, Pressed = true });
+        Input.ParseInputEvent(new InputEventMouseButton { ButtonIndex = button, Pressed = false });
+        Tree.Step(SceneTree.FrameDelta);
+    }
+
+    /// <summary>Taps a button of the controller on device 0: pressed for one frame, released for the next.</summary>
+    public void Pad(JoyButton button)
+    {
+        Input.ParseInputEvent(new InputEventJoypadButton { ButtonIndex = button, Pressed = true });
+        Tree.Step(SceneTree.FrameDelta);
+        Input.ParseInputEvent(new InputEventJoypadButton { ButtonIndex = button, Pressed = false });
+        Tree.Step(SceneTree.FrameDelta);
+    }
+
+    /// <summary>Moves a stick or trigger of the controller on device 0 to the value and runs one frame.</summary>
+    public void Axis(JoyAxis axis, float value)
+    {
+        Input.ParseInputEvent(new InputEventJoypadMotion { Axis = axis, AxisValue = value });
+        Tree.Step(SceneTree.FrameDelta);
+    }
+
     public void Wait(double seconds) => Tree.RunFor(seconds);
 
     /// <summary>Runs frames until the condition holds, at most for the given game time.</summary>

@@ -39,6 +39,30 @@ public class RunJobsTests
     }
 
     [Fact]
+    public void AControllerMovesAttacksPausesWithStartResumesWithBAndChangesSpeedWithBack()
+    {
+        using var game = new Game();
+        StartFirstWave(game, "clan_farraige");
+        var start = ChampionShadow(game);
+        game.Axis(JoyAxis.LeftY, -1f);
+        game.Wait(0.3);
+        Assert.True(ChampionShadow(game).Y - start.Y < -20f, "the left stick did not move the champion north");
+        game.Axis(JoyAxis.LeftY, 0f);
+        Assert.Equal(0, game.Runtime.ProjectileCount);
+        game.Axis(JoyAxis.TriggerRight, 1f);
+        Assert.True(game.Runtime.ProjectileCount > 0, "the right trigger fired no shot");
+        game.Axis(JoyAxis.TriggerRight, 0f);
+
+        game.Pad(JoyButton.Start);
+        Assert.True(game.Shows("RunMenuStatsText"), "Start did not open the run menu");
+        game.Pad(JoyButton.B);
+        Assert.False(game.Shows("RunMenuStatsText"), "B did not close the run menu");
+        Assert.Equal("1x", game.Text("GameSpeedButton"));
+        game.Pad(JoyButton.Back);
+        Assert.Equal("2x", game.Text("GameSpeedButton"));
+    }
+
+    [Fact]
     public void SpaceMakesAManualAttackAlongTheAim()
     {
         using var game = new Game();
@@ -72,6 +96,18 @@ public class RunJobsTests
         Assert.True(game.WaitFor(() => game.Runtime.EnemyCount > 0, 5));
         game.Key(Key.Key1);
         Assert.True(game.Find<Button>("TechniqueOneButton").Disabled, "the unlocked technique was not used");
+
+        // The pointer on a HUD button opens its card; the wheel scrolls a card too long for it, and not a short one.
+        game.Hover("TechniqueOneButton");
+        Assert.StartsWith("Shield Throw\n", game.Text("HoverInfoText"));
+        var scroll = game.Find<RichTextLabel>("HoverInfoText").GetVScrollBar();
+        game.Mouse(MouseButton.WheelDown);
+        Assert.True(scroll.Value > 0, "the wheel did not scroll the long card");
+        game.Mouse(MouseButton.WheelUp);
+        Assert.Equal(0, scroll.Value);
+        game.Hover("AbilityOneButton");
+        game.Mouse(MouseButton.WheelDown);
+        Assert.Equal(0, scroll.Value);
     }
 
     [Fact]

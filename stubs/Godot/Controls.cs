@@ -361,6 +361,8 @@ public class OptionButton : Button
     /// <summary>The selected item's index, -1 for none.</summary>
     public int Selected { get; private set; } = -1;
 
+    public int ItemCount => _items.Count;
+
     public void AddItem(string label, int id = -1)
     {
         _items.Add(label);

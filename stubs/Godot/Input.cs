@@ -154,6 +154,16 @@ public static class Input
         QueuedEvents.Enqueue(@event);
     }
 
+    /// <summary>Forgets every held key, button and axis, every connected joypad and every queued event, as a new run of the engine starts.</summary>
+    internal static void Reset()
+    {
+        HeldKeys.Clear();
+        HeldJoyButtons.Clear();
+        JoyAxes.Clear();
+        Joypads.Clear();
+        QueuedEvents.Clear();
+    }
+
     internal static InputEvent TakeQueuedEvent() => QueuedEvents.TryDequeue(out InputEvent @event) ? @event : null;
 
     public static bool IsKeyPressed(Key keycode) => HeldKeys.Contains(keycode);

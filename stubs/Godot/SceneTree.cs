@@ -48,8 +48,8 @@ public class Viewport : Node
 
 /// <summary>
 /// The scene tree. Stand-in only: a host or test creates it with the size of its root viewport (which also
-/// installs a SynchronizationContext on the calling thread) and drives frames with <see cref="Step"/> or
-/// <see cref="RunFor"/>; <see cref="QuitRequested"/> and <see cref="ExitCode"/> tell that the game called Quit.
+/// installs a SynchronizationContext on the calling thread and lets go of all input) and drives frames with
+/// <see cref="Step"/> or <see cref="RunFor"/>; <see cref="QuitRequested"/> and <see cref="ExitCode"/> tell that the game called Quit.
 /// </summary>
 public class SceneTree : GodotObject
 {
@@ -62,6 +62,7 @@ public class SceneTree : GodotObject
     public SceneTree(Vector2 viewportSize)
     {
         Time.ElapsedSeconds = 0;
+        Input.Reset();
         Root = new Viewport(viewportSize) { Name = "root" };
         Root.EnterTree(this);
         Root.PropagateReady();
