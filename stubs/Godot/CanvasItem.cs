@@ -2,7 +2,7 @@
 namespace Godot;
 
 /// <summary>Stand-in only: one recorded Draw* call of an item, by method name ("DrawRect", ...) with its arguments.</summary>
-public sealed record DrawCommand(CanvasItem Item, string Kind, object[] Args);
+public sealed record DrawCommand(string Kind, object[] Args);
 
 public class CanvasItem : Node
 {
@@ -87,7 +87,7 @@ public class CanvasItem : Node
             GD.PushError($"{kind}: drawing is only allowed inside _Draw.");
             return;
         }
-        GetTree().FrameDrawCommands.Add(new DrawCommand(this, kind, args));
+        GetTree().FrameDrawCommands.Add(new DrawCommand(kind, args));
     }
 
     public void DrawArc(Vector2 center, float radius, float startAngle, float endAngle, int pointCount, Color color, float width = -1f, bool antialiased = false)

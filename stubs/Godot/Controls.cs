@@ -204,7 +204,6 @@ public class BoxContainer : Container
 {
     public enum AlignmentMode : long
     {
-        Begin = 0,
         Center = 1,
         End = 2,
     }
@@ -258,7 +257,6 @@ public class TextureRect : Control
 {
     public enum ExpandModeEnum : long
     {
-        KeepSize = 0,
         IgnoreSize = 1,
         FitWidthProportional = 3,
     }
@@ -286,16 +284,6 @@ public class Label : Control
     public TextServer.AutowrapMode AutowrapMode { get; set; }
     public HorizontalAlignment HorizontalAlignment { get; set; }
     public VerticalAlignment VerticalAlignment { get; set; }
-}
-
-public class LineEdit : Control
-{
-    public LineEdit()
-    {
-        FocusMode = FocusModeEnum.All;
-    }
-
-    public string Text { get; set; } = string.Empty;
 }
 
 public class RichTextLabel : Control

@@ -13,11 +13,8 @@ namespace Godot;
 public static class GD
 {
     public static void Print(string what) => Console.WriteLine(what);
-    public static void Print(params object[] what) => Console.WriteLine(string.Concat(what));
     public static void PushWarning(string message) => Console.Error.WriteLine("WARNING: " + message);
-    public static void PushWarning(params object[] what) => PushWarning(string.Concat(what));
     public static void PushError(string message) => Console.Error.WriteLine("ERROR: " + message);
-    public static void PushError(params object[] what) => PushError(string.Concat(what));
 
     public static T Load<T>(string path) where T : class => Load(path) as T;
 
@@ -264,9 +261,6 @@ public class PackedScene : Resource
     public enum GenEditState : long
     {
         Disabled = 0,
-        Instance = 1,
-        Main = 2,
-        MainInherited = 3,
     }
 
     private sealed record NodeEntry(string Name, string Type, string Parent);

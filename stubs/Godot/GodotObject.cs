@@ -122,7 +122,6 @@ public enum HorizontalAlignment : long
 
 public enum VerticalAlignment : long
 {
-    Top = 0,
     Center = 1,
 }
 
@@ -219,7 +218,6 @@ public class TextServer : RefCounted
 
     public enum OverrunBehavior : long
     {
-        NoTrimming = 0,
         TrimEllipsis = 3,
     }
 

@@ -1,7 +1,6 @@
 /// <summary>Stand-in of the engine's C# API: the math value types the game uses, computed in plain C#.</summary>
 using System;
 using System.Globalization;
-using System.Reflection;
 
 namespace Godot;
 
@@ -79,8 +78,6 @@ public struct Rect2 : IEquatable<Rect2>
         Size = size;
     }
 
-    public Rect2(Vector2 position, float width, float height) : this(position, new Vector2(width, height)) { }
-    public Rect2(float x, float y, Vector2 size) : this(new Vector2(x, y), size) { }
     public Rect2(float x, float y, float width, float height) : this(new Vector2(x, y), new Vector2(width, height)) { }
 
     public readonly bool Equals(Rect2 other) => Position == other.Position && Size == other.Size;
@@ -104,72 +101,11 @@ public struct Color : IEquatable<Color>
         A = a;
     }
 
-    public Color(Color c, float a) : this(c.R, c.G, c.B, a) { }
-
-    /// <summary>A 32-bit value in RGBA order, 8 bits a channel.</summary>
-    public Color(uint rgba)
-    {
-        R = ((rgba >> 24) & 0xFF) / 255f;
-        G = ((rgba >> 16) & 0xFF) / 255f;
-        B = ((rgba >> 8) & 0xFF) / 255f;
-        A = (rgba & 0xFF) / 255f;
-    }
-
-    /// <summary>A 64-bit value in RGBA order, 16 bits a channel.</summary>
-    public Color(ulong rgba)
-    {
-        R = ((rgba >> 48) & 0xFFFF) / 65535f;
-        G = ((rgba >> 32) & 0xFFFF) / 65535f;
-        B = ((rgba >> 16) & 0xFFFF) / 65535f;
-        A = (rgba & 0xFFFF) / 65535f;
-    }
-
-    /// <summary>An HTML hex code ("#rgb", "#rgba", "#rrggbb", "#rrggbbaa", '#' optional) or a color name of <see cref="Colors"/>.</summary>
-    public Color(string code)
-    {
-        this = TryFromHtml(code, out Color color) || TryFromName(code, out color)
-            ? color
-            : throw new ArgumentOutOfRangeException(nameof(code), $"Invalid color code or name: {code}");
-    }
-
-    public Color(string code, float alpha) : this(code)
-    {
-        A = alpha;
-    }
-
     public readonly Color Lerp(Color to, float weight) => new(
         R + (to.R - R) * weight,
         G + (to.G - G) * weight,
         B + (to.B - B) * weight,
         A + (to.A - A) * weight);
-
-    private static bool TryFromHtml(string code, out Color color)
-    {
-        color = default;
-        string hex = code.StartsWith('#') ? code[1..] : code;
-        if (hex.Length is not (3 or 4 or 6 or 8)
-            || !uint.TryParse(hex, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out _))
-        {
-            return false;
-        }
-        bool shortForm = hex.Length <= 4;
-        int width = shortForm ? 1 : 2;
-        float Channel(int index)
-        {
-            int value = int.Parse(hex.Substring(index * width, width), NumberStyles.HexNumber, CultureInfo.InvariantCulture);
-            return shortForm ? value * 17 / 255f : value / 255f;
-        }
-        color = new Color(Channel(0), Channel(1), Channel(2), hex.Length is 4 or 8 ? Channel(3) : 1f);
-        return true;
-    }
-
-    private static bool TryFromName(string name, out Color color)
-    {
-        string key = name.Replace(" ", string.Empty).Replace("_", string.Empty);
-        PropertyInfo property = typeof(Colors).GetProperty(key, BindingFlags.Public | BindingFlags.Static | BindingFlags.IgnoreCase);
-        color = property != null ? (Color)property.GetValue(null) : default;
-        return property != null;
-    }
 
     public readonly bool Equals(Color other) => R == other.R && G == other.G && B == other.B && A == other.A;
     public override readonly bool Equals(object obj) => obj is Color other && Equals(other);
@@ -190,19 +126,13 @@ public static class Mathf
 
     public static float Abs(float s) => Math.Abs(s);
     public static float Atan2(float y, float x) => MathF.Atan2(y, x);
-    public static double Atan2(double y, double x) => Math.Atan2(y, x);
     public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
     public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
-    public static double Clamp(double value, double min, double max) => value < min ? min : value > max ? max : value;
     public static float Cos(float s) => MathF.Cos(s);
     public static float Sin(float s) => MathF.Sin(s);
     public static float DegToRad(float deg) => deg * (Pi / 180f);
-    public static double DegToRad(double deg) => deg * (Math.PI / 180.0);
     public static float Floor(float s) => MathF.Floor(s);
-    public static double Floor(double s) => Math.Floor(s);
     public static float Lerp(float from, float to, float weight) => from + (to - from) * weight;
-    public static double Lerp(double from, double to, double weight) => from + (to - from) * weight;
-    public static int Max(int a, int b) => a > b ? a : b;
     public static float Max(float a, float b) => a > b ? a : b;
     public static double Max(double a, double b) => a > b ? a : b;
     public static int Min(int a, int b) => a < b ? a : b;

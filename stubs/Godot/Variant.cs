@@ -66,17 +66,13 @@ namespace Godot
 
         public static implicit operator Variant(bool from) => new(from);
         public static implicit operator Variant(int from) => new((long)from);
-        public static implicit operator Variant(long from) => new(from);
         public static implicit operator Variant(float from) => new((double)from);
-        public static implicit operator Variant(double from) => new(from);
         public static implicit operator Variant(string from) => new(from);
         public static implicit operator Variant(Color from) => new(from);
 
         public static explicit operator bool(Variant from) => from.AsBool();
         public static explicit operator int(Variant from) => from.AsInt32();
-        public static explicit operator long(Variant from) => from.AsInt64();
         public static explicit operator float(Variant from) => from.AsSingle();
-        public static explicit operator double(Variant from) => from.AsDouble();
         public static explicit operator string(Variant from) => from.AsString();
     }
 
@@ -109,8 +105,6 @@ namespace Godot
     public sealed class NodePath : IEquatable<NodePath>
     {
         private readonly string _path;
-
-        public NodePath() : this(string.Empty) { }
 
         public NodePath(string path)
         {
