@@ -57,9 +57,25 @@ public class RunJobsTests
         Assert.True(game.Shows("RunMenuStatsText"), "Start did not open the run menu");
         game.Pad(JoyButton.B);
         Assert.False(game.Shows("RunMenuStatsText"), "B did not close the run menu");
+        // Up from the menu's first button wraps to its last, Resume Battle, and A presses it.
+        game.Pad(JoyButton.Start);
+        game.Pad(JoyButton.DpadUp);
+        Assert.Equal("CloseRunMenuButton", game.Tree.Root.GuiGetFocusOwner()?.Name);
+        game.Pad(JoyButton.A);
+        Assert.False(game.Shows("RunMenuStatsText"), "A on Resume Battle did not close the run menu");
         Assert.Equal("1x", game.Text("GameSpeedButton"));
         game.Pad(JoyButton.Back);
         Assert.Equal("2x", game.Text("GameSpeedButton"));
+    }
+
+    [Fact]
+    public void TheDPadMovesTheFocusAndAPressesTheFocusedButton()
+    {
+        using var game = new Game();
+        game.Pad(JoyButton.DpadDown);
+        Assert.Equal("PlayModeOfflineButton", game.Tree.Root.GuiGetFocusOwner()?.Name);
+        game.Pad(JoyButton.A);
+        Assert.Equal("Start Defense", game.Text("MainMenuStartButton"));
     }
 
     [Fact]

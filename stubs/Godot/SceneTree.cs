@@ -33,6 +33,52 @@ public class Viewport : Node
         _inputHandled = false;
     }
 
+    /// <summary>
+    /// The engine's GUI navigation for an event no _UnhandledInput marked handled, with the focus owner: a pressed
+    /// ui_accept presses the focused, visible, enabled button; a pressed ui_down or ui_right moves the focus to the
+    /// next control in tree order that can take focus, ui_up or ui_left to the previous one, wrapping at the ends.
+    /// </summary>
+    internal void NavigateFocus(InputEvent @event)
+    {
+        if (_focusOwner == null)
+        {
+            return;
+        }
+        if (IsActionPress(@event, "ui_accept"))
+        {
+            if (_focusOwner is BaseButton { Disabled: false } button && button.IsVisibleInTree())
+            {
+                button.EmitSignal(BaseButton.SignalName.Pressed);
+            }
+            return;
+        }
+        int step = IsActionPress(@event, "ui_down") || IsActionPress(@event, "ui_right") ? 1
+            : IsActionPress(@event, "ui_up") || IsActionPress(@event, "ui_left") ? -1 : 0;
+        if (step == 0)
+        {
+            return;
+        }
+        List<Control> focusable = SelfAndDescendants().OfType<Control>()
+            .Where(control => control == _focusOwner || (control.FocusMode == Control.FocusModeEnum.All && control.IsVisibleInTree() && control is not BaseButton { Disabled: true }))
+            .ToList();
+        int index = focusable.IndexOf(_focusOwner);
+        if (index >= 0 && focusable.Count > 1)
+        {
+            SetFocusOwner(focusable[(index + step + focusable.Count) % focusable.Count]);
+        }
+    }
+
+    /// <summary>Whether the event presses the action: a pressed key or button bound to it, or a bound axis pushed at least to the action's deadzone.</summary>
+    private static bool IsActionPress(InputEvent @event, string action) =>
+        InputMap.HasAction(action) && InputMap.EventIsAction(@event, action) && @event switch
+        {
+            InputEventKey key => key.Pressed,
+            InputEventJoypadButton button => button.Pressed,
+            InputEventMouseButton mouse => mouse.Pressed,
+            InputEventJoypadMotion motion => motion.AxisValue != 0f && Math.Abs(motion.AxisValue) >= InputMap.ActionDeadzone(action),
+            _ => false,
+        };
+
     internal void SetFocusOwner(Control control)
     {
         if (_focusOwner == control)
@@ -92,7 +138,7 @@ public class SceneTree : GodotObject
     /// <summary>
     /// Stand-in only: one frame. Runs the continuations posted to the SynchronizationContext, delivers the
     /// input events fed through Input.ParseInputEvent to _UnhandledInput (last node in tree order first, until
-    /// one calls SetInputAsHandled), calls _Process(delta) on every node, advances tweens, calls _Draw on the
+    /// one calls SetInputAsHandled) and an event left unhandled to the root viewport's focus navigation, calls _Process(delta) on every node, advances tweens, calls _Draw on the
     /// items whose redraw was queued (recording their calls in LastFrameDrawCommands), and frees the nodes queued with QueueFree.
     /// </summary>
     public void Step(double delta)
@@ -112,6 +158,10 @@ public class SceneTree : GodotObject
                 {
                     node._UnhandledInput(inputEvent);
                 }
+            }
+            if (!Root.IsInputHandled)
+            {
+                Root.NavigateFocus(inputEvent);
             }
         }
         foreach (Node node in Root.SelfAndDescendants().ToList())

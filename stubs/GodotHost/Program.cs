@@ -182,8 +182,8 @@ static bool Parse(string argument, out string name, out string value)
     return parts.Length == 2;
 }
 
-// Prints the visible controls under a node as an indented tree: name, type, text, disabled and pressed state, and how far
-// a text is scrolled.
+// Prints the visible controls under a node as an indented tree: name, type, text, disabled and pressed state, how far
+// a text is scrolled, and the focus owner.
 static void Show(Node node, int depth)
 {
     foreach (Node child in node.GetChildren())
@@ -215,6 +215,10 @@ static void Show(Node node, int depth)
         if (control is RichTextLabel richLabel && richLabel.GetVScrollBar().Value > 0)
         {
             entry.Append(" [scrolled ").Append(richLabel.GetVScrollBar().Value.ToString(CultureInfo.InvariantCulture)).Append(']');
+        }
+        if (control.GetViewport()?.GuiGetFocusOwner() == control)
+        {
+            entry.Append(" [focused]");
         }
         Console.WriteLine(entry);
         Show(control, depth + 1);
