@@ -57,12 +57,13 @@ public class RunJobsTests
         Assert.True(game.Shows("RunMenuStatsText"), "Start did not open the run menu");
         game.Pad(JoyButton.B);
         Assert.False(game.Shows("RunMenuStatsText"), "B did not close the run menu");
-        // Up from the menu's first button wraps to its last, Resume Battle, and A presses it.
+        // Up from the menu's first button wraps to its last, Resume Battle; letting go of A presses it, so A is not read as ability 1.
         game.Pad(JoyButton.Start);
         game.Pad(JoyButton.DpadUp);
         Assert.Equal("CloseRunMenuButton", game.Tree.Root.GuiGetFocusOwner()?.Name);
         game.Pad(JoyButton.A);
         Assert.False(game.Shows("RunMenuStatsText"), "A on Resume Battle did not close the run menu");
+        Assert.Equal("[A/Cross] Tide Channel", game.Text("AbilityOneButton"));
         Assert.Equal("1x", game.Text("GameSpeedButton"));
         game.Pad(JoyButton.Back);
         Assert.Equal("2x", game.Text("GameSpeedButton"));

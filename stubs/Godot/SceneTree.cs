@@ -10,6 +10,7 @@ namespace Godot;
 public class Viewport : Node
 {
     private Control _focusOwner;
+    private BaseButton _pressingButton;
     private bool _inputHandled;
 
     internal Viewport(Vector2 size)
@@ -35,7 +36,8 @@ public class Viewport : Node
 
     /// <summary>
     /// The engine's GUI navigation for an event no _UnhandledInput marked handled, with the focus owner: a pressed
-    /// ui_accept presses the focused, visible, enabled button; a pressed ui_down or ui_right moves the focus to the
+    /// ui_accept notes the focused, visible, enabled button and letting ui_accept go presses it, if it still is the
+    /// focus owner, visible and enabled; a pressed ui_down or ui_right moves the focus to the
     /// next control in tree order that can take focus, ui_up or ui_left to the previous one, wrapping at the ends.
     /// </summary>
     internal void NavigateFocus(InputEvent @event)
@@ -44,11 +46,20 @@ public class Viewport : Node
         {
             return;
         }
-        if (IsActionPress(@event, "ui_accept"))
+        if (ActionPressed(@event, "ui_accept") is bool acceptPressed)
         {
-            if (_focusOwner is BaseButton { Disabled: false } button && button.IsVisibleInTree())
+            BaseButton pressing = _pressingButton;
+            _pressingButton = null;
+            if (_focusOwner is BaseButton { Disabled: false } button && button.IsVisibleInTree() && (acceptPressed || button == pressing))
             {
-                button.EmitSignal(BaseButton.SignalName.Pressed);
+                if (acceptPressed)
+                {
+                    _pressingButton = button;
+                }
+                else
+                {
+                    button.EmitSignal(BaseButton.SignalName.Pressed);
+                }
             }
             return;
         }
@@ -69,14 +80,17 @@ public class Viewport : Node
     }
 
     /// <summary>Whether the event presses the action: a pressed key or button bound to it, or a bound axis pushed at least to the action's deadzone.</summary>
-    private static bool IsActionPress(InputEvent @event, string action) =>
-        InputMap.HasAction(action) && InputMap.EventIsAction(@event, action) && @event switch
+    private static bool IsActionPress(InputEvent @event, string action) => ActionPressed(@event, action) == true;
+
+    /// <summary>Null when the event is not bound to the action; else whether it presses it (a bound axis counts from the action's deadzone) or lets it go.</summary>
+    private static bool? ActionPressed(InputEvent @event, string action) =>
+        !InputMap.HasAction(action) || !InputMap.EventIsAction(@event, action) ? null : @event switch
         {
             InputEventKey key => key.Pressed,
             InputEventJoypadButton button => button.Pressed,
             InputEventMouseButton mouse => mouse.Pressed,
             InputEventJoypadMotion motion => motion.AxisValue != 0f && Math.Abs(motion.AxisValue) >= InputMap.ActionDeadzone(action),
-            _ => false,
+            _ => null,
         };
 
     internal void SetFocusOwner(Control control)
@@ -87,6 +101,7 @@ public class Viewport : Node
         }
         Control previous = _focusOwner;
         _focusOwner = control;
+        _pressingButton = null;
         previous?.EmitSignal("focus_exited");
         control?.EmitSignal("focus_entered");
     }
