@@ -43,8 +43,8 @@ internal static class FortDefenseCombatSystem
 
     public static float EnemyDamageTypeMultiplier(EnemyState enemy, FortDamageType type)
     {
-        // Enemy-specific arms compare against the normalized type, so an input that normalizes to
-        // a listed type also picks up that entry.
+        // The enemy and realm arms compare against the normalized type, so an input that
+        // normalizes to a listed type also picks up that entry.
         var normalizedType = FortDamageProfile.NormalizeType(type);
         // The same first-match rule applies as in the category lookup: an enemy entry for a type
         // hides any realm entry for that type.
@@ -80,15 +80,15 @@ internal static class FortDefenseCombatSystem
             "enemy.boss_kelpie_lord" when normalizedType == FortDamageType.Frost => 1.12f,
             "enemy.boss_kelpie_lord" when normalizedType == FortDamageType.Fire => 0.92f,
             "enemy.boss_objective.cursed_root" when normalizedType == FortDamageType.Fire => 1.2f,
-            _ when enemy.RealmId == "sidhe_mound" && type == FortDamageType.Spirit => 1.14f,
-            _ when enemy.RealmId == "drowned_sea_road" && type == FortDamageType.Fire => 1.12f,
-            _ when enemy.RealmId == "drowned_sea_road" && type == FortDamageType.Frost => 0.9f,
-            _ when enemy.RealmId == "blackthorn_grove" && type == FortDamageType.Fire => 1.1f,
-            _ when enemy.RealmId == "blackthorn_grove" && type == FortDamageType.Bleed => 0.88f,
-            _ when enemy.RealmId == "fomorian_shore" && type == FortDamageType.Fire => 0.92f,
-            _ when enemy.RealmId == "red_anvil_threshold" && type == FortDamageType.Frost => 1.1f,
-            _ when enemy.RealmId == "red_anvil_threshold" && type == FortDamageType.Spirit => 1.08f,
-            _ when enemy.RealmId == "red_anvil_threshold" && type == FortDamageType.Fire => 0.9f,
+            _ when enemy.RealmId == "sidhe_mound" && normalizedType == FortDamageType.Spirit => 1.14f,
+            _ when enemy.RealmId == "drowned_sea_road" && normalizedType == FortDamageType.Fire => 1.12f,
+            _ when enemy.RealmId == "drowned_sea_road" && normalizedType == FortDamageType.Frost => 0.9f,
+            _ when enemy.RealmId == "blackthorn_grove" && normalizedType == FortDamageType.Fire => 1.1f,
+            _ when enemy.RealmId == "blackthorn_grove" && normalizedType == FortDamageType.Bleed => 0.88f,
+            _ when enemy.RealmId == "fomorian_shore" && normalizedType == FortDamageType.Fire => 0.92f,
+            _ when enemy.RealmId == "red_anvil_threshold" && normalizedType == FortDamageType.Frost => 1.1f,
+            _ when enemy.RealmId == "red_anvil_threshold" && normalizedType == FortDamageType.Spirit => 1.08f,
+            _ when enemy.RealmId == "red_anvil_threshold" && normalizedType == FortDamageType.Fire => 0.9f,
             _ => 1f
         };
     }
