@@ -14,13 +14,13 @@ public partial class FortDefenseRuntime : Control
             EventEnemiesForWave(_wave),
             FortDefenseWaveRules.MaxTotalBodiesForWave(_wave));
         // In fast-forward only a scaled sample is spawned. The floor of 18 + wave keeps the sample
-        // from getting too small, and both bounds are capped by the cadence target, so the sample
-        // never exceeds the real count.
+        // from getting too small, and both bounds are capped by the cadence target and the sample
+        // cap, so the sample never exceeds the real count.
         if (_simulationFastForward)
         {
             return Math.Clamp(
                 (int)MathF.Ceiling(cadenceTarget * BalanceSimulationEnemySampleScale),
-                Math.Min(cadenceTarget, 18 + _wave),
+                Math.Min(cadenceTarget, Math.Min(18 + _wave, BalanceSimulationMaxWaveEnemies)),
                 Math.Min(cadenceTarget, BalanceSimulationMaxWaveEnemies));
         }
         return cadenceTarget;

@@ -283,10 +283,11 @@ public partial class FortDefenseRuntime
         );
         if (_simulationFastForward) {
             // In simulation the target is scaled by the sample scale and held between min(base, 18
-            // + wave) and min(base, the simulation cap), so it never exceeds the real target.
+            // + wave, the simulation cap) and min(base, the simulation cap), so it never exceeds the
+            // real target.
             return Math.Clamp(
                 (int)MathF.Ceiling(baseTarget * BalanceSimulationEnemySampleScale),
-                Math.Min(baseTarget, 18 + _wave),
+                Math.Min(baseTarget, Math.Min(18 + _wave, BalanceSimulationMaxWaveEnemies)),
                 Math.Min(baseTarget, BalanceSimulationMaxWaveEnemies)
             );
         }

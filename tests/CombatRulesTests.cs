@@ -230,6 +230,13 @@ public class CombatRulesTests
         int capped = Enumerable.Range(50, 40).First(wave => FortDefenseWaveRules.EnemiesForWave(wave) * 1.25f > FortDefenseWaveRules.MaxTotalBodiesForWave(wave));
         Rules.Set(rt, "_wave", capped);
         Assert.Equal(FortDefenseWaveRules.MaxTotalBodiesForWave(capped), Rules.Call<int>(rt, "CurrentWaveEnemyTarget"));
+
+        // Past wave 122 the fast-forward floor of 18 + wave would pass the sample cap; the event and realm shift samples stop at the cap.
+        int sampleCap = Rules.Const<int>("BalanceSimulationMaxWaveEnemies");
+        Rules.Set(rt, "_simulationFastForward", true);
+        Rules.Set(rt, "_wave", 130);
+        Rules.Set(rt, "_currentRealmShiftId", "sidhe_mound");
+        Assert.Equal((sampleCap, sampleCap), (Rules.Call<int>(rt, "CurrentEventEnemyTarget"), Rules.Call<int>(rt, "CurrentRealmShiftEnemyTarget")));
     }
 
     [Fact]
