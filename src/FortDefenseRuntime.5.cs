@@ -151,12 +151,12 @@ public partial class FortDefenseRuntime : Control
     {
         int max = Math.Max(1, level);
         // Removes the turrets with the least time left until fewer than max are active, so the new
-        // turret fits under the cap. Permanent turrets hold infinite time and sort last, so they
-        // go only after every timed one. Expired entries still in the list also sort first and get
+        // turret fits under the cap. Permanent turrets are neither counted nor removed here.
+        // Expired entries still in the list also sort first and get
         // removed here.
-        while (_sparkTurrets.Count(turret => turret.SecondsRemaining > 0) >= max)
+        while (_sparkTurrets.Count(turret => !turret.IsPermanent && turret.SecondsRemaining > 0) >= max)
         {
-            SparkTurretState oldest = _sparkTurrets.OrderBy(turret => turret.SecondsRemaining).FirstOrDefault();
+            SparkTurretState oldest = _sparkTurrets.Where(turret => !turret.IsPermanent).OrderBy(turret => turret.SecondsRemaining).FirstOrDefault();
             if (oldest == null)
             {
                 break;
@@ -192,7 +192,7 @@ public partial class FortDefenseRuntime : Control
             float angle = -Mathf.Pi / 2f + index * Mathf.Pi * 2f / 3f;
             Vector2 wantedPosition = FortPosition + new Vector2(Mathf.Cos(angle), Mathf.Sin(angle)) * 210f;
             Vector2 position = ClampToCurrentArena(wantedPosition, 135f, 140f, 125f);
-            // The infinite lifetime keeps these turrets out of the oldest-first eviction in
+            // IsPermanent keeps these turrets out of the oldest-first eviction in
             // SummonSparkTurret. IsPermanent also exempts them from expiry in UpdateSparkTurrets.
             // Level is at least 3, and level 1 gives 3.
             _sparkTurrets.Add(new SparkTurretState(position, Math.Max(3, level + 2), double.PositiveInfinity)

@@ -132,6 +132,19 @@ public class WorldRulesTests
     }
 
     [Fact]
+    public void ASummonedSparkTurretEvictsOnlyTimedTurretsUnderItsCap()
+    {
+        using var game = RiRun(out var rt);
+        var turrets = Rules.Get<List<SparkTurretState>>(rt, "_sparkTurrets");
+        Rules.Call(rt, "SummonThreeForgesWatching", Fort, Vector2.Up, 1);
+        Rules.Call(rt, "SummonSparkTurret", Fort, Vector2.Up, 1);
+        var first = turrets.Single(turret => !turret.IsPermanent);
+        Rules.Call(rt, "SummonSparkTurret", Fort, Vector2.Right, 1);
+        Assert.Equal((3, 1), (turrets.Count(turret => turret.IsPermanent), turrets.Count(turret => !turret.IsPermanent)));
+        Assert.DoesNotContain(first, turrets);
+    }
+
+    [Fact]
     public void RealmEchoRepairHealsTheMostDamagedWallsWithinItsCap()
     {
         using var game = RiRun(out var rt);
