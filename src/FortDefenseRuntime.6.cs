@@ -343,11 +343,12 @@ private FortDefenseCheckpointStore CheckpointStore
         }
         var result = CheckpointStore.Read(CheckpointGameVersion());
         _availableCheckpoint = result.Checkpoint;
-        // The store may return an error alongside a checkpoint, and that checkpoint is still kept
-        // as available; the player is shown a neutral message and the detail goes only to the
+        // The store may return an error alongside a checkpoint, and that checkpoint is then not
+        // kept as available; the player is shown a neutral message and the detail goes only to the
         // warning log.
         if (!string.IsNullOrWhiteSpace(result.Error))
         {
+            _availableCheckpoint = null;
             _checkpointStatusMessage
                 = "A saved defense could not be resumed and was set aside. You can start a new defense.";
             GD.PushWarning($"Saved defense rejected: {result.Error}");
