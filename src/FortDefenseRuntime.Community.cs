@@ -113,6 +113,7 @@ public partial class FortDefenseRuntime
         }
         finally
         {
+            _communityBusy = false;
             RefreshCommunityControls();
             RedirectToOnlineGateIfRequired();
         }
