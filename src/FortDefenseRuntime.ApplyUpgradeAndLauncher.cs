@@ -342,7 +342,7 @@ public partial class FortDefenseRuntime : Control
             else if (id == "clan_storehouses" || id == "granaries")
             {
                 _fortMaxHp += 45 + _upgradeLevels["granaries"] * 12;
-                RepairFort(80 + _upgradeLevels["clan_storehouses"] * ClanLevelCap);
+                RepairFort(80 + _upgradeLevels["clan_storehouses"] * 20);
             }
             else if (id == "sacred_well")
             {
@@ -369,9 +369,9 @@ public partial class FortDefenseRuntime : Control
             }
             else if (id == "ritual_circle" || id == "moon_ritual")
             {
-                // The repair base reuses the stall-tick constant (90), plus 35 per moon ritual
+                // The repair base is 90, plus 35 per moon ritual
                 // level.
-                RepairFort(BalanceSimulationStallTicks + _upgradeLevels["moon_ritual"] * 35);
+                RepairFort(90 + _upgradeLevels["moon_ritual"] * 35);
             }
             else if (id == "morale_feast" || id == "victory_feast")
             {
@@ -383,7 +383,7 @@ public partial class FortDefenseRuntime : Control
             {
                 _weatherTimer = 0;
                 AddVfx("upgrade.weather_rites", FortPosition,
-                    OghamSocketRadius, MusicFadeSeconds);
+                    420.0f, 0.65);
             }
             else if (id == "terrain_works" || id == "stone_walls" || id == "hill_fort")
             {
@@ -399,7 +399,7 @@ public partial class FortDefenseRuntime : Control
                     // layout.
                     _wallSegments.Clear();
                     EnsureWallSegments();
-                    PlaySfx("wall.build", 1f, DotDamageNumberCooldownSeconds);
+                    PlaySfx("wall.build", 1f, 0.2);
                 }
                 else if (id == "emergency_wall_patch")
                 {
@@ -452,7 +452,7 @@ public partial class FortDefenseRuntime : Control
                 RepairFort(45);
                 AddVfx(
                     "upgrade.sacred_ogham", FortPosition, 320f,
-                    MusicFadeSeconds);
+                    0.65);
             }
             else if (id == "great_forge")
             {
@@ -460,7 +460,7 @@ public partial class FortDefenseRuntime : Control
                 RepairFort(45);
                 AddVfx(
                     "vfx.forge_burst", FortPosition, 320f,
-                    MusicFadeSeconds);
+                    0.65);
             }
             else if (id == "master_smith")
             {
@@ -468,10 +468,10 @@ public partial class FortDefenseRuntime : Control
             }
             else if (id == "drunken_warrior")
             {
-                // Reuses the grid scroll height (260) as the vertical offset below the fort.
-                _drunkenWarriorPosition = FortPosition + new Vector2(-280, OwnedUpgradeGridScrollHeight);
+                // The warrior starts 260 below the fort and 280 to its left.
+                _drunkenWarriorPosition = FortPosition + new Vector2(-280, 260.0f);
                 _drunkenWarriorTimer = 0;
-                AddVfx("vfx.drunken_whirl", _drunkenWarriorPosition, DrunkenWarriorRadius(), MusicFadeSeconds);
+                AddVfx("vfx.drunken_whirl", _drunkenWarriorPosition, DrunkenWarriorRadius(), 0.65);
             }
             else if (id == "drunken_bard")
             {
@@ -484,8 +484,8 @@ public partial class FortDefenseRuntime : Control
             _championUpgradeLevels[id]++;
             if (id == "oathbond")
             {
-                // Reuses the damage scale constant (32) as the max health gain.
-                _fortMaxHp += PureDamageSnapshotDamageScale;
+                // Max health rises by 32.
+                _fortMaxHp += 32f;
                 _fortHp = Math.Min(_fortMaxHp, _fortHp + 46);
             }
             else if (id == "mastery")

@@ -78,9 +78,9 @@ public partial class FortDefenseRuntime
 	{
 		StartClanForSmoke("clan.ri");
 		_fortHp = 0;
-		// Passing the diagnostics threshold as delta with fort HP at 0 forces one update tick to
+		// Passing a 0.01 s delta with fort HP at 0 forces one update tick to
 		// evaluate defeat. The return value reports whether the phase actually switched to Defeat.
-		UpdatePlaying(DiagnosticsStageLogThresholdSeconds, true);
+		UpdatePlaying(0.01, true);
 		return _phase == GamePhase.Defeat;
 	}
 
@@ -116,7 +116,7 @@ public partial class FortDefenseRuntime
 		// test. After each tick every enemy is zeroed and culled, so the wave should end quickly.
 		while (_phase == GamePhase.Playing && guard++ < 4000)
 		{
-			UpdatePlaying(ProjectileTrailTickSeconds, true);
+			UpdatePlaying(0.18, true);
 			foreach (var enemy in _enemies)
 			{
 				enemy.Hp = 0;

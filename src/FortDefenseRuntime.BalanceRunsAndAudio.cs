@@ -197,7 +197,7 @@ public string RunPureDamagePathSimulationReportForSmoke(string outputPath)
             results,
             "Tír Idir: Fort Defense Pure Damage Path Report",
             PureDamagePathPlans.Length,
-            NamedEnemyExtraSlotChancePerThousand,
+            100,
             "mature wave-100 Melee, Projectile, Fire, Frost, Spirit, Bleed, and Siege snapshots with one shared defensive baseline",
             true);
         Directory.CreateDirectory(Path.GetDirectoryName(outputPath) is { Length: > 0 } directory ? directory : ".");
@@ -447,12 +447,12 @@ private void ResolveAggregateBalanceWave(string plan)
     var bossWave = _bossFightActive || IsBossWave(wave);
     var rivalWave = _rivalFightActive || IsRivalWave(wave);
     // Boss and rival enemy counts are based on the previous wave's size, with floors: a boss wave
-    // has at least the clan level cap of extra enemies, and a rival wave has at least 28 enemies
+    // has at least 20 extra enemies, and a rival wave has at least 28 enemies
     // in total.
     var enemyCount = eventWave
         ? EventEnemiesForWave(wave)
         : bossWave
-            ? Math.Max(1, BossCountForWave(wave)) * 6 + Math.Max(ClanLevelCap, EnemiesForWave(Math.Max(1, wave - 1)) / 4)
+            ? Math.Max(1, BossCountForWave(wave)) * 6 + Math.Max(20, EnemiesForWave(Math.Max(1, wave - 1)) / 4)
             : rivalWave
                 ? Math.Max(28, EnemiesForWave(Math.Max(1, wave - 1)) / 3)
                 : Math.Max(1, EnemiesForWave(wave));
@@ -465,7 +465,7 @@ private void ResolveAggregateBalanceWave(string plan)
     if (bossWave)
         enemyHealthPool += BossCountForWave(wave) * (1_100f + wave * 230f);
     if (rivalWave)
-        enemyHealthPool += MaxActiveVfx + wave * 150f;
+        enemyHealthPool += 900 + wave * 150f;
     if (eventWave)
         enemyHealthPool *= 1.12f;
     // Pure snapshots multiply every contribution by 32 and the mitigation by 4. This lets a
@@ -509,11 +509,11 @@ private void ResolveAggregateBalanceWave(string plan)
     // The coverage bands scale fort loss. At 1.18 or more the loss is multiplied by 0.30, from
     // 0.92 up by 0.55, and below 0.58 by 1.45. Between 0.58 and 0.92 it is left unscaled.
     if (incomingCoverage >= 1.18f)
-        automatedArcherDamage *= ShatteredMercyEchoDamageMultiplier;
+        automatedArcherDamage *= 0.30f;
     else if (incomingCoverage >= 0.92f)
         automatedArcherDamage *= 0.55f;
     else if (incomingCoverage < 0.58f)
-        automatedArcherDamage *= BossAddSpawnBase;
+        automatedArcherDamage *= 1.45f;
 
     if (_upgradeLevels["outer_palisade_ring"] > 0)
     {

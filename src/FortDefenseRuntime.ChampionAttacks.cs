@@ -26,7 +26,7 @@ public partial class FortDefenseRuntime : GodotControl
 		// The investment bonus is 0.025 per point, capped at 0.75. Past wave 40 it grows by a
 		// further 30% every 40 waves, and the total is capped at 1.25. For example, 20 points at
 		// wave 80 gives 0.5 * 1.3 = 0.65.
-		return _majorUpgradeLevels["hundred_blows_oath"] <= 0 ? 0f : Math.Min(1.25f, Math.Min(0.75f, MeleePathInvestment() * 0.025f) * (1f + Math.Max(0, _wave - 40) / 40f * ShatteredMercyEchoDamageMultiplier));
+		return _majorUpgradeLevels["hundred_blows_oath"] <= 0 ? 0f : Math.Min(1.25f, Math.Min(0.75f, MeleePathInvestment() * 0.025f) * (1f + Math.Max(0, _wave - 40) / 40f * 0.30f));
 	}
 
 	private float WoundKeepsCountBonus()
@@ -183,7 +183,7 @@ public partial class FortDefenseRuntime : GodotControl
 			{
 				if (manual)
 				{
-					AddVfx("vfx.warrior_cleave", origin + aimDirection.Normalized() * 42f, EnemySpatialCellSize, ProjectileTrailTickSeconds);
+					AddVfx("vfx.warrior_cleave", origin + aimDirection.Normalized() * 42f, 86f, 0.18);
 				}
 				return aimDirection;
 			}
@@ -276,8 +276,8 @@ public partial class FortDefenseRuntime : GodotControl
 		}
 		var direction = projectile.Velocity.LengthSquared() <= 0f ? Vector2.Up : projectile.Velocity.Normalized();
 		// The segment is at least 160 long. With speed 620 and life 1.0 it reaches 620 ahead; life
-		// is floored at the aura tick (0.12) so short-lived shots still sweep a little.
-		var end = projectile.Position + direction * Math.Max(160f, projectile.Velocity.Length() * (float)Math.Max(EnemyAuraTickSeconds, projectile.Life));
+		// is floored at 0.12 so short-lived shots still sweep a little.
+		var end = projectile.Position + direction * Math.Max(160f, projectile.Velocity.Length() * (float)Math.Max(0.12, projectile.Life));
 		// This uses the first living enemy whose distance to the flight segment is within its
 		// radius plus 24 (34 for spears), nearest to the start. If none lies on the path, it falls
 		// back to the nearest living enemy anywhere, so a fast-forwarded shot always lands while
@@ -302,7 +302,7 @@ public partial class FortDefenseRuntime : GodotControl
 		{
 			direction = Vector2.Right;
 		}
-		var life = Math.Clamp(origin.DistanceTo(target) / speed + ProjectileTrailTickSeconds, 0.25, 1.1);
+		var life = Math.Clamp(origin.DistanceTo(target) / speed + 0.18, 0.25, 1.1);
 		FireProjectile(origin, direction.Normalized(), 0f, ProjectileKind.Visual, life, speed, source, spriteKey);
 	}
 
@@ -318,7 +318,7 @@ public partial class FortDefenseRuntime : GodotControl
 		{
 			// Each level adds 0.06 to the damage share (0.88 at level 1), 0.04 s of life and 28 to
 			// the speed.
-			FireProjectile(origin, direction.Rotated((i - center) * 0.16f), damage * (0.82f + spears * BalanceSimulationEnemySampleScale), ProjectileKind.Spear, 0.38 + spears * 0.04, 590 + spears * 28, FortDefenseDamageSources.OathSpears, "", FortDamageType.Siege);
+			FireProjectile(origin, direction.Rotated((i - center) * 0.16f), damage * (0.82f + spears * 0.06f), ProjectileKind.Spear, 0.38 + spears * 0.04, 590 + spears * 28, FortDefenseDamageSources.OathSpears, "", FortDamageType.Siege);
 		}
 	}
 
@@ -409,10 +409,10 @@ public partial class FortDefenseRuntime : GodotControl
 		}
 		var level = _majorUpgradeLevels["third_skill"];
 		// Repair is 140 plus 55 per level.
-		RepairFort(BalanceSimulationMaxWaveEnemies + level * 55);
+		RepairFort(140 + level * 55);
 		AddEffect("truth_beacon", AbilityDuration(4.5 + level * 0.8));
 		// The field lasts 3.6 s plus 0.65 s per level before duration modifiers.
-		AddTideChannelField(FortPosition, 540 + level * 65, AbilityDuration(3.6 + level * MusicFadeSeconds));
+		AddTideChannelField(FortPosition, 540 + level * 65, AbilityDuration(3.6 + level * 0.65));
 		DamageEnemiesNear(FortPosition, 480 + level * 70, ChampionDamage(_clan) * (0.65f + level * 0.18f), "Fifth Peace", FortDamageType.Spirit);
 		KnockEnemiesBack(FortPosition, 540 + level * 70, 68 + level * 16);
 		AddVfx("vfx.truth_beam", FortPosition, 480 + level * 60, 0.95d);

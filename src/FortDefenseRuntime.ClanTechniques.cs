@@ -103,8 +103,8 @@ public partial class FortDefenseRuntime : Control
                 {
                     ally.AimDirection = PerformChampionAttack(ally.Clan, ally.Position, ally.AimDirection, false, target, 0.72f);
                     // Ally attacks are 8% slower than the base cooldown and never faster than
-                    // ProjectileTrailTickSeconds.
-                    ally.AttackCooldown = Math.Max(ProjectileTrailTickSeconds, ally.Clan.Champion.AttackCooldown * AttackCooldownMultiplier() * 1.08);
+                    // 0.18 s.
+                    ally.AttackCooldown = Math.Max(0.18, ally.Clan.Champion.AttackCooldown * AttackCooldownMultiplier() * 1.08);
                 }
 
                 if (ally.AbilityOneCooldown <= 0 && _enemies.Count > 0)
@@ -126,7 +126,7 @@ public partial class FortDefenseRuntime : Control
                     RepairFort(70f);
                     DamageEnemiesNear(ally.Position, 360f, ChampionDamage(ally.Clan, 0.42f), ally.Clan.Champion.Name ?? string.Empty, ChampionBasicDamageType(ally.Clan), true);
                     KnockEnemiesBack(ally.Position, 380f, 42f);
-                    AddVfx("vfx.chain_arrow", ally.Position, 280f, MistFieldExitLingerSeconds);
+                    AddVfx("vfx.chain_arrow", ally.Position, 280f, 0.72);
                     ally.AbilityThreeCooldown = AbilityCooldown(20 + index);
                 }
                 if (_majorUpgradeLevels["flail_aura"] > 0 && ally.FlailTimer <= 0)
@@ -134,7 +134,7 @@ public partial class FortDefenseRuntime : Control
                     int radius = ally.Clan.Champion.AttackStyle == AttackStyle.MeleeCleave ? 160 : 112;
                     DamageEnemiesNearWithMelee(ally.Position, radius, ChampionDamage(ally.Clan, 0.2f) * PassiveMeleeDamageMultiplier(), FortDefenseDamageSources.FlailAura, 64, 0.55f);
                     AddVfx("vfx.flail_aura", ally.Position, radius, 0.36);
-                    ally.FlailTimer = ally.Clan.Champion.AttackStyle == AttackStyle.MeleeCleave ? 0.42 : MusicFadeSeconds;
+                    ally.FlailTimer = ally.Clan.Champion.AttackStyle == AttackStyle.MeleeCleave ? 0.42 : 0.65;
                 }
                 // Each ally tries all three clan technique slots every frame.
                 // UseClanTechniqueForClan rejects any slot that is still on cooldown or has level
@@ -200,7 +200,7 @@ public partial class FortDefenseRuntime : Control
                 AimDirection = direction,
                 IsPermanent = true,
                 IsLarge = true,
-                FireCooldown = 0.1 + index * EnemyAuraTickSeconds,
+                FireCooldown = 0.1 + index * 0.12,
                 StatusCycle = index
             });
             AddVfx("upgrade.mythic_tech_three_forges_watching", position, 150f, 0.7);
@@ -266,7 +266,7 @@ public partial class FortDefenseRuntime : Control
         {
             // The sound plays only when the mythic upgrade is owned. The key drops "tech_", so
             // "tech_three_forges_watching" plays "mythic_technique.three_forges_watching".
-            PlaySfx("mythic_technique." + id.Replace("tech_", string.Empty, StringComparison.Ordinal), 1f, MistFieldContactIntervalSeconds);
+            PlaySfx("mythic_technique." + id.Replace("tech_", string.Empty, StringComparison.Ordinal), 1f, 0.35);
         }
     }
 
@@ -362,7 +362,7 @@ public partial class FortDefenseRuntime : Control
         foreach (EnemyState enemy in pulseTargets)
         {
             DealDamage(enemy, damage, FortDefenseDamageSources.WinterEngine, false, true, true, true);
-            ApplyChill(enemy, GroundFieldInteractionPairCooldownSeconds + level * 0.035);
+            ApplyChill(enemy, 1.25 + level * 0.035);
             if (_upgradeLevels["sidhe_mist"] > 0 || _majorUpgradeLevels["mist_sidhe"] > 0 || _majorUpgradeLevels["lake_remembers_winter"] > 0)
             {
                 ApplyMist(enemy, 1 + level * 0.025);
@@ -378,7 +378,7 @@ public partial class FortDefenseRuntime : Control
             }
         }
         AddVfx("vfx.winter_engine_pulse", center, radius + 35, 0.42);
-        PlaySfx("floor.winter_engine", 0.95f + _random.NextSingle() * 0.08f, EnemyTargetRefreshSeconds);
+        PlaySfx("floor.winter_engine", 0.95f + _random.NextSingle() * 0.08f, 0.16);
     }
 
     private int ClanTechniqueInvestment()
@@ -409,7 +409,7 @@ public partial class FortDefenseRuntime : Control
         }
         // The interval shrinks with investment but never goes below 0.85 s before the cadence
         // multiplier.
-        _techniqueEchoTimer = Math.Max(0.85, 2.6 - level * EnemyAuraTickSeconds) * PassiveCadenceMultiplier();
+        _techniqueEchoTimer = Math.Max(0.85, 2.6 - level * 0.12) * PassiveCadenceMultiplier();
         // Targets the living enemy nearest the player, not the one nearest the fort. This returns
         // early when every enemy in the list is dead.
         EnemyState target = _enemies.Where(enemy => enemy.Hp > 0).OrderBy(enemy => enemy.Position.DistanceTo(_playerPosition)).FirstOrDefault();
@@ -462,9 +462,9 @@ public partial class FortDefenseRuntime : Control
             return;
         }
         _musteringPulseTimer = Math.Max(1.2, 3.4 - types * 0.22) * PassiveCadenceMultiplier();
-        // Heals and restores damage only for the first ConversionOathGuaranteeWave living troops.
+        // Heals and restores damage only for the first 48 living troops.
         // Damage is never lowered below its current value.
-        foreach (TroopState troop in _troops.Where(troop => troop.Hp > 0).Take(ConversionOathGuaranteeWave))
+        foreach (TroopState troop in _troops.Where(troop => troop.Hp > 0).Take(48))
         {
             troop.Hp = Math.Min(troop.MaxHp, troop.Hp + 10 + types * 5);
             troop.Damage = Math.Max(troop.Damage, TroopDamage(troop.Kind));
@@ -488,7 +488,7 @@ public partial class FortDefenseRuntime : Control
         }
         DamageEnemiesNear(FortPosition, 420 + types * 28, (10 + types * 7 + _majorUpgradeLevels["mustering_grounds"] * 12) * PassiveDamageMultiplier(), "Mustering Pulse", FortDamageType.Siege);
         AddVfx("vfx.mustering_pulse", FortPosition, 340 + types * 34, 0.46);
-        PlaySfx("floor.mustering_pulse", 0.96f + _random.NextSingle() * 0.08f, ProjectileTrailTickSeconds);
+        PlaySfx("floor.mustering_pulse", 0.96f + _random.NextSingle() * 0.08f, 0.18);
     }
 
     private bool UseClanTechnique(int slot, bool automatic = false)

@@ -24,11 +24,11 @@ namespace MelreDex.Runtime
             // a 300 damage crit gives 145 + 54 = 199.
             AddVfx(CriticalVfxKey(profile), enemy.Position, 145f + Math.Min(90f, appliedDamage * 0.18f), 0.48);
             // Pitch varies between 0.95 and 1.05 so repeated crits do not sound identical.
-            PlaySfx("critical." + CriticalIdentityName(profile), 0.95f + _random.NextSingle() * 0.1f, EnemyTargetRefreshSeconds);
+            PlaySfx("critical." + CriticalIdentityName(profile), 0.95f + _random.NextSingle() * 0.1f, 0.16);
             switch (profile.Category)
             {
                 case FortDamageCategory.Melee:
-                    ApplyFracture(enemy, MusicFadeSeconds);
+                    ApplyFracture(enemy, 0.65);
                     DamageEnemiesNearDerived(enemy.Position, 96f, appliedDamage * 0.18f, FortDefenseDamageSources.MeleeCriticalCleave);
                     if (_clan.Id == "clan.luatha")
                     {
@@ -40,7 +40,7 @@ namespace MelreDex.Runtime
                     // The ricochet picks the nearest other living enemy within range. If there is
                     // none, it is skipped.
                     EnemyState ricochet = _enemies
-                        .Where(item => item != enemy && item.Hp > 0f && item.Position.DistanceTo(enemy.Position) <= AreaRadius(OwnedUpgradeGridScrollHeight))
+                        .Where(item => item != enemy && item.Hp > 0f && item.Position.DistanceTo(enemy.Position) <= AreaRadius(260.0f))
                         .OrderBy(item => item.Position.DistanceTo(enemy.Position))
                         .FirstOrDefault();
 
@@ -58,7 +58,7 @@ namespace MelreDex.Runtime
                     break;
                 case FortDamageCategory.Siege:
                     float siegeStrength = _clan.Id == "clan.ri" ? 1.35f : 1f;
-                    KnockEnemiesBack(enemy.Position, 180f, PureDamageSnapshotDamageScale * siegeStrength);
+                    KnockEnemiesBack(enemy.Position, 180f, 32f * siegeStrength);
                     ApplyExposed(enemy, 0.9 + (siegeStrength * 0.30));
                     // The extra stagger damage applies only to large, boss or siege-named enemies.
                     // It is divided by the passive siege multiplier, presumably because that
@@ -85,7 +85,7 @@ namespace MelreDex.Runtime
                     // Otherwise it only chills.
                     if (HasChillStatus(enemy) && !enemy.IsBoss)
                     {
-                        ApplyFreeze(enemy, _clan.Id == "clan.siocain" ? 0.58 : MistFieldContactIntervalSeconds);
+                        ApplyFreeze(enemy, _clan.Id == "clan.siocain" ? 0.58 : 0.35);
                     }
                     else
                     {
@@ -105,7 +105,7 @@ namespace MelreDex.Runtime
                     break;
                 case FortDamageType.Spirit:
                     ApplyExposed(enemy, _clan.Id == "clan.solais" ? 1.7 : 1.2);
-                    DamageEnemiesNearDerived(enemy.Position, 120f, appliedDamage * (_clan.Id == "clan.solais" ? ControllerAimDeadzone : 0.14f) / SpiritMythicPotencyMultiplier(), FortDefenseDamageSources.SpiritCriticalEcho);
+                    DamageEnemiesNearDerived(enemy.Position, 120f, appliedDamage * (_clan.Id == "clan.solais" ? 0.22f : 0.14f) / SpiritMythicPotencyMultiplier(), FortDefenseDamageSources.SpiritCriticalEcho);
                     break;
                 case FortDamageType.Bleed:
                     float bleedStrength = _clan.Id == "clan.ceardai" ? 1.18f : 1f;
@@ -122,9 +122,9 @@ namespace MelreDex.Runtime
         /// </summary>
         private void ReduceLuathaCriticalCooldowns()
         {
-            _abilityOneCooldown = Math.Max(0.0, _abilityOneCooldown - MistFieldContactIntervalSeconds);
-            _abilityTwoCooldown = Math.Max(0.0, _abilityTwoCooldown - MistFieldContactIntervalSeconds);
-            _abilityThreeCooldown = Math.Max(0.0, _abilityThreeCooldown - MistFieldContactIntervalSeconds);
+            _abilityOneCooldown = Math.Max(0.0, _abilityOneCooldown - 0.35);
+            _abilityTwoCooldown = Math.Max(0.0, _abilityTwoCooldown - 0.35);
+            _abilityThreeCooldown = Math.Max(0.0, _abilityThreeCooldown - 0.35);
             // The keys are copied to a scratch list first because writing to a Dictionary while
             // enumerating its keys throws.
             _stringScratch.Clear();
@@ -135,7 +135,7 @@ namespace MelreDex.Runtime
 
             foreach (string id in _stringScratch)
             {
-                _clanAbilityTimers[id] = Math.Max(0.0, _clanAbilityTimers[id] - MistFieldContactIntervalSeconds);
+                _clanAbilityTimers[id] = Math.Max(0.0, _clanAbilityTimers[id] - 0.35);
             }
         }
 
@@ -253,7 +253,7 @@ namespace MelreDex.Runtime
                         }
                     }
 
-                    AddVfx(_upgradeLevels["banner_red_snow"] > 0 ? "vfx.red_snow_banner" : "vfx.warrior_cleave", defeated.Position, cleaveRadius + ConversionOathGuaranteeWave + _upgradeLevels["banner_red_snow"] * 18, 0.45);
+                    AddVfx(_upgradeLevels["banner_red_snow"] > 0 ? "vfx.red_snow_banner" : "vfx.warrior_cleave", defeated.Position, cleaveRadius + 48 + _upgradeLevels["banner_red_snow"] * 18, 0.45);
                 }
             }
 
@@ -272,12 +272,12 @@ namespace MelreDex.Runtime
                         ApplyBleed(target, 10 + _upgradeLevels["wolf_hunters"] * 7 + _majorUpgradeLevels["wolf_bleed"] * 10, 3.2 + _upgradeLevels["wolf_sidhe_bond"] * 0.22, FortDefenseDamageSources.PackPounce);
                         if (_upgradeLevels["frost_bitten_fangs"] > 0)
                         {
-                            ApplyChill(target, 0.9 + _upgradeLevels["frost_bitten_fangs"] * DotDamageNumberCooldownSeconds);
+                            ApplyChill(target, 0.9 + _upgradeLevels["frost_bitten_fangs"] * 0.2);
                         }
 
                         if (_upgradeLevels["wolf_winter_hunt"] > 0)
                         {
-                            ApplyMist(target, 0.8 + _upgradeLevels["wolf_winter_hunt"] * EnemyTargetRefreshSeconds);
+                            ApplyMist(target, 0.8 + _upgradeLevels["wolf_winter_hunt"] * 0.16);
                             ApplyChill(target, 0.9 + _upgradeLevels["wolf_winter_hunt"] * 0.22);
                             if (HasBleedStatus(target))
                             {
@@ -305,7 +305,7 @@ namespace MelreDex.Runtime
                     foreach (EnemyState target in _enemies.Where(enemy => enemy.Hp > 0f && enemy.Position.DistanceTo(defeated.Position) <= AreaRadius(160 + _upgradeLevels["raven_white_fog"] * 24)).Take(6 + _upgradeLevels["raven_white_fog"]))
                     {
                         ApplyMist(target, 1.4 + _upgradeLevels["raven_white_fog"] * 0.28);
-                        ApplyChill(target, 0.55 + _upgradeLevels["raven_white_fog"] * EnemyTargetRefreshSeconds);
+                        ApplyChill(target, 0.55 + _upgradeLevels["raven_white_fog"] * 0.16);
                     }
 
                     AddVfx("vfx.mist_chill_patch", defeated.Position, 190 + _upgradeLevels["raven_white_fog"] * 26, 0.55);
@@ -328,18 +328,18 @@ namespace MelreDex.Runtime
             float talentPotency = 1f +
                 TalentRank("siocain_white_mist") * 0.035f +
                 TalentRank("siocain_black_ice") * 0.045f +
-                TalentRank("siocain_shatter_vow") * BalanceSimulationEnemySampleScale +
+                TalentRank("siocain_shatter_vow") * 0.06f +
                 TalentRank("siocain_lake_memory") * 0.055f +
                 TalentRank("siocain_white_world_capstone") * 0.08f;
             float siocainRadiusBonus = 1f +
                 TalentRank("siocain_black_ice") * 0.018f +
                 TalentRank("siocain_shatter_vow") * 0.026f +
-                TalentRank("siocain_lake_memory") * AoeReachRadiusPerLevel;
+                TalentRank("siocain_lake_memory") * 0.02f;
             List<EnemyState> affected = _enemies
                 .Where(enemy => enemy.Hp > 0f && enemy.Position.DistanceTo(position) <= AreaRadius(radius * siocainRadiusBonus))
                 .Take(18 + TalentRank("siocain_black_ice") + TalentRank("siocain_lake_memory") * 2 + TalentRank("siocain_white_world_capstone") * 3)
                 .ToList();
-            float amount = 70f + _wave * 3f + _majorUpgradeLevels["frozen_oath_rings"] * 24 + _majorUpgradeLevels["lake_remembers_winter"] * 32 + _upgradeLevels["black_ice_moat"] * 16 + _upgradeLevels["winter_tide"] * 12 + _upgradeLevels["winter_frost"] * 10 + TalentRank("siocain_lake_memory") * 28 + TalentRank("siocain_white_world_capstone") * ConversionOathGuaranteeWave;
+            float amount = 70f + _wave * 3f + _majorUpgradeLevels["frozen_oath_rings"] * 24 + _majorUpgradeLevels["lake_remembers_winter"] * 32 + _upgradeLevels["black_ice_moat"] * 16 + _upgradeLevels["winter_tide"] * 12 + _upgradeLevels["winter_frost"] * 10 + TalentRank("siocain_lake_memory") * 28 + TalentRank("siocain_white_world_capstone") * 48;
             float totalDamage = Math.Max(damage, amount);
             // With no targets, the pool is 0 and the division is skipped.
             float each = affected.Count == 0 ? 0f : (totalDamage * Math.Clamp(damageMultiplier, 0f, 1f)) / affected.Count;
@@ -349,7 +349,7 @@ namespace MelreDex.Runtime
                     enemy,
                     each * PassiveSpellPotencyMultiplier() * talentPotency,
                     source);
-                double chillDuration = 1 + _majorUpgradeLevels["lake_remembers_winter"] * DotDamageNumberCooldownSeconds + _upgradeLevels["frostroot_thicket"] * EnemyAuraTickSeconds;
+                double chillDuration = 1 + _majorUpgradeLevels["lake_remembers_winter"] * 0.2 + _upgradeLevels["frostroot_thicket"] * 0.12;
                 // When secondary effects are off, chill and mist use the direct setters, which
                 // presumably keeps a shatter from starting another shatter.
                 if (allowSecondaryEffects)
@@ -363,7 +363,7 @@ namespace MelreDex.Runtime
 
                 if (_majorUpgradeLevels["lake_remembers_winter"] > 0 || _majorUpgradeLevels["mist_sidhe"] > 0)
                 {
-                    double mistDuration = 0.8 + _majorUpgradeLevels["lake_remembers_winter"] * 0.15 + _majorUpgradeLevels["mist_sidhe"] * EnemyAuraTickSeconds;
+                    double mistDuration = 0.8 + _majorUpgradeLevels["lake_remembers_winter"] * 0.15 + _majorUpgradeLevels["mist_sidhe"] * 0.12;
                     if (allowSecondaryEffects)
                     {
                         ApplyMist(enemy, mistDuration);

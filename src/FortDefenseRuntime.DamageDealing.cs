@@ -14,7 +14,7 @@ public partial class FortDefenseRuntime : Control
         return FortDamageProfile.NormalizeType(incomingType) switch
         {
             FortDamageType.Fire => System.Math.Max(0.70f, 1 - (_upgradeLevels["hearth"] * 0.035f) - (_upgradeLevels["tide_moat"] * 0.03f) - (_upgradeLevels["driving_rain"] * 0.03f) - (_upgradeLevels.GetValueOrDefault("realm_echo_red_anvil_threshold_mercy_hearth") * 0.04f)),
-            FortDamageType.Frost => System.Math.Max(0.72f, 1 - (_upgradeLevels["winter_tide"] * 0.03f) - (_upgradeLevels["black_ice_moat"] * 0.035f) - (_upgradeLevels["hearth"] * AoeReachRadiusPerLevel) - (_upgradeLevels.GetValueOrDefault("realm_echo_drowned_sea_road_drowned_repair") * 0.035f)),
+            FortDamageType.Frost => System.Math.Max(0.72f, 1 - (_upgradeLevels["winter_tide"] * 0.03f) - (_upgradeLevels["black_ice_moat"] * 0.035f) - (_upgradeLevels["hearth"] * 0.02f) - (_upgradeLevels.GetValueOrDefault("realm_echo_drowned_sea_road_drowned_repair") * 0.035f)),
             FortDamageType.Spirit => System.Math.Max(0.70f, 1 - (_upgradeLevels["ward"] * 0.04f) - (_upgradeLevels["truth_ogham"] * 0.035f) - (_championUpgradeLevels["oathbond"] * 0.022f) - (_upgradeLevels.GetValueOrDefault("realm_echo_sidhe_mound_unclouded_ring") * 0.04f)),
             FortDamageType.Bleed => System.Math.Max(0.72f, 1 - (_upgradeLevels["thorn_woven_walls"] * 0.035f) - (_upgradeLevels["repair_crews"] * 0.03f) - (_upgradeLevels.GetValueOrDefault("realm_echo_blackthorn_grove_remembered_wound") * 0.04f)),
             _ => 1
@@ -30,11 +30,11 @@ public partial class FortDefenseRuntime : Control
                 - (_upgradeLevels["stone_outworks"] * 0.045f)
                 - (_upgradeLevels["ogham_sealed_outworks"] * 0.03f)
                 - (_majorUpgradeLevels["great_palisade"] * 0.045f)
-                - (TalentRank("ri_gate_memory") * AoeReachRadiusPerLevel)
+                - (TalentRank("ri_gate_memory") * 0.02f)
                 - (TalentRank("ceardai_siege_rivets") * 0.016f)
                 - (_upgradeLevels.GetValueOrDefault("realm_echo_fomorian_shore_broken_surf") * 0.04f)),
             FortDamageCategory.Projectile => System.Math.Max(0.76f, 1
-                - (_upgradeLevels["watchtower"] * AoeReachRadiusPerLevel)
+                - (_upgradeLevels["watchtower"] * 0.02f)
                 - (_upgradeLevels["strong_winds"] * 0.025f)
                 - (_upgradeLevels["shield_banner"] * 0.025f)
                 - (TalentRank("farraige_mist_sail_bridge") * 0.012f)),
@@ -59,11 +59,11 @@ public partial class FortDefenseRuntime : Control
             - (TalentRank("luatha_name_thread") * 0.03f)
             - (TalentRank("luatha_dawn_without_waste") * 0.035f));
         multiplier *= System.Math.Max(0.68f, 1f - _championUpgradeLevels["focus"] * 0.07f);
-        multiplier *= System.Math.Max(0.72f, 1 - (_championUpgradeLevels["battle_trance"] * BalanceSimulationEnemySampleScale));
-        multiplier *= System.Math.Max(0.62f, 1 - (_majorUpgradeLevels["sidhe_step"] * 0.045f) - (_majorUpgradeLevels["oath_overflow"] * AoeReachRadiusPerLevel));
+        multiplier *= System.Math.Max(0.72f, 1 - (_championUpgradeLevels["battle_trance"] * 0.06f));
+        multiplier *= System.Math.Max(0.62f, 1 - (_majorUpgradeLevels["sidhe_step"] * 0.045f) - (_majorUpgradeLevels["oath_overflow"] * 0.02f));
         multiplier *= System.Math.Max(0.78f, 1
             - (_upgradeLevels.GetValueOrDefault("realm_echo_sidhe_mound_quiet_step") * 0.03f)
-            - (_upgradeLevels.GetValueOrDefault("realm_echo_red_anvil_threshold_red_anvil_word") * AoeReachRadiusPerLevel));
+            - (_upgradeLevels.GetValueOrDefault("realm_echo_red_anvil_threshold_red_anvil_word") * 0.02f));
         if (HasEffect("realm_sidhe_quiet_step")) multiplier *= 0.94f;
         if (HasEffect("realm_red_anvil_word")) multiplier *= 0.96f;
         multiplier *= PassiveCadenceMultiplier();
@@ -74,9 +74,9 @@ public partial class FortDefenseRuntime : Control
 
     private float ChampionAttackRange(ChampionDefinition champion)
     {
-        // Focus adds 22 range per level, taken from the constant's value, and oathbond adds 8; for
+        // Focus adds 22 range per level and oathbond adds 8; for
         // example, focus 2 adds 44.
-        return champion.AttackRange + _championUpgradeLevels["focus"] * NamedEnemyGuaranteeWave + _championUpgradeLevels["oathbond"] * 8;
+        return champion.AttackRange + _championUpgradeLevels["focus"] * 22 + _championUpgradeLevels["oathbond"] * 8;
     }
 
     private float ChampionMovementSpeed(float baseSpeed, float fleetFootSpeedPerLevel)
@@ -89,10 +89,10 @@ public partial class FortDefenseRuntime : Control
         // The cooldown never goes below 2 seconds. Mastery removes 1.25 s per level before the
         // multipliers; for example, base 12 with mastery 2 and focus 2 gives (12 - 2.5 - 0.5) = 9
         // before scaling.
-        return System.Math.Max(2, (baseCooldown - _championUpgradeLevels["mastery"] * GroundFieldInteractionPairCooldownSeconds - _championUpgradeLevels["focus"] * 0.25) * PassiveCadenceMultiplier() * System.Math.Max(0.7f, 1f - _majorUpgradeLevels["sidhe_step"] * 0.05f)
+        return System.Math.Max(2, (baseCooldown - _championUpgradeLevels["mastery"] * 1.25 - _championUpgradeLevels["focus"] * 0.25) * PassiveCadenceMultiplier() * System.Math.Max(0.7f, 1f - _majorUpgradeLevels["sidhe_step"] * 0.05f)
             * System.Math.Max(0.82f, 1
                 - (TalentRank("luatha_swift_hands") * 0.012f)
-                - (TalentRank("luatha_quick_oath") * AoeReachRadiusPerLevel)
+                - (TalentRank("luatha_quick_oath") * 0.02f)
                 - (TalentRank("luatha_knife_dance") * 0.018f)
                 - (TalentRank("luatha_name_thread") * 0.025f)));
     }
@@ -107,9 +107,9 @@ public partial class FortDefenseRuntime : Control
         // Healing is capped at max HP, so overheal is lost. The King Under Stone bonus applies
         // only while HP is below 35% of max, checked before this repair adds any HP.
         _fortHp = System.Math.Min(_fortMaxHp, _fortHp + amount * _clan.RepairMultiplier * PassiveRepairMultiplier() * ClanRepairMultiplier() * (1f
-            + TalentRank("ri_hearth_oath") * AoeReachRadiusPerLevel
+            + TalentRank("ri_hearth_oath") * 0.02f
             + TalentRank("ri_living_rampart") * 0.018f
-            + TalentRank("ri_king_under_stone") * (_fortHp < _fortMaxHp * 0.35f ? BalanceSimulationEnemySampleScale : 0f)
+            + TalentRank("ri_king_under_stone") * (_fortHp < _fortMaxHp * 0.35f ? 0.06f : 0f)
             + TalentRank("darach_green_menders") * 0.025f
             + TalentRank("darach_mercy_grove") * 0.018f
             + TalentRank("darach_fifth_peace_grove") * 0.050f
@@ -164,18 +164,18 @@ public partial class FortDefenseRuntime : Control
         // The lane begins 18 units behind the target so enemies stacked on it still fall within
         // the segment.
         Vector2 start = target.Position - direction * 18;
-        Vector2 end = target.Position + direction * AreaRadius(115 + _upgradeLevels["long_spears"] * 18 + _upgradeLevels["hedge_spears"] * 16 + _majorUpgradeLevels["walking_spear_hedge"] * NamedEnemyGuaranteeWave);
+        Vector2 end = target.Position + direction * AreaRadius(115 + _upgradeLevels["long_spears"] * 18 + _upgradeLevels["hedge_spears"] * 16 + _majorUpgradeLevels["walking_spear_hedge"] * 22);
         int width = 30 + _upgradeLevels["hedge_spears"] * 4 + _majorUpgradeLevels["walking_spear_hedge"] * 5;
         // Rime shafts add bonus only against chilled large or boss targets. For example, 3 levels
         // give +0.135 to the thrust fraction.
         float thrustMultiplier = _upgradeLevels["rime_spear_shafts"] > 0 && HasChillStatus(target) && (target.IsLarge || target.IsBoss) ? _upgradeLevels["rime_spear_shafts"] * 0.045f : 0;
         // The base thrust deals 18% of the source hit. For example, spear_company 5 and
         // hedge_spears 2 give 0.18 + 0.06 + 0.04 = 0.28, so a 100 source hit deals 28 per enemy.
-        float thrustDamage = sourceDamage * (0.18f + _upgradeLevels["spear_company"] * 0.012f + _upgradeLevels["hedge_spears"] * AoeReachRadiusPerLevel + _majorUpgradeLevels["walking_spear_hedge"] * 0.05f + thrustMultiplier);
+        float thrustDamage = sourceDamage * (0.18f + _upgradeLevels["spear_company"] * 0.012f + _upgradeLevels["hedge_spears"] * 0.02f + _majorUpgradeLevels["walking_spear_hedge"] * 0.05f + thrustMultiplier);
         DamageEnemiesInLine(start, end, width, thrustDamage, FortDefenseDamageSources.SpearWallThrust, target, 7 + _upgradeLevels["hedge_spears"]);
         if (_upgradeLevels["spear_blizzard"] > 0 && HasChillStatus(target))
         {
-            int blizzardWidth = width + NamedEnemyGuaranteeWave + _upgradeLevels["spear_blizzard"] * 5;
+            int blizzardWidth = width + 22 + _upgradeLevels["spear_blizzard"] * 5;
             float blizzardDamage = sourceDamage * (0.20f + _upgradeLevels["spear_blizzard"] * 0.07f);
             foreach (var extra in _enemies.Where(enemy => enemy != target && enemy.Hp > 0 && DistanceToSegment(enemy.Position, start, end) <= enemy.Radius + AreaRadius(blizzardWidth))
                 .OrderBy(enemy => enemy.Position.DistanceTo(start))
@@ -183,10 +183,10 @@ public partial class FortDefenseRuntime : Control
             {
                 DealDamage(extra, blizzardDamage, FortDefenseDamageSources.SpearBlizzard, allowCritical: true, showDamageNumber: true);
                 ApplyChill(extra, 1.1 + _upgradeLevels["spear_blizzard"] * 0.25);
-                // The roll is out of 100, taken from the constant's value, so spear_blizzard 2
+                // The roll is out of 100, so spear_blizzard 2
                 // gives an 18 in 100 freeze chance. Only large, boss or heavily chilled enemies
                 // are eligible.
-                if ((extra.IsLarge || extra.IsBoss || extra.ChillSeconds > 1.5) && _random.Next(NamedEnemyExtraSlotChancePerThousand) < 8 + _upgradeLevels["spear_blizzard"] * 5)
+                if ((extra.IsLarge || extra.IsBoss || extra.ChillSeconds > 1.5) && _random.Next(100) < 8 + _upgradeLevels["spear_blizzard"] * 5)
                 {
                     ApplyFreeze(extra, 0.32 + _upgradeLevels["spear_blizzard"] * 0.08);
                 }
@@ -213,10 +213,10 @@ public partial class FortDefenseRuntime : Control
             if (_upgradeLevels["mist_slung_stones"] > 0)
             {
                 ApplyMist(nearby, 0.9 + _upgradeLevels["mist_slung_stones"] * 0.22);
-                ApplyChill(nearby, MistFieldContactIntervalSeconds + _upgradeLevels["mist_slung_stones"] * 0.10);
+                ApplyChill(nearby, 0.35 + _upgradeLevels["mist_slung_stones"] * 0.10);
             }
             // A fracture chance out of 100; master_slingers 2 gives 12 in 100.
-            if (_upgradeLevels["master_slingers"] > 0 && _random.Next(NamedEnemyExtraSlotChancePerThousand) < 6 + _upgradeLevels["master_slingers"] * 3)
+            if (_upgradeLevels["master_slingers"] > 0 && _random.Next(100) < 6 + _upgradeLevels["master_slingers"] * 3)
             {
                 ApplyFracture(nearby, 0.45 + _upgradeLevels["master_slingers"] * 0.08);
             }
@@ -225,13 +225,13 @@ public partial class FortDefenseRuntime : Control
         if (_upgradeLevels["stonefall_chorus"] > 0 && (HasMistStatus(target) || HasChillStatus(target) || _upgradeLevels["mist_slung_stones"] > 0))
         {
             int chorusRadius = radius + 70 + _upgradeLevels["stonefall_chorus"] * 18;
-            float chorusDamage = sourceDamage * (ControllerAimDeadzone + _upgradeLevels["stonefall_chorus"] * 0.07f);
+            float chorusDamage = sourceDamage * (0.22f + _upgradeLevels["stonefall_chorus"] * 0.07f);
             foreach (var cluster in _enemies.Where(enemy => enemy.Hp > 0 && enemy.Position.DistanceTo(target.Position) <= AreaRadius(chorusRadius))
                 .Take(10 + _upgradeLevels["stonefall_chorus"] * 4))
             {
                 DealDamage(cluster, chorusDamage, FortDefenseDamageSources.StonefallChorus, allowCritical: true, showDamageNumber: true);
                 ApplyMist(cluster, 1 + _upgradeLevels["stonefall_chorus"] * 0.24);
-                ApplyChill(cluster, MusicFadeSeconds + _upgradeLevels["stonefall_chorus"] * ProjectileTrailTickSeconds);
+                ApplyChill(cluster, 0.65 + _upgradeLevels["stonefall_chorus"] * 0.18);
                 ApplyFracture(cluster, 0.45 + _upgradeLevels["stonefall_chorus"] * 0.1);
             }
         }
@@ -250,16 +250,16 @@ public partial class FortDefenseRuntime : Control
         if (tier <= 0) return;
         // Flat damage, independent of the source hit. For example, tier 1 with no kill zone or
         // trenches gives (20 + 14) = 34 before spell potency.
-        float sizzle = (ClanLevelCap + tier * 14 + _upgradeLevels["black_ice_kill_zone"] * 6 + _upgradeLevels["marsh_fog_trenches"] * 4) * PassiveSpellPotencyMultiplier();
+        float sizzle = (20 + tier * 14 + _upgradeLevels["black_ice_kill_zone"] * 6 + _upgradeLevels["marsh_fog_trenches"] * 4) * PassiveSpellPotencyMultiplier();
         foreach (var enemy in _enemies.Where(enemy => enemy.Hp > 0 && enemy.Position.DistanceTo(center) <= AreaRadius(radius))
             .Take(12 + tier * 4))
         {
             DealDamage(enemy, sizzle, source, allowCritical: true, showDamageNumber: true);
-            ApplyMist(enemy, 1 + tier * DotDamageNumberCooldownSeconds);
+            ApplyMist(enemy, 1 + tier * 0.2);
             ApplyChill(enemy, 1.2 + tier * 0.28);
             // Chill was applied just above, so this freeze fires whenever HasChillStatus
             // recognises that chill.
-            if (HasChillStatus(enemy)) ApplyFreeze(enemy, MistFieldContactIntervalSeconds + tier * 0.10);
+            if (HasChillStatus(enemy)) ApplyFreeze(enemy, 0.35 + tier * 0.10);
         }
         AddVfx("vfx.black_ice_engine", center, radius + 80, 0.62);
     }
@@ -271,7 +271,7 @@ public partial class FortDefenseRuntime : Control
         if (_upgradeLevels["cold_iron_forge"] <= 0 || target.Hp <= 0) return;
         if (HasChillStatus(target)) DealDamage(target, sourceDamage * (0.07f + _upgradeLevels["cold_iron_forge"] * 0.035f), FortDefenseDamageSources.ColdIronForge, allowCritical: true, showDamageNumber: true);
         // The chill chance is out of 100; forge 2 gives 10 in 100.
-        if (_random.Next(NamedEnemyExtraSlotChancePerThousand) < 4 + _upgradeLevels["cold_iron_forge"] * 3)
+        if (_random.Next(100) < 4 + _upgradeLevels["cold_iron_forge"] * 3)
         {
             ApplyChill(target, 0.55 + _upgradeLevels["cold_iron_forge"] * 0.15);
         }
@@ -346,7 +346,7 @@ public partial class FortDefenseRuntime : Control
             // The burst does not skip the struck enemy, so a misted target also takes the splash
             // on top of the melee hit.
             DamageEnemiesNear(enemy.Position, 92 + tier * 18, sourceDamage * (0.12f + tier * 0.035f), (string)FortDefenseDamageSources.MistBetweenBlows, FortDamageType.Melee);
-            ApplySlowIndicator(enemy, MusicFadeSeconds + tier * EnemyAuraTickSeconds);
+            ApplySlowIndicator(enemy, 0.65 + tier * 0.12);
             AddVfx("vfx.mist_chill_patch", enemy.Position, 120 + tier * 18, 0.34);
         }
     }

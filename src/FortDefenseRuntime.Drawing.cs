@@ -35,7 +35,7 @@ namespace MelreDex.Runtime
                             var position = _warriorFormationPosition + offset;
                             DrawTextureFacing(warrior, position, 0.05f, _warriorFormationPosition - FortPosition, false);
                         }
-                        DrawArc(_warriorFormationPosition, AreaRadius(92 + (_upgradeLevels["warrior_oath_banner"] * 18)), 0f, Mathf.Tau, ConversionOathGuaranteeWave, new Color(0.95f, 0.74f, 0.32f, EventSpawnTargetDurationMultiplier), 3f);
+                        DrawArc(_warriorFormationPosition, AreaRadius(92 + (_upgradeLevels["warrior_oath_banner"] * 18)), 0f, Mathf.Tau, 48, new Color(0.95f, 0.74f, 0.32f, 0.36f), 3f);
                     }
                     else
                     {
@@ -174,9 +174,9 @@ namespace MelreDex.Runtime
             foreach (var turret in _sparkTurrets.Where(turret => turret.SecondsRemaining > 0))
             {
                 var radius = turret.IsLarge ? 26 : 18;
-                DrawCircle(turret.Position + new Vector2(0f, 10f), radius, new Color(0f, 0f, 0f, ShatteredMercyEchoDamageMultiplier));
+                DrawCircle(turret.Position + new Vector2(0f, 10f), radius, new Color(0f, 0f, 0f, 0.30f));
                 DrawCircle(turret.Position, radius + 5, new Color(1f, 0.58f, 0.18f, turret.IsLarge ? 0.24f : 0.18f));
-                DrawCircle(turret.Position, radius * 0.62f, new Color(1f, 0.8f, ShatteredMercyEchoDamageMultiplier, turret.IsLarge ? 0.28f : ControllerAimDeadzone));
+                DrawCircle(turret.Position, radius * 0.62f, new Color(1f, 0.8f, 0.30f, turret.IsLarge ? 0.28f : 0.22f));
                 var turretSprite = Sprite("ally.spark_turret");
                 if (turretSprite != null)
                 {
@@ -207,7 +207,7 @@ namespace MelreDex.Runtime
             {
                 return;
             }
-            DrawCircle(troop.Position + new Vector2(0f, 10f), TroopBodyRadius(troop.Kind), new Color(0f, 0f, 0f, ShatteredMercyEchoDamageMultiplier));
+            DrawCircle(troop.Position + new Vector2(0f, 10f), TroopBodyRadius(troop.Kind), new Color(0f, 0f, 0f, 0.30f));
             if (troop.IsNamedAlly)
             {
                 DrawNamedAllyAura(troop);
@@ -248,8 +248,8 @@ namespace MelreDex.Runtime
             var ratio = Math.Clamp(troop.Hp / Math.Max(1f, troop.MaxHp), 0f, 1f);
             var barWidth = TroopBodyRadius(troop.Kind) * 1.9f;
             var barPosition = troop.Position + new Vector2(-barWidth / 2f, -TroopBodyRadius(troop.Kind) - 10f);
-            DrawRect(new Rect2(barPosition, new Vector2(barWidth, 4f)), new Color(0.04f, AoeReachRadiusPerLevel, 0.015f, 0.88f));
-            DrawRect(new Rect2(barPosition, new Vector2(barWidth * ratio, 4f)), new Color(EventSpawnTargetDurationMultiplier, 0.9f, 0.54f, 0.9f));
+            DrawRect(new Rect2(barPosition, new Vector2(barWidth, 4f)), new Color(0.04f, 0.02f, 0.015f, 0.88f));
+            DrawRect(new Rect2(barPosition, new Vector2(barWidth * ratio, 4f)), new Color(0.36f, 0.9f, 0.54f, 0.9f));
             if (troop.IsNamedAlly)
             {
                 DrawNamedAllyExtras(troop);
@@ -270,11 +270,11 @@ namespace MelreDex.Runtime
             // one rank ring.
             if (enemy.IsBossObjective)
             {
-                DrawArc(enemy.Position, enemy.Radius + 13, 0f, Mathf.Tau, ConversionOathGuaranteeWave, new Color(0.52f, 0.96f, 1f, 0.86f), 4f);
+                DrawArc(enemy.Position, enemy.Radius + 13, 0f, Mathf.Tau, 48, new Color(0.52f, 0.96f, 1f, 0.86f), 4f);
             }
             else if (enemy.IsBoss || enemy.IsRivalChampion)
             {
-                DrawArc(enemy.Position, enemy.Radius + 14, 0f, Mathf.Tau, DamageConversionOathGuaranteeWave, enemy.IsBoss ? new Color(1f, 0.48f, 0.14f, 0.76f) : new Color(1f, 0.78f, 0.28f, 0.72f), 4f);
+                DrawArc(enemy.Position, enemy.Radius + 14, 0f, Mathf.Tau, 56, enemy.IsBoss ? new Color(1f, 0.48f, 0.14f, 0.76f) : new Color(1f, 0.78f, 0.28f, 0.72f), 4f);
             }
             else if (enemy.IsLarge)
             {
@@ -306,7 +306,7 @@ namespace MelreDex.Runtime
             else
             {
                 DrawCircle(enemy.Position, enemy.Radius, enemy.Color);
-                DrawCircle(enemy.Position, enemy.Radius * 0.56f, new Color(AoeReachRadiusPerLevel, 0.025f, 0.025f, 0.65f));
+                DrawCircle(enemy.Position, enemy.Radius * 0.56f, new Color(0.02f, 0.025f, 0.025f, 0.65f));
             }
             if (!drawDetail)
             {
@@ -320,7 +320,7 @@ namespace MelreDex.Runtime
             var barHeight = requiresThickHpBar ? 9f : 5f;
             var barWidth = enemy.Radius * (requiresThickHpBar ? 2.8f : 2f);
             var barPosition = enemy.Position + new Vector2(-barWidth / 2f, -enemy.Radius - (requiresThickHpBar ? 24 : 12));
-            DrawRect(new Rect2(barPosition, new Vector2(barWidth, barHeight)), new Color(0.08f, AoeReachRadiusPerLevel, AoeReachRadiusPerLevel, 1f));
+            DrawRect(new Rect2(barPosition, new Vector2(barWidth, barHeight)), new Color(0.08f, 0.02f, 0.02f, 1f));
             var hpColor = enemy.IsBoss
                 ? new Color(0.96f, 0.44f, 0.14f, 1f)
                 : enemy.IsRivalChampion
@@ -371,7 +371,7 @@ namespace MelreDex.Runtime
             DrawCompacted(enemy.BurnSeconds > 0, "vfx.status_burn", new Color(1f, 0.32f, 0.08f, 0.75f), "F");
             // Bleed counts as shown only while time and damage both remain, so a bleed with zero
             // damage left gets no icon.
-            DrawCompacted(enemy.BleedSeconds > 0 && enemy.BleedDamageRemaining > 0f, "vfx.status_bleed", new Color(0.8f, AoeReachRadiusPerLevel, 0.05f, 0.75f), "B");
+            DrawCompacted(enemy.BleedSeconds > 0 && enemy.BleedDamageRemaining > 0f, "vfx.status_bleed", new Color(0.8f, 0.02f, 0.05f, 0.75f), "B");
             DrawCompacted(enemy.ExposedSeconds > 0, "vfx.status_exposed", new Color(0.95f, 0.78f, 1f, 0.8f), "E");
             // Slow also shows when the computed speed multiplier is below 0.97, which covers slows
             // without their own indicator timer while ignoring tiny rounding.
@@ -418,7 +418,7 @@ namespace MelreDex.Runtime
             if (_colorblindStatusMode)
             {
                 DrawArc(position, 9f, 0f, Mathf.Tau, 18, new Color(1f, 1f, 1f, 0.86f), 2f);
-                DrawLine(position + new Vector2(-7f, 7f), position + new Vector2(7f, -7f), new Color(AoeReachRadiusPerLevel, AoeReachRadiusPerLevel, AoeReachRadiusPerLevel, 0.75f), 2f);
+                DrawLine(position + new Vector2(-7f, 7f), position + new Vector2(7f, -7f), new Color(0.02f, 0.02f, 0.02f, 0.75f), 2f);
                 if (!string.IsNullOrEmpty(marker))
                 {
                     var font = _damageNumberFont ?? (_damageNumberFont = GetThemeFont("font", "Label"));

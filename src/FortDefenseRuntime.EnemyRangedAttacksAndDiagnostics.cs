@@ -290,11 +290,11 @@ public partial class FortDefenseRuntime
         _enemyAuraTickAccumulator += delta;
         var enemyAuraTickDelta = 0d;
         // Auras tick on a fixed interval instead of every frame; the elapsed time is capped at
-        // MistFieldContactIntervalSeconds so a long hitch cannot deliver one huge burst of aura
+        // 0.35 seconds so a long hitch cannot deliver one huge burst of aura
         // damage.
         if (_enemyAuraTickAccumulator >= EnemyAuraTickSeconds)
         {
-            enemyAuraTickDelta = Mathf.Min(MistFieldContactIntervalSeconds, _enemyAuraTickAccumulator);
+            enemyAuraTickDelta = Mathf.Min(0.35, _enemyAuraTickAccumulator);
             _enemyAuraTickAccumulator = 0d;
         }
         var runEnemyAuras = enemyAuraTickDelta > 0d;
@@ -520,7 +520,7 @@ public partial class FortDefenseRuntime
         {
             EnemyRangedAttackKind.NameLantern => 0.82,
             EnemyRangedAttackKind.TarHurler => 1.05,
-            _ => MistFieldExitLingerSeconds
+            _ => 0.72
         };
     }
 
@@ -583,7 +583,7 @@ public partial class FortDefenseRuntime
 
         _enemyRangedAttacks.Add(attack);
         AddVfx(EnemyRangedTelegraphSprite(kind), targetPosition, EnemyRangedTelegraphRadius(kind), windup);
-        PlaySfx(EnemyRangedTelegraphSfx(kind), 0.96f + _random.NextSingle() * 0.08f, EnemyAuraTickSeconds);
+        PlaySfx(EnemyRangedTelegraphSfx(kind), 0.96f + _random.NextSingle() * 0.08f, 0.12);
     }
 
     private void UpdateEnemyRangedAttacks(double delta)
@@ -625,7 +625,7 @@ public partial class FortDefenseRuntime
             case EnemyRangedAttackKind.NameLantern:
                 ApplyEnemyRangedDamage(attack, 0.78f);
                 AddVfx("vfx.enemy_name_lantern_pulse", enemy.Position, 178f, 0.55);
-                PlaySfx("enemy.name_lantern_pulse", 0.96f + _random.NextSingle() * 0.08f, ProjectileTrailTickSeconds);
+                PlaySfx("enemy.name_lantern_pulse", 0.96f + _random.NextSingle() * 0.08f, 0.18);
                 break;
             case EnemyRangedAttackKind.TarHurler:
                 ApplyEnemyRangedDamage(attack, 1f);
@@ -637,8 +637,8 @@ public partial class FortDefenseRuntime
                 {
                     troop.Hp -= attack.Damage * 0.34f;
                 }
-                AddVfx("vfx.enemy_tar_hurler_impact", attack.TargetPosition, attack.Radius + BossHazardSafetyMargin, 0.48);
-                PlaySfx("enemy.tar_hurler_impact", 0.96f + _random.NextSingle() * 0.08f, EnemyAuraTickSeconds);
+                AddVfx("vfx.enemy_tar_hurler_impact", attack.TargetPosition, attack.Radius + 58.0f, 0.48);
+                PlaySfx("enemy.tar_hurler_impact", 0.96f + _random.NextSingle() * 0.08f, 0.12);
                 break;
             default:
                 ApplyEnemyRangedDamage(attack, 1f);
@@ -689,7 +689,7 @@ public partial class FortDefenseRuntime
 
     private void ApplyNameLanternSupportPulse(EnemyState source)
     {
-        AddVfx("vfx.enemy_name_lantern_pulse", source.Position, MaximumMistFieldRadius, 0.6);
+        AddVfx("vfx.enemy_name_lantern_pulse", source.Position, 220f, 0.6);
         PlaySfx("enemy.name_lantern_pulse", 0.96f + _random.NextSingle() * 0.08f, 0.22);
         // Buffs up to 14 of the nearest living allies within range, leaving out the source itself.
         foreach (var ally in _enemies

@@ -347,7 +347,7 @@ public partial class FortDefenseRuntime : Control
         if (troop.Hp <= 0f)
             return false;
         float distanceSquared = troop.Position.DistanceSquaredTo(enemy.Position);
-        float range = Math.Max(340f, enemy.AttackRange + enemy.Radius + TroopBodyRadius(troop.Kind) + MaximumMistFieldRadius);
+        float range = Math.Max(340f, enemy.AttackRange + enemy.Radius + TroopBodyRadius(troop.Kind) + 220f);
         float fortDistance = enemy.Position.DistanceTo(FortPosition);
         // The check must match EnemyTroopTarget exactly: within the attack reach, which is at
         // least 340, and no farther than the enemy's fort distance plus 160.
@@ -393,7 +393,7 @@ public partial class FortDefenseRuntime : Control
         {
             if (troop.Hp <= 0f)
                 continue;
-            float range = Math.Max(340f, enemy.AttackRange + enemy.Radius + TroopBodyRadius(troop.Kind) + MaximumMistFieldRadius);
+            float range = Math.Max(340f, enemy.AttackRange + enemy.Radius + TroopBodyRadius(troop.Kind) + 220f);
             float distanceSquared = troop.Position.DistanceSquaredTo(enemy.Position);
             // Because bestScore holds the best squared distance, the loop picks the nearest troop
             // among those in range.
@@ -603,7 +603,7 @@ public partial class FortDefenseRuntime : Control
         // seconds.
         segment.RepairCooldown = Math.Max(
             1.4,
-            2.35 - _upgradeLevels["repair_crews"] * ProjectileTrailTickSeconds - _upgradeLevels["great_forge"] * 0.1);
+            2.35 - _upgradeLevels["repair_crews"] * 0.18 - _upgradeLevels["great_forge"] * 0.1);
         int thornDebt = _upgradeLevels.GetValueOrDefault("realm_echo_blackthorn_grove_thorn_debt");
         if (thornDebt > 0)
         {
@@ -623,9 +623,9 @@ public partial class FortDefenseRuntime : Control
         }
         if (_upgradeLevels["black_ice_barricades"] > 0)
         {
-            ApplyChill(attacker, 0.7 + _upgradeLevels["black_ice_barricades"] * ProjectileTrailTickSeconds);
+            ApplyChill(attacker, 0.7 + _upgradeLevels["black_ice_barricades"] * 0.18);
             ApplySlowIndicator(attacker, 0.45);
-            if (!attacker.IsBoss && attacker.ChillSeconds > 1.4 && _random.Next(NamedEnemyExtraSlotChancePerThousand) < 4 + _upgradeLevels["black_ice_barricades"] * 2)
+            if (!attacker.IsBoss && attacker.ChillSeconds > 1.4 && _random.Next(100) < 4 + _upgradeLevels["black_ice_barricades"] * 2)
                 ApplyFreeze(attacker, 0.25 + _upgradeLevels["black_ice_barricades"] * 0.05);
         }
         if (_upgradeLevels["murder_holes"] > 0)
@@ -635,7 +635,7 @@ public partial class FortDefenseRuntime : Control
         if (_upgradeLevels["frost_gate"] > 0)
         {
             ApplyChill(attacker, 0.8 + _upgradeLevels["frost_gate"] * 0.22);
-            if (!attacker.IsBoss && attacker.ChillSeconds > 1.4 && _random.Next(NamedEnemyExtraSlotChancePerThousand) < 5 + _upgradeLevels["frost_gate"] * 3)
+            if (!attacker.IsBoss && attacker.ChillSeconds > 1.4 && _random.Next(100) < 5 + _upgradeLevels["frost_gate"] * 3)
                 ApplyFreeze(attacker, 0.28 + _upgradeLevels["frost_gate"] * 0.06);
         }
         if (_upgradeLevels["spike_ditch"] > 0)
@@ -650,7 +650,7 @@ public partial class FortDefenseRuntime : Control
         {
             BreakWallSegment(segment);
         }
-        else if (_random.Next(NamedEnemyExtraSlotChancePerThousand) < 12)
+        else if (_random.Next(100) < 12)
         {
             PlaySfx("wall.hit", 0.95f + _random.NextSingle() * 0.1f, 0.12);
         }
@@ -676,10 +676,10 @@ public partial class FortDefenseRuntime : Control
         {
             PlaySfx("wall.ogham_pulse", 1.0f, 0.2);
             int oathGateBonus = _upgradeLevels["oath_gate"];
-            DamageEnemiesNear(segment.Position, 150 + _upgradeLevels["ogham_sealed_outworks"] * 24 + oathGateBonus * 24, NamedEnemyGuaranteeWave + _upgradeLevels["ogham_sealed_outworks"] * 12 + oathGateBonus * 10, FortDefenseDamageSources.OghamSealedOutworks, true);
-            foreach (var enemy in _enemies.Where(enemy => enemy.Hp > 0 && enemy.Position.DistanceTo(segment.Position) <= AreaRadius(180 + _upgradeLevels["ogham_sealed_outworks"] * 24 + oathGateBonus * ClanLevelCap)).Take(12 + oathGateBonus * 2))
+            DamageEnemiesNear(segment.Position, 150 + _upgradeLevels["ogham_sealed_outworks"] * 24 + oathGateBonus * 24, 22 + _upgradeLevels["ogham_sealed_outworks"] * 12 + oathGateBonus * 10, FortDefenseDamageSources.OghamSealedOutworks, true);
+            foreach (var enemy in _enemies.Where(enemy => enemy.Hp > 0 && enemy.Position.DistanceTo(segment.Position) <= AreaRadius(180 + _upgradeLevels["ogham_sealed_outworks"] * 24 + oathGateBonus * 20)).Take(12 + oathGateBonus * 2))
             {
-                ApplyFracture(enemy, 0.7 + _upgradeLevels["ogham_sealed_outworks"] * EnemyAuraTickSeconds + oathGateBonus * EnemyAuraTickSeconds);
+                ApplyFracture(enemy, 0.7 + _upgradeLevels["ogham_sealed_outworks"] * 0.12 + oathGateBonus * 0.12);
             }
         }
         if (_upgradeLevels["mercy_gate"] > 0)

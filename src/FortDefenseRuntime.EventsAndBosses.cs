@@ -18,7 +18,7 @@ public partial class FortDefenseRuntime : Control
         var killsThisSample = Math.Max(0, _kills - _spawnPressureLastKills);
         // A sample closes only when enough time has passed or at least 8 kills have landed. This
         // keeps a single frame's kills from spiking the rate.
-        if (_spawnPressureSampleSeconds < MusicFadeSeconds && killsThisSample < 8) return;
+        if (_spawnPressureSampleSeconds < 0.65 && killsThisSample < 8) return;
         // The divisor is at least 0.75 s, so a burst of kills in a very short sample cannot
         // produce an extreme rate.
         var killRate = killsThisSample / Math.Max(0.75, _spawnPressureSampleSeconds);
@@ -43,19 +43,19 @@ public partial class FortDefenseRuntime : Control
         // With smoke assist, acceleration is always 1, so assist pacing comes only from the assist
         // multipliers at the call sites.
         if (_smokeAssist) return 1d;
-        var legacyScale = 1d + Math.Min(GroundFieldInteractionPairCooldownSeconds, (_wave * DiagnosticsStageLogThresholdSeconds)
+        var legacyScale = 1d + Math.Min(1.25, (_wave * 0.01)
             + (FortDefenseWaveRules.BossChapterForWave(_wave) * 0.035d)
             + (FortDefenseWaveRules.Post50Chapter(_wave) * 0.055d)
             + (FortDefenseWaveRules.LateWaveChapter(_wave) * 0.08d));
         var killPressureScale = 1d + Math.Min(1.2d, _spawnPressureKillRateEma * 0.05d);
         // When the field is crowded the pressure is relieved. When few enemies remain compared
-        // with this wave's spawns, spawning speeds up by 16%. Above the trail limit it slows to
+        // with this wave's spawns, spawning speeds up by 16%. Above 420 enemies it slows to
         // 0.82.
         var pressureRelief = CurrentEnemyPressureRatio() >= 0.9f
-            ? MistFieldExitLingerSeconds
+            ? 0.72
             : _enemies.Count <= Math.Max(8f, _spawnedThisWave * 0.1f)
                 ? 1.16d
-                : _enemies.Count > MaxProjectileTrails ? 0.82d : 1d;
+                : _enemies.Count > 420 ? 0.82d : 1d;
         // Early waves have a lower ceiling: wave 4 caps at 1.12 + 0.14 = 1.26. From wave 7 on the
         // cap is a flat 3.35.
         var waveScale = _wave <= 6 ? 1.12d + (_wave * 0.035d) : 3.35d;
@@ -101,8 +101,8 @@ public partial class FortDefenseRuntime : Control
         // Every boss defeated so far shortens the add interval by a set step, down to a floor. In
         // normal play that is 0.08 s per boss.
         _spawnTimer = (_smokeAssist
-            ? Math.Max(EnemyAuraTickSeconds, 1.45f - (_bossesDefeated * ProjectileTrailTickSeconds))
-            : Math.Max(MusicFadeSeconds, 1.45f - (_bossesDefeated * 0.08d))) * FortDefenseWaveRules.Post50SpawnIntervalMultiplier(_wave);
+            ? Math.Max(0.12, 1.45f - (_bossesDefeated * 0.18))
+            : Math.Max(0.65, 1.45f - (_bossesDefeated * 0.08d))) * FortDefenseWaveRules.Post50SpawnIntervalMultiplier(_wave);
         var type = BossAddType(_wave, _spawnedThisWave);
         var adds = CreateEnemy(type, SpawnPosition(_spawnedThisWave), _wave, true);
         if (ShouldEmpowerLargeEnemy(_wave, _spawnedThisWave)) EmpowerLargeEnemy(adds, _wave);
@@ -139,7 +139,7 @@ public partial class FortDefenseRuntime : Control
 
         // Outside assist, the raider interval shrinks by 0.008 s per wave, down to 0.42 s. At wave
         // 20 it is 0.95 - 0.16 = 0.79 s before the post-50 multiplier.
-        _spawnTimer = (_smokeAssist ? ProjectileTrailTickSeconds : Math.Max(0.42, 0.95 - (_wave * 0.008))) * FortDefenseWaveRules.Post50SpawnIntervalMultiplier(_wave);
+        _spawnTimer = (_smokeAssist ? 0.18 : Math.Max(0.42, 0.95 - (_wave * 0.008))) * FortDefenseWaveRules.Post50SpawnIntervalMultiplier(_wave);
         var type = EnemyTypeForRivalClan(_rivalClan, _spawnedThisWave);
         var raider = CreateEnemy(type, SpawnPosition(_spawnedThisWave), _wave, true);
         if (ShouldEmpowerLargeEnemy(_wave, _spawnedThisWave)) EmpowerLargeEnemy(raider, _wave);
@@ -156,11 +156,10 @@ public partial class FortDefenseRuntime : Control
         if (_phase != GamePhase.Upgrade || _wave < 3 || _bossFightActive || _rivalFightActive || _eventFightActive) return false;
         // At least 5 waves must pass between events.
         if (_wave - _lastEventWave < 5) return false;
-        var guaranteeScore = Math.Min(NamedEnemyGuaranteeWave, 7 + (_upgradeLevels["redcap_spoils"] * 4));
-        // The roll succeeds when a number below NamedEnemyExtraSlotChancePerThousand falls under
-        // the guarantee score. Each redcap_spoils level adds 4 to the score, up to
-        // NamedEnemyGuaranteeWave.
-        if (_random.Next(NamedEnemyExtraSlotChancePerThousand) >= guaranteeScore) return false;
+        var guaranteeScore = Math.Min(22, 7 + (_upgradeLevels["redcap_spoils"] * 4));
+        // The roll succeeds when a number below 100 falls under the guarantee score. Each
+        // redcap_spoils level adds 4 to the score, up to 22.
+        if (_random.Next(100) >= guaranteeScore) return false;
 
         var eventId = SelectBonusEventForWave();
         // The key is wave plus event id, so the same event cannot run twice on one wave.
@@ -282,7 +281,7 @@ public partial class FortDefenseRuntime : Control
     private int EventSpawnBatchSize(double spawnAcceleration)
     {
         if (_smokeAssist) return 10;
-        if (_simulationFastForward) return Math.Clamp(16 + (_wave / 2) + (int)Math.Floor(spawnAcceleration * 5), ClanLevelCap, 120);
+        if (_simulationFastForward) return Math.Clamp(16 + (_wave / 2) + (int)Math.Floor(spawnAcceleration * 5), 20, 120);
         var target = Math.Max(1, CurrentEventEnemyTarget());
         var remainingFraction = _spawnedThisWave / (float)target;
         var finalSweep = _eventElapsedSeconds >= 42.0 || remainingFraction >= 0.78f;
@@ -516,7 +515,7 @@ public partial class FortDefenseRuntime : Control
         var tier = BossChapterForWave(wave);
         // Each extra boss in the same encounter gets 8% more health, and smoke assist cuts health
         // by 30%.
-        var baseHp = (BalanceSimulationMaxTicks + wave * 240) * (1f + index * 0.08f) * (_smokeAssist ? 0.7f : 1f);
+        var baseHp = (1200 + wave * 240) * (1f + index * 0.08f) * (_smokeAssist ? 0.7f : 1f);
         // Each extra boss spawns 5 slots further along, so bosses do not share a spawn point.
         var position = forcedPosition ?? SpawnPosition(wave + 1 + index * 5);
         var boss = BossIdForEncounter(wave, index) switch
@@ -525,7 +524,7 @@ public partial class FortDefenseRuntime : Control
             "enemy.boss_banshee_matron" => new EnemyState("enemy.boss_banshee_matron", index == 0 ? "Banshee Matron" : $"Banshee Matron {index + 1}", position, baseHp * 0.96f, 48, 26 + tier * 5, 92, 74, new Color(0.72f, 0.90f, 1.0f), true, false, BossObjectiveKind.None),
             "enemy.boss_cursed_oak_king" => new EnemyState("enemy.boss_cursed_oak_king", index == 0 ? "Cursed Oak King" : $"Cursed Oak King {index + 1}", position, baseHp * 1.25f, 28, 34 + tier * 5, 98, 88, new Color(0.28f, 0.50f, 0.22f), true, false, BossObjectiveKind.None),
             "enemy.boss_kelpie_lord" => new EnemyState("enemy.boss_kelpie_lord", index == 0 ? "Kelpie Lord" : $"Kelpie Lord {index + 1}", position, baseHp * 1.10f, 48, 31 + tier * 5, 92, 82, new Color(0.16f, 0.52f, 0.62f), true, false, BossObjectiveKind.None),
-            "enemy.boss_name_eater_wyrm" => new EnemyState("enemy.boss_name_eater_wyrm", index == 0 ? "Name-Eater Wyrm" : $"Name-Eater Wyrm {index + 1}", position, baseHp * 1.18f, 42, 26 + tier * 5, 92, EnemySpatialCellSize, new Color(0.32f, 0.45f, 0.72f), true, false, BossObjectiveKind.None),
+            "enemy.boss_name_eater_wyrm" => new EnemyState("enemy.boss_name_eater_wyrm", index == 0 ? "Name-Eater Wyrm" : $"Name-Eater Wyrm {index + 1}", position, baseHp * 1.18f, 42, 26 + tier * 5, 92, 86f, new Color(0.32f, 0.45f, 0.72f), true, false, BossObjectiveKind.None),
             _ => new EnemyState("enemy.boss_bog_titan", index == 0 ? "Bog Titan" : $"Bog Titan {index + 1}", position, baseHp, 30, 34 + tier * 4, 88, 80, new Color(0.32f, 0.58f, 0.34f), true, false, BossObjectiveKind.None)
         };
         var attackProfile = EnemyAttackDamageProfileForId(boss.Id);

@@ -110,7 +110,7 @@ public partial class FortDefenseRuntime : Control
                 // The mend runs on every druid tick, even when no enemy is inside DruidCastRadius
                 // and nothing was struck.
                 if (_upgradeLevels["druid_menders"] > 0)
-                    RepairFort(ClanLevelCap + _upgradeLevels["druid_menders"] * 22);
+                    RepairFort(20 + _upgradeLevels["druid_menders"] * 22);
             }
         }
 
@@ -130,7 +130,7 @@ public partial class FortDefenseRuntime : Control
                 AddOrRefreshGroundAreaField(
                     GroundAreaFieldKind.ForgeBrazier,
                     FortPosition,
-                    AreaRadius(OghamSocketRadius),
+                    AreaRadius(420.0f),
                     Math.Max(1.1, _brazierTimer + 0.24),
                     warriorEmbers,
                     0,

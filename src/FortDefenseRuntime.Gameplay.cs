@@ -60,7 +60,7 @@ public partial class FortDefenseRuntime
             }
 
             // The cooldown shrinks with each upgrade level but never drops below 2.2 seconds.
-            _wallRepairTimer = Mathf.Max(2.2, 6.0 - _upgradeLevels["emergency_wall_patch"] * 0.45 - _upgradeLevels["mercy_gate"] * MistFieldContactIntervalSeconds);
+            _wallRepairTimer = Mathf.Max(2.2, 6.0 - _upgradeLevels["emergency_wall_patch"] * 0.45 - _upgradeLevels["mercy_gate"] * 0.35);
         }
 
         // Revives only the first collapsed segment in list order on each tick.
@@ -69,7 +69,7 @@ public partial class FortDefenseRuntime
             WallSegmentState? collapsed = _wallSegments.FirstOrDefault(segment => segment.Hp <= 0.0f);
             if (collapsed is not null)
             {
-                collapsed.Hp = Mathf.Min(collapsed.MaxHp, collapsed.MaxHp * (ShatteredMercyEchoDamageMultiplier + _majorUpgradeLevels["living_ramparts"] * 0.08f));
+                collapsed.Hp = Mathf.Min(collapsed.MaxHp, collapsed.MaxHp * (0.30f + _majorUpgradeLevels["living_ramparts"] * 0.08f));
                 AddVfx("upgrade.living_ramparts", collapsed.Position, 150.0f, 0.7);
                 PlaySfx("wall.repair", 1.0f, 0.25);
             }
@@ -87,10 +87,10 @@ public partial class FortDefenseRuntime
                 .Take(3 + _upgradeLevels["sally_gates"]))
             {
                 DealDamage(enemy, 28 + _upgradeLevels["sally_gates"] * 12, FortDefenseDamageSources.SallyGates);
-                AddVfx("vfx.spear_wall_thrust", enemy.Position, 105.0f, MistFieldContactIntervalSeconds);
+                AddVfx("vfx.spear_wall_thrust", enemy.Position, 105.0f, 0.35);
             }
 
-            _wallSallyTimer = Mathf.Max(1.2, 3.6 - _upgradeLevels["sally_gates"] * MistFieldContactIntervalSeconds);
+            _wallSallyTimer = Mathf.Max(1.2, 3.6 - _upgradeLevels["sally_gates"] * 0.35);
         }
     }
     /// <summary>
@@ -233,7 +233,7 @@ public partial class FortDefenseRuntime
             TroopKind.Wolf => 14.0f,
             TroopKind.Spirit => 18.0f,
             TroopKind.Slinger => 17.0f,
-            _ => ClanLevelCap
+            _ => 20
         };
     }
 
@@ -319,12 +319,12 @@ public partial class FortDefenseRuntime
         _lastEventRewardText = string.Empty;
         _shotTimer = _clan.Id == "clan.dorcha" ? 0.03 : 0.15;
         _towerTimer = 0.4;
-        _warriorTimer = MistFieldContactIntervalSeconds;
+        _warriorTimer = 0.35;
         _wolfTimer = 0.4;
         _drunkenWarriorTimer = 0.15;
         _bardSongTimer = 0.45;
         _gatehouseTimer = 0.6;
-        _druidTimer = MusicFadeSeconds;
+        _druidTimer = 0.65;
         _brazierTimer = 0.8;
         _slingerTimer = 0.25;
         _spearTimer = 0.3;
@@ -336,16 +336,16 @@ public partial class FortDefenseRuntime
         _trapTimer = 0.5;
         _ritualTimer = 0.8;
         _ravenFlockTimer = 0.45;
-        _ravenOmenTimer = MistFieldContactIntervalSeconds;
+        _ravenOmenTimer = 0.35;
         _weatherTimer = 0.9;
-        _winterEngineTimer = MistFieldContactIntervalSeconds;
+        _winterEngineTimer = 0.35;
         _techniqueEchoTimer = 0.25;
         _championResolveTimer = 0.4;
         _musteringPulseTimer = 0.45;
         _ancestorTimer = 0.7;
         _moraleTimer = 0.6;
         _flailTimer = 0.15;
-        _tideGateTimer = DotDamageNumberCooldownSeconds;
+        _tideGateTimer = 0.2;
         _mistSidheTimer = 0.1;
         _tideGateCasts = 0;
         _winterEnginePulses = 0;
@@ -355,9 +355,9 @@ public partial class FortDefenseRuntime
         _warriorPatrolAngle = 0.0f;
         _warriorFormationPosition = FortPosition + new Vector2(0.0f, -360.0f);
         _wolfPackAngle = 0.0f;
-        _wolfPackPosition = FortPosition + new Vector2(OwnedUpgradeGridScrollHeight, OwnedUpgradeGridScrollHeight);
+        _wolfPackPosition = FortPosition + new Vector2(260.0f, 260.0f);
         _drunkenWarriorAngle = 0.0f;
-        _drunkenWarriorPosition = FortPosition + new Vector2(-280.0f, OwnedUpgradeGridScrollHeight);
+        _drunkenWarriorPosition = FortPosition + new Vector2(-280.0f, 260.0f);
         _enemies.Clear();
         _enemySeparationBuckets.Clear();
         _projectiles.Clear();

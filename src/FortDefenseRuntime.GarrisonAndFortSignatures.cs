@@ -232,14 +232,14 @@ public partial class FortDefenseRuntime
 			return false;
 		}
 
-		_wave = ClanLevelCap;
+		_wave = 20;
 		var hoarfrostAura = CreateEnemy("enemy.dead_eye", FortPosition + new Vector2(120f, 0f), _wave, true);
 		PromoteAuraEnemy(hoarfrostAura, EnemyAuraKind.HoarfrostMantle);
 		var level20AuraRadius = EnemyAuraRadius(hoarfrostAura);
 		_wave = 80;
 		var level80AuraRadius = EnemyAuraRadius(hoarfrostAura);
-		_wave = ClanLevelCap;
-		// The radius at wave 80 must exceed the wave-cap radius by more than 20%, and a very late
+		_wave = 20;
+		// The radius at wave 80 must exceed the wave-20 radius by more than 20%, and a very late
 		// wave must sit on the scale cap.
 		if (hoarfrostAura.IsNamedEnemy || level80AuraRadius <= level20AuraRadius * 1.2f || Math.Abs(EnemyAuraWaveScale(400) - EnemyAuraMaximumWaveScale) > 0.001f)
 		{
@@ -323,7 +323,7 @@ public partial class FortDefenseRuntime
 
 		dot.Position = namedTroop.Position + new Vector2(Math.Max(48f, namedTroop.Range * 0.45f), 0f);
 		namedTroop.AttackCooldown = 0d;
-		UpdateTroopDefenders(DotDamageNumberCooldownSeconds);
+		UpdateTroopDefenders(0.2);
 		var troopHp = namedTroop.Hp;
 		var tauntedEnemy = CreateEnemy("enemy.bog_blight_walker", namedTroop.Position + new Vector2(38f, 0f), _wave, true);
 		_enemies.Clear();
@@ -508,9 +508,8 @@ public partial class FortDefenseRuntime
 			case GarrisonAttackMode.Projectile:
 			{
 				var projectileSpeed = 760 + (garrison.TroopKind == TroopKind.Slinger ? _upgradeLevels["hill_slingers"] * 35 : 0);
-				// The lifetime is travel time plus one aura tick, but never below the mist contact
-				// interval.
-				var lifetime = Math.Max(MistFieldContactIntervalSeconds, troop.Position.DistanceTo(target.Position) / projectileSpeed + EnemyAuraTickSeconds);
+				// The lifetime is travel time plus 0.12 s, but never below 0.35 s.
+				var lifetime = Math.Max(0.35, troop.Position.DistanceTo(target.Position) / projectileSpeed + 0.12);
 				FireProjectile(troop.Position, direction, damage, ProjectileKind.Visual, lifetime, projectileSpeed, source: garrison.DamageSource);
 				// Only these traits apply at launch. Other traits are applied on impact by
 				// ApplyCatalogProjectileImpact through the damage source lookup.
@@ -562,26 +561,26 @@ public partial class FortDefenseRuntime
 					ApplyGarrisonThousandStones(target, damage);
 				}
 
-				if (_upgradeLevels["master_slingers"] > 0 && _random.Next(NamedEnemyExtraSlotChancePerThousand) < 8 + _upgradeLevels["master_slingers"] * 4)
+				if (_upgradeLevels["master_slingers"] > 0 && _random.Next(100) < 8 + _upgradeLevels["master_slingers"] * 4)
 				{
-					ApplyFracture(target, 0.55 + _upgradeLevels["master_slingers"] * EnemyAuraTickSeconds);
+					ApplyFracture(target, 0.55 + _upgradeLevels["master_slingers"] * 0.12);
 				}
 
 				if (_majorUpgradeLevels["unbroken_forge"] > 0)
 				{
-					ApplyFracture(target, MusicFadeSeconds + _majorUpgradeLevels["unbroken_forge"] * 0.15);
+					ApplyFracture(target, 0.65 + _majorUpgradeLevels["unbroken_forge"] * 0.15);
 				}
 
 				break;
 			case TroopKind.Spearman:
 				if (_upgradeLevels["veteran_phalanx"] > 0)
 				{
-					ApplySlowIndicator(target, 0.8 + _upgradeLevels["veteran_phalanx"] * ProjectileTrailTickSeconds);
+					ApplySlowIndicator(target, 0.8 + _upgradeLevels["veteran_phalanx"] * 0.18);
 				}
 
 				if (_majorUpgradeLevels["walking_spear_hedge"] > 0)
 				{
-					ApplySlowIndicator(target, 1.0 + _majorUpgradeLevels["walking_spear_hedge"] * DotDamageNumberCooldownSeconds);
+					ApplySlowIndicator(target, 1.0 + _majorUpgradeLevels["walking_spear_hedge"] * 0.2);
 					if (target.IsLarge || target.IsBoss)
 					{
 						ApplyFracture(target, 1.0 + _majorUpgradeLevels["walking_spear_hedge"] * .22);
@@ -590,7 +589,7 @@ public partial class FortDefenseRuntime
 
 				if (_upgradeLevels["rime_spear_shafts"] > 0)
 				{
-					ApplyChill(target, 0.75 + _upgradeLevels["rime_spear_shafts"] * ProjectileTrailTickSeconds);
+					ApplyChill(target, 0.75 + _upgradeLevels["rime_spear_shafts"] * 0.18);
 				}
 
 				ApplySpearWallThrust(troop.Position, target, damage);
@@ -634,9 +633,9 @@ public partial class FortDefenseRuntime
 		{
 			var enemy = _garrisonTargetScratch[index];
 			DealDamage(enemy, damage * (0.22f + _majorUpgradeLevels["thousand_stones"] * 0.05f), FortDefenseDamageSources.ThousandStones);
-			if (_random.Next(NamedEnemyExtraSlotChancePerThousand) < 10 + _majorUpgradeLevels["thousand_stones"] * 5)
+			if (_random.Next(100) < 10 + _majorUpgradeLevels["thousand_stones"] * 5)
 			{
-				ApplyFracture(enemy, 0.70 + _majorUpgradeLevels["thousand_stones"] * EnemyAuraTickSeconds);
+				ApplyFracture(enemy, 0.70 + _majorUpgradeLevels["thousand_stones"] * 0.12);
 			}
 
 			AddVfx("vfx.chain_arrow", enemy.Position, 90f, 0.32);

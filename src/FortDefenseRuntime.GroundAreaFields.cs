@@ -26,7 +26,7 @@ public partial class FortDefenseRuntime : Control
         }
         if (allowSecondaryEffects && _majorUpgradeLevels["lake_remembers_winter"] > 0)
         {
-            ApplyChill(enemy, 0.55 + _majorUpgradeLevels["lake_remembers_winter"] * EnemyTargetRefreshSeconds);
+            ApplyChill(enemy, 0.55 + _majorUpgradeLevels["lake_remembers_winter"] * 0.16);
         }
         if (allowSecondaryEffects)
         {
@@ -173,7 +173,7 @@ public partial class FortDefenseRuntime : Control
 
     private void AddTideChannelField(Vector2 position, float radius, double duration)
     {
-        var strength = Math.Max(EventSpawnTargetDurationMultiplier, 0.55f - TalentRank("farraige_sea_gate") * 0.018f - TalentRank("farraige_ninth_wave_choice") * 0.025f - TalentRank("farraige_deep_current") * 0.03f);
+        var strength = Math.Max(0.36f, 0.55f - TalentRank("farraige_sea_gate") * 0.018f - TalentRank("farraige_ninth_wave_choice") * 0.025f - TalentRank("farraige_deep_current") * 0.03f);
         AddOrRefreshGroundAreaField(GroundAreaFieldKind.TideChannel, position, AreaRadius(radius), duration, strength, 0f, 0f, 0f, MistFieldExitLingerSeconds, 0.9);
     }
 
@@ -265,7 +265,7 @@ public partial class FortDefenseRuntime : Control
     {
         GroundAreaFieldKind.BlackIceKillZone => 40,
         GroundAreaFieldKind.ForgeBrazier => 30,
-        GroundAreaFieldKind.BlackIceMoat => ClanLevelCap,
+        GroundAreaFieldKind.BlackIceMoat => 20,
         GroundAreaFieldKind.FirePit => 10,
         _ => 0
     };
@@ -582,7 +582,7 @@ public partial class FortDefenseRuntime : Control
         // strength is a burn value, while black-ice strength is a chill duration, which is why the
         // frost side is weighted by 7.
         var fireDamage = 14f + _wave * 0.25f + Math.Min(42.0f, fire.Strength * 0.55f + fire.DamagePerPulse * 0.18f);
-        var frostDamage = 14f + _wave * 0.25f + Math.Min(42.0f, frost.Strength * 7f + frost.DamagePerPulse * ShatteredMercyEchoDamageMultiplier);
+        var frostDamage = 14f + _wave * 0.25f + Math.Min(42.0f, frost.Strength * 7f + frost.DamagePerPulse * 0.30f);
         var affected = 0;
         // No more than 12 enemies take part per interaction. An enemy killed by the fire hit still
         // counts toward the 12, but it skips the frost hit, fracture and knockback.
@@ -638,7 +638,7 @@ public partial class FortDefenseRuntime : Control
 
     private void ResolveThornCurrent(GroundAreaFieldState first, GroundAreaFieldState second, Vector2 center, float radius)
     {
-        var damage = 12f + _wave * ControllerAimDeadzone;
+        var damage = 12f + _wave * 0.22f;
         var affected = 0;
         for (var index = 0; index < _enemies.Count && affected < 12; index++)
         {
@@ -770,7 +770,7 @@ public partial class FortDefenseRuntime : Control
     {
         // The echo needs an echo upgrade plus sacred ogham, and is capped at 40 echoes per frame.
         // It then passes a roll whose threshold grows with those upgrades and talent ranks.
-        if (_majorUpgradeLevels["endless_ogham"] + _upgradeLevels["ogham_hoarfrost"] <= 0 || _upgradeLevels["sacred_ogham"] <= 0 || _oghamStatusEchoesThisFrame >= 40 || _random.Next(NamedEnemyExtraSlotChancePerThousand) >= 14 + _majorUpgradeLevels["endless_ogham"] * 7 + _upgradeLevels["ogham_hoarfrost"] * 8 + TalentRank("siocain_hoarfrost_echo") * 4)
+        if (_majorUpgradeLevels["endless_ogham"] + _upgradeLevels["ogham_hoarfrost"] <= 0 || _upgradeLevels["sacred_ogham"] <= 0 || _oghamStatusEchoesThisFrame >= 40 || _random.Next(100) >= 14 + _majorUpgradeLevels["endless_ogham"] * 7 + _upgradeLevels["ogham_hoarfrost"] * 8 + TalentRank("siocain_hoarfrost_echo") * 4)
         {
             return;
         }
@@ -789,7 +789,7 @@ public partial class FortDefenseRuntime : Control
         if (kind == DamageNumberKind.Burn)
         {
             var echoPotency = potency * 0.62f;
-            var echoDuration = duration * MistFieldExitLingerSeconds;
+            var echoDuration = duration * 0.72;
             // Conversion hooks get the first chance at the echo. The burn fields are set directly
             // only when a hook declines, and max keeps stronger burns already present.
             if (!TryConvertBurn(nearest, echoPotency, echoDuration))
@@ -814,7 +814,7 @@ public partial class FortDefenseRuntime : Control
             }
         }
 
-        AddVfx(_majorUpgradeLevels["endless_ogham"] > 0 ? "upgrade.mythic_endless_ogham" : "vfx.mist_chill_patch", nearest.Position, 120.0f, MistFieldContactIntervalSeconds);
+        AddVfx(_majorUpgradeLevels["endless_ogham"] > 0 ? "upgrade.mythic_endless_ogham" : "vfx.mist_chill_patch", nearest.Position, 120.0f, 0.35);
     }
 
     private void ApplyFreeze(EnemyState enemy, double duration)
@@ -833,7 +833,7 @@ public partial class FortDefenseRuntime : Control
         // applied.
         if (enemy.IsBoss)
         {
-            duration *= MistFieldContactIntervalSeconds;
+            duration *= 0.35;
         }
 
         enemy.FreezeSeconds = Math.Max(enemy.FreezeSeconds, duration * (1.0 + _passiveUpgradeLevels["spellcraft"] * 0.012 + TalentRank("siocain_black_ice") * 0.03 + TalentRank("siocain_lake_memory") * 0.05 + TalentRank("siocain_white_world_capstone") * 0.06) * ClanFreezeDurationMultiplier() * BossVowStatusDurationMultiplier() * EnemyAuraFreezeDurationMultiplier(enemy));

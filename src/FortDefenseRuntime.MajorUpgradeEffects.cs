@@ -42,13 +42,13 @@ public partial class FortDefenseRuntime : Control
             DamageEnemiesNear(FortPosition, 700 + rain * 80, (8 + rain * 7 + mythic * 8) * PassiveSpellPotencyMultiplier(), mythic > 0 ? "The Storm Has a Name" : "Driving Rain", FortDamageType.Auto, true, FortDamageCategory.Auto);
             // Rain reuses the radius of its damage pulse, so the slow reaches the same enemies the
             // pulse just hit, as long as they are still alive.
-            foreach (EnemyState enemy in _enemies.Where(enemy => enemy.Hp > 0f && enemy.Position.DistanceTo(FortPosition) < AreaRadius(700 + rain * 80)).Take(ConversionOathGuaranteeWave))
+            foreach (EnemyState enemy in _enemies.Where(enemy => enemy.Hp > 0f && enemy.Position.DistanceTo(FortPosition) < AreaRadius(700 + rain * 80)).Take(48))
             {
-                ApplySlowIndicator(enemy, MusicFadeSeconds + rain * 0.08);
+                ApplySlowIndicator(enemy, 0.65 + rain * 0.08);
             }
 
             PlaySfx("weather.rain", 0.92f + _random.NextSingle() * 0.08f, 2.8);
-            AddVfx("vfx.tide_wave", FortPosition, 640 + rain * 70, MistFieldExitLingerSeconds);
+            AddVfx("vfx.tide_wave", FortPosition, 640 + rain * 70, 0.72);
         }
 
         if (storm > 0)
@@ -71,7 +71,7 @@ public partial class FortDefenseRuntime : Control
         // HasMistStatus test in the frost block below.
         if (fog > 0)
         {
-            foreach (EnemyState enemy in _enemies.Where(enemy => enemy.Hp > 0f && enemy.Position.DistanceTo(FortPosition) < AreaRadius(980)).Take(DamageConversionOathGuaranteeWave))
+            foreach (EnemyState enemy in _enemies.Where(enemy => enemy.Hp > 0f && enemy.Position.DistanceTo(FortPosition) < AreaRadius(980)).Take(56))
             {
                 ApplyMist(enemy, 1.55 + fog * 0.36);
                 ApplySlowIndicator(enemy, 0.55 + fog * 0.08);
@@ -87,9 +87,9 @@ public partial class FortDefenseRuntime : Control
             {
                 ApplyChill(enemy, 1.35 + frost * 0.34);
                 // Bosses and enemies without mist are never frozen. The roll succeeds when the
-                // drawn value is below 5 + frost * 3, so at frost 1 eight outcomes out of the
-                // drawn range freeze.
-                if (!enemy.IsBoss && HasMistStatus(enemy) && _random.Next(NamedEnemyExtraSlotChancePerThousand) < 5 + frost * 3)
+                // drawn value is below 5 + frost * 3, so at frost 1 eight outcomes out of 100
+                // freeze.
+                if (!enemy.IsBoss && HasMistStatus(enemy) && _random.Next(100) < 5 + frost * 3)
                 {
                     ApplyFreeze(enemy, 0.28 + frost * 0.05);
                 }
@@ -103,7 +103,7 @@ public partial class FortDefenseRuntime : Control
         {
             KnockEnemiesBack(FortPosition, 620 + windLevel * 60, 14 + windLevel * 6);
             PlaySfx("weather.wind", 0.92f + _random.NextSingle() * 0.1f, 2.7);
-            AddVfx("vfx.chain_arrow", FortPosition + new Vector2(_random.NextSingle() * 280f - 140f, _random.NextSingle() * 220f - 110f), MaxProjectileTrails + windLevel * 50, 0.52);
+            AddVfx("vfx.chain_arrow", FortPosition + new Vector2(_random.NextSingle() * 280f - 140f, _random.NextSingle() * 220f - 110f), 420 + windLevel * 50, 0.52);
         }
     }
 
@@ -216,9 +216,9 @@ public partial class FortDefenseRuntime : Control
 
         // Only eternal_watch shortens the shrine. It reaches the 0.45 s floor from level 11 on.
         _ancestorTimer = Math.Max(0.45, 2.2 - _upgradeLevels["eternal_watch"] * 0.16);
-        // The target count is capped by ClanLevelCap. Targets are the nearest living enemies at
+        // The target count is capped at 20. Targets are the nearest living enemies at
         // any distance, with no radius check.
-        int spiritTargets = Math.Min(ClanLevelCap, 1 + _upgradeLevels["hero_spirits"] + _upgradeLevels["champion_spirits"] * 2 + _upgradeLevels["spirit_army"] * 4);
+        int spiritTargets = Math.Min(20, 1 + _upgradeLevels["hero_spirits"] + _upgradeLevels["champion_spirits"] * 2 + _upgradeLevels["spirit_army"] * 4);
         foreach (EnemyState enemy in _enemies.Where(enemy => enemy.Hp > 0f).OrderBy(enemy => enemy.Position.DistanceTo(FortPosition)).Take(spiritTargets))
         {
             DealDamage(enemy, (18 + _upgradeLevels["ancestor_shrine"] * 7 + _upgradeLevels["hero_spirits"] * 9 + _upgradeLevels["champion_spirits"] * 12 + _upgradeLevels["spirit_army"] * 8) * PassiveDamageMultiplier(), FortDefenseDamageSources.AncestorShrine, false, true, true, true);
@@ -442,7 +442,7 @@ public partial class FortDefenseRuntime : Control
 
     private int DrunkenWarriorTargetCap()
     {
-        int cap = ClanLevelCap;
+        int cap = 20;
         if (_upgradeLevels["drunken_whirl"] > 0)
         {
             // Kills add at most 30 targets, one for every two kills. The total is capped at 96
@@ -452,7 +452,7 @@ public partial class FortDefenseRuntime : Control
 
         if (_majorUpgradeLevels["many_teachers"] > 0)
         {
-            cap += Math.Min(ClanLevelCap, ChampionBuildInvestment() / 2 + (_majorUpgradeLevels["never_drink_alone"] > 0 ? 5 : 0));
+            cap += Math.Min(20, ChampionBuildInvestment() / 2 + (_majorUpgradeLevels["never_drink_alone"] > 0 ? 5 : 0));
         }
 
         return Math.Min(96, cap);
@@ -492,7 +492,7 @@ public partial class FortDefenseRuntime : Control
 
         // The build bonus is capped at 1.25. The ally song or feast bonus is added after the cap,
         // so the multiplier tops out at 2.43.
-        float build = Math.Min(1.25f, ChampionBuildInvestment() * 0.035f + _championUpgradeLevels["ability_power"] * AoeReachRadiusPerLevel + _championUpgradeLevels["crit_oath"] * 0.015f + _championUpgradeLevels["name_bound_weapon"] * 0.015f);
+        float build = Math.Min(1.25f, ChampionBuildInvestment() * 0.035f + _championUpgradeLevels["ability_power"] * 0.02f + _championUpgradeLevels["crit_oath"] * 0.015f + _championUpgradeLevels["name_bound_weapon"] * 0.015f);
         float ally = _majorUpgradeLevels["never_drink_alone"] > 0 && (HasEffect("bard_song_damage") || HasEffect("bard_song_cadence") || HasEffect("morale_feast")) ? 0.18f : 0f;
         return 1f + build + ally;
     }

@@ -41,7 +41,7 @@ public partial class FortDefenseRuntime
                 if (_upgradeLevels["drunken_warrior"] <= 0)
                 {
                     _upgradeLevels["drunken_warrior"] = 1;
-                    _drunkenWarriorPosition = FortPosition + new Vector2(-280, OwnedUpgradeGridScrollHeight);
+                    _drunkenWarriorPosition = FortPosition + new Vector2(-280, 260.0f);
                     _drunkenWarriorTimer = 0;
                 }
                 if (_upgradeLevels["drunken_bard"] <= 0)

@@ -299,7 +299,7 @@ public partial class FortDefenseRuntime
         {
             Name = "ClanButton_" + SafeName(clan.Id),
             Text = ClanCarouselActionText(clan),
-            CustomMinimumSize = new Vector2(OwnedUpgradeGridScrollHeight, 46f),
+            CustomMinimumSize = new Vector2(260.0f, 46f),
             AutowrapMode = TextServer.AutowrapMode.WordSmart,
             Disabled = !unlocked && !claimable,
             SizeFlagsHorizontal = Control.SizeFlags.ShrinkCenter,

@@ -161,7 +161,7 @@ public partial class FortDefenseRuntime
         _communityMetricOption = new OptionButton
         {
             Name = "CommunityMetricOption",
-            CustomMinimumSize = new Vector2(MaximumMistFieldRadius, 38f)
+            CustomMinimumSize = new Vector2(220f, 38f)
         };
         _communityMetricOption.AddItem("Best Wave");
         _communityMetricOption.AddItem("Largest Critical Hit");

@@ -20,9 +20,9 @@ public partial class FortDefenseRuntime
         // Hp is raised to 72% of max but is never lowered if it is already higher.
         segment.Hp = Math.Max(segment.Hp, segment.MaxHp * 0.72f);
         AddVfx("vfx.gate_refuses_death", segment.Position, 230f, 1d);
-        PlaySfx("mythic.gate_refuses_death", 1f, MistFieldContactIntervalSeconds);
+        PlaySfx("mythic.gate_refuses_death", 1f, 0.35);
         // The blast damage grows by 30 per upgrade level over a base of 70, so level 2 deals 130.
-        DamageEnemiesNear(segment.Position, OwnedUpgradeGridScrollHeight, 70f + _majorUpgradeLevels["gate_refuses_death"] * 30f, FortDefenseDamageSources.GateRefusesDeath, true);
+        DamageEnemiesNear(segment.Position, 260.0f, 70f + _majorUpgradeLevels["gate_refuses_death"] * 30f, FortDefenseDamageSources.GateRefusesDeath, true);
         _wallBreachAlertText = WallDirectionName(segment.Position) + " gate refused death";
         _wallBreachAlertTimer = 4.5;
         return true;
@@ -32,12 +32,12 @@ public partial class FortDefenseRuntime
     {
         // Only the first 5 walls in list order are repaired, not the 5 nearest. Broken walls are
         // skipped unless includeBroken is set.
-        foreach (var wall in _wallSegments.Where(wall => (includeBroken || wall.Hp > 0f) && wall.Position.DistanceTo(position) <= MaximumMistFieldRadius).Take(5))
+        foreach (var wall in _wallSegments.Where(wall => (includeBroken || wall.Hp > 0f) && wall.Position.DistanceTo(position) <= 220f).Take(5))
         {
             // Negative hp is treated as 0 before healing, so a broken wall restarts from 0 rather
             // than from a debt.
             wall.Hp = Math.Min(wall.MaxHp, Math.Max(0f, wall.Hp) + amount);
-            AddVfx("vfx.gate_refuses_death", wall.Position, 95f, MistFieldContactIntervalSeconds);
+            AddVfx("vfx.gate_refuses_death", wall.Position, 95f, 0.35);
         }
     }
 
@@ -75,9 +75,9 @@ public partial class FortDefenseRuntime
         _namedEnemiesThisWave = 0;
         _namedEnemyCapWave = -1;
         _namedEnemyCapThisWave = 1;
-        // Unlike a run reset, the wave reset delays the first pulse by one interval instead of
+        // Unlike a run reset, the wave reset delays the first pulse by 0.35 seconds instead of
         // pulsing at once.
-        _enemyAuraPulseTimer = MistFieldContactIntervalSeconds;
+        _enemyAuraPulseTimer = 0.35;
     }
 
     private void PreserveNamedAlliesForNextWave()
@@ -146,8 +146,8 @@ public partial class FortDefenseRuntime
         // only through wave 24. After that, a run with none seen falls back to the normal roll.
         if (_namedEnemiesSeenThisRun == 0 && wave >= NamedEnemyGuaranteeWave && wave <= 24) return true;
         // Abs is taken on a long, so int.MinValue cannot overflow before the modulo.
-        var roll = Math.Abs((long)StableChoiceHash(_clan.Id + ":named-enemy:" + wave + ":" + index + ":" + enemy.Id)) % DiagnosticsMaxBytes;
-        var baseChance = enemy.IsLarge ? 6 : wave >= ConversionOathGuaranteeWave ? 2 : 1;
+        var roll = Math.Abs((long)StableChoiceHash(_clan.Id + ":named-enemy:" + wave + ":" + index + ":" + enemy.Id)) % 1_000_000L;
+        var baseChance = enemy.IsLarge ? 6 : wave >= 48 ? 2 : 1;
         if (enemy.DisplayName.StartsWith("Mini ", StringComparison.Ordinal)) baseChance += 10;
         // Each named enemy already spawned this wave halves the odds. A base of 2 gives 2000, then
         // 1000, then 500 against the roll.
@@ -266,7 +266,7 @@ public partial class FortDefenseRuntime
         {
             if (enemy.Hp <= 0f || enemy.AuraKind == EnemyAuraKind.None) continue;
             var definition = FortDefenseEnemyAuraCatalog.Get(enemy.AuraKind);
-            AddVfx(definition.VfxKey, enemy.Position, EnemyAuraRadius(enemy) * 0.72f, MusicFadeSeconds);
+            AddVfx(definition.VfxKey, enemy.Position, EnemyAuraRadius(enemy) * 0.72f, 0.65);
             pulsed++;
             if (pulsed >= (_combatClarityMode ? 4 : 10)) return;
         }
@@ -302,7 +302,7 @@ public partial class FortDefenseRuntime
         _pendingNamedEnemyFates.RemoveAt(0);
         _phase = GamePhase.NamedEnemyFate;
         _upgradeLayer.Visible = true;
-        PlaySfx("enemy.named_choice", 1f, MistFieldContactIntervalSeconds);
+        PlaySfx("enemy.named_choice", 1f, 0.35);
         RenderUpgradePanel();
         AppendDiagnosticLog("named_enemy_fate:" + _currentNamedEnemyFate.TrueName);
         return true;
@@ -360,7 +360,7 @@ public partial class FortDefenseRuntime
         _namedEnemyFateSpriteButton.Icon = ButtonIcon(fate.SpriteKey);
         _namedEnemyFateSpriteButton.IconAlignment = HorizontalAlignment.Center;
         _namedEnemyFateSpriteButton.ExpandIcon = false;
-        _namedEnemyFateSpriteButton.AddThemeConstantOverride("icon_max_width", Math.Max(DamageConversionOathGuaranteeWave, (int)MathF.Round(84f * _upgradePanelFitScale)));
+        _namedEnemyFateSpriteButton.AddThemeConstantOverride("icon_max_width", Math.Max(56, (int)MathF.Round(84f * _upgradePanelFitScale)));
         var auraDefinition = FortDefenseEnemyAuraCatalog.Get(fate.AuraKind);
         _namedEnemyFatePreviewText.Text =
             "[b][color=#f0d88f]" + EscapeBbcode(fate.TrueName) + "[/color][/b]\n" +
@@ -459,7 +459,7 @@ public partial class FortDefenseRuntime
         var partyScale = BossVowNamedAllyPowerMultiplier() * (1f + TalentRank("consent_covenant") * 0.08f + TalentRank("darach_mercy_grove") * 0.08f + TalentRank("solais_mercy_beacon") * 0.08f + TalentRank("solais_named_lantern_bridge") * 0.08f);
         // Health is the larger of a wave-scaled floor and 42% of the enemy's max hp. Both health
         // and damage are then scaled by the party scale.
-        var troop = new TroopState(TroopKind.Spirit, position, Math.Max(260f + fate.Wave * NamedEnemyGuaranteeWave, fate.MaxHp * 0.42f) * partyScale, Math.Max(PureDamageSnapshotDamageScale + fate.Wave * 2f, fate.Damage) * partyScale, Math.Max(380f, fate.Range), 0.05d)
+        var troop = new TroopState(TroopKind.Spirit, position, Math.Max(260f + fate.Wave * 22, fate.MaxHp * 0.42f) * partyScale, Math.Max(32f + fate.Wave * 2f, fate.Damage) * partyScale, Math.Max(380f, fate.Range), 0.05d)
         {
             IsNamedAlly = true,
             DisplayName = fate.TrueName,
@@ -477,7 +477,7 @@ public partial class FortDefenseRuntime
             AddEffect("truth_beacon", 3d + TalentRank("solais_fifth_light_capstone"));
             ApplyExposedNear(troop.Position, 440 + TalentRank("solais_fifth_light_capstone") * 120, 2.4, 18);
         }
-        AddVfx("upgrade.named_enemy.spare", troop.Position, OwnedUpgradeGridScrollHeight, 1d);
+        AddVfx("upgrade.named_enemy.spare", troop.Position, 260.0f, 1d);
         PlaySfx("enemy.named_spared", 1f, 0.25d);
     }
 
@@ -525,13 +525,13 @@ public partial class FortDefenseRuntime
 
     private void UpdateNamedAllyTroop(TroopState troop, double delta, int index)
     {
-        var target = NearestEnemyInRange(troop.Position, MaximumGroundAreaFieldRadius);
+        var target = NearestEnemyInRange(troop.Position, 760f);
         if (target == null)
         {
             // With no target, allies orbit the fort over time. The index offsets both their phase
             // and their radius so they spread out.
             var orbit = (float)Time.GetTicksMsec() / 1900f + index * 0.83f;
-            var goal = FortPosition + new Vector2(MathF.Cos(orbit), MathF.Sin(orbit)) * (360f + (index % 4) * NamedEnemyGuaranteeWave);
+            var goal = FortPosition + new Vector2(MathF.Cos(orbit), MathF.Sin(orbit)) * (360f + (index % 4) * 22);
             MoveTroopToward(troop, goal, delta);
             return;
         }
@@ -549,7 +549,7 @@ public partial class FortDefenseRuntime
         if (troop.AttackCooldown > 0d || target.Hp <= 0f) return;
         if (TryNamedAllyAttack(troop, target))
         {
-            troop.AttackCooldown = Math.Max(0.34d, TroopAttackCooldown(troop.Kind) * MistFieldExitLingerSeconds);
+            troop.AttackCooldown = Math.Max(0.34d, TroopAttackCooldown(troop.Kind) * 0.72);
         }
     }
 
@@ -566,7 +566,7 @@ public partial class FortDefenseRuntime
         }
         else
         {
-            DrawArc(enemy.Position, EnemyAuraRadius(enemy), 0f, Mathf.Tau, MaxGroundAreaFields, definition.Color, enemy.IsNamedEnemy ? 4f : 2f);
+            DrawArc(enemy.Position, EnemyAuraRadius(enemy), 0f, Mathf.Tau, 72, definition.Color, enemy.IsNamedEnemy ? 4f : 2f);
         }
         if (enemy.IsNamedEnemy)
         {
@@ -595,7 +595,7 @@ public partial class FortDefenseRuntime
         }
         else
         {
-            DrawArc(troop.Position, 128f, 0f, Mathf.Tau, DamageConversionOathGuaranteeWave, new Color(0.64f, 1f, 0.72f, 0.38f), 3f);
+            DrawArc(troop.Position, 128f, 0f, Mathf.Tau, 56, new Color(0.64f, 1f, 0.72f, 0.38f), 3f);
         }
     }
 

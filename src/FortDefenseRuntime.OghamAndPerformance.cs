@@ -441,7 +441,7 @@ public partial class FortDefenseRuntime
             >= 0.72f => 220,
             _ => MaxProjectileTrails,
         };
-        return _combatClarityMode ? Math.Min(cap, NamedEnemyExtraSlotChancePerThousand) : cap;
+        return _combatClarityMode ? Math.Min(cap, 100) : cap;
     }
 
     private bool ShouldDrawDetailedEnemy(EnemyState enemy)
@@ -522,7 +522,7 @@ public partial class FortDefenseRuntime
 
         var started = Stopwatch.GetTimestamp();
         // Spawning stops once the concurrent cap is reached, so the count below may not exceed it.
-        for (var index = 0; index < NamedEnemyExtraSlotChancePerThousand && EnemySpawnBudgetAvailable(); index++)
+        for (var index = 0; index < 100 && EnemySpawnBudgetAvailable(); index++)
         {
             SpawnWave(0.1d);
         }
@@ -543,7 +543,7 @@ public partial class FortDefenseRuntime
             // pit and one tide channel, so the field cap must be hit.
             var position = FortPosition + new Vector2((field % 9) * 160f - 640f, (field / 9) * 160f - 240f);
             AddOrRefreshGroundAreaField(GroundAreaFieldKind.FirePit, position, 46f, 3d, 20f, 0f, 0f, 0f, 2.8d, 0.9d);
-            AddOrRefreshGroundAreaField(GroundAreaFieldKind.TideChannel, position, 46f, 3d, 0.55f, 0f, 0f, 0f, FortDefenseRuntime.MistFieldExitLingerSeconds, 0.9d);
+            AddOrRefreshGroundAreaField(GroundAreaFieldKind.TideChannel, position, 46f, 3d, 0.55f, 0f, 0f, 0f, 0.72, 0.9d);
         }
 
         UpdateGroundAreaFields(0.31d);

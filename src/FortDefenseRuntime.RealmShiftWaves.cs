@@ -25,7 +25,7 @@ public partial class FortDefenseRuntime
         ApplyCatalogProjectileImpact(projectile, target);
         PlaySfx("arrow.hit", 0.96f + _random.NextSingle() * 0.08f, 0.04);
         if (projectile.Source == "Shield Throw") {
-            ApplySlowIndicator(target, 1 + _championUpgradeLevels["ri_shield_throw"] * EnemyAuraTickSeconds);
+            ApplySlowIndicator(target, 1 + _championUpgradeLevels["ri_shield_throw"] * 0.12);
             AddVfx("vfx.shield_throw_impact", target.Position, 150 + _championUpgradeLevels["ri_shield_throw"] * 18, 0.45);
             PlaySfx("technique.shield_throw_impact", 0.96f + _random.NextSingle() * 0.08f, 0.14);
             if (_majorUpgradeLevels["tech_oath_returning_shield"] > 0) {
@@ -49,10 +49,9 @@ public partial class FortDefenseRuntime
                 // on an enemy that was already chilled before this hit.
                 bool wasChilled = HasChillStatus(target);
                 ApplyChill(target, 1 + _upgradeLevels["white_breath_watchtower"] * 0.22);
-                // The freeze chance grows by 5 per level on top of 8, drawn against the same bound
-                // used for other per-mille rolls.
-                if (wasChilled && _random.Next(NamedEnemyExtraSlotChancePerThousand) < 8 + _upgradeLevels["white_breath_watchtower"] * 5) {
-                    ApplyFreeze(target, MistFieldContactIntervalSeconds + _upgradeLevels["white_breath_watchtower"] * 0.08);
+                // The freeze chance grows by 5 per level on top of 8, drawn out of 100.
+                if (wasChilled && _random.Next(100) < 8 + _upgradeLevels["white_breath_watchtower"] * 5) {
+                    ApplyFreeze(target, 0.35 + _upgradeLevels["white_breath_watchtower"] * 0.08);
                 }
                 AddVfx("vfx.mist_chill_patch", target.Position, 110f, 0.32);
             }
@@ -72,13 +71,13 @@ public partial class FortDefenseRuntime
                     ApplyBurn(target, 18 + _majorUpgradeLevels["tech_three_forges_watching"] * 8, 3, FortDefenseDamageSources.ThreeForgesWatching);
                     break;
                 case 1:
-                    ApplyChill(target, 1.8 + _majorUpgradeLevels["tech_three_forges_watching"] * MistFieldContactIntervalSeconds);
+                    ApplyChill(target, 1.8 + _majorUpgradeLevels["tech_three_forges_watching"] * 0.35);
                     break;
                 case 2:
                     ApplyFracture(target, 1.5 + _majorUpgradeLevels["tech_three_forges_watching"] * 0.25);
                     break;
                 default:
-                    ApplyMist(target, 1.8 + _majorUpgradeLevels["tech_three_forges_watching"] * MistFieldContactIntervalSeconds);
+                    ApplyMist(target, 1.8 + _majorUpgradeLevels["tech_three_forges_watching"] * 0.35);
                     break;
             }
         }
@@ -96,7 +95,7 @@ public partial class FortDefenseRuntime
         }
         // SplitGeneration must be 0, so arrows produced by a split never split again.
         if (_majorUpgradeLevels["split_arrows"] > 0 && projectile.SplitGeneration == 0 && projectile.Kind == ProjectileKind.ChampionArrow) {
-            SplitArrow(projectile, target, damage * (EventSpawnTargetDurationMultiplier + _majorUpgradeLevels["split_arrows"] * 0.07f));
+            SplitArrow(projectile, target, damage * (0.36f + _majorUpgradeLevels["split_arrows"] * 0.07f));
         }
         if (_majorUpgradeLevels["storm_volley"] > 0 && projectile.Kind == ProjectileKind.ChampionArrow) {
             DamageEnemiesNear(
@@ -126,15 +125,15 @@ public partial class FortDefenseRuntime
             _lastRealmShiftWave,
             hasCompletedRealmShift
         )) return false;
-        // When the roll bound itself is the chance, Next(n) < n always holds, so the first realm
+        // A chance of 100 always passes, since Next(100) < 100 always holds, so the first realm
         // shift in waves 17 to 23 always starts once eligible. Otherwise the chance is 10 +
         // chapter * 3, capped at 34. For example, chapter 4 gives 22.
         int chance = !hasCompletedRealmShift && _wave >= 17 && _wave <= 23
-            ? NamedEnemyExtraSlotChancePerThousand
+            ? 100
             : Math.Min(34, 10 + FortDefenseWaveRules.BossChapterForWave(_wave) * 3);
         // A realm shift starts only when the roll falls below chance, so a higher chance means a
         // more likely start.
-        if (_random.Next(NamedEnemyExtraSlotChancePerThousand) >= chance) return false;
+        if (_random.Next(100) >= chance) return false;
         string realmId = FortDefenseRealmShiftSystem.SelectRealm(
             _realmShiftCycleCompletedIds,
             _wave,
@@ -224,7 +223,7 @@ public partial class FortDefenseRuntime
         ClearTransientEncounterCarryover();
         CacheRealmShiftEnemyProfile(definition);
         PreloadRealmShiftSprites(definition);
-        AddVfx(definition.RiftSpriteKey, FortPosition, MaximumGroundAreaFieldRadius, 1.4);
+        AddVfx(definition.RiftSpriteKey, FortPosition, 760f, 1.4);
         PlaySfx(definition.EntrySfxKey, 1.0f, 0.55);
         SetMusic(definition.LoopAudioKey);
         _loreLabel.Text = definition.DisplayName + ": " + definition.Lore;
@@ -305,13 +304,13 @@ public partial class FortDefenseRuntime
     private int RealmShiftSpawnBatchSize(double acceleration) {
         if (_smokeAssist) return 10;
         if (_simulationFastForward) {
-            return Math.Clamp(18 + _wave / 2 + (int)Math.Floor(acceleration * 5), ClanLevelCap, 120);
+            return Math.Clamp(18 + _wave / 2 + (int)Math.Floor(acceleration * 5), 20, 120);
         }
         // The final push starts after 38 s or once 78% of the target has spawned. For example,
         // with a target of 200 that is 156 spawned.
         bool finalPush = _realmShiftElapsedSeconds >= 38.0
             || _spawnedThisWave >= CurrentRealmShiftEnemyTarget() * 0.78f;
-        int standardSoftCap = Math.Clamp(BalanceSimulationStallTicks + _wave * 3, 120, 360);
+        int standardSoftCap = Math.Clamp(90 + _wave * 3, 120, 360);
         // Above the soft cap, only one enemy spawns per batch until the final push.
         if (_enemies.Count > standardSoftCap && !finalPush) return 1;
         // For example, acceleration 2 gives 1 + 3 = 4. After 22 s that becomes 6. In the final
@@ -387,10 +386,10 @@ public partial class FortDefenseRuntime
         if (_realmShiftHazardTimer <= 0) {
             SpawnRealmShiftHazard();
             // The hazard interval shortens as the boss chapter rises but never drops below the
-            // floor. The floor is 3 s, or the ceremony duration in clarity mode.
+            // floor. The floor is 3 s, or 4.8 s in clarity mode.
             _realmShiftHazardTimer = Math.Max(
-                _combatClarityMode ? ResultCeremonyDurationSeconds : 3.0,
-                5.2 - FortDefenseWaveRules.BossChapterForWave(_wave) * ProjectileTrailTickSeconds
+                _combatClarityMode ? 4.8 : 3.0,
+                5.2 - FortDefenseWaveRules.BossChapterForWave(_wave) * 0.18
             );
         }
         UpdateRealmShiftHazards(delta);
@@ -413,7 +412,7 @@ public partial class FortDefenseRuntime
     private int RealmShiftFailureActiveEnemyLimit() {
         if (_smokeAssist) return 24;
         // The normal failure limit grows by 2 enemies per wave and is held at 220 or below.
-        return Math.Clamp(70 + _wave * 2, BalanceSimulationStallTicks, 220);
+        return Math.Clamp(70 + _wave * 2, 90, 220);
     }
 
     private int ActiveRealmEnemyCount() {
@@ -448,7 +447,7 @@ public partial class FortDefenseRuntime
             0.55
         ));
         RealmDefinition realm = FortDefenseRealmShiftCatalog.GetRealm(_currentRealmShiftId);
-        AddVfx(realm.HazardSpriteKey, position, MaximumMistFieldRadius, MusicFadeSeconds);
+        AddVfx(realm.HazardSpriteKey, position, 220f, 0.65);
         PlaySfx(realm.HazardSfxKey, 0.75f, 0.24);
     }
 
@@ -629,8 +628,8 @@ public partial class FortDefenseRuntime
             case "realm_echo_sidhe_mound_quiet_step":
                 AddEffect("realm_sidhe_quiet_step", 12 + level * 2);
                 // Cooldowns are reduced but never go below 0.
-                _abilityOneCooldown = Math.Max(0, _abilityOneCooldown - (1.2 + level * MistFieldContactIntervalSeconds));
-                _abilityTwoCooldown = Math.Max(0, _abilityTwoCooldown - (1.2 + level * MistFieldContactIntervalSeconds));
+                _abilityOneCooldown = Math.Max(0, _abilityOneCooldown - (1.2 + level * 0.35));
+                _abilityTwoCooldown = Math.Max(0, _abilityTwoCooldown - (1.2 + level * 0.35));
                 break;
             case "realm_echo_sidhe_mound_unclouded_ring":
                 AddEffect("realm_sidhe_unclouded_ring", 12 + level * 2);
@@ -659,7 +658,7 @@ public partial class FortDefenseRuntime
                 break;
             case "realm_echo_blackthorn_grove_briar_snare":
                 AddEffect("realm_blackthorn_briar_snare", 12 + level * 2);
-                ApplyRealmEchoControlPulse(10, 0, 0, 0.6 + level * EnemyAuraTickSeconds);
+                ApplyRealmEchoControlPulse(10, 0, 0, 0.6 + level * 0.12);
                 break;
             case "realm_echo_blackthorn_grove_remembered_wound":
                 RepairRealmEchoWalls(0.16f + level * 0.04f, 10 + level * 2, true);
@@ -686,7 +685,7 @@ public partial class FortDefenseRuntime
                 AddEffect("realm_red_anvil_banked_embers", 12 + level * 2);
                 break;
             case "realm_echo_red_anvil_threshold_mercy_hearth":
-                RepairFort(NamedEnemyExtraSlotChancePerThousand + level * 40);
+                RepairFort(100 + level * 40);
                 RepairRealmEchoWalls(0.12f + level * 0.04f, 8 + level * 2, true);
                 AddEffect( "realm_red_anvil_mercy_hearth", 12 + level * 2);
                 break;
@@ -699,8 +698,8 @@ public partial class FortDefenseRuntime
                 GrantOghamStoneCache(OghamInscriptionKind.Hearth, 2);
                 break;
         }
-        AddVfx(definition.IconKey, FortPosition, OghamSocketRadius, 0.95);
-        PlaySfx(FortDefenseRealmShiftCatalog.GetRealm(definition.RealmId).RewardSfxKey, 1.0f, MistFieldContactIntervalSeconds);
+        AddVfx(definition.IconKey, FortPosition, 420.0f, 0.95);
+        PlaySfx(FortDefenseRealmShiftCatalog.GetRealm(definition.RealmId).RewardSfxKey, 1.0f, 0.35);
         // Realm sprites are evicted after the reward plays its icon effect.
         EvictRealmShiftSprites(FortDefenseRealmShiftCatalog.GetRealm(definition.RealmId), false);
     }

@@ -35,9 +35,8 @@ namespace MelreDex.Runtime
             // gives 650 × 1.2 × 1.04 = 811.2.
             _fortMaxHp = 650f * clan.FortHpMultiplier;
             // Each talent adds its rank times its per-rank rate to a shared factor that starts at
-            // 1, so the bonuses add together rather than multiply. ri_fifth_wall uses
-            // BalanceSimulationEnemySampleScale as its per-rank rate instead of a literal value.
-            _fortMaxHp *= 1f + TalentRank("fifth_peace_foundation") * 0.01f + TalentRank("fifth_peace_crown") * 0.04f + TalentRank("consent_covenant") * 0.025f + TalentRank("ri_stone_wall") * 0.018f + TalentRank("ri_gate_memory") * 0.012f + TalentRank("ri_oathstone_bastion") * 0.035f + TalentRank("ri_fifth_wall") * BalanceSimulationEnemySampleScale + TalentRank("ceardai_living_iron") * 0.012f;
+            // 1, so the bonuses add together rather than multiply.
+            _fortMaxHp *= 1f + TalentRank("fifth_peace_foundation") * 0.01f + TalentRank("fifth_peace_crown") * 0.04f + TalentRank("consent_covenant") * 0.025f + TalentRank("ri_stone_wall") * 0.018f + TalentRank("ri_gate_memory") * 0.012f + TalentRank("ri_oathstone_bastion") * 0.035f + TalentRank("ri_fifth_wall") * 0.06f + TalentRank("ceardai_living_iron") * 0.012f;
             // Smoke assist multiplies the finished maximum after the talent bonuses are applied.
             // The fort therefore starts at 20 times its normal HP.
             if (_smokeAssist) _fortMaxHp *= 20f;

@@ -37,10 +37,10 @@ public partial class FortDefenseRuntime : Control
         float championDps = ChampionDamage(_clan, 1f) / championSeconds;
         // The bonuses add together rather than multiply. Ability power 2 alone gives 1 + 0.24 =
         // 1.24.
-        championDps *= 1f + (_championUpgradeLevels["ability_power"] * 0.12f) + (ClanTechniqueInvestment() * 0.18f) + (_alliedChampions.Count * EventSpawnTargetDurationMultiplier);
+        championDps *= 1f + (_championUpgradeLevels["ability_power"] * 0.12f) + (ClanTechniqueInvestment() * 0.18f) + (_alliedChampions.Count * 0.36f);
         FortDamageProfile championBasicDamageProfile = ChampionBasicDamageProfile(_clan);
         AddContribution(_clan.Champion.Name, championDps * duration, championBasicDamageProfile);
-        AddContribution("Champion Resolve", (18 + (ChampionBuildInvestment() * 7) + (_majorUpgradeLevels["boss_slayer"] * NamedEnemyGuaranteeWave)) * duration * champBonus, championBasicDamageProfile);
+        AddContribution("Champion Resolve", (18 + (ChampionBuildInvestment() * 7) + (_majorUpgradeLevels["boss_slayer"] * 22)) * duration * champBonus, championBasicDamageProfile);
         AddContribution(
             "Technique Echo",
             ((_championUpgradeLevels.Where(item => IsClanAbilityUpgrade(item.Key) || IsClanTechniqueBranchUpgrade(item.Key)).Sum(item => item.Value) * 16)
@@ -48,15 +48,15 @@ public partial class FortDefenseRuntime : Control
             championBasicDamageProfile);
 
         AddContribution("Watchtower", ((_upgradeLevels["watchtower"] * 24) + (_upgradeLevels["archer_post"] * 30) + (_upgradeLevels["steel_arrowheads"] * 14) + (_majorUpgradeLevels["archer_barrage"] * 58) + (_majorUpgradeLevels["chain_arrows"] * 34) + (_majorUpgradeLevels["split_arrows"] * 28) + (_majorUpgradeLevels["storm_volley"] * 44)) * duration * champBonus * ProjectileDamageMultiplier(ProjectileKind.Visual));
-        AddContribution("Slingers", ((_upgradeLevels["slinger_camp"] * 24) + (_upgradeLevels["smooth_stones"] * 16) + (_upgradeLevels["lead_bullets"] * NamedEnemyGuaranteeWave) + (_upgradeLevels["storm_stones"] * 28) + (_upgradeLevels["master_slingers"] * 26) + (_upgradeLevels["stonefall_chorus"] * 70) + (_majorUpgradeLevels["thousand_stones"] * 76)) * duration * champBonus * ProjectileDamageMultiplier(ProjectileKind.Visual));
+        AddContribution("Slingers", ((_upgradeLevels["slinger_camp"] * 24) + (_upgradeLevels["smooth_stones"] * 16) + (_upgradeLevels["lead_bullets"] * 22) + (_upgradeLevels["storm_stones"] * 28) + (_upgradeLevels["master_slingers"] * 26) + (_upgradeLevels["stonefall_chorus"] * 70) + (_majorUpgradeLevels["thousand_stones"] * 76)) * duration * champBonus * ProjectileDamageMultiplier(ProjectileKind.Visual));
         AddContribution("Spearmen", ((_upgradeLevels["spear_company"] * 28) + (_upgradeLevels["long_spears"] * 18) + (_upgradeLevels["braced_spears"] * 28) + (_upgradeLevels["hedge_spears"] * 30) + (_upgradeLevels["veteran_phalanx"] * 34) + (_upgradeLevels["spear_blizzard"] * 74) + (_majorUpgradeLevels["many_speared_oath"] * 62) + (_majorUpgradeLevels["walking_spear_hedge"] * 70)) * duration * champBonus * PassiveMeleeDamageMultiplier());
-        AddContribution("Warriors", ((_upgradeLevels["warrior_patrol"] * 28) + (_upgradeLevels["warrior_company"] * 36) + (_upgradeLevels["warrior_veterans"] * 26) + (_upgradeLevels["warrior_oath_banner"] * 24) + (_upgradeLevels["heroic_charge"] * NamedEnemyGuaranteeWave) + (_majorUpgradeLevels["living_bulwark"] * 54)) * duration * champBonus * PassiveMeleeDamageMultiplier());
+        AddContribution("Warriors", ((_upgradeLevels["warrior_patrol"] * 28) + (_upgradeLevels["warrior_company"] * 36) + (_upgradeLevels["warrior_veterans"] * 26) + (_upgradeLevels["warrior_oath_banner"] * 24) + (_upgradeLevels["heroic_charge"] * 22) + (_majorUpgradeLevels["living_bulwark"] * 54)) * duration * champBonus * PassiveMeleeDamageMultiplier());
         AddContribution(
             "Wolf Pack",
             ((_upgradeLevels["wolf_pack"] * 28)
                 + (_upgradeLevels["wolf_alpha"] * 28)
                 + (_upgradeLevels["wolf_hunters"] * 32)
-                + (_upgradeLevels["wolf_moon_howl"] * ClanLevelCap)
+                + (_upgradeLevels["wolf_moon_howl"] * 20)
                 + (_upgradeLevels["wolf_winter_hunt"] * 68)
                 + (_majorUpgradeLevels["wolf_totem"] * 42)
                 + (_majorUpgradeLevels["wolf_bleed"] * 42)
@@ -64,26 +64,26 @@ public partial class FortDefenseRuntime : Control
                 + (_majorUpgradeLevels["ninth_pack"] * 66)) * duration * champBonus * PassiveMeleeDamageMultiplier(),
             new FortDamageProfile(FortDamageCategory.Melee, FortDamageType.Physical));
         AddContribution("Druids", ((_upgradeLevels["druid_circle"] * 36) + (_upgradeLevels["druid_focus"] * 68) + (_upgradeLevels["druid_stormcall"] * 52) + (_upgradeLevels["druid_thicket"] * 18) + (_upgradeLevels["frostroot_grove"] * 34) + (_upgradeLevels["frostroot_thicket"] * 42) + (_majorUpgradeLevels["druid_grove"] * 84) + (_majorUpgradeLevels["deep_grove"] * 74)) * duration * champBonus * PassiveSpellPotencyMultiplier() * SpiritMythicPotencyMultiplier());
-        AddContribution("Sacred Ogham", ((_upgradeLevels["sacred_ogham"] * 42) + (_upgradeLevels["binding_ogham"] * 24) + (_upgradeLevels["fire_ogham"] * 44) + (_upgradeLevels["truth_ogham"] * 42) + (_upgradeLevels["death_ogham"] * ConversionOathGuaranteeWave) + (_upgradeLevels["living_ogham"] * 18) + (_upgradeLevels["ogham_hoarfrost"] * 46) + (_majorUpgradeLevels["endless_ogham"] * 94) + (_majorUpgradeLevels["white_road_geis"] * 74) + (_majorUpgradeLevels["mist_between_blows"] * 58)) * duration * champBonus * PassiveSpellPotencyMultiplier() * SpiritMythicPotencyMultiplier());
-        AddContribution("Driving Rain", ((_upgradeLevels["weather_rites"] * 24) + (_upgradeLevels["driving_rain"] * 44) + (_upgradeLevels["heavy_fog"] * 24) + (_upgradeLevels["winter_frost"] * 34) + (_upgradeLevels["thunderstorm"] * 58) + (_upgradeLevels["strong_winds"] * ClanLevelCap) + (_majorUpgradeLevels["named_storm"] * 98) + (_majorUpgradeLevels["ninth_wave_freezes"] * 62)) * duration * champBonus * PassiveSpellPotencyMultiplier() * SpiritMythicPotencyMultiplier());
+        AddContribution("Sacred Ogham", ((_upgradeLevels["sacred_ogham"] * 42) + (_upgradeLevels["binding_ogham"] * 24) + (_upgradeLevels["fire_ogham"] * 44) + (_upgradeLevels["truth_ogham"] * 42) + (_upgradeLevels["death_ogham"] * 48) + (_upgradeLevels["living_ogham"] * 18) + (_upgradeLevels["ogham_hoarfrost"] * 46) + (_majorUpgradeLevels["endless_ogham"] * 94) + (_majorUpgradeLevels["white_road_geis"] * 74) + (_majorUpgradeLevels["mist_between_blows"] * 58)) * duration * champBonus * PassiveSpellPotencyMultiplier() * SpiritMythicPotencyMultiplier());
+        AddContribution("Driving Rain", ((_upgradeLevels["weather_rites"] * 24) + (_upgradeLevels["driving_rain"] * 44) + (_upgradeLevels["heavy_fog"] * 24) + (_upgradeLevels["winter_frost"] * 34) + (_upgradeLevels["thunderstorm"] * 58) + (_upgradeLevels["strong_winds"] * 20) + (_majorUpgradeLevels["named_storm"] * 98) + (_majorUpgradeLevels["ninth_wave_freezes"] * 62)) * duration * champBonus * PassiveSpellPotencyMultiplier() * SpiritMythicPotencyMultiplier());
         AddContribution("Defensive Traps", ((_upgradeLevels["trapworks"] * 32) + (_upgradeLevels["pit_trap"] * 28) + (_upgradeLevels["hidden_spears"] * 38) + (_upgradeLevels["rolling_logs"] * 32) + (_upgradeLevels["net_trap"] * 18) + (_upgradeLevels["fire_pit"] * 46) + (_upgradeLevels["black_ice_kill_zone"] * 62) + (_upgradeLevels["camouflaged_pit"] * 26) + (_majorUpgradeLevels["blackthorn_maze"] * 74) + (_majorUpgradeLevels["blood_burst"] * 42)) * duration * champBonus * PassiveSiegePotencyMultiplier());
-        AddContribution("Terrain Kill-Zone", ((_upgradeLevels["terrain_works"] * 18) + (_upgradeLevels["stone_walls"] * NamedEnemyGuaranteeWave) + (_upgradeLevels["marshland"] * 30) + (_upgradeLevels["rocky_outcrop"] * 30) + (_upgradeLevels["hill_fort"] * 32) + (_upgradeLevels["marsh_fog_trenches"] * 46) + (_upgradeLevels["black_ice_engine"] * 82)) * duration * champBonus * PassiveSiegePotencyMultiplier());
-        AddContribution("Great Forge", ((_upgradeLevels["great_forge"] * 42) + (_upgradeLevels["forge_brazier"] * 46) + (_upgradeLevels["master_smith"] * 28) + (_upgradeLevels["tempered_spears"] * 18) + (_upgradeLevels["chainmail"] * 10) + (_upgradeLevels["cold_iron_forge"] * 44) + (_majorUpgradeLevels["unbroken_forge"] * 86) + (_majorUpgradeLevels["brigid_flame"] * MaxGroundAreaFields)) * duration * champBonus);
-        AddContribution("Raven Omen", ((_upgradeLevels["raven_watch"] * 32) + (_upgradeLevels["raven_omen"] * 52) + (_upgradeLevels["raven_flock"] * 44) + (_upgradeLevels["raven_eyes"] * NamedEnemyGuaranteeWave) + (_upgradeLevels["battle_crows"] * 42) + (_upgradeLevels["murder_ravens"] * DamageConversionOathGuaranteeWave) + (_upgradeLevels["messenger_ravens"] * 16) + (_upgradeLevels["raven_white_fog"] * 28)) * duration * champBonus * ProjectileDamageMultiplier(ProjectileKind.Visual));
+        AddContribution("Terrain Kill-Zone", ((_upgradeLevels["terrain_works"] * 18) + (_upgradeLevels["stone_walls"] * 22) + (_upgradeLevels["marshland"] * 30) + (_upgradeLevels["rocky_outcrop"] * 30) + (_upgradeLevels["hill_fort"] * 32) + (_upgradeLevels["marsh_fog_trenches"] * 46) + (_upgradeLevels["black_ice_engine"] * 82)) * duration * champBonus * PassiveSiegePotencyMultiplier());
+        AddContribution("Great Forge", ((_upgradeLevels["great_forge"] * 42) + (_upgradeLevels["forge_brazier"] * 46) + (_upgradeLevels["master_smith"] * 28) + (_upgradeLevels["tempered_spears"] * 18) + (_upgradeLevels["chainmail"] * 10) + (_upgradeLevels["cold_iron_forge"] * 44) + (_majorUpgradeLevels["unbroken_forge"] * 86) + (_majorUpgradeLevels["brigid_flame"] * 72)) * duration * champBonus);
+        AddContribution("Raven Omen", ((_upgradeLevels["raven_watch"] * 32) + (_upgradeLevels["raven_omen"] * 52) + (_upgradeLevels["raven_flock"] * 44) + (_upgradeLevels["raven_eyes"] * 22) + (_upgradeLevels["battle_crows"] * 42) + (_upgradeLevels["murder_ravens"] * 56) + (_upgradeLevels["messenger_ravens"] * 16) + (_upgradeLevels["raven_white_fog"] * 28)) * duration * champBonus * ProjectileDamageMultiplier(ProjectileKind.Visual));
         AddContribution("Murder Holes", ((_upgradeLevels["outer_palisade_ring"] * 16) + (_upgradeLevels["thorn_woven_walls"] * 34) + (_upgradeLevels["murder_holes"] * 58) + (_upgradeLevels["kill_gate"] * 66) + (_upgradeLevels["frost_gate"] * 42) + (_upgradeLevels["ogham_kill_zone"] * 42) + (_upgradeLevels["spike_ditch"] * 38) + (_majorUpgradeLevels["living_ramparts"] * 34) + (_majorUpgradeLevels["wall_has_names"] * 46) + (_majorUpgradeLevels["gate_refuses_death"] * 38)) * duration * champBonus * PassiveSiegePotencyMultiplier());
         // Only the three listed plan names get this source. The base 55 applies even at upgrade
         // level 0.
         AddContribution("Winter Engine", (plan is "Frost Mist Engine" or "Chill Freeze Shatter" or "Pure Frost" ? (55 + (_upgradeLevels["winter_tide"] * 24) + (_upgradeLevels["sidhe_mist"] * 28) + (_upgradeLevels["black_ice_moat"] * 34) + (_majorUpgradeLevels["lake_remembers_winter"] * 88)) : 0) * duration * champBonus * PassiveSpellPotencyMultiplier());
         // Ordinal substring match, so any plan name containing "Troops" enables this pulse.
         AddContribution("Mustering Pulse", (plan.Contains("Troops", StringComparison.Ordinal) ? (42 + (OwnedTroopTypes() * 32) + (_majorUpgradeLevels["mustering_grounds"] * 60)) : 0) * duration * champBonus * PassiveSiegePotencyMultiplier(), new FortDamageProfile(FortDamageCategory.Siege, FortDamageType.Physical));
-        AddContribution("Blackthorn Stakes", ((_upgradeLevels["blackthorn_stakes"] * 46) + (_upgradeLevels["blood_axe"] * 34) + (_majorUpgradeLevels["red_branch_rite"] * MaxMistFields) + (_majorUpgradeLevels["blood_burst"] * ConversionOathGuaranteeWave) + (_majorUpgradeLevels["wound_keeps_count"] * (70 + (_wave * 1.4f)))) * duration * champBonus * PassiveMeleeDamageMultiplier() * PassiveBleedPotencyMultiplier());
+        AddContribution("Blackthorn Stakes", ((_upgradeLevels["blackthorn_stakes"] * 46) + (_upgradeLevels["blood_axe"] * 34) + (_majorUpgradeLevels["red_branch_rite"] * 64) + (_majorUpgradeLevels["blood_burst"] * 48) + (_majorUpgradeLevels["wound_keeps_count"] * (70 + (_wave * 1.4f)))) * duration * champBonus * PassiveMeleeDamageMultiplier() * PassiveBleedPotencyMultiplier());
         AddContribution("Forge Brazier", ((_upgradeLevels["forge_brazier"] * 38) + (_upgradeLevels["flaming_axe"] * 34) + (_majorUpgradeLevels["threefold_flame"] * 68) + (_majorUpgradeLevels["wildfire_oath"] * 76) + (_majorUpgradeLevels["fire_trails"] * 58)) * duration * champBonus * PassiveSpellPotencyMultiplier());
         float pureStatus = plan == "Pure Status" ? 1f : 0f;
         // The "Pure Status" plan adds a fixed base to each of the three status sources below, so
         // they are non-zero without status upgrades.
         AddContribution((string)FortDefenseDamageSources.Bleed, ((pureStatus * 1200) + (_upgradeLevels["blackthorn_stakes"] * 28) + (_upgradeLevels["blood_axe"] * 24) + (_upgradeLevels["spike_ditch"] * 26) + (_majorUpgradeLevels["red_branch_rite"] * 54) + (_majorUpgradeLevels["blood_burst"] * 62) + (_majorUpgradeLevels["wound_keeps_count"] * 88)) * duration * champBonus * PassiveBleedPotencyMultiplier());
-        AddContribution((string)FortDefenseDamageSources.Burn, ((pureStatus * 780) + (_upgradeLevels["fire_pit"] * 28) + (_upgradeLevels["fire_ogham"] * 24) + (_upgradeLevels["forge_brazier"] * NamedEnemyGuaranteeWave) + (_majorUpgradeLevels["wildfire_oath"] * 58) + (_majorUpgradeLevels["brigid_flame"] * 52)) * duration * champBonus * PassiveStatusApplicationPotencyMultiplier());
-        AddContribution((string)FortDefenseDamageSources.WinterChill, ((pureStatus * 620) + (_upgradeLevels["black_ice_kill_zone"] * 30) + (_upgradeLevels["winter_tide"] * NamedEnemyGuaranteeWave) + (_upgradeLevels["sidhe_mist"] * ClanLevelCap) + (_majorUpgradeLevels["white_breath"] * ConversionOathGuaranteeWave) + (_majorUpgradeLevels["frozen_oath_rings"] * 54)) * duration * champBonus * PassiveStatusApplicationPotencyMultiplier());
+        AddContribution((string)FortDefenseDamageSources.Burn, ((pureStatus * 780) + (_upgradeLevels["fire_pit"] * 28) + (_upgradeLevels["fire_ogham"] * 24) + (_upgradeLevels["forge_brazier"] * 22) + (_majorUpgradeLevels["wildfire_oath"] * 58) + (_majorUpgradeLevels["brigid_flame"] * 52)) * duration * champBonus * PassiveStatusApplicationPotencyMultiplier());
+        AddContribution((string)FortDefenseDamageSources.WinterChill, ((pureStatus * 620) + (_upgradeLevels["black_ice_kill_zone"] * 30) + (_upgradeLevels["winter_tide"] * 22) + (_upgradeLevels["sidhe_mist"] * 20) + (_majorUpgradeLevels["white_breath"] * 48) + (_majorUpgradeLevels["frozen_oath_rings"] * 54)) * duration * champBonus * PassiveStatusApplicationPotencyMultiplier());
 
         // Filtering runs only after every source is added, so pure plans keep only entries whose
         // profile matches the selected axis. Entries with other profiles are discarded even when
@@ -279,9 +279,9 @@ public partial class FortDefenseRuntime : Control
             + (_upgradeLevels["chainmail"] * 0.10f)
             + (_upgradeLevels["reinforced_gates"] * 0.12f)
             + (_championUpgradeLevels["fort_bond"] * 0.12f)
-            + (_championUpgradeLevels["oathbond"] * BalanceSimulationEnemySampleScale)
+            + (_championUpgradeLevels["oathbond"] * 0.06f)
             + (_majorUpgradeLevels["great_palisade"] * 0.35f)
-            + (_majorUpgradeLevels["living_ramparts"] * ShatteredMercyEchoDamageMultiplier)
+            + (_majorUpgradeLevels["living_ramparts"] * 0.30f)
             + (_majorUpgradeLevels["wall_has_names"] * 0.28f)
             + (_majorUpgradeLevels["gate_refuses_death"] * 0.25f)
             + (_majorUpgradeLevels["fifth_peace"] * 0.18f);
@@ -323,7 +323,7 @@ public partial class FortDefenseRuntime : Control
         // The granary term grows by 2 per wave and is capped at 18, which is reached at wave 9.
         // The base 6 means repair is positive before passive and clan multipliers whenever both
         // multipliers are positive.
-        return (6 + (_upgradeLevels["hearth"] * 18) + (_upgradeLevels["granaries"] * Math.Min(18, wave * 2)) + (_upgradeLevels["repair_crews"] * 12) + (_upgradeLevels["druid_menders"] * 18) + (_championUpgradeLevels["fort_bond"] * 10) + (_majorUpgradeLevels["living_bulwark"] * NamedEnemyGuaranteeWave) + (_majorUpgradeLevels["gate_refuses_death"] * 16)) * PassiveRepairMultiplier() * _clan.RepairMultiplier;
+        return (6 + (_upgradeLevels["hearth"] * 18) + (_upgradeLevels["granaries"] * Math.Min(18, wave * 2)) + (_upgradeLevels["repair_crews"] * 12) + (_upgradeLevels["druid_menders"] * 18) + (_championUpgradeLevels["fort_bond"] * 10) + (_majorUpgradeLevels["living_bulwark"] * 22) + (_majorUpgradeLevels["gate_refuses_death"] * 16)) * PassiveRepairMultiplier() * _clan.RepairMultiplier;
     }
 
     private void ApplyAggregateWallDamage(float wallDamage)

@@ -59,7 +59,7 @@ public partial class FortDefenseRuntime : Control
         [PassiveRarity.Green] = new Godot.Color(0.32f, 0.95f, 0.46f, 0.96f),
         [PassiveRarity.Blue] = new Godot.Color(0.32f, 0.68f, 1f, 0.98f),
         [PassiveRarity.Purple] = new Godot.Color(0.72f, 0.42f, 1f, 1f),
-        [PassiveRarity.Red] = new Godot.Color(1f, ControllerAimDeadzone, 0.18f, 1f)
+        [PassiveRarity.Red] = new Godot.Color(1f, 0.22f, 0.18f, 1f)
     };
     /// <summary>
     /// Eight clans, each with one champion. The ids here are the keys used by StarterClanIds,
@@ -73,7 +73,7 @@ public partial class FortDefenseRuntime : Control
     private static readonly ClanDefinition[] Clans =
     [
         new ("clan.ri", "Clann an Rí", "Stone Oath Hold", "The king-clan reinforces old walls: +30% fort health, stronger Hearth repairs, and better Melee/Siege pressure.", 1.3f, 1f, 1.35f, 0, new ChampionDefinition("Cormac Rua", "Melee Shield", "champion.ri", AttackStyle.MeleeCleave, 82f, 1.2f, 0.52, FortDefenseDamageSources.ShieldWall, "Rallying Oath")),
-        new ("clan.dorcha", "Clann Dorcha", "Blackthorn Watchtower", "The border clan sees through scapegoat lies: +20% arrow damage, sharper projectile pressure, and stronger Bleed against Exposed enemies.", 1f, 1.2f, 1f, 0, new ChampionDefinition("Ciarán Dubh", "Rogue Trapper", "champion.dorcha", AttackStyle.Ranged, OghamSocketRadius, 1f, 0.34, "Blackthorn Snare", "Expose False Blame")),
+        new ("clan.dorcha", "Clann Dorcha", "Blackthorn Watchtower", "The border clan sees through scapegoat lies: +20% arrow damage, sharper projectile pressure, and stronger Bleed against Exposed enemies.", 1f, 1.2f, 1f, 0, new ChampionDefinition("Ciarán Dubh", "Rogue Trapper", "champion.dorcha", AttackStyle.Ranged, 420.0f, 1f, 0.34, "Blackthorn Snare", "Expose False Blame")),
         new ("clan.darach", "Clann Darach", "Oak-Ward Ringfort", "Oak wards knit wounded palisades: +20% repairs, steadier fort health, and Spirit control that feeds repairs.", 1.16f, 1.06f, 1.24f, 0, new ChampionDefinition("Eithne Darach", "Druid Support", "champion.darach", AttackStyle.Ranged, 410f, 0.95f, 0.46, "Oak Ward", "Rootbind")),
         new ("clan.farraige", "Clann na Farraige", "Tide-Channel Hold", "Tide-channel engineers reinforce the wall: tougher fort, an extra opening ember, and stronger projectiles into Mist or Chill.", 1.16f, 0.96f, 1.05f, 1, new ChampionDefinition("Nessa Fiodh", "Tide Archer", "champion.farraige", AttackStyle.Ranged, 520f, 1.05f, 0.4, FortDefenseDamageSources.TideChannel, "Sea Volley")),
         new ("clan.luatha", "Clann na Luatha", "Swift-Hand Bailey", "Fast builders waste no dawn: start with two embers, quick melee crits, and faster technique tempo.", 0.96f, 1.06f, 1f, 2, new ChampionDefinition("Muirenn Glór", "Swift Skirmisher", "champion.luatha", AttackStyle.MeleeCleave, 110f, 0.92f, 0.3, "Swift Rush", "Name-Thread Execute")),

@@ -31,7 +31,7 @@ public partial class FortDefenseRuntime : Control
             ApplyChill(enemy, chillDuration);
             // This roll is out of 100. The chance to freeze is 10 plus 4 per cold_forge level, so
             // level 1 gives 14%. Bosses are never frozen this way.
-            if (!enemy.IsBoss && enemy.ChillSeconds > 2.2 && _random.Next(FortDefenseRuntime.NamedEnemyExtraSlotChancePerThousand) < 10 + _majorUpgradeLevels["conversion_cold_forge"] * 4)
+            if (!enemy.IsBoss && enemy.ChillSeconds > 2.2 && _random.Next(100) < 10 + _majorUpgradeLevels["conversion_cold_forge"] * 4)
             {
                 ApplyFreezeDirect(enemy, 0.36);
             }
@@ -174,7 +174,7 @@ public partial class FortDefenseRuntime : Control
         {
             ApplyFrostShatter(
                 enemy.Position,
-                ProjectileTrailSegmentLength + (float)duration * PureDamageSnapshotDamageScale,
+                115.0f + (float)duration * 32f,
                 Math.Max(18f, enemy.MaxHp * 0.024f),
                 FortDefenseDamageSources.ShatteredMercy,
                 echoChainEnded ? ShatteredMercyEchoDamageMultiplier : 1f,
@@ -225,7 +225,7 @@ public partial class FortDefenseRuntime : Control
             // The total is split evenly across up to 12 targets. It is the larger of a wave-scaled
             // floor and 60% of the bleed the dead enemy had left. With no targets nothing is
             // applied.
-            var total = Math.Max(PureDamageSnapshotDamageScale + _wave * 0.75f + BleedPathInvestment() * 7, defeated.BleedDamageRemaining * 0.6f);
+            var total = Math.Max(32f + _wave * 0.75f + BleedPathInvestment() * 7, defeated.BleedDamageRemaining * 0.6f);
             var each = targets.Count == 0 ? 0f : total / targets.Count;
             foreach (var target in targets)
             {
@@ -261,7 +261,7 @@ public partial class FortDefenseRuntime : Control
             {
                 DealStatusGeneratedDamage(enemy, total, FortDefenseDamageSources.BloodOathBurst);
             }
-            AddVfx("vfx.blood_splash", defeated.Position, radius, MusicFadeSeconds);
+            AddVfx("vfx.blood_splash", defeated.Position, radius, 0.65);
         }
 
         if (_majorUpgradeLevels["wildfire_oath"] > 0 && HasBurnStatus(defeated))
@@ -276,7 +276,7 @@ public partial class FortDefenseRuntime : Control
             {
                 ApplyBurn(enemy, each, 3.4 + _majorUpgradeLevels["wildfire_oath"] * 0.45, "Burn");
             }
-            AddVfx("vfx.fire_splash", defeated.Position, radius, MusicFadeSeconds);
+            AddVfx("vfx.fire_splash", defeated.Position, radius, 0.65);
         }
 
         if (_majorUpgradeLevels["white_breath"] > 0 || _upgradeLevels["black_ice_moat"] > 0)
@@ -290,10 +290,10 @@ public partial class FortDefenseRuntime : Control
                     ApplyChill(enemy, 1.6 + _majorUpgradeLevels["white_breath"] * 0.28);
                     if (_upgradeLevels["black_ice_moat"] > 0)
                     {
-                        ApplyFreeze(enemy, MistFieldContactIntervalSeconds + _upgradeLevels["black_ice_moat"] * 0.08);
+                        ApplyFreeze(enemy, 0.35 + _upgradeLevels["black_ice_moat"] * 0.08);
                     }
                 }
-                AddVfx("vfx.frost_nova", defeated.Position, radius, MusicFadeSeconds);
+                AddVfx("vfx.frost_nova", defeated.Position, radius, 0.65);
             }
         }
     }
@@ -313,7 +313,7 @@ public partial class FortDefenseRuntime : Control
     private float BloodBurstHealthPercent()
     {
         // Negative levels are clamped to 0, so the percent is never negative.
-        return Math.Max(0, _majorUpgradeLevels["blood_burst"]) * AoeReachRadiusPerLevel;
+        return Math.Max(0, _majorUpgradeLevels["blood_burst"]) * 0.02f;
     }
 
     private void ChainArrowDamage(EnemyState source, float damage, ProjectileKind kind)

@@ -20,7 +20,7 @@ public partial class FortDefenseRuntime : Control
         {
             DealClanTechniqueDamage(enemy, mirrorOrigin, damage * 0.65f,
                 FortDefenseDamageSources.MirrorDrownedMoon, "siocain_mist_needle");
-            ApplyMist(enemy, 1.4 + level * ProjectileTrailTickSeconds);
+            ApplyMist(enemy, 1.4 + level * 0.18);
             ApplyChill(enemy, 1.1 + level * 0.15);
         }
 
@@ -68,9 +68,9 @@ public partial class FortDefenseRuntime : Control
         var left = direction.Rotated(0.55f);
         var right = direction.Rotated(-0.55f);
         DamageClanTechniqueArea(origin + left * (80.0f + splitLevel * 12.0f), 112.0f + splitLevel * 22.0f,
-            damage * (ShatteredMercyEchoDamageMultiplier + splitLevel * 0.065f), "Technique Split", abilityId, 24);
+            damage * (0.30f + splitLevel * 0.065f), "Technique Split", abilityId, 24);
         DamageClanTechniqueArea(origin + right * (80.0f + splitLevel * 12.0f), 112.0f + splitLevel * 22.0f,
-            damage * (ShatteredMercyEchoDamageMultiplier + splitLevel * 0.065f), "Technique Split", abilityId, 24);
+            damage * (0.30f + splitLevel * 0.065f), "Technique Split", abilityId, 24);
         AddVfx("vfx.technique_split_echo", origin, 145.0f + splitLevel * 22.0f, 0.38);
         PlaySfx("technique.split_echo", 0.96f + _random.NextSingle() * 0.08f);
     }
@@ -160,7 +160,7 @@ public partial class FortDefenseRuntime : Control
         {
             return;
         }
-        var speed = ChampionMovementSpeed(MaximumMistFieldRadius, 20.0f) / PassiveCadenceMultiplier();
+        var speed = ChampionMovementSpeed(220f, 20.0f) / PassiveCadenceMultiplier();
         // The step is capped at the remaining distance so the ally never overshoots the
         // destination.
         ally.Position += toTarget.Normalized() * Math.Min(toTarget.Length(), speed * (float)delta);

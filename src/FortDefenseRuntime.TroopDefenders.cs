@@ -149,7 +149,7 @@ public partial class FortDefenseRuntime : Control
             DamageEnemiesInLine(
                 FortPosition,
                 defeated.Position + direction * AreaRadius(170f + tidecraftLevel * 45f),
-                ClanLevelCap + tidecraftLevel * 5f,
+                20 + tidecraftLevel * 5f,
                 7f + _wave * 0.18f + tidecraftLevel * 4f,
                 FortDefenseDamageSources.TideTalent,
                 null,
@@ -158,7 +158,7 @@ public partial class FortDefenseRuntime : Control
         int seaGateLevel = TalentRank("farraige_sea_gate");
         if (seaGateLevel > 0 && freezeKill)
         {
-            AddTideChannelField(defeated.Position, 190f + seaGateLevel * 28f, MusicFadeSeconds + seaGateLevel * 0.18f);
+            AddTideChannelField(defeated.Position, 190f + seaGateLevel * 28f, 0.65 + seaGateLevel * 0.18f);
             KnockEnemiesBack(defeated.Position, 170f + seaGateLevel * 24f, 18f + seaGateLevel * 5f);
         }
         int ninthWaveLevel = TalentRank("farraige_ninth_wave_choice");
@@ -254,7 +254,7 @@ public partial class FortDefenseRuntime : Control
         }
         if (TalentRank("ceardai_forge_of_names") > 0 && (majorTarget || HasBurnStatus(defeated)))
         {
-            foreach (EnemyState burn in _enemies.Where(enemy => enemy.Hp > 0f && enemy.Position.DistanceTo(defeated.Position) <= AreaRadius(MaximumMistFieldRadius)).Take(6))
+            foreach (EnemyState burn in _enemies.Where(enemy => enemy.Hp > 0f && enemy.Position.DistanceTo(defeated.Position) <= AreaRadius(220f)).Take(6))
             {
                 ApplyBurn(burn, 9f + _wave * 0.28f, 3.2, FortDefenseDamageSources.ForgeOfNames);
             }

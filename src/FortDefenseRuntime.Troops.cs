@@ -209,7 +209,7 @@ public partial class FortDefenseRuntime
         else if (mode == GarrisonAttackMode.Projectile)
         {
             var speed = 760f + _upgradeLevels["hill_slingers"] * 35;
-            var lifetime = Math.Max(MistFieldContactIntervalSeconds, troop.Position.DistanceTo(target.Position) / speed + EnemyAuraTickSeconds);
+            var lifetime = Math.Max(0.35, troop.Position.DistanceTo(target.Position) / speed + 0.12);
             FireProjectile(troop.Position, troop.AimDirection, damage, ProjectileKind.Visual, lifetime, speed, FortDefenseDamageSources.Slingers);
         }
         else if (mode == GarrisonAttackMode.Spirit)
@@ -447,7 +447,7 @@ public partial class FortDefenseRuntime
             }
         }
 
-        var goal = prey?.Position ?? FortPosition + new Vector2(OwnedUpgradeGridScrollHeight, OwnedUpgradeGridScrollHeight);
+        var goal = prey?.Position ?? FortPosition + new Vector2(260.0f, 260.0f);
         var toGoal = goal - _wolfPackPosition;
         var remaining = toGoal.Length() - (prey is null ? 2f : 36f);
         if (remaining <= 0f)
@@ -482,7 +482,7 @@ public partial class FortDefenseRuntime
             }
         }
 
-        var goal = target?.Position ?? FortPosition + new Vector2(-280f, OwnedUpgradeGridScrollHeight);
+        var goal = target?.Position ?? FortPosition + new Vector2(-280f, 260.0f);
         var toGoal = goal - _drunkenWarriorPosition;
         var remaining = toGoal.Length() - (target is null ? 2f : 28f);
         if (remaining > 0f)

@@ -66,7 +66,7 @@ public partial class FortDefenseRuntime : Control
             return false;
         }
         _talentRanks[id] = TalentRank(id) + 1;
-        PlaySfx(TalentSpendSfxKey(talent), 1.0f, EnemyAuraTickSeconds);
+        PlaySfx(TalentSpendSfxKey(talent), 1.0f, 0.12);
         SaveBestWaves();
         RefreshTalentTree(id);
         return true;
@@ -187,7 +187,7 @@ public partial class FortDefenseRuntime : Control
             return false;
         }
         _unlockedClanIds.Add(clanId);
-        PlaySfx("progression.clan_unlocked", 1.0f, DotDamageNumberCooldownSeconds);
+        PlaySfx("progression.clan_unlocked", 1.0f, 0.2);
         SaveBestWaves();
         ShowClanSelect();
         return true;
@@ -208,7 +208,7 @@ public partial class FortDefenseRuntime : Control
         // The ready sound plays only on the step that first reaches the target.
         if (before < unlock.Target && after >= unlock.Target)
         {
-            PlaySfx("progression.deed_ready", 1.0f, MistFieldContactIntervalSeconds);
+            PlaySfx("progression.deed_ready", 1.0f, 0.35);
         }
         // Returns the amount actually applied after clamping, e.g. 90 + 50 toward 100 returns 10.
         return after - before;
@@ -228,7 +228,7 @@ public partial class FortDefenseRuntime : Control
         if (after >= deed.Target)
         {
             _completedClanDeedIds.Add(deedId);
-            PlaySfx("progression.deed_ready", 1.0f, MistFieldContactIntervalSeconds);
+            PlaySfx("progression.deed_ready", 1.0f, 0.35);
         }
         return after - before;
     }
@@ -267,7 +267,7 @@ public partial class FortDefenseRuntime : Control
                 + (_bossesDefeated > 0 && _rerollsUsedThisRun <= 1 ? 8 : 0)
                 + (_embers > 0 && _wave >= 10 ? 2 : 0),
             "clan.solais" => (_completedEventIds.Contains("wisp_lights") ? 620 : 0)
-                + (_completedRealmShiftIds.Count > 0 ? MaxProjectileTrails : 0)
+                + (_completedRealmShiftIds.Count > 0 ? 420 : 0)
                 + namedBonus
                 + rivalKillBonus / 2,
             "clan.ceardai" => (HasAnyUpgrade("great_forge", "watchtower", "archer_post", "spark_turret", "outer_palisade_ring", "stone_outworks") ? rivalKillBonus / 2 + 280 : 0)
@@ -291,8 +291,8 @@ public partial class FortDefenseRuntime : Control
         }
 
         var extraWaves = Math.Max(0, _wave - 8);
-        var rivalKillBonus = _kills + extraWaves * 55 + _bossesDefeated * 180 + _completedEventIds.Count * NamedEnemyExtraSlotChancePerThousand + _completedRealmShiftIds.Count * 220;
-        var namedBonus = (_namedEnemiesSlainThisRun + _namedEnemiesSparedThisRun) * BalanceSimulationMaxWaveEnemies;
+        var rivalKillBonus = _kills + extraWaves * 55 + _bossesDefeated * 180 + _completedEventIds.Count * 100 + _completedRealmShiftIds.Count * 220;
+        var namedBonus = (_namedEnemiesSlainThisRun + _namedEnemiesSparedThisRun) * 140;
         return clanId switch
         {
             "clan.ri" => rivalKillBonus / 2
@@ -300,7 +300,7 @@ public partial class FortDefenseRuntime : Control
                 + (HasAnyUpgrade("palisade", "ward", "shield_banner", "reinforced_gates", "stone_walls") ? 300 : 0),
             "clan.dorcha" => rivalKillBonus / 2
                 + namedBonus
-                + (_completedEventIds.Contains("raven_omen") || _completedEventIds.Contains("wisp_lights") ? MaxProjectileTrails : 0),
+                + (_completedEventIds.Contains("raven_omen") || _completedEventIds.Contains("wisp_lights") ? 420 : 0),
             "clan.darach" => rivalKillBonus / 2
                 + (_completedEventIds.Contains("wisp_lights") ? 300 : 0)
                 + (HasAnyUpgrade("druid_circle", "root_snare", "hearth", "repair_crews") ? 360 : 0),
@@ -345,9 +345,9 @@ public partial class FortDefenseRuntime : Control
         var bossXp = _bossesDefeated * 350;
         var eventXp = _completedEventIds.Count * 120;
         var realmXp = _completedRealmShiftIds.Count * 220;
-        var namedXp = (int)MathF.Round((_namedEnemiesSparedThisRun * 180 + _namedEnemiesSlainThisRun * 120) * (1f + TalentRank("solais_named_lantern_bridge") * 0.1f + TalentRank("dorcha_named_witness") * 0.08f + TalentRank("consent_covenant") * BalanceSimulationEnemySampleScale));
+        var namedXp = (int)MathF.Round((_namedEnemiesSparedThisRun * 180 + _namedEnemiesSlainThisRun * 120) * (1f + TalentRank("solais_named_lantern_bridge") * 0.1f + TalentRank("dorcha_named_witness") * 0.08f + TalentRank("consent_covenant") * 0.06f));
         var alliedClanBonus = _recruitedClanIds.Count * 180;
-        var waveDeltaBonus = Math.Min(BalanceSimulationMaxTicks, Math.Max(0, _wave - _runStartingBestWave) * 18);
+        var waveDeltaBonus = Math.Min(1200, Math.Max(0, _wave - _runStartingBestWave) * 18);
         var killPressureBonus = Math.Min((int)MathF.Round(waveXp * 0.12f), Math.Max(0, _kills * 2));
         var clanThemeBonus = Math.Min((int)MathF.Round(Math.Max(120, waveXp) * 0.28f), Math.Max(0, ClanThemedRunProgress(_clan.Id) / 6));
         var baseXp = waveXp + bossXp + eventXp + realmXp + namedXp + alliedClanBonus + waveDeltaBonus + killPressureBonus + clanThemeBonus;
@@ -357,22 +357,22 @@ public partial class FortDefenseRuntime : Control
             baseXp = (int)MathF.Round(baseXp * 0.45f);
         }
         // The talent speed bonus is capped at +20%.
-        var progressionSpeed = 1f + Math.Min(0.2f, TalentRank("battlefield_cartography") * 0.03f + TalentRank("memory_ledger") * BalanceSimulationEnemySampleScale + TalentRank("luatha_ember_runner") * 0.012f + TalentRank("luatha_quiet_builder") * AoeReachRadiusPerLevel + TalentRank("luatha_dawn_without_waste") * 0.035f);
+        var progressionSpeed = 1f + Math.Min(0.2f, TalentRank("battlefield_cartography") * 0.03f + TalentRank("memory_ledger") * 0.06f + TalentRank("luatha_ember_runner") * 0.012f + TalentRank("luatha_quiet_builder") * 0.02f + TalentRank("luatha_dawn_without_waste") * 0.035f);
         var multiplier = CurrentVow().XpMultiplier * progressionSpeed;
-        // Run XP never falls below ClanLevelCap, even for a run with no progress.
-        var xp = Math.Max(ClanLevelCap, (int)MathF.Round(baseXp * multiplier));
+        // Run XP never falls below 20, even for a run with no progress.
+        var xp = Math.Max(20, (int)MathF.Round(baseXp * multiplier));
         return new RunXpCalculation(xp, waveXp, bossXp, eventXp, realmXp, namedXp, alliedClanBonus, waveDeltaBonus, killPressureBonus, clanThemeBonus, multiplier);
     }
 
     private   static int CompletedWaveScore(int wave)
     {
         var total = 0;
-        // Per-wave score rises 7 per wave and by ClanLevelCap every 8 waves; e.g. wave 1 gives 52,
-        // wave 9 gives 108 + ClanLevelCap.
+        // Per-wave score rises 7 per wave and by 20 every 8 waves; e.g. wave 1 gives 52,
+        // wave 9 gives 108 + 20.
         for (var index = 1; index <= Math.Max(0, wave); index++)
         {
             var cycle = (index - 1) / 8;
-            total += 45 + index * 7 + cycle * ClanLevelCap;
+            total += 45 + index * 7 + cycle * 20;
         }
         return total;
     }
@@ -539,8 +539,8 @@ public partial class FortDefenseRuntime : Control
         // scale with source damage instead.
         var damagePerSecond = Math.Max(
             3f + level * 1.8f,
-            sourceDamage * ((trailKind.Value == ProjectileTrailKind.Fire ? 0.035f : AoeReachRadiusPerLevel)
-                + level * EnemyAuraRadiusGrowthPerWave)) * PassiveSpellPotencyMultiplier();
+            sourceDamage * ((trailKind.Value == ProjectileTrailKind.Fire ? 0.035f : 0.02f)
+                + level * 0.005f)) * PassiveSpellPotencyMultiplier();
         var statusPotency = trailKind.Value == ProjectileTrailKind.Fire
             ? Math.Max(3f + level * 1.8f, sourceDamage * (0.028f + level * 0.006f))
             : 0.8f + level * 0.28f + _passiveUpgradeLevels["spellcraft"] * 0.035f;
@@ -650,7 +650,7 @@ public partial class FortDefenseRuntime : Control
         // Nearest enemies come first, so when more enemies touch the trail than the target limit,
         // the closest are hurt.
         _projectileTrailTargetScratch.Sort(static (left, right) => left.Distance.CompareTo(right.Distance));
-        var targetCount = Math.Min(ConversionOathGuaranteeWave, _projectileTrailTargetScratch.Count);
+        var targetCount = Math.Min(48, _projectileTrailTargetScratch.Count);
         var damage = trail.DamagePerSecond * tickDelta;
         var sourceId = trail.Kind == ProjectileTrailKind.Fire
             ? FortDefenseDamageSources.TrailForgeFire
@@ -663,12 +663,12 @@ public partial class FortDefenseRuntime : Control
             {
                 // Burn lasts between 0.25 and 2.8 seconds, longer while the trail has more time
                 // left.
-                ApplyBurn(enemy, trail.StatusPotency, Math.Max(0.25d, Math.Min(2.8d, MusicFadeSeconds + trail.Remaining)), sourceId);
+                ApplyBurn(enemy, trail.StatusPotency, Math.Max(0.25d, Math.Min(2.8d, 0.65 + trail.Remaining)), sourceId);
             }
             else
             {
                 ApplyMist(enemy, Math.Max(0.25d, trail.StatusPotency));
-                ApplyChill(enemy, Math.Max(DotDamageNumberCooldownSeconds, trail.StatusPotency * 0.55d));
+                ApplyChill(enemy, Math.Max(0.2, trail.StatusPotency * 0.55d));
             }
         }
     }

@@ -89,9 +89,9 @@ namespace MelreDex.Runtime
                     CustomMinimumSize = new Vector2(52, 42),
                     FocusMode = Control.FocusModeEnum.None,
                 };
-                // A smaller font is used once the level reaches the shared threshold constant, so
+                // A smaller font is used once the level reaches 100, so
                 // larger numbers fit the 52x42 button.
-                button.AddThemeFontSizeOverride("font_size", level >= NamedEnemyExtraSlotChancePerThousand ? 9 : 11);
+                button.AddThemeFontSizeOverride("font_size", level >= 100 ? 9 : 11);
                 ApplyButtonVisual(button, UpgradeIcon(id), UpgradeTooltipText(id, null, false, PassiveRarity.Default, false, level), true);
                 button.AddThemeConstantOverride("icon_max_width", 30);
                 StyleButton(button);
@@ -245,7 +245,7 @@ namespace MelreDex.Runtime
             // The decremented reroll count is part of the hash, so each reroll in a wave gives a
             // different seed.
             _upgradeOfferSeed = _random.Next(0, int.MaxValue) ^ (StableChoiceHash($"{_clan.Id}:reroll:{_wave}:{_rerolls}:{_kills}") & 0x7fffffff);
-            PlaySfx("upgrade.reroll", 1.0f, EnemyAuraTickSeconds);
+            PlaySfx("upgrade.reroll", 1.0f, 0.12);
             RenderUpgradePanel();
         }
 
@@ -403,7 +403,7 @@ namespace MelreDex.Runtime
             // The roll is fixed by wave and id alone, so rerolls within a wave keep the same base
             // roll for a passive. Luck and talents lower it by at most 85 before the thresholds
             // apply.
-            var roll = Math.Abs(StableChoiceHash($"passive-rarity:{wave}:{id}")) % NamedEnemyExtraSlotChancePerThousand;
+            var roll = Math.Abs(StableChoiceHash($"passive-rarity:{wave}:{id}")) % 100;
             var shifted = Math.Max(0, roll - Math.Min(85, EffectiveLuck() * 4 + TalentRank("lucky_omens") * 3 + TalentRank("dorcha_raven_scouts") * 2 + TalentRank("dorcha_raven_court") * 4 + TalentRank("fifth_peace_crown") * 2));
             // The bands on the shifted roll are 0-3 Red, 4-11 Purple, 12-27 Blue, 28-54 Green, and
             // 55 or more Default. For example, a roll of 60 with a 10-point shift becomes 50,

@@ -338,9 +338,9 @@ public partial class FortDefenseRuntime
         _bossVowTrackerLayer.OffsetLeft = compactLayout ? 12f : 18f;
         _bossVowTrackerLayer.OffsetRight = minimized ? 12f + 238f : compactLayout ? 318 : 380;
         _bossVowTrackerLayer.OffsetTop = top;
-        // A collapsed panel uses BossHazardSafetyMargin as its height even when the layout is not
+        // A collapsed panel uses 58 as its height even when the layout is not
         // compact.
-        _bossVowTrackerLayer.OffsetBottom = top + (_bossVowTrackerMinimized ? BossHazardSafetyMargin : expandedHeight);
+        _bossVowTrackerLayer.OffsetBottom = top + (_bossVowTrackerMinimized ? 58.0f : expandedHeight);
         if (_bossVowTrackerMinimizeButton is not null)
         {
             _bossVowTrackerMinimizeButton.CustomMinimumSize = new Vector2(minimized ? 210f : compactLayout ? 272f : 334f, 34f);
@@ -563,8 +563,8 @@ public partial class FortDefenseRuntime
     {
         var rivalNumber = Math.Max(1, FortDefenseWaveRules.RivalEncounterNumberForWave(wave));
         // Health and damage are built here for the profile. Smoke assist cuts health to 55%.
-        var health = (MaxActiveVfx + wave * 155 + _alliedChampions.Count * 180) * (_smokeAssist ? 0.55f : 1f);
-        var attackRange = Math.Max(72f, rivalClan.Champion.AttackRange * ControllerAimDeadzone);
+        var health = (900 + wave * 155 + _alliedChampions.Count * 180) * (_smokeAssist ? 0.55f : 1f);
+        var attackRange = Math.Max(72f, rivalClan.Champion.AttackRange * 0.22f);
         var damage = rivalClan.Champion.AttackStyle == AttackStyle.MeleeCleave ? 68 : 52;
         var rival = new EnemyState(
             rivalClan.Champion.SpriteKey,
@@ -572,7 +572,7 @@ public partial class FortDefenseRuntime
             FortPosition,
             health,
             damage,
-            NamedEnemyGuaranteeWave + rivalNumber * 6,
+            22 + rivalNumber * 6,
             attackRange,
             46,
             new Color(0.98f, 0.62f, 0.28f),

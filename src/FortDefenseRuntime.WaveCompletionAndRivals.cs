@@ -23,15 +23,13 @@ namespace MelreDex.Runtime
             // before the other multipliers, and smoke assist cuts it to 55%.
             float health = (520 + wave * 72) * (1f + chapter * 0.28f) * FortDefenseWaveRules.Post50EnemyHealthMultiplier(wave) * (_smokeAssist ? 0.55f : 1f);
             Vector2 position = forcedPosition ?? SpawnPosition(index);
-            // Ids with no case of their own build a Mini Bog Titan with the base health. The
-            // Dullahan and Kelpie rows use the named constants as plain numbers for damage and the
-            // second stat.
+            // Ids with no case of their own build a Mini Bog Titan with the base health.
             EnemyState created = id switch
             {
-                "enemy.boss_crowned_dullahan" => new EnemyState(id, "Mini Crowned Dullahan", position, health * 1.08f, 44 + chapter * 2, ClanLevelCap + chapter * 3, 66f, 42f, new Color(0.78f, 0.18f, 0.14f, 1f)),
+                "enemy.boss_crowned_dullahan" => new EnemyState(id, "Mini Crowned Dullahan", position, health * 1.08f, 44 + chapter * 2, 20 + chapter * 3, 66f, 42f, new Color(0.78f, 0.18f, 0.14f, 1f)),
                 "enemy.boss_banshee_matron" => new EnemyState(id, "Mini Banshee Matron", position, health * 0.95f, 58 + chapter * 2, 18 + chapter * 3, 74f, 42f, new Color(0.72f, 0.9f, 1f, 1f)),
                 "enemy.boss_cursed_oak_king" => new EnemyState(id, "Mini Cursed Oak King", position, health * 1.22f, 34 + chapter, 24 + chapter * 3, 76f, 50f, new Color(0.28f, 0.5f, 0.22f, 1f)),
-                "enemy.boss_kelpie_lord" => new EnemyState(id, "Mini Kelpie Lord", position, health * 1.1f, DamageConversionOathGuaranteeWave + chapter * 2, NamedEnemyGuaranteeWave + chapter * 3, 74f, 46f, new Color(0.16f, 0.52f, 0.62f, 1f)),
+                "enemy.boss_kelpie_lord" => new EnemyState(id, "Mini Kelpie Lord", position, health * 1.1f, 56 + chapter * 2, 22 + chapter * 3, 74f, 46f, new Color(0.16f, 0.52f, 0.62f, 1f)),
                 "enemy.boss_name_eater_wyrm" => new EnemyState(id, "Mini Name-Eater Wyrm", position, health * 1.18f, 52 + chapter * 2, 18 + chapter * 3, 72f, 48f, new Color(0.34f, 0.48f, 0.76f, 1f)),
                 _ => new EnemyState(id, "Mini Bog Titan", position, health, 38 + chapter * 2, 24 + chapter * 3, 70f, 46f, new Color(0.34f, 0.6f, 0.36f, 1f))
             };
@@ -81,10 +79,10 @@ namespace MelreDex.Runtime
             // of the allied force. At wave 10 with two allies, 900 + 1550 + 360 = 2810, or 1545.5
             // with smoke assist.
             float health = (900 + wave * 155 + _alliedChampions.Count * 180) * (_smokeAssist ? 0.55f : 1f);
-            // The champion's own range is scaled by the aim deadzone constant, 0.22, with a floor
+            // The champion's own range is scaled by 0.22, with a floor
             // of 72. A range of 650 becomes 143, while a range of 120 would give 26.4 and rise to
             // 72.
-            float attackRange = Math.Max(72f, rivalClan.Champion.AttackRange * ControllerAimDeadzone);
+            float attackRange = Math.Max(72f, rivalClan.Champion.AttackRange * 0.22f);
             // Only MeleeCleave champions hit harder, at 68. Every other attack style deals 52.
             int damage = rivalClan.Champion.AttackStyle == AttackStyle.MeleeCleave ? 68 : 52;
             EnemyState created = new EnemyState(rivalClan.Champion.SpriteKey, rivalClan.Champion.Name + ", " + rivalClan.Champion.Role, SpawnPosition(wave + encounter), health, damage, 22 + encounter * 6, attackRange, 46f, new Color(0.98f, 0.62f, 0.28f, 1f), false, true, BossObjectiveKind.None);
@@ -384,9 +382,9 @@ namespace MelreDex.Runtime
             if (_rivalClan != null && _rivalClan.Id != _clan.Id && _recruitedClanIds.Add(_rivalClan.Id))
             {
                 // Allies line up 54 units apart, starting 180 left of the fort. The row sits
-                // MaximumMistFieldRadius, 220, below the fort. The x offset keeps growing with
+                // 220 below the fort. The x offset keeps growing with
                 // each ally and is never bounded.
-                AiChampionState ally = new AiChampionState(_rivalClan, FortPosition + new Vector2(-180f + _alliedChampions.Count * 54f, MaximumMistFieldRadius));
+                AiChampionState ally = new AiChampionState(_rivalClan, FortPosition + new Vector2(-180f + _alliedChampions.Count * 54f, 220f));
                 _alliedChampions.Add(ally);
                 _lastRecruitmentText = _rivalClan.Champion.Name + " of " + _rivalClan.DisplayName + " joins the defense";
                 AddVfx("vfx.chain_arrow", ally.Position, 260f, 1.15);
@@ -482,10 +480,10 @@ namespace MelreDex.Runtime
             else if (_currentEventId == "raven_omen")
             {
                 _upgradeLevels["raven_omen"] = Math.Min(MaxUpgradeLevel("raven_omen"), _upgradeLevels["raven_omen"] + 1);
-                // Luck is temporary and may not be granted. The second argument starts at 22, the
-                // NamedEnemyGuaranteeWave value, and adds 4 per crown level. The level is raised
+                // Luck is temporary and may not be granted. The second argument starts at 22
+                // and adds 4 per crown level. The level is raised
                 // whether luck is granted or not.
-                if (TryGrantRavenTemporaryLuck(2 + _upgradeLevels["raven_omen"] + _upgradeLevels["raven_omen_crown"] * 2 + TalentRank("lucky_omens") + TalentRank("dorcha_raven_scouts") + TalentRank("dorcha_raven_court"), NamedEnemyGuaranteeWave + _upgradeLevels["raven_omen_crown"] * 4))
+                if (TryGrantRavenTemporaryLuck(2 + _upgradeLevels["raven_omen"] + _upgradeLevels["raven_omen_crown"] * 2 + TalentRank("lucky_omens") + TalentRank("dorcha_raven_scouts") + TalentRank("dorcha_raven_court"), 22 + _upgradeLevels["raven_omen_crown"] * 4))
                     _lastEventRewardText = "Ravens leave an omen over the fort. Temporary Luck rises";
                 else
                     _lastEventRewardText = "Ravens circle without granting Luck this time. Raven Omen improved";

@@ -16,7 +16,7 @@ public partial class FortDefenseRuntime : Control
     {
         // The hedge pass uses its own hash key and a 1-in-5 keep rate, so it does not share the
         // dot layout.
-        const int spacing = MaxProjectileTrails - 60;
+        const int spacing = 360;
         var parallaxMin = TerrainParallaxMin(arenaMin, 0.72f);
         // The start is floored to a multiple of the spacing so that cell indices stay fixed in
         // world terms as the parallax origin moves. A hedge keeps its place while the view
@@ -57,7 +57,7 @@ public partial class FortDefenseRuntime : Control
 
     private void DrawTerrainMist(Vector2 arenaMin, Vector2 arenaSize)
     {
-        DrawTerrainDots(arenaMin, arenaSize, "mist", MaxProjectileTrails, 0.16f, new Color(0.52f, 0.72f, 0.70f, 0.08f), new Color(0.24f, 0.34f, 0.36f, 0.05f), true);
+        DrawTerrainDots(arenaMin, arenaSize, "mist", 420, 0.16f, new Color(0.52f, 0.72f, 0.70f, 0.08f), new Color(0.24f, 0.34f, 0.36f, 0.05f), true);
     }
 
     private void DrawTerrainDots(Vector2 arenaMin, Vector2 arenaSize, string key, int spacing, float parallax, Color primary, Color secondary, bool large = false)
@@ -273,7 +273,7 @@ public partial class FortDefenseRuntime : Control
             // Number positions are in world units and are mapped through the current draw offset
             // and scale here.
             var worldPosition = _drawWorldOffset + number.Position * _drawWorldScale;
-            var fontSize = number.IsCritical ? NamedEnemyGuaranteeWave : (number.Kind == DamageNumberKind.Direct ? 14 : 12);
+            var fontSize = number.IsCritical ? 22 : (number.Kind == DamageNumberKind.Direct ? 14 : 12);
             var width = number.IsCritical ? 132.0f : 74.0f;
             // The text box is centred on the point and drifts upward over its life: 10 px for
             // critical hits and 4 px otherwise.
@@ -508,7 +508,7 @@ public partial class FortDefenseRuntime : Control
 
         if (_upgradeLevels["great_forge"] > 0)
         {
-            yield return ("upgrade.great_forge", _upgradeLevels["great_forge"] + _upgradeLevels["master_smith"], new Color(1f, EventSpawnTargetDurationMultiplier, 0.16f, 0.72f));
+            yield return ("upgrade.great_forge", _upgradeLevels["great_forge"] + _upgradeLevels["master_smith"], new Color(1f, 0.36f, 0.16f, 0.72f));
         }
 
         if (_upgradeLevels["sacred_ogham"] > 0)

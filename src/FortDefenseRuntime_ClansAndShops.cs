@@ -25,9 +25,9 @@ public partial class FortDefenseRuntime
         // mythic sounds below still play.
         if (!string.IsNullOrEmpty(sfxKey))
         {
-            // Passing the minimum attack cadence as the third argument keeps rapid casts from
+            // A 0.16 s sound cooldown as the third argument keeps rapid casts from
             // stacking the same sound.
-            PlaySfx(sfxKey, 1f, MinimumPlayerAttackCadenceSeconds);
+            PlaySfx(sfxKey, 1f, 0.16);
         }
 
         switch (id)

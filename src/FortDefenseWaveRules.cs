@@ -137,7 +137,7 @@ internal static class FortDefenseWaveRules
         {
             1 => index % 11 == 7 ? "enemy.banshee"
                 : index % 8 == 3 ? "enemy.barrow_spirit"
-                : wave >= ScheduledChapterCount && index % ScheduledChapterCount == 4 ? "enemy.dead_eye_oathbow"
+                : wave >= 10 && index % 10 == 4 ? "enemy.dead_eye_oathbow"
                 : index % 5 == 2 ? "enemy.restless_warrior"
                 : index % 4 == 1 ? "enemy.dead_eye"
                 : "enemy.oathbreaker_wraith",
@@ -158,7 +158,7 @@ internal static class FortDefenseWaveRules
                 : "enemy.bog_blight_walker",
             _ => wave >= 18 && index % 17 == 11 ? "enemy.fomorian_brute"
                 : wave >= 14 && index % 13 == 8 ? "enemy.oathbreaker_wraith"
-                : wave >= ScheduledChapterCount && index % 12 == 9 ? "enemy.dead_eye_oathbow"
+                : wave >= 10 && index % 12 == 9 ? "enemy.dead_eye_oathbow"
                 : wave >= 11 && index % 11 == 7 ? "enemy.sluagh_spirit"
                 : wave >= 9 && index % 10 == 6 ? "enemy.will_o_wisp"
                 : wave >= 6 && index % 9 == 5 ? "enemy.redcap"
@@ -319,8 +319,8 @@ internal static class FortDefenseWaveRules
 
     public static float Post50SpeedMultiplier(int wave)
     {
-        // The speed bonus is capped at BossAddSpawnBase, so speed is at most 2.45 times the base.
-        return 1f + Math.Min(BossAddSpawnBase, Post50Chapter(wave) * 0.13f + LateWaveChapter(wave) * 0.08f);
+        // The speed bonus is capped at 1.45, so speed is at most 2.45 times the base.
+        return 1f + Math.Min(1.45f, Post50Chapter(wave) * 0.13f + LateWaveChapter(wave) * 0.08f);
     }
 
     public static float TargetSpawnDurationSeconds(int wave)
