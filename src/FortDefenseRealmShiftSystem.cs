@@ -96,24 +96,24 @@ internal static class FortDefenseRealmShiftSystem
         int lastRealmShiftWave,
         bool hasSeenRealmShift)
     {
-        if (phase != GamePhase.Upgrade || wave < 17 || bossFightActive || rivalFightActive || eventFightActive || realmShiftActive)
+        if (phase != GamePhase.Upgrade || wave < FortDefenseRealmShiftCatalog.FirstEligibleWave || bossFightActive || rivalFightActive || eventFightActive || realmShiftActive)
         {
             return false;
         }
 
         // Needs at least 5 waves since the last event and since the last shift; wave 22 after an
         // event at 18 is refused.
-        if (wave - lastEventWave < 5 || wave - lastRealmShiftWave < 5) return false;
+        if (wave - lastEventWave < FortDefenseRealmShiftCatalog.SpecialWaveCooldown || wave - lastRealmShiftWave < FortDefenseRealmShiftCatalog.SpecialWaveCooldown) return false;
         // Checks the wave about to start, so a shift never leads straight into a boss wave, a
         // rival wave or a multiple of 24.
-        if (FortDefenseWaveRules.IsBossWave(wave + 1) || FortDefenseWaveRules.IsRivalWave(wave + 1) || (wave + 1) % 24 == 0)
+        if (FortDefenseWaveRules.IsBossWave(wave + 1) || FortDefenseWaveRules.IsRivalWave(wave + 1) || (wave + 1) % FortDefenseWaveRules.MythicRewardInterval == 0)
         {
             return false;
         }
 
         // Any wave up to 23, or any wave after the first shift has been seen, skips the mod-9 gate
         // below; later waves before a first shift need wave % 9 of 2 or 5, for example 29 or 32.
-        var firstSoftWave = hasSeenRealmShift || wave <= 23;
+        var firstSoftWave = hasSeenRealmShift || wave <= FortDefenseRealmShiftCatalog.FirstGuaranteedWindowEnd;
         return firstSoftWave || wave % 9 == 2 || wave % 9 == 5;
     }
 

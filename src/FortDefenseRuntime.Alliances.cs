@@ -220,7 +220,7 @@ public partial class FortDefenseRuntime
         // The mythic revival is checked before the King Under Stone one and returns early, so on a
         // turn where it fires, no reroll or ember is spent and the cooldown is untouched. Its only
         // gate is the wave gap: it needs at least 40 waves since the last trigger.
-        if (_majorUpgradeLevels["king_every_stone"] > 0 && _wave - _kingEveryStoneLastWave >= 40)
+        if (_majorUpgradeLevels["king_every_stone"] > 0 && _wave - _kingEveryStoneLastWave >= KingEveryStoneCooldownWaves)
         {
             _kingEveryStoneLastWave = _wave;
             // Fort HP is set directly (not added) to a fraction of max HP, with a floor of 1. At

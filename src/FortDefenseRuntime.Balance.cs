@@ -323,7 +323,7 @@ public partial class FortDefenseRuntime
 		_bossHazards.Clear();
 		// The objective tick restarts at half a second, so the first tick after a reset isn't
 		// immediate.
-		_bossObjectiveTickTimer = 0.5;
+		_bossObjectiveTickTimer = BossObjectiveTickSeconds;
 		_bossMechanicCastCount = 0;
 		_bossMechanicBossCursor = 0;
 		// Auto marks "no damage type suppressed". The idle check above compares against it to

@@ -149,7 +149,7 @@ public string RunBalanceSimulationReportForSmoke(string outputPath)
             foreach (var plan in SimulationPlans)
             {
                 GD.Print($"BALANCE_SIM_START: {clan.DisplayName} / {plan}");
-                results.Add(RunAutomatedBalanceSimulation(clan.Id, plan, seed++, 40));
+                results.Add(RunAutomatedBalanceSimulation(clan.Id, plan, seed++, BalanceSimulationWaveCap));
                 var last = results[^1];
                 GD.Print($"BALANCE_SIM_DONE: {last.ClanName} / {last.Plan} wave {last.Wave} defeat {(last.Defeated ? "yes" : "no")} ticks {last.Ticks}");
             }
@@ -159,7 +159,7 @@ public string RunBalanceSimulationReportForSmoke(string outputPath)
             results,
             "Tír Idir: Fort Defense Balance Simulation Report",
             SimulationPlans.Length,
-            40,
+            BalanceSimulationWaveCap,
             "weighted general plans plus scripted build plans for core systems",
             false);
         // An output path with no directory part falls back to the current directory.
@@ -313,7 +313,7 @@ private BalanceSimulationResult RunAutomatedBalanceSimulation(string clanId, str
     {
         if (_phase == GamePhase.Playing)
         {
-            UpdatePlaying(2.0, true);
+            UpdatePlaying(BalanceSimulationTickSeconds, true);
             if (_wave == lastWave)
                 stalledTicks++;
             else
@@ -499,7 +499,7 @@ private void ResolveAggregateBalanceWave(string plan)
 
     var mitigation = AggregateDefenseMitigation(plan);
     if (pureSnapshot)
-        mitigation *= 4f;
+        mitigation *= PureDamageSnapshotMitigationScale;
     var controlScore = AggregateControlScore();
     // The breach ratio falls as coverage and control rise. It is clamped to 0.03 at the low end.
     // The high end is 0.88, or 1.2 when coverage is under 0.55, so a weak build can let through

@@ -619,7 +619,7 @@ public partial class FortDefenseRuntime
             ControllerMoveLeftAction,
             ControllerMoveRightAction,
             ControllerMoveUpAction,
-            ControllerMoveDownAction), 0.18f);
+            ControllerMoveDownAction), ControllerMoveDeadzone);
     }
 
     private Vector2 ControllerAimInput()
@@ -671,14 +671,14 @@ public partial class FortDefenseRuntime
         EnsureJoyAxisAction("ui_left", JoyAxis.LeftX, -1f);
         EnsureJoyAxisAction("ui_right", JoyAxis.LeftX, 1f);
 
-        EnsureJoyButtonAction(ControllerMoveUpAction, JoyButton.DpadUp, 0.18f);
-        EnsureJoyButtonAction(ControllerMoveDownAction, JoyButton.DpadDown, 0.18f);
-        EnsureJoyButtonAction(ControllerMoveLeftAction, JoyButton.DpadLeft, 0.18f);
-        EnsureJoyButtonAction(ControllerMoveRightAction, JoyButton.DpadRight, 0.18f);
-        EnsureJoyAxisAction(ControllerMoveUpAction, JoyAxis.LeftY, -1f, 0.18f);
-        EnsureJoyAxisAction(ControllerMoveDownAction, JoyAxis.LeftY, 1f, 0.18f);
-        EnsureJoyAxisAction(ControllerMoveLeftAction, JoyAxis.LeftX, -1f, 0.18f);
-        EnsureJoyAxisAction(ControllerMoveRightAction, JoyAxis.LeftX, 1f, 0.18f);
+        EnsureJoyButtonAction(ControllerMoveUpAction, JoyButton.DpadUp, ControllerMoveDeadzone);
+        EnsureJoyButtonAction(ControllerMoveDownAction, JoyButton.DpadDown, ControllerMoveDeadzone);
+        EnsureJoyButtonAction(ControllerMoveLeftAction, JoyButton.DpadLeft, ControllerMoveDeadzone);
+        EnsureJoyButtonAction(ControllerMoveRightAction, JoyButton.DpadRight, ControllerMoveDeadzone);
+        EnsureJoyAxisAction(ControllerMoveUpAction, JoyAxis.LeftY, -1f, ControllerMoveDeadzone);
+        EnsureJoyAxisAction(ControllerMoveDownAction, JoyAxis.LeftY, 1f, ControllerMoveDeadzone);
+        EnsureJoyAxisAction(ControllerMoveLeftAction, JoyAxis.LeftX, -1f, ControllerMoveDeadzone);
+        EnsureJoyAxisAction(ControllerMoveRightAction, JoyAxis.LeftX, 1f, ControllerMoveDeadzone);
         EnsureJoyAxisAction(ControllerAimUpAction, JoyAxis.RightY, -1f, ControllerAimDeadzone);
         EnsureJoyAxisAction(ControllerAimDownAction, JoyAxis.RightY, 1f, ControllerAimDeadzone);
         EnsureJoyAxisAction(ControllerAimLeftAction, JoyAxis.RightX, -1f, ControllerAimDeadzone);

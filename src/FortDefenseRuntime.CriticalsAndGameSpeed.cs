@@ -553,7 +553,7 @@ namespace MelreDex.Runtime
 
             // Automation buttons rebuild at most once per 0.1 s, whatever the frame rate or game
             // speed.
-            _automationUiRefreshTimer = 0.1;
+            _automationUiRefreshTimer = AutomationUiRefreshIntervalSeconds;
             UpdateAutomationButtons();
         }
 
@@ -561,19 +561,19 @@ namespace MelreDex.Runtime
         {
             // This first cap keeps a long frame hitch, such as a window drag or load stall, from
             // turning into a burst of catch-up simulation.
-            double capped = Math.Min(delta, 0.1);
+            double capped = Math.Min(delta, MaxRuntimeGameplayDeltaSeconds);
             int maxSteps = PerformanceSimulationStepBudget();
             // Sim time this frame is the real delta, capped at 0.1 s, times the speed multiplier,
             // then capped again at 0.1 s per allowed step. Example: a 0.25 s frame at 3x becomes
             // 0.1 * 3 = 0.3 s, run as three 0.1 s steps if the budget allows. Time over the budget
             // is dropped, not carried over.
-            double remaining = Math.Min(capped * EffectiveGameSpeedMultiplier(), 0.1 * maxSteps);
+            double remaining = Math.Min(capped * EffectiveGameSpeedMultiplier(), MaxRuntimeGameplayDeltaSeconds * maxSteps);
             int steps = 0;
             // Each step is at most 0.1 s, so collision and timer logic never sees a larger tick.
             // The 0.0001 floor keeps float leftovers from costing an extra near-empty step.
             while (remaining > 0.0001 && steps++ < maxSteps)
             {
-                double step = Math.Min(0.1, remaining);
+                double step = Math.Min(MaxRuntimeGameplayDeltaSeconds, remaining);
                 UpdatePlaying(step, false);
                 remaining -= step;
                 // A step can end the run (defeat, result, menu). Stop at once so no more ticks run

@@ -138,7 +138,7 @@ public partial class FortDefenseRuntime
             _diagnosticsLastWave = _wave;
             // A phase or wave change already wrote a line, so the heartbeat restarts its 5 second
             // count from here.
-            _diagnosticsHeartbeatTimer = 5d;
+            _diagnosticsHeartbeatTimer = DiagnosticsHeartbeatSeconds;
             AppendDiagnosticLog("phase_or_wave_change");
         }
 
@@ -146,14 +146,14 @@ public partial class FortDefenseRuntime
         {
             // One slow frame arms 4 frames of per-stage timing and suppresses further slow-frame
             // lines for 8 seconds so a stall burst logs once.
-            _diagnosticsSlowFrameCooldown = 8d;
+            _diagnosticsSlowFrameCooldown = DiagnosticsSlowFrameCooldownSeconds;
             _diagnosticsDetailedFramesRemaining = System.Math.Max(_diagnosticsDetailedFramesRemaining, 4);
             AppendDiagnosticLog($"slow_frame dt={delta:0.000}");
         }
 
         if (_diagnosticsHeartbeatTimer <= 0d)
         {
-            _diagnosticsHeartbeatTimer = 5d;
+            _diagnosticsHeartbeatTimer = DiagnosticsHeartbeatSeconds;
             AppendDiagnosticLog("heartbeat");
         }
     }

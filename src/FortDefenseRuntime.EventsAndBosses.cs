@@ -341,7 +341,7 @@ public partial class FortDefenseRuntime : Control
         var enemies = Math.Max(1, FortDefenseWaveRules.EventEnemiesForWave(wave));
         // The event spawn window is kept between 6 and 30 s. The interval is that window divided
         // by the event's enemy count, with a floor of 0.004 s.
-        var targetDuration = Math.Max(6f, Math.Min(30f, FortDefenseWaveRules.TargetSpawnDurationSeconds(wave) * EventSpawnTargetDurationMultiplier));
+        var targetDuration = Math.Max(EventSpawnMinimumTargetDurationSeconds, Math.Min(30f, FortDefenseWaveRules.TargetSpawnDurationSeconds(wave) * EventSpawnTargetDurationMultiplier));
         return (Math.Max(0.004d, targetDuration / enemies) * FortDefenseWaveRules.Post50SpawnIntervalMultiplier(wave)) / Math.Max(1d, spawnAcceleration);
     }
 
@@ -444,9 +444,9 @@ public partial class FortDefenseRuntime : Control
     /// </summary>
     private static bool IsBossRewardCadence(int wave) => wave > 0 && wave % 8 == 0;
 
-    private static bool IsMythicRewardWave(int wave) => wave > 0 && wave % 24 == 0;
+    private static bool IsMythicRewardWave(int wave) => wave > 0 && wave % MythicRewardInterval == 0;
 
-    private bool IsFortDefenseRewardWave(int wave) => wave > 0 && wave % 4 == 0 && !IsBossRewardCadence(wave) && !IsRivalWave(wave);
+    private bool IsFortDefenseRewardWave(int wave) => wave > 0 && wave % FortDefenseRewardInterval == 0 && !IsBossRewardCadence(wave) && !IsRivalWave(wave);
 
     private bool TryStartConversionOathReward()
     {

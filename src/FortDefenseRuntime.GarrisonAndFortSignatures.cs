@@ -116,7 +116,7 @@ public partial class FortDefenseRuntime
 	/// </summary>
 	private void TrySpawnGraveChoirEcho(EnemyState defeated)
 	{
-		if (_graveChoirEchoesThisWave >= 12 || defeated.IsBoss || defeated.IsRivalChampion || defeated.DisplayName.Contains("Grave Echo", StringComparison.OrdinalIgnoreCase) || !IsProtectedByAura(defeated, EnemyAuraKind.GraveChoir))
+		if (_graveChoirEchoesThisWave >= MaxGraveChoirEchoesPerWave || defeated.IsBoss || defeated.IsRivalChampion || defeated.DisplayName.Contains("Grave Echo", StringComparison.OrdinalIgnoreCase) || !IsProtectedByAura(defeated, EnemyAuraKind.GraveChoir))
 		{
 			return;
 		}

@@ -125,7 +125,7 @@ public partial class FortDefenseRuntime : Control
             var canApplySecondaryEffects = field.SecondaryPulseSeconds <= 0.0;
             if (canApplySecondaryEffects)
             {
-                field.SecondaryPulseSeconds = 0.9;
+                field.SecondaryPulseSeconds = MistFieldSecondaryIntervalSeconds;
             }
             for (var enemyIndex = 0; enemyIndex < _enemies.Count; enemyIndex++)
             {
@@ -162,22 +162,22 @@ public partial class FortDefenseRuntime : Control
 
     private void AddBlackthornSnareField(Vector2 position, float radius, double duration)
     {
-        AddOrRefreshGroundAreaField(GroundAreaFieldKind.BlackthornSnare, position, AreaRadius(radius), duration, 0.62f, 0f, 0f, 0f, MistFieldExitLingerSeconds, 0.9);
+        AddOrRefreshGroundAreaField(GroundAreaFieldKind.BlackthornSnare, position, AreaRadius(radius), duration, 0.62f, 0f, 0f, 0f, MistFieldExitLingerSeconds, GroundAreaFieldSecondaryIntervalSeconds);
     }
 
     private void AddRootbindField(Vector2 position, float radius, double duration)
     {
         var strength = Math.Max(0.24f, 0.38f - TalentRank("darach_living_roots") * 0.012f - TalentRank("darach_deep_grove_oath") * 0.035f);
-        AddOrRefreshGroundAreaField(GroundAreaFieldKind.Rootbind, position, AreaRadius(radius), duration, strength, 0f, 0f, 0f, MistFieldExitLingerSeconds, 0.9);
+        AddOrRefreshGroundAreaField(GroundAreaFieldKind.Rootbind, position, AreaRadius(radius), duration, strength, 0f, 0f, 0f, MistFieldExitLingerSeconds, GroundAreaFieldSecondaryIntervalSeconds);
     }
 
     private void AddTideChannelField(Vector2 position, float radius, double duration)
     {
         var strength = Math.Max(0.36f, 0.55f - TalentRank("farraige_sea_gate") * 0.018f - TalentRank("farraige_ninth_wave_choice") * 0.025f - TalentRank("farraige_deep_current") * 0.03f);
-        AddOrRefreshGroundAreaField(GroundAreaFieldKind.TideChannel, position, AreaRadius(radius), duration, strength, 0f, 0f, 0f, MistFieldExitLingerSeconds, 0.9);
+        AddOrRefreshGroundAreaField(GroundAreaFieldKind.TideChannel, position, AreaRadius(radius), duration, strength, 0f, 0f, 0f, MistFieldExitLingerSeconds, GroundAreaFieldSecondaryIntervalSeconds);
     }
 
-    private void AddOrRefreshGroundAreaField(GroundAreaFieldKind kind, Vector2 position, float radius, double duration, float strength = 0f, float secondaryStrength = 0f, float secondaryChance = 0f, float damagePerPulse = 0f, double lingerSeconds = 0.72, double secondaryIntervalSeconds = 0.9)
+    private void AddOrRefreshGroundAreaField(GroundAreaFieldKind kind, Vector2 position, float radius, double duration, float strength = 0f, float secondaryStrength = 0f, float secondaryChance = 0f, float damagePerPulse = 0f, double lingerSeconds = 0.72, double secondaryIntervalSeconds = GroundAreaFieldSecondaryIntervalSeconds)
     {
         if (duration <= 0.0 || radius <= 0.0f)
         {
@@ -299,17 +299,17 @@ public partial class FortDefenseRuntime : Control
         {
             // Tide moat strength is a slow multiplier that drops 0.07 per level down to a floor of
             // 0.52. For example, level 3 gives 1.0 - 0.21 = 0.79.
-            AddOrRefreshGroundAreaField(GroundAreaFieldKind.TideMoat, FortPosition, AreaRadius(540 + tideMoatLevel * 40), 0.78, Math.Max(0.52f, 1.0f - tideMoatLevel * 0.07f), 0f, 0f, 0f, MistFieldExitLingerSeconds + tideMoatLevel * 0.06, 0.9);
+            AddOrRefreshGroundAreaField(GroundAreaFieldKind.TideMoat, FortPosition, AreaRadius(540 + tideMoatLevel * 40), 0.78, Math.Max(0.52f, 1.0f - tideMoatLevel * 0.07f), 0f, 0f, 0f, MistFieldExitLingerSeconds + tideMoatLevel * 0.06, GroundAreaFieldSecondaryIntervalSeconds);
         }
 
         if (tideGateLevel > 0)
         {
-            AddOrRefreshGroundAreaField(GroundAreaFieldKind.TideGate, FortPosition, AreaRadius(700 + tideGateLevel * 70), 0.78, 0.82f, 0f, 0f, 0f, 0.82 + tideGateLevel * 0.08, 0.9);
+            AddOrRefreshGroundAreaField(GroundAreaFieldKind.TideGate, FortPosition, AreaRadius(700 + tideGateLevel * 70), 0.78, 0.82f, 0f, 0f, 0f, 0.82 + tideGateLevel * 0.08, GroundAreaFieldSecondaryIntervalSeconds);
         }
 
         if (blackIceLevel > 0)
         {
-            AddOrRefreshGroundAreaField(GroundAreaFieldKind.BlackIceMoat, FortPosition, AreaRadius(430.0f), 0.78, 0.65f + blackIceLevel * 0.15f, 0.55f + blackIceLevel * 0.12f, 0.12f + blackIceLevel * 0.04f, 0f, MistFieldExitLingerSeconds + blackIceLevel * 0.1, 0.9);
+            AddOrRefreshGroundAreaField(GroundAreaFieldKind.BlackIceMoat, FortPosition, AreaRadius(430.0f), 0.78, 0.65f + blackIceLevel * 0.15f, 0.55f + blackIceLevel * 0.12f, 0.12f + blackIceLevel * 0.04f, 0f, MistFieldExitLingerSeconds + blackIceLevel * 0.1, GroundAreaFieldSecondaryIntervalSeconds);
         }
     }
 
@@ -364,7 +364,7 @@ public partial class FortDefenseRuntime : Control
 
             // Ground fields pulse contacts every 0.3 seconds. Mist fields use
             // MistFieldContactIntervalSeconds instead, so the two cadences are tuned separately.
-            field.ContactPulseSeconds = 0.3;
+            field.ContactPulseSeconds = GroundAreaFieldContactIntervalSeconds;
             var applySecondaryEffects = field.SecondaryPulseSeconds <= 0.0;
             if (applySecondaryEffects)
             {
@@ -419,14 +419,14 @@ public partial class FortDefenseRuntime : Control
             return;
         }
 
-        _groundFieldInteractionCheckSeconds = 0.3;
+        _groundFieldInteractionCheckSeconds = GroundFieldInteractionCheckIntervalSeconds;
         // The pair scan runs at most every 0.3 seconds and resolves no more than 12 pairs per
         // check. Both loops test the cap, so the work stops as soon as 12 pairs have been
         // resolved.
-        for (var firstIndex = 0; firstIndex < _groundAreaFields.Count - 1 && _groundFieldInteractionsResolvedLastUpdate < 12; firstIndex++)
+        for (var firstIndex = 0; firstIndex < _groundAreaFields.Count - 1 && _groundFieldInteractionsResolvedLastUpdate < MaxGroundFieldInteractionsPerUpdate; firstIndex++)
         {
             var first = _groundAreaFields[firstIndex];
-            for (var secondIndex = firstIndex + 1; secondIndex < _groundAreaFields.Count && _groundFieldInteractionsResolvedLastUpdate < 12; secondIndex++)
+            for (var secondIndex = firstIndex + 1; secondIndex < _groundAreaFields.Count && _groundFieldInteractionsResolvedLastUpdate < MaxGroundFieldInteractionsPerUpdate; secondIndex++)
             {
                 var second = _groundAreaFields[secondIndex];
                 if (!TryGroundFieldInteraction(first.Kind, second.Kind, out var interaction)
@@ -586,7 +586,7 @@ public partial class FortDefenseRuntime : Control
         var affected = 0;
         // No more than 12 enemies take part per interaction. An enemy killed by the fire hit still
         // counts toward the 12, but it skips the frost hit, fracture and knockback.
-        for (var index = 0; index < _enemies.Count && affected < 12; index++)
+        for (var index = 0; index < _enemies.Count && affected < MaxGroundFieldInteractionTargets; index++)
         {
             var enemy = _enemies[index];
             if (enemy.Hp <= 0.0f || !EnemyInsideBothGroundFields(enemy, first, second))
@@ -613,7 +613,7 @@ public partial class FortDefenseRuntime : Control
     {
         var rootbind = first.Kind == GroundAreaFieldKind.Rootbind ? first : second;
         var affected = 0;
-        for (var index = 0; index < _enemies.Count && affected < 12; index++)
+        for (var index = 0; index < _enemies.Count && affected < MaxGroundFieldInteractionTargets; index++)
         {
             var enemy = _enemies[index];
             if (enemy.Hp <= 0.0f || !EnemyInsideBothGroundFields(enemy, first, second))
@@ -640,7 +640,7 @@ public partial class FortDefenseRuntime : Control
     {
         var damage = 12f + _wave * 0.22f;
         var affected = 0;
-        for (var index = 0; index < _enemies.Count && affected < 12; index++)
+        for (var index = 0; index < _enemies.Count && affected < MaxGroundFieldInteractionTargets; index++)
         {
             var enemy = _enemies[index];
             if (enemy.Hp <= 0.0f || !EnemyInsideBothGroundFields(enemy, first, second))
@@ -770,7 +770,7 @@ public partial class FortDefenseRuntime : Control
     {
         // The echo needs an echo upgrade plus sacred ogham, and is capped at 40 echoes per frame.
         // It then passes a roll whose threshold grows with those upgrades and talent ranks.
-        if (_majorUpgradeLevels["endless_ogham"] + _upgradeLevels["ogham_hoarfrost"] <= 0 || _upgradeLevels["sacred_ogham"] <= 0 || _oghamStatusEchoesThisFrame >= 40 || _random.Next(100) >= 14 + _majorUpgradeLevels["endless_ogham"] * 7 + _upgradeLevels["ogham_hoarfrost"] * 8 + TalentRank("siocain_hoarfrost_echo") * 4)
+        if (_majorUpgradeLevels["endless_ogham"] + _upgradeLevels["ogham_hoarfrost"] <= 0 || _upgradeLevels["sacred_ogham"] <= 0 || _oghamStatusEchoesThisFrame >= MaxOghamStatusEchoesPerFrame || _random.Next(100) >= 14 + _majorUpgradeLevels["endless_ogham"] * 7 + _upgradeLevels["ogham_hoarfrost"] * 8 + TalentRank("siocain_hoarfrost_echo") * 4)
         {
             return;
         }

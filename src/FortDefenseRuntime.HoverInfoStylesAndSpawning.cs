@@ -410,7 +410,7 @@ public partial class FortDefenseRuntime : Control
         var grid = new GridContainer
         {
             Name = name,
-            Columns = 5,
+            Columns = OwnedUpgradeGridColumns,
             CustomMinimumSize = new Vector2(285f, 0f),
             SizeFlagsHorizontal = Control.SizeFlags.Fill
         };

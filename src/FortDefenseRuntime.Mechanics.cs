@@ -323,7 +323,7 @@ public partial class FortDefenseRuntime
 
         // Eight socket buttons must match the length of _oghamInscriptions and the division by 8
         // in OghamSocketPosition. The UI loops index both by button count.
-        for (var index = 0; index < 8; index += 1)
+        for (var index = 0; index < OghamSocketCount; index += 1)
         {
             // The for variable is shared across iterations. Without this copy, every handler would
             // see the final value 8 and be rejected by the range check.

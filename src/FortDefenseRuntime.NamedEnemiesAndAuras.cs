@@ -126,7 +126,7 @@ public partial class FortDefenseRuntime
 
     private bool ShouldEnemyCarryAura(EnemyState enemy, int wave, int index)
     {
-        if (wave < 9) return false;
+        if (wave < FirstEnemyAuraWave) return false;
         // Large enemies always carry an aura from wave 9 on, even during event and realm-shift
         // fights, because those checks come after this line.
         if (enemy.IsLarge) return true;
@@ -144,9 +144,9 @@ public partial class FortDefenseRuntime
         if (_namedEnemiesThisWave >= NamedEnemyCapForWave(wave)) return false;
         // The first named enemy of a run is guaranteed once the guarantee wave is reached, but
         // only through wave 24. After that, a run with none seen falls back to the normal roll.
-        if (_namedEnemiesSeenThisRun == 0 && wave >= NamedEnemyGuaranteeWave && wave <= 24) return true;
+        if (_namedEnemiesSeenThisRun == 0 && wave >= NamedEnemyGuaranteeWave && wave <= NamedEnemyGuaranteeDeadlineWave) return true;
         // Abs is taken on a long, so int.MinValue cannot overflow before the modulo.
-        var roll = Math.Abs((long)StableChoiceHash(_clan.Id + ":named-enemy:" + wave + ":" + index + ":" + enemy.Id)) % 1_000_000L;
+        var roll = Math.Abs((long)StableChoiceHash(_clan.Id + ":named-enemy:" + wave + ":" + index + ":" + enemy.Id)) % NamedEnemyRollScale;
         var baseChance = enemy.IsLarge ? 6 : wave >= 48 ? 2 : 1;
         if (enemy.DisplayName.StartsWith("Mini ", StringComparison.Ordinal)) baseChance += 10;
         // Each named enemy already spawned this wave halves the odds. A base of 2 gives 2000, then
@@ -167,7 +167,7 @@ public partial class FortDefenseRuntime
         _namedEnemyCapThisWave = 1;
         // One extra slot can be rolled for every 40 waves, capped at 7. Wave 85 gives 2 extra
         // rolls, so the cap is 1 to 3.
-        var extraSlotCount = Math.Clamp(wave / 40, 0, 7);
+        var extraSlotCount = Math.Clamp(wave / NamedEnemyExtraSlotWaveInterval, 0, 7);
         // The seed comes only from the clan id and the wave, so a clan sees the same cap for a
         // given wave every time.
         var seed = unchecked((uint)StableChoiceHash(_clan.Id + ":named-enemy-cap:" + wave));

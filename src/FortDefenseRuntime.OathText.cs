@@ -27,7 +27,7 @@ public partial class FortDefenseRuntime
 			"named_storm" => "Weather effects become stronger even without every weather upgrade. Thunder targets dangerous enemies more often.",
 			"dead_hold_gate" => "Spirit defenders keep returning. The fort always keeps a small spirit guard once this oath is active.",
 			"unbroken_forge" => "Each troop type gains a forged identity: warriors cleave, spearmen pierce, slingers Fracture, wolves Bleed, and spirits Chill.",
-			"king_every_stone" => $"Once every {40} waves, lethal fort damage is prevented, the fort repairs, and all owned troop lines muster immediately.",
+			"king_every_stone" => $"Once every {KingEveryStoneCooldownWaves} waves, lethal fort damage is prevented, the fort repairs, and all owned troop lines muster immediately.",
 			"many_teachers" => "Requires Drunken Warrior. Champion upgrades increase his damage, attack speed, enemies hit, and status effects. Never Drink Alone lets bard songs boost him further.",
 			"wall_has_names" => "Requires outer walls. Broken wall segments become named memory: they grant wall-memory armor, repair the fort, and return stronger between waves.",
 			"gate_refuses_death" => "Requires outer walls. The first wall breach each wave instantly rebuilds, detonates outward, and refuses to let enemies open a clean path.",
@@ -74,7 +74,7 @@ public partial class FortDefenseRuntime
 			"damage_conversion_stonefist_covenant" => "Siege attacks keep their damage type but are treated as Melee attacks for enemy resistance and critical effects.",
 			"damage_conversion_rimeglass_shot" => "Frost damage keeps its Frost effects but is treated as Projectile damage for enemy resistance and critical effects.",
 			"damage_conversion_ash_wound" => "Fire attacks deal Bleed damage while keeping their original attack bonuses. Burn and other status effects are unchanged.",
-			_ => $"A one-level Mythic Oath available at {24}-wave milestones.",
+			_ => $"A one-level Mythic Oath available at {MythicRewardInterval}-wave milestones.",
 		};
 	}
 

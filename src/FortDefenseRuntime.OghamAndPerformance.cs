@@ -147,7 +147,7 @@ public partial class FortDefenseRuntime
     {
         return OghamStoneCount() == 0
             ? "Ogham Grid: no stones inscribed"
-            : $"Ogham Grid: {OghamStoneCount()}/{8} stones\n{OghamWordSummary()}";
+            : $"Ogham Grid: {OghamStoneCount()}/{OghamSocketCount} stones\n{OghamWordSummary()}";
     }
 
     private void DrawOghamInscriptionGrid()
@@ -557,7 +557,7 @@ public partial class FortDefenseRuntime
             PerformanceDamageNumberCap() < MaxActiveDamageNumbers &&
             PerformanceProjectileTrailCap() < MaxProjectileTrails &&
             _groundAreaFields.Count == MaxGroundAreaFields &&
-            _groundFieldInteractionsResolvedLastUpdate == 12 &&
+            _groundFieldInteractionsResolvedLastUpdate == MaxGroundFieldInteractionsPerUpdate &&
             _mistFields.Count <= 12 &&
             elapsed < TimeSpan.FromSeconds(5);
     }

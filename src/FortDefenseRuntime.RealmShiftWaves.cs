@@ -128,7 +128,7 @@ public partial class FortDefenseRuntime
         // A chance of 100 always passes, since Next(100) < 100 always holds, so the first realm
         // shift in waves 17 to 23 always starts once eligible. Otherwise the chance is 10 +
         // chapter * 3, capped at 34. For example, chapter 4 gives 22.
-        int chance = !hasCompletedRealmShift && _wave >= 17 && _wave <= 23
+        int chance = !hasCompletedRealmShift && _wave >= FortDefenseRealmShiftCatalog.FirstEligibleWave && _wave <= FortDefenseRealmShiftCatalog.FirstGuaranteedWindowEnd
             ? 100
             : Math.Min(34, 10 + FortDefenseWaveRules.BossChapterForWave(_wave) * 3);
         // A realm shift starts only when the roll falls below chance, so a higher chance means a

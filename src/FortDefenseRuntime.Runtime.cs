@@ -469,7 +469,7 @@ namespace MelreDex.Runtime
             PerformBasicAttack(true, null, manualAim);
             // Manual attacks recover at 70% of the champion's cooldown, but never faster than 0.16
             // seconds.
-            _manualAttackCooldown = Math.Max(0.16, _clan.Champion.AttackCooldown * AttackCooldownMultiplier() * 0.7);
+            _manualAttackCooldown = Math.Max(MinimumPlayerAttackCadenceSeconds, _clan.Champion.AttackCooldown * AttackCooldownMultiplier() * 0.7);
         }
 
         if (manualInput.AbilityOne) UseAbilityOne();

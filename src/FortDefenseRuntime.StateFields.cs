@@ -33,9 +33,9 @@ public partial class FortDefenseRuntime : Control
     /// adding entries during combat does not regrow them. Going past the capacity is still allowed;
     /// the list just reallocates.
     /// </summary>
-    private readonly List<MistFieldState> _mistFields = new(capacity: 64);
-    private readonly List<GroundAreaFieldState> _groundAreaFields = new(capacity: 72);
-    private readonly List<GroundFieldInteractionCooldownState> _groundFieldInteractionCooldowns = new(capacity: 192);
+    private readonly List<MistFieldState> _mistFields = new(capacity: MaxMistFields);
+    private readonly List<GroundAreaFieldState> _groundAreaFields = new(capacity: MaxGroundAreaFields);
+    private readonly List<GroundFieldInteractionCooldownState> _groundFieldInteractionCooldowns = new(capacity: MaxGroundFieldInteractionCooldowns);
     /// <summary>
     /// Ids handed to ground-area fields start at 1 and only go up, so a cooldown entry that names a
     /// field id never matches a newer field that reuses the slot. Zero is never a live id.
@@ -685,7 +685,7 @@ public partial class FortDefenseRuntime : Control
     private readonly List<EnemyState> _garrisonTargetScratch = new();
 
     // Ogham inscription state: eight socket slots, four inscription kinds.
-    private readonly OghamInscriptionKind?[] _oghamInscriptions = new OghamInscriptionKind?[8];
+    private readonly OghamInscriptionKind?[] _oghamInscriptions = new OghamInscriptionKind?[OghamSocketCount];
 
     /// <summary>Kind-keyed tablet reserve, one count per kind.</summary>
     private readonly Dictionary<OghamInscriptionKind, int> _oghamStoneInventory = new()

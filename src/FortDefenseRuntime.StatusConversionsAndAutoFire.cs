@@ -166,7 +166,7 @@ public partial class FortDefenseRuntime : Control
             _shatteredMercyEchoesRemaining = 1;
         }
         enemy.ShatteredMercyCooldownSeconds = ShatteredMercyCooldownSeconds;
-        ApplyFracture(enemy, fracture * (echoChainEnded ? 0.5 : 1));
+        ApplyFracture(enemy, fracture * (echoChainEnded ? ShatteredMercyEchoFractureMultiplier : 1));
         // Depth is raised before ApplyFrostShatter so any freeze it triggers sees echoChainEnded
         // as true. The finally block lowers it again even if the shatter throws.
         _shatteredMercyChainDepth += 1;
@@ -302,7 +302,7 @@ public partial class FortDefenseRuntime : Control
     {
         // Path death echoes are capped at 24 per frame, which keeps chain kills from cascading
         // without bound. The counter is reset outside this method.
-        if (_pathDeathEchoesThisFrame >= 24)
+        if (_pathDeathEchoesThisFrame >= MaxPathDeathEchoesPerFrame)
         {
             return false;
         }

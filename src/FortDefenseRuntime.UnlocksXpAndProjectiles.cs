@@ -513,7 +513,7 @@ public partial class FortDefenseRuntime : Control
     {
         // Trail segments are laid about every 115 units of travel, limiting how many trails a long
         // flight creates.
-        if (!force && (projectile.Position - projectile.LastTrailPosition).LengthSquared() < 115f * 115f)
+        if (!force && (projectile.Position - projectile.LastTrailPosition).LengthSquared() < ProjectileTrailSegmentLength * ProjectileTrailSegmentLength)
         {
             return;
         }

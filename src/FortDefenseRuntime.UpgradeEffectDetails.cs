@@ -33,10 +33,9 @@ public partial class FortDefenseRuntime
         // UpgradeName on the mapped ability id, so renaming the ability also updates this tooltip.
         if (IsMythicTechniqueOath(id))
         {
-            // {24} is an interpolated constant, so the text reads "24-wave". It must match the 24
-            // used in the IsMythicOath fallback arm below, or the two tooltips will disagree about
-            // how often Mythic Oaths appear.
-            return $"- Upgrades {UpgradeName(MythicTechniqueAbilityId(id))} into a one-level Mythic version.\n- Requires the matching clan technique to be unlocked and appears on {24}-wave Mythic Oath rewards.";
+            // {MythicRewardInterval} is interpolated, so the text reads "24-wave", as in the
+            // IsMythicOath fallback arm below.
+            return $"- Upgrades {UpgradeName(MythicTechniqueAbilityId(id))} into a one-level Mythic version.\n- Requires the matching clan technique to be unlocked and appears on {MythicRewardInterval}-wave Mythic Oath rewards.";
         }
         // Realm-shift rewards own their text in their definition. This check runs before the
         // switch so a reward id is never described by a hand-written entry with the same name.
@@ -260,7 +259,7 @@ public partial class FortDefenseRuntime
             "physical_potency" or "fire_potency" or "frost_potency" or "spirit_potency" or "bleed_potency" => $"- Damage-type passive: {PassiveIncrementText(id, PassiveRarity.Default)} per default pick, intentionally stronger than category scaling.",
             "critical_chance" => $"- Passive: {PassiveIncrementText(id, PassiveRarity.Default)} per default pick; Luck also adds diminishing-return crit chance.",
             "critical_damage" => $"- Passive: {PassiveIncrementText(id, PassiveRarity.Default)} per default pick.",
-            _ when IsMythicOath(id) => $"- One-level Mythic Oath. Appears every {24} waves when prerequisites are met.",
+            _ when IsMythicOath(id) => $"- One-level Mythic Oath. Appears every {MythicRewardInterval} waves when prerequisites are met.",
             _ when IsClanAbilityUpgrade(id) => ClanAbilityEffectDetails(id),
             _ when IsClanTechniqueBranchUpgrade(id) => "- Modifies unlocked clan techniques. Chain and Split branches are mutually exclusive.",
             _ => $"- Effect: {UpgradeShortText(id)}.\n- Tags: {string.Join(", ", UpgradeTags(id))}."

@@ -291,7 +291,7 @@ namespace MelreDex.Runtime
         private void SetRerolls(int amount)
         {
             // The reroll count is always kept between 0 and 5. Adding past 5 is lost, not banked.
-            _rerolls = Math.Clamp(amount, 0, 5);
+            _rerolls = Math.Clamp(amount, 0, MaxRerolls);
         }
 
         private void ClampRerolls()

@@ -23,7 +23,7 @@ public partial class FortDefenseRuntime
     {
         var luck = Math.Max(0, EffectiveLuck());
         // Saturates toward 18%: at luck equal to the scale the bonus is 0.18 * 0.5 = 9%.
-        return luck <= 0 ? 0f : 0.18f * luck / (luck + LuckCriticalChanceScale);
+        return luck <= 0 ? 0f : LuckCriticalChanceMaxBonus * luck / (luck + LuckCriticalChanceScale);
     }
 
     private float CriticalDamageMultiplier(FortDamageType type = FortDamageType.Auto)
