@@ -345,7 +345,7 @@ public partial class FortDefenseRuntime : Control
             int tier = _majorUpgradeLevels["mist_between_blows"];
             // The burst does not skip the struck enemy, so a misted target also takes the splash
             // on top of the melee hit.
-            DamageEnemiesNear(enemy.Position, 92 + tier * 18, sourceDamage * (0.12f + tier * 0.035f), (string)FortDefenseDamageSources.MistBetweenBlows, FortDamageType.Melee);
+            DamageEnemiesNear(enemy.Position, 92 + tier * 18, sourceDamage * (0.12f + tier * 0.035f), FortDefenseDamageSources.MistBetweenBlows, FortDamageType.Melee);
             ApplySlowIndicator(enemy, 0.65 + tier * 0.12);
             AddVfx("vfx.mist_chill_patch", enemy.Position, 120 + tier * 18, 0.34);
         }
