@@ -79,7 +79,7 @@ public partial class FortDefenseRuntime : Control
                 // share of the circle, and each one's radius grows by 18 per index, so patrol
                 // paths do not overlap. The Max(1, …) guard is redundant here because Count is
                 // nonzero.
-                float orbit = (float)Time.GetTicksMsec() / 1900f + index * Mathf.Pi * 2f / Math.Max(1, _alliedChampions.Count);
+                float orbit = Time.GetTicksMsec() / 1900f + index * Mathf.Pi * 2f / Math.Max(1, _alliedChampions.Count);
                 Vector2 patrol = FortPosition + new Vector2(Mathf.Cos(orbit), Mathf.Sin(orbit)) * (360 + index * 18);
                 MoveAllyToward(ally, patrol, delta);
             }

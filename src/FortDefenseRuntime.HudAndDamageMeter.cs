@@ -117,7 +117,7 @@ public partial class FortDefenseRuntime : Godot.Control
         string topCategoryText = topCategory.Value <= 0f
             ? "none yet"
             : $"{FortDamageCategoryName(topCategory.Key)} {FormatCompactNumber(topCategory.Value)}";
-        return $"[b]Wave {_wave}[/b]  Fort {Math.Ceiling((double)_fortHp)}/{Math.Ceiling((double)_fortMaxHp)}\n" +
+        return $"[b]Wave {_wave}[/b]  Fort {Math.Ceiling(_fortHp)}/{Math.Ceiling(_fortMaxHp)}\n" +
                $"Build: [color=#d8c38a]{BuildIdentity()}[/color]\n" +
                $"Top category: {topCategoryText} | Top type: {topTypeText}\n" +
                $"Starting Vow: {EscapeBbcode(CurrentVow().Name)} | Rerolls {_rerolls}\n" +
@@ -371,27 +371,27 @@ public partial class FortDefenseRuntime : Godot.Control
             GamePhase.Upgrade when _realmShiftRewardActive =>
                 $"REALM ECHO after Wave {_wave} | Choose 1 echo | Oath Embers {_embers} | {LuckText()}",
             GamePhase.Upgrade =>
-                $"Upgrade after Wave {_wave} | Fort {Math.Ceiling((double)_fortHp)}/{Math.Ceiling((double)_fortMaxHp)}{WallHudText()} | Oath Embers {_embers} | {LuckText()}{BossVowHudText()}",
+                $"Upgrade after Wave {_wave} | Fort {Math.Ceiling(_fortHp)}/{Math.Ceiling(_fortMaxHp)}{WallHudText()} | Oath Embers {_embers} | {LuckText()}{BossVowHudText()}",
             GamePhase.PreWaveScouting =>
-                $"SCOUTING before Wave {_scoutedWave} | Choose preparation | Fort {Math.Ceiling((double)_fortHp)}/{Math.Ceiling((double)_fortMaxHp)}{WallHudText()} | {LuckText()}",
+                $"SCOUTING before Wave {_scoutedWave} | Choose preparation | Fort {Math.Ceiling(_fortHp)}/{Math.Ceiling(_fortMaxHp)}{WallHudText()} | {LuckText()}",
             GamePhase.MajorUpgrade =>
-                $"MAJOR OATH - {BossNameForWave(_wave)} defeated | Fort {Math.Ceiling((double)_fortHp)}/{Math.Ceiling((double)_fortMaxHp)} | {LuckText()}{BossVowHudText()}",
+                $"MAJOR OATH - {BossNameForWave(_wave)} defeated | Fort {Math.Ceiling(_fortHp)}/{Math.Ceiling(_fortMaxHp)} | {LuckText()}{BossVowHudText()}",
             GamePhase.BossVow =>
-                $"BOSS VOW - choose 1 after Wave {_wave} | Fort {Math.Ceiling((double)_fortHp)}/{Math.Ceiling((double)_fortMaxHp)} | {LuckText()}{BossVowHudText()}",
+                $"BOSS VOW - choose 1 after Wave {_wave} | Fort {Math.Ceiling(_fortHp)}/{Math.Ceiling(_fortMaxHp)} | {LuckText()}{BossVowHudText()}",
             GamePhase.NamedEnemyFate =>
-                $"NAMED ENEMY - choose fate after Wave {_wave} | Fort {Math.Ceiling((double)_fortHp)}/{Math.Ceiling((double)_fortMaxHp)} | {LuckText()}{BossVowHudText()}",
+                $"NAMED ENEMY - choose fate after Wave {_wave} | Fort {Math.Ceiling(_fortHp)}/{Math.Ceiling(_fortMaxHp)} | {LuckText()}{BossVowHudText()}",
             _ when _realmShiftFightActive =>
-                $"REALM SHIFT - {FortDefenseRealmShiftCatalog.GetRealm(_currentRealmShiftId).DisplayName} after Wave {_wave} | Enemies {_spawnedThisWave}/{CurrentRealmShiftEnemyTarget()} | Fort {Math.Ceiling((double)_fortHp)}/{Math.Ceiling((double)_fortMaxHp)}{WallHudText()}{BossVowHudText()}",
+                $"REALM SHIFT - {FortDefenseRealmShiftCatalog.GetRealm(_currentRealmShiftId).DisplayName} after Wave {_wave} | Enemies {_spawnedThisWave}/{CurrentRealmShiftEnemyTarget()} | Fort {Math.Ceiling(_fortHp)}/{Math.Ceiling(_fortMaxHp)}{WallHudText()}{BossVowHudText()}",
             _ when _eventFightActive =>
-                $"EVENT - {EventName(_currentEventId)} after Wave {_wave} | Enemies {_spawnedThisWave}/{EventEnemiesForWave(_wave)} | {LuckText()} | Fort {Math.Ceiling((double)_fortHp)}/{Math.Ceiling((double)_fortMaxHp)}{WallHudText()}{BossVowHudText()}",
+                $"EVENT - {EventName(_currentEventId)} after Wave {_wave} | Enemies {_spawnedThisWave}/{EventEnemiesForWave(_wave)} | {LuckText()} | Fort {Math.Ceiling(_fortHp)}/{Math.Ceiling(_fortMaxHp)}{WallHudText()}{BossVowHudText()}",
             _ when _rivalFightActive && _currentRivalChampion != null =>
-                $"RIVAL OATH Wave {_wave}: {_currentRivalChampion.DisplayName} {Math.Ceiling(Math.Max(0f, _currentRivalChampion.Hp))}/{Math.Ceiling(_currentRivalChampion.MaxHp)} | Allies {_alliedChampions.Count} | {LuckText()} | Fort {Math.Ceiling((double)_fortHp)}/{Math.Ceiling((double)_fortMaxHp)}{WallHudText()}{BossVowHudText()}",
+                $"RIVAL OATH Wave {_wave}: {_currentRivalChampion.DisplayName} {Math.Ceiling(Math.Max(0f, _currentRivalChampion.Hp))}/{Math.Ceiling(_currentRivalChampion.MaxHp)} | Allies {_alliedChampions.Count} | {LuckText()} | Fort {Math.Ceiling(_fortHp)}/{Math.Ceiling(_fortMaxHp)}{WallHudText()}{BossVowHudText()}",
             _ when _bossFightActive && _activeBosses.Count > 1 =>
-                $"BOSS Wave {_wave}: {_activeBosses.Count} bosses remain | Adds {_enemies.Count(enemy => !enemy.IsBoss && !enemy.IsBossObjective)} | {LuckText()} | Fort {Math.Ceiling((double)_fortHp)}/{Math.Ceiling((double)_fortMaxHp)}{BossMechanicHudText()}{WallHudText()}{BossVowHudText()}",
+                $"BOSS Wave {_wave}: {_activeBosses.Count} bosses remain | Adds {_enemies.Count(enemy => !enemy.IsBoss && !enemy.IsBossObjective)} | {LuckText()} | Fort {Math.Ceiling(_fortHp)}/{Math.Ceiling(_fortMaxHp)}{BossMechanicHudText()}{WallHudText()}{BossVowHudText()}",
             _ when _bossFightActive && _currentBoss != null =>
-                $"BOSS Wave {_wave}: {_currentBoss.DisplayName} {Math.Ceiling(Math.Max(0f, _currentBoss.Hp))}/{Math.Ceiling(_currentBoss.MaxHp)} | Adds {_enemies.Count(enemy => !enemy.IsBoss && !enemy.IsBossObjective)} | {LuckText()} | Fort {Math.Ceiling((double)_fortHp)}/{Math.Ceiling((double)_fortMaxHp)}{BossMechanicHudText()}{WallHudText()}{BossVowHudText()}",
+                $"BOSS Wave {_wave}: {_currentBoss.DisplayName} {Math.Ceiling(Math.Max(0f, _currentBoss.Hp))}/{Math.Ceiling(_currentBoss.MaxHp)} | Adds {_enemies.Count(enemy => !enemy.IsBoss && !enemy.IsBossObjective)} | {LuckText()} | Fort {Math.Ceiling(_fortHp)}/{Math.Ceiling(_fortMaxHp)}{BossMechanicHudText()}{WallHudText()}{BossVowHudText()}",
             _ =>
-                $"Wave {_wave} (Endless) · {CurrentChapterDisplayName()} | Best {BestWaveForClan(_clan.Id)} | {LuckText()} | Fort {Math.Ceiling((double)_fortHp)}/{Math.Ceiling((double)_fortMaxHp)}{WallHudText()} | Oath Embers {_embers} | Enemies {_enemies.Count} | Allies {_alliedChampions.Count}{(IsRaidActive ? " | Raid" : string.Empty)}{BossVowHudText()}"
+                $"Wave {_wave} (Endless) · {CurrentChapterDisplayName()} | Best {BestWaveForClan(_clan.Id)} | {LuckText()} | Fort {Math.Ceiling(_fortHp)}/{Math.Ceiling(_fortMaxHp)}{WallHudText()} | Oath Embers {_embers} | Enemies {_enemies.Count} | Allies {_alliedChampions.Count}{(IsRaidActive ? " | Raid" : string.Empty)}{BossVowHudText()}"
         };
         // Within Playing, the boss vow alert wins over fight lore, and the wall breach alert only
         // appears when no realm shift, event, rival, boss or raid text applies.

@@ -193,7 +193,7 @@ public partial class FortDefenseRuntime
             // the same roll. Unchecked arithmetic lets the multiplications wrap instead of
             // throwing.
             var value = (int)seed ^ (extraSlot * unchecked((int)0x9E3779B9));
-            var first = ((value ^ (int)((uint)value >> 16)) * unchecked((int)0x7FEB352D));
+            var first = ((value ^ (int)((uint)value >> 16)) * unchecked(0x7FEB352D));
             var second = ((first ^ (int)((uint)first >> 15)) * unchecked((int)0x846CA68B));
             // Result is in 0..999 and is compared against a per-thousand chance. The cast to uint
             // before the modulo keeps a negative hash from giving a negative roll.
@@ -530,7 +530,7 @@ public partial class FortDefenseRuntime
         {
             // With no target, allies orbit the fort over time. The index offsets both their phase
             // and their radius so they spread out.
-            var orbit = (float)Time.GetTicksMsec() / 1900f + index * 0.83f;
+            var orbit = Time.GetTicksMsec() / 1900f + index * 0.83f;
             var goal = FortPosition + new Vector2(MathF.Cos(orbit), MathF.Sin(orbit)) * (360f + (index % 4) * 22);
             MoveTroopToward(troop, goal, delta);
             return;

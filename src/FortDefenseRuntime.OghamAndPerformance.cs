@@ -320,7 +320,7 @@ public partial class FortDefenseRuntime
         SelectOghamKind(parsed);
         // Out-of-range indices give null here and fail the check below, as a real placement must
         // change the socket.
-        var before = index >= 0 && index < _oghamInscriptions.Length ? _oghamInscriptions[index] : (OghamInscriptionKind?)null;
+        var before = index >= 0 && index < _oghamInscriptions.Length ? _oghamInscriptions[index] : null;
         InscribeOghamSocket(index);
         // Success needs the socket to hold the chosen kind and to have held something else before,
         // so re-inscribing the same kind counts as failure.

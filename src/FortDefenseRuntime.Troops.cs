@@ -552,7 +552,7 @@ public partial class FortDefenseRuntime
     /// </summary>
     private Vector2 DrunkenBardPosition()
     {
-        var sway = Mathf.Sin((float)Time.GetTicksMsec() / 1400f) * 0.12f;
+        var sway = Mathf.Sin(Time.GetTicksMsec() / 1400f) * 0.12f;
         return FortPosition + new Vector2(190f, 0f).Rotated(0.62f + sway);
     }
 
