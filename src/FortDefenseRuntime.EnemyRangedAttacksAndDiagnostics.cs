@@ -332,11 +332,11 @@ public partial class FortDefenseRuntime
             ResolveEnemyTargets(enemy, delta, out var targetTroop, out var wallTarget, out var targetPosition);
 
             var enemyDamageMultiplier = FortDamageMultiplier(EnemyAttackDamageProfile(enemy)) * EnemyAuraOutgoingDamageMultiplier(enemy);
-            var targetPosition2 = targetTroop?.Position ?? wallTarget?.Position ?? targetPosition;
+            var resolvedTargetPosition = targetTroop?.Position ?? wallTarget?.Position ?? targetPosition;
             var targetRadius = targetTroop != null
                 ? TroopBodyRadius(targetTroop.Kind)
-                : wallTarget?.Radius ?? (targetPosition2 == FortPosition ? FortHitRadius : 40f);
-            var toTarget = targetPosition2 - enemy.Position;
+                : wallTarget?.Radius ?? (resolvedTargetPosition == FortPosition ? FortHitRadius : 40f);
+            var toTarget = resolvedTargetPosition - enemy.Position;
             var distanceToTarget = toTarget.Length();
             var distanceToTargetBody = System.Math.Max(0f, distanceToTarget - targetRadius);
             if (enemy.FreezeSeconds > 0)
@@ -354,7 +354,7 @@ public partial class FortDefenseRuntime
                 var gapAfterMove = System.Math.Max(0f, distanceToTargetBody - enemy.AttackRange);
                 enemy.Position += direction * Mathf.Min(speedDistance, gapAfterMove);
             }
-            else if (TryHandleSpecialEnemyRangedAttack(enemy, targetTroop, wallTarget, targetPosition2, enemyDamageMultiplier))
+            else if (TryHandleSpecialEnemyRangedAttack(enemy, targetTroop, wallTarget, resolvedTargetPosition, enemyDamageMultiplier))
             {
             }
             else if (targetTroop != null)

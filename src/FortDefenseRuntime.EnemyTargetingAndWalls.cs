@@ -378,9 +378,9 @@ public partial class FortDefenseRuntime : Control
 
         // The lure point circles the fort. Its start angle is fixed for each enemy type, name and
         // wave, and it turns one radian every 5 seconds.
-        float base_angle = Mathf.DegToRad(Math.Abs(StableChoiceHash($"{enemy.Id}:{enemy.DisplayName}:{_wave}")) % 360) + Time.GetTicksMsec() / 5000f;
+        float baseAngle = Mathf.DegToRad(Math.Abs(StableChoiceHash($"{enemy.Id}:{enemy.DisplayName}:{_wave}")) % 360) + Time.GetTicksMsec() / 5000f;
         float radius = 360f + _upgradeLevels["cattle_raid_lures"] * 36f;
-        return FortPosition + new Vector2(Mathf.Cos(base_angle), Mathf.Sin(base_angle)) * radius;
+        return FortPosition + new Vector2(Mathf.Cos(baseAngle), Mathf.Sin(baseAngle)) * radius;
     }
 
     private TroopState EnemyTroopTarget(EnemyState enemy)

@@ -491,15 +491,15 @@ public partial class FortDefenseRuntime
     {
         var planned = FortDefenseWaveRules.PlannedEnemiesForWave(70);
         var plannedDeadline = FortDefenseWaveRules.PlannedEnemiesForWave(78);
-        var body4 = FortDefenseWaveRules.EnemiesForWave(70);
-        var body5 = FortDefenseWaveRules.EnemiesForWave(78);
+        var bodiesAtWave70 = FortDefenseWaveRules.EnemiesForWave(70);
+        var bodiesAtWave78 = FortDefenseWaveRules.EnemiesForWave(78);
         // Planned enemies must exceed the spawned bodies, stay inside the body caps, and wave 78
         // must spawn more than wave 70.
-        if (planned <= body4 ||
-            plannedDeadline <= body5 ||
-            body4 > FortDefenseWaveRules.MaxTotalBodiesForWave(70) ||
-            body5 > FortDefenseWaveRules.MaxTotalBodiesForWave(78) ||
-            body5 <= body4)
+        if (planned <= bodiesAtWave70 ||
+            plannedDeadline <= bodiesAtWave78 ||
+            bodiesAtWave70 > FortDefenseWaveRules.MaxTotalBodiesForWave(70) ||
+            bodiesAtWave78 > FortDefenseWaveRules.MaxTotalBodiesForWave(78) ||
+            bodiesAtWave78 <= bodiesAtWave70)
         {
             return false;
         }
