@@ -361,7 +361,7 @@ public partial class FortDefenseRuntime
                 "siocain_winter_mercy_bridge" => "Controlled kills heal the fort and briefly trigger Oak Ward.",
                 "siocain_white_world_capstone" => "Mist, Chill, Freeze, and frost shatter effects all become stronger.",
                 "memory_of_mercy" => "Controlled kills near the fort restore 6/9 fort health and briefly strengthen Oak Ward.",
-                TalentTreeNavigationSmokeTalentId => "Every fifth important, Exposed, or controlled kill damages nearby enemies, briefly strengthens Shield Wall and Truth Beacon, and opens a Tide Channel field.",
+                "responsibility_record" => "Every fifth important, Exposed, or controlled kill damages nearby enemies, briefly strengthens Shield Wall and Truth Beacon, and opens a Tide Channel field.",
                 "ri_warded_gates" => "Kills near the fort periodically restore 8/12 fort health and raise Shield Wall.",
                 "ri_bastion_of_keeping" => "Defeating a boss, named, large, or rival enemy restores 12 fort health, pushes enemies back, and wakes Wall Remembers.",
                 "dorcha_spared_names" => "Exposed or close-fort kills spread stronger Bleed to more nearby enemies.",

@@ -280,7 +280,7 @@ public partial class FortDefenseRuntime : Control
         }
         // Every 5th kill among major, exposed or freeze kills. Counting goes by the global _kills,
         // not by qualifying kills.
-        if (TalentRank(TalentTreeNavigationSmokeTalentId) > 0 && (majorTarget || exposedKill || freezeKill) && _kills % 5 == 0)
+        if (TalentRank("responsibility_record") > 0 && (majorTarget || exposedKill || freezeKill) && _kills % 5 == 0)
         {
             AddEffect("shield_wall", 0.9f);
             AddEffect("truth_beacon", 0.9f);
