@@ -562,7 +562,7 @@ public partial class FortDefenseRuntime : Control
 
     private static int WallSectorForPosition(Vector2 position)
     {
-        const int sectors = 12;
+        const int sectors = WallSectorCount;
         float angle = Mathf.Atan2(position.Y - FortPosition.Y, position.X - FortPosition.X);
         float normalized = (angle + Mathf.Tau) % Mathf.Tau;
         // The final modulo folds an angle of exactly tau back into sector 0. Example: an angle of
@@ -579,7 +579,7 @@ public partial class FortDefenseRuntime : Control
 
     private static int WallSectorDistance(int a, int b)
     {
-        const int sectors = 12;
+        const int sectors = WallSectorCount;
         // Distance is measured around the ring of 12 sectors. Example: sectors 11 and 0 are 1
         // apart.
         int diff = Math.Abs(a - b) % sectors;

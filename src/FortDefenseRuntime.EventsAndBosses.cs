@@ -86,7 +86,7 @@ public partial class FortDefenseRuntime : Control
             // The spawn count starts after the bosses, so add indices and spawn positions do not
             // reuse the boss slots.
             _spawnedThisWave = count;
-            _spawnTimer = 1.45f;
+            _spawnTimer = BossAddSpawnBase;
             // An empty id falls through to the generic roar sound when no boss was created.
             PlaySfx(BossSfx(_currentBoss?.Id ?? string.Empty), 1f, 0.8);
             return;
@@ -101,8 +101,8 @@ public partial class FortDefenseRuntime : Control
         // Every boss defeated so far shortens the add interval by a set step, down to a floor. In
         // normal play that is 0.08 s per boss.
         _spawnTimer = (_smokeAssist
-            ? Math.Max(0.12, 1.45f - (_bossesDefeated * 0.18))
-            : Math.Max(0.65, 1.45f - (_bossesDefeated * 0.08d))) * FortDefenseWaveRules.Post50SpawnIntervalMultiplier(_wave);
+            ? Math.Max(0.12, BossAddSpawnBase - (_bossesDefeated * 0.18))
+            : Math.Max(0.65, BossAddSpawnBase - (_bossesDefeated * 0.08d))) * FortDefenseWaveRules.Post50SpawnIntervalMultiplier(_wave);
         var type = BossAddType(_wave, _spawnedThisWave);
         var adds = CreateEnemy(type, SpawnPosition(_spawnedThisWave), _wave, true);
         if (ShouldEmpowerLargeEnemy(_wave, _spawnedThisWave)) EmpowerLargeEnemy(adds, _wave);
